@@ -1,0 +1,8 @@
+namespace Quarivio.Core.Alerts;
+
+public enum AlertDestinationKind
+{
+    Slack,
+    Teams,
+    Generic,
+}

@@ -1,0 +1,898 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using System.Windows;
+using Quarivio.Core.Logging;
+using Quarivio.Core.Remote;
+
+namespace Quarivio.Core.Fleet
+{
+    public partial class FleetSupport : IDisposable
+    {
+        private void HandleSessionResponse(OpenedFleetPacket packet, bool expectedGranted)
+        {
+            SessionResponseFrame frame = null;
+            try
+            {
+                // The encrypted, role/device-bound transaction envelope is the
+                // complete authentication boundary.
+                if (!TryDecodeSessionResponseV2(packet.Plaintext, out frame) ||
+                    frame.Granted != expectedGranted)
+                    return;
+                PendingPeerRequest<SessionRequestResult> pending;
+                if (!TryTakeExpectedPending(_pendingSessions, frame.CorrelationId,
+                    packet.SenderDeviceId, out pending))
+                    return;
+
+                // A denial or cancel has no authorization object. A grant is
+                // accepted only when it remains inside the requested duration
+                // and permission bounds; a malicious or stale peer cannot upgrade
+                // an approved view-only request into a control session.
+                if (frame.Granted &&
+                    (pending.RequestedDurationMinutes <= 0 ||
+                     frame.DurationMinutes > pending.RequestedDurationMinutes ||
+                     frame.GrantedPermissions == RemotePermissions.None ||
+                     (frame.GrantedPermissions & ~pending.RequestedPermissions) !=
+                     RemotePermissions.None))
+                {
+                    // The out-of-bounds grant's token is wiped and nulled here so the finally
+                    // block does not clear it a second time, and it is never handed to a caller.
+                    if (frame.Token != null)
+                    {
+                        Array.Clear(frame.Token, 0, frame.Token.Length);
+                        frame.Token = null;
+                    }
+                    pending.Completion.TrySetResult(new SessionRequestResult
+                    {
+                        DeviceId = packet.SenderDeviceId,
+                        Granted = false,
+                        GrantedPermissions = RemotePermissions.None,
+                        Duration = TimeSpan.Zero,
+                        Detail = "Receiver returned a grant outside the requested consent bounds"
+                    });
+                    return;
+                }
+
+                // A media session is opened only for a grant that passed the bounds check and
+                // includes View, so a denial never starts media.
+                if (frame.Granted && frame.HasMedia &&
+                    (frame.GrantedPermissions & RemotePermissions.View) != 0)
+                {
+                    var peer = _discovery.GetPeerById(packet.SenderDeviceId);
+                    if (peer != null)
+                        OpenAdminMediaSession(peer, frame.MediaPort, frame.MediaSalt,
+                            frame.MediaCandidates, frame.Token,
+                            frame.GrantedPermissions);
+                }
+
+                var result = new SessionRequestResult
+                {
+                    DeviceId = packet.SenderDeviceId,
+                    Granted = frame.Granted,
+                    Detail = frame.Detail,
+                    Duration = frame.Granted
+                        ? TimeSpan.FromMinutes(frame.DurationMinutes)
+                        : TimeSpan.Zero,
+                    GrantedPermissions = frame.Granted
+                        ? frame.GrantedPermissions
+                        : RemotePermissions.None,
+                    Token = frame.Granted ? frame.Token : null
+                };
+                // Ownership of an approved token transfers exactly once.
+                // If this response is a duplicate or arrives after timeout,
+                // scrub the unconsumed transaction-bound capability here.
+                if (frame.Granted) frame.Token = null;
+                // TrySetResult fails when the pending entry was already completed, for example
+                // after a timeout, so the unconsumed token is wiped instead of left in memory.
+                if (!pending.Completion.TrySetResult(result) && result.Token != null)
+                {
+                    Array.Clear(result.Token, 0, result.Token.Length);
+                    result.Token = null;
+                }
+                return;
+            }
+            catch (Exception ex)
+            {
+                try { EventLogger.Instance.Warning("RemoteSupport", "Session response parse failed: " + ex.Message); } catch { }
+            }
+            finally
+            {
+                // Runs on every exit, including parse failures and early returns; the media salt
+                // is always wiped because its use ends once OpenAdminMediaSession returns.
+                if (frame?.Token != null)
+                    Array.Clear(frame.Token, 0, frame.Token.Length);
+                if (frame?.MediaSalt != null)
+                    Array.Clear(frame.MediaSalt, 0, frame.MediaSalt.Length);
+            }
+        }
+
+        // ---- Admin view screen ----------------------------------------
+
+        private void HandleScreenshotRequest(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            try
+            {
+                RemotePermissions held;
+                // Screenshots are served only while an active session holds View; without it the
+                // request is dropped with no reply.
+                if (!HasActiveSession(out held) || (held & RemotePermissions.View) == 0)
+                    return;
+                long correlationId;
+                using (var r = new BinaryReader(new MemoryStream(
+                           packet.Plaintext, writable: false), Encoding.UTF8))
+                {
+                    // The request must be exactly version 2, a positive correlation id and nothing
+                    // more: 4 + 8 = 12 bytes, with no trailing data.
+                    if (r.ReadInt32() != 2 ||
+                        (correlationId = r.ReadInt64()) <= 0 ||
+                        r.BaseStream.Position != r.BaseStream.Length)
+                        return;
+                }
+                var jpg = TryCaptureJpeg();
+                bool captured = jpg != null && jpg.Length > 0 &&
+                                jpg.Length <= MaxScreenshotBytes;
+                // An oversized or empty capture is sent as a failure with no bytes, which keeps
+                // the encoder's captured/jpeg consistency check from throwing.
+                if (!captured) jpg = null;
+                var resp = EncodeScreenshotResponseV2(
+                    correlationId, captured, jpg,
+                    captured ? "OK" : "Capture failed");
+                var peer = _discovery.GetPeerById(packet.SenderDeviceId);
+                if (peer != null && peer.StaticPublicBlob != null)
+                    SendInnerAsync(peer, FleetMessageKind.ScreenshotResponse, resp);
+            }
+            catch { }
+        }
+
+        /// <summary>Versioned correlated screenshot response. Payload is opaque bytes; no per-frame token or engine text is introduced.</summary>
+        private static byte[] EncodeScreenshotResponseV2(long correlationId, bool captured,
+            byte[] jpeg, string detail)
+        {
+            // The encoder enforces the same rules as the decoder, so it never produces a frame
+            // that TryDecodeScreenshotResponseV2 would refuse.
+            if (correlationId <= 0 ||
+                (captured && (jpeg == null || jpeg.Length <= 0 || jpeg.Length > MaxScreenshotBytes)) ||
+                (!captured && jpeg != null))
+                throw new InvalidDataException("Invalid screenshot response.");
+            using (var ms = new MemoryStream())
+            using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+            {
+                bw.Write(2);
+                bw.Write(correlationId);
+                bw.Write(captured ? (byte)1 : (byte)0);
+                bw.Write(captured ? jpeg.Length : 0);
+                if (captured) bw.Write(jpeg);
+                WriteBoundedUtf8(bw, detail ?? string.Empty,
+                    MaxSessionDetailBytes, allowEmpty: true);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>Strictly parses V2 after the authenticated transaction envelope opens it; every bound is checked with no trailing bytes accepted.</summary>
+        private static bool TryDecodeScreenshotResponseV2(byte[] payload,
+            out long correlationId, out bool captured, out byte[] jpeg, out string detail)
+        {
+            correlationId = 0;
+            captured = false;
+            jpeg = null;
+            detail = null;
+            try
+            {
+                // The minimum frame is version 4 + correlation 8 + flag 1 + length 4 + 2 bytes
+                // reserved for the detail string, 19 bytes in all.
+                if (payload == null || payload.Length < 4 + 8 + 1 + 4 + 2)
+                    return false;
+                using (var br = new BinaryReader(new MemoryStream(payload, false),
+                    Encoding.UTF8))
+                {
+                    if (br.ReadInt32() != 2)
+                        return false;
+                    correlationId = br.ReadInt64();
+                    byte flag = br.ReadByte();
+                    if (flag > 1)
+                        return false;
+                    captured = flag == 1;
+                    int length = br.ReadInt32();
+                    // The length must match the flag (positive when captured, zero otherwise),
+                    // stay within MaxScreenshotBytes and leave at least 2 bytes for the detail
+                    // string that follows.
+                    if (length < 0 || length > MaxScreenshotBytes ||
+                        (captured && length <= 0) || (!captured && length != 0) ||
+                        length > br.BaseStream.Length - br.BaseStream.Position - 2)
+                        return false;
+                    jpeg = length == 0 ? null : ReadExact(br, length);
+                    if (length > 0 && jpeg == null) return false;
+                    if (!TryReadBoundedUtf8(br, MaxSessionDetailBytes, allowEmpty: true,
+                            out detail) ||
+                        br.BaseStream.Position != br.BaseStream.Length ||
+                        correlationId <= 0)
+                    {
+                        // A frame that fails after the image bytes were read wipes them, so a
+                        // rejected payload leaves no copy behind.
+                        if (jpeg != null) Array.Clear(jpeg, 0, jpeg.Length);
+                        jpeg = null;
+                        return false;
+                    }
+                    return true;
+                }
+            }
+            catch
+            {
+                if (jpeg != null) Array.Clear(jpeg, 0, jpeg.Length);
+                jpeg = null;
+                return false;
+            }
+        }
+
+        private void HandleScreenshotResponse(OpenedFleetPacket packet)
+        {
+            byte[] jpeg = null;
+            try
+            {
+                long correlationId;
+                bool captured;
+                string detail;
+                if (!TryDecodeScreenshotResponseV2(packet.Plaintext, out correlationId,
+                        out captured, out jpeg, out detail))
+                    return;
+                PendingPeerRequest<ScreenshotResult> pending;
+                if (!TryTakeExpectedPending(_pendingScreenshots, correlationId,
+                        packet.SenderDeviceId, out pending))
+                    return;
+                var result = new ScreenshotResult
+                {
+                    DeviceId = packet.SenderDeviceId,
+                    JpegBytes = jpeg,
+                    Captured = captured,
+                    Detail = detail
+                };
+                // Once the bytes belong to result, the local is nulled so the finally block does
+                // not wipe the image handed to the caller.
+                jpeg = null;
+                // A duplicate or late response cannot complete the task, so its image is wiped
+                // instead of leaking.
+                if (!pending.Completion.TrySetResult(result) && result.JpegBytes != null)
+                {
+                    Array.Clear(result.JpegBytes, 0, result.JpegBytes.Length);
+                    result.JpegBytes = null;
+                }
+                return;
+            }
+            catch { return; }
+            finally
+            {
+                // Successful ownership also transfers to Completion. This
+                // clear covers malformed, duplicate, and late frames only.
+                if (jpeg != null) Array.Clear(jpeg, 0, jpeg.Length);
+            }
+        }
+
+        /// <summary>Encodes at most 16 well-formed IPv4/IPv6 candidates of type 0 or 1; malformed entries are skipped.</summary>
+        private static void WriteCandidateListStrict(BinaryWriter bw, IReadOnlyList<IceCandidate> candidates)
+        {
+            var valid = new List<IceCandidate>();
+            if (candidates != null)
+            {
+                // At most 16 candidates are kept, matching the decoder's limit and fitting the
+                // one-byte count.
+                for (int i = 0; i < candidates.Count && valid.Count < 16; i++)
+                {
+                    var candidate = candidates[i];
+                    // Only types 0 and 1 with a nonzero port and a 4- or 16-byte address are
+                    // encoded; the rest are skipped silently instead of failing the whole list.
+                    if (candidate?.Ip == null || candidate.Port == 0 ||
+                        (candidate.Type != 0 && candidate.Type != 1))
+                        continue;
+                    var bytes = candidate.Ip.GetAddressBytes();
+                    if (bytes.Length != 4 && bytes.Length != 16) continue;
+                    valid.Add(candidate);
+                }
+            }
+            bw.Write((byte)valid.Count);
+            foreach (var candidate in valid)
+            {
+                var bytes = candidate.Ip.GetAddressBytes();
+                bw.Write(candidate.Type);
+                bw.Write((byte)bytes.Length);
+                bw.Write(bytes);
+                bw.Write(candidate.Port);
+            }
+        }
+        private static bool TryReadCandidateListStrict(BinaryReader br,
+            out List<IceCandidate> candidates)
+        {
+            candidates = new List<IceCandidate>();
+            int count = br.ReadByte();
+            // A count above 16 is refused before any entries are read, which bounds the allocation
+            // work to 16 entries.
+            if (count > 16) return false;
+            for (int i = 0; i < count; i++)
+            {
+                byte type = br.ReadByte();
+                int length = br.ReadByte();
+                if ((type != 0 && type != 1) || (length != 4 && length != 16))
+                    return false;
+                var bytes = ReadExact(br, length);
+                if (bytes == null) return false;
+                ushort port = br.ReadUInt16();
+                if (port == 0) return false;
+                // IPAddress construction is guarded so a byte block it refuses rejects the whole
+                // list instead of throwing out of the parser.
+                try
+                {
+                    candidates.Add(new IceCandidate
+                    {
+                        Type = type,
+                        Ip = new IPAddress(bytes),
+                        Port = port
+                    });
+                }
+                catch { return false; }
+            }
+            return true;
+        }
+
+        /// <summary>Captures the primary screen at progressively smaller size and JPEG quality until the blob fits the 48 KB cap <see cref="MaxScreenshotBytes"/>.</summary>
+        private static byte[] TryCaptureJpeg()
+        {
+            try
+            {
+                // WPF reports the primary screen size in device-independent units, which is the
+                // size the bitmap and CopyFromScreen use here.
+                int w = (int)SystemParameters.PrimaryScreenWidth;
+                int h = (int)SystemParameters.PrimaryScreenHeight;
+                if (w <= 0 || h <= 0) return null;
+                using (var bmp = new Bitmap(w, h))
+                {
+                    using (var g = Graphics.FromImage(bmp))
+                        g.CopyFromScreen(System.Drawing.Point.Empty, System.Drawing.Point.Empty, new System.Drawing.Size(w, h));
+
+                    var jpegCodec = ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.MimeType == "image/jpeg");
+                    if (jpegCodec == null) return null;
+
+                    // Each step lowers both the preview width and the JPEG quality; null if even the smallest step exceeds the cap.
+                    var scales = new[] { 1280, 1024, 800, 640, 480 };
+                    var qualities = new long[] { 42, 36, 30, 24, 18 };
+                    for (int step = 0; step < scales.Length; step++)
+                    {
+                        int targetW = Math.Min(scales[step], w);
+                        // Height keeps the aspect ratio; for example a 1920x1080 screen at step 0
+                        // gives 1280*1080/1920 = 720. The long cast avoids overflow and Math.Max
+                        // keeps the height at least 1.
+                        int targetH = Math.Max(1, (int)(((long)targetW * h) / Math.Max(1, w)));
+                        using (var resized = new Bitmap(targetW, targetH))
+                        {
+                            using (var rg = Graphics.FromImage(resized))
+                            {
+                                rg.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                                rg.DrawImage(bmp, 0, 0, targetW, targetH);
+                            }
+                            using (var qp = new EncoderParameters(1))
+                            using (var qpe = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, qualities[step]))
+                            using (var ms = new MemoryStream())
+                            {
+                                qp.Param[0] = qpe;
+                                resized.Save(ms, jpegCodec, qp);
+                                // The first size and quality pair that fits is returned, so the
+                                // largest acceptable preview wins.
+                                if (ms.Length <= MaxScreenshotBytes) return ms.ToArray();
+                            }
+                        }
+                    }
+                    return null;
+                }
+            }
+            catch { return null; }
+        }
+
+        /// <summary>Ask a peer's local Quarivio engine for its current list of accounts + role summary.</summary>
+        public async Task<FleetUserReport> RequestUserListAsync(FleetPeer peer, TimeSpan timeout)
+        {
+            // Invalid input or a missing administrator lease returns null before a correlation
+            // slot is reserved.
+            if (peer == null || peer.StaticPublicBlob == null || timeout <= TimeSpan.Zero) return null;
+            if (!HasFreshAdministratorLease()) return null;
+            var peerKey = LookupPeerKey(peer);
+            if (peerKey == null) return null;
+            long corr;
+            PendingPeerRequest<FleetUserReport> pending;
+            if (!TryReservePending(_pendingUserReports, peer.DeviceId,
+                    out corr, out pending))
+                return null;
+            try
+            {
+                byte[] inner;
+                using (var ms = new MemoryStream())
+                using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+                {
+                    bw.Write(1);
+                    bw.Write(corr);
+                    inner = ms.ToArray();
+                }
+                var envelope = WrapWithAuth(peerKey, FleetMessageKind.UserCredentialQuery,
+                    peer.DeviceId, inner);
+                var sealed_ = FleetProtocol.Seal(_identity, peer.StaticPublicBlob,
+                    FleetMessageKind.UserCredentialQuery, envelope, SharedPhraseBytes());
+                // A failed dispatch returns null right away; the finally block still releases the
+                // reserved correlation id.
+                if (!await DispatchAsync(peer, sealed_).ConfigureAwait(false)) return null;
+
+                var winner = await Task.WhenAny(pending.Completion.Task,
+                    Task.Delay(timeout)).ConfigureAwait(false);
+                // On timeout the result is null; a late report finds no pending entry once the
+                // finally block removes it.
+                return winner == pending.Completion.Task
+                    ? pending.Completion.Task.Result : null;
+            }
+            catch { return null; }
+            finally
+            {
+                PendingPeerRequest<FleetUserReport> ignored;
+                // Removal runs on every path, so the correlation id never stays reserved after
+                // this call.
+                _pendingUserReports.TryRemove(corr, out ignored);
+            }
+        }
+
+        /// <summary>Ask a peer to reset a local account's HWID binding.</summary>
+        public async Task<ResetHwidResult> RequestResetUserHwidAsync(FleetPeer peer, string username, TimeSpan timeout)
+        {
+            var result = new ResetHwidResult
+            {
+                DeviceId = peer?.DeviceId,
+                Username = username
+            };
+            // Each early exit returns a result carrying a Detail reason instead of null, so
+            // callers always get the device and username back.
+            if (peer == null || peer.StaticPublicBlob == null)
+            {
+                result.Detail = "Peer not addressable";
+                return result;
+            }
+            // Remote user mutation handlers are still live-only and not
+            // durably anti-replayed. Do not create an administrator lease or
+            // send an authenticated transaction until that invariant is met.
+            if (!DurableManagementMutationsEnabled)
+            {
+                result.Detail = "Remote identity reset is disabled until durable anti-replay state is provisioned";
+                return result;
+            }
+            if (!HasFreshAdministratorLease())
+            {
+                result.Detail = "Fresh administrator authentication required";
+                return result;
+            }
+
+            var peerKey = LookupPeerKey(peer);
+            if (peerKey == null)
+            {
+                result.Detail = "Peer authentication unavailable";
+                return result;
+            }
+            long corr;
+            PendingPeerRequest<ResetHwidResult> pending;
+            if (!TryReservePending(_pendingResets, peer.DeviceId, out corr, out pending))
+            {
+                result.Detail = "Could not reserve a secure request";
+                return result;
+            }
+
+            byte[] inner;
+            using (var ms = new MemoryStream())
+            using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+            {
+                bw.Write(1);
+                bw.Write(corr);
+                bw.Write(username ?? string.Empty);
+                inner = ms.ToArray();
+            }
+            var envelope = WrapWithAuth(peerKey, FleetMessageKind.ResetUserHwidRequest,
+                peer.DeviceId, inner);
+            var sealed_ = FleetProtocol.Seal(_identity, peer.StaticPublicBlob,
+                FleetMessageKind.ResetUserHwidRequest, envelope, SharedPhraseBytes());
+            // The send result is not checked; a failed dispatch reaches the caller only as
+            // "Timeout".
+            await DispatchAsync(peer, sealed_).ConfigureAwait(false);
+            var winner = await Task.WhenAny(pending.Completion.Task,
+                Task.Delay(timeout)).ConfigureAwait(false);
+            PendingPeerRequest<ResetHwidResult> removed;
+            // The pending entry is removed once the wait ends, whichever task won, so a late
+            // acknowledgement is discarded.
+            _pendingResets.TryRemove(corr, out removed);
+            if (winner == pending.Completion.Task) return pending.Completion.Task.Result;
+            result.Detail = "Timeout";
+            return result;
+        }
+
+        // ---- Receiver side handlers -----------------------------------
+
+        private void HandleUserCredentialQuery(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            try
+            {
+                // The fingerprint check runs before unwrapping, so a sender that is not enrolled
+                // costs no authentication work.
+                if (!IsAuthorizedSender(packet.SenderDeviceId, RemotePermissions.SystemInfo)) return;
+                HardwareIdentity id; byte[] innerPayload;
+                if (!TryUnwrapAuth(packet, out innerPayload, out id)) return;
+
+                long corr;
+                using (var br = new BinaryReader(new MemoryStream(innerPayload), Encoding.UTF8))
+                {
+                    if (br.ReadInt32() != 1) return;
+                    corr = br.ReadInt64();
+                }
+
+                var db = QuarivioEngine.Users;
+                var report = new FleetUserReport
+                {
+                    DeviceId = _identity.DeviceId,
+                    DeviceName = _identity.DeviceName ?? Environment.MachineName
+                };
+                if (db != null)
+                {
+                    foreach (var u in db.ListUsers())
+                    {
+                        report.Users.Add(new FleetUserSummary
+                        {
+                            Username = u.Username,
+                            Role = (byte)u.Role,
+                            IsLocked = u.IsLocked,
+                            Claimed = !string.IsNullOrEmpty(u.BoundHwid),
+                            LastLoginAt = u.LastLoginAt
+                        });
+                    }
+                }
+
+                byte[] reportWrap;
+                using (var ms = new MemoryStream())
+                using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+                {
+                    bw.Write(1);
+                    bw.Write(corr);
+                    bw.Write(report.DeviceId ?? string.Empty);
+                    bw.Write(report.DeviceName ?? string.Empty);
+                    bw.Write(report.Users.Count);
+                    foreach (var u in report.Users)
+                    {
+                        bw.Write(u.Username ?? string.Empty);
+                        bw.Write(u.Role);
+                        bw.Write(u.IsLocked);
+                        bw.Write(u.Claimed);
+                        bw.Write(u.LastLoginAt.ToBinary());
+                    }
+                    reportWrap = ms.ToArray();
+                }
+                var peer = _discovery.GetPeerById(packet.SenderDeviceId);
+                if (peer == null || peer.StaticPublicBlob == null) return;
+                var peerKey = LookupPeerKey(peer);
+                if (peerKey == null) return;
+                var wrap = WrapWithAuth(peerKey, FleetMessageKind.UserCredentialReport,
+                    peer.DeviceId, reportWrap);
+                var sealed_ = FleetProtocol.Seal(_identity, peer.StaticPublicBlob,
+                    FleetMessageKind.UserCredentialReport, wrap, SharedPhraseBytes());
+                DispatchAsync(peer, sealed_);
+            }
+            catch { }
+        }
+
+        private void HandleUserCredentialReport(OpenedFleetPacket packet)
+        {
+            try
+            {
+                HardwareIdentity id; byte[] innerPayload;
+                if (!TryUnwrapAuth(packet, out innerPayload, out id)) return;
+                long corr;
+                FleetUserReport r;
+                // The decoder demands that the reported device id equals the sender's id, so one
+                // peer cannot file accounts under another device.
+                if (!TryDecodeUserCredentialReportV1(innerPayload, packet.SenderDeviceId,
+                        out corr, out r))
+                    return;
+                PendingPeerRequest<FleetUserReport> pending;
+                // Only a report matching an outstanding request from this same sender is accepted;
+                // unsolicited reports never reach the registry.
+                if (!TryTakeExpectedPending(_pendingUserReports, corr,
+                        packet.SenderDeviceId, out pending))
+                    return;
+                var reg = QuarivioEngine.Registry;
+                if (reg != null)
+                {
+                    // Feed the registry with the reported accounts.
+                    var stub = r.Users.Select(u => new RegisteredUser
+                    {
+                        Username = u.Username,
+                        Role = u.Role,
+                        IsLocked = u.IsLocked,
+                        LastLoginAt = u.LastLoginAt,
+                        BoundHwid = u.Claimed ? "(remote)" : null
+                    }).ToList();
+                    reg.UpdateUsers(packet.SenderDeviceId, stub);
+                }
+                pending.Completion.TrySetResult(r);
+            }
+            catch { }
+        }
+
+        /// <summary>True when the given permissions no longer include control.</summary>
+        internal static bool RequiresControlTeardown(RemotePermissions permissions)
+            => (permissions & RemotePermissions.Control) == 0;
+
+        internal static bool TryDecodeUserCredentialReportV1(byte[] payload,
+            string expectedSenderDeviceId, out long correlationId,
+            out FleetUserReport report)
+        {
+            correlationId = 0;
+            report = null;
+            try
+            {
+                // The payload size and the expected sender id are checked before any parsing
+                // begins.
+                if (payload == null || payload.Length > MaxAuthenticatedInnerBytes ||
+                    !SupportSessionManager.IsValidDeviceId(expectedSenderDeviceId))
+                    return false;
+                using (var br = new BinaryReader(new MemoryStream(payload, false),
+                    Encoding.UTF8))
+                {
+                    if (br.ReadInt32() != 1)
+                        return false;
+                    correlationId = br.ReadInt64();
+                    string reportedDeviceId = br.ReadString();
+                    string deviceName = br.ReadString();
+                    if (correlationId <= 0 ||
+                        !string.Equals(reportedDeviceId, expectedSenderDeviceId,
+                            StringComparison.Ordinal) ||
+                        !IsBoundedFleetText(deviceName, 256, false))
+                        return false;
+                    int count = br.ReadInt32();
+                    // Up to 4096 accounts are accepted, which bounds the loop even though the
+                    // total payload size is limited as well.
+                    if (count < 0 || count > 4096) return false;
+                    var decoded = new FleetUserReport
+                    {
+                        DeviceId = expectedSenderDeviceId,
+                        DeviceName = deviceName
+                    };
+                    for (int i = 0; i < count; i++)
+                    {
+                        string username = br.ReadString();
+                        byte role = br.ReadByte();
+                        bool locked = br.ReadBoolean();
+                        bool claimed = br.ReadBoolean();
+                        DateTime lastLogin = DateTime.FromBinary(br.ReadInt64());
+                        if (!IsBoundedFleetText(username, 256, false) ||
+                            role > 3)
+                            return false;
+                        decoded.Users.Add(new FleetUserSummary
+                        {
+                            Username = username,
+                            Role = role,
+                            IsLocked = locked,
+                            Claimed = claimed,
+                            LastLoginAt = lastLogin
+                        });
+                    }
+                    // Trailing bytes invalidate the report, so only an exact encoding is accepted.
+                    if (br.BaseStream.Position != br.BaseStream.Length) return false;
+                    report = decoded;
+                    return true;
+                }
+            }
+            catch
+            {
+                correlationId = 0;
+                report = null;
+                return false;
+            }
+        }
+
+        private void HandleResetUserHwidRequest(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            try
+            {
+                // The receiver drops reset requests while durable mutations are disabled, matching
+                // the sender-side gate.
+                if (!DurableManagementMutationsEnabled)
+                    return;
+                if (!IsAuthorizedSender(packet.SenderDeviceId, RemotePermissions.Control)) return;
+                HardwareIdentity id; byte[] innerPayload;
+                if (!TryUnwrapAuth(packet, out innerPayload, out id)) return;
+                long corr; string username;
+                using (var br = new BinaryReader(new MemoryStream(innerPayload), Encoding.UTF8))
+                {
+                    if (br.ReadInt32() != 1) return;
+                    corr = br.ReadInt64();
+                    username = br.ReadString();
+                }
+                bool executed = false; string detail = "user not found";
+                var db = QuarivioEngine.Users;
+                if (db != null && !string.IsNullOrEmpty(username))
+                {
+                    // A null or empty username is never passed to ResetHwidBinding and is answered
+                    // as "user not found".
+                    executed = db.ResetHwidBinding(username);
+                    detail = executed ? "HWID binding cleared" : "user not found";
+                }
+
+                byte[] ackWrap;
+                using (var ms = new MemoryStream())
+                using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+                {
+                    bw.Write(1);
+                    bw.Write(corr);
+                    bw.Write(username ?? string.Empty);
+                    bw.Write(executed);
+                    bw.Write(detail ?? string.Empty);
+                    ackWrap = ms.ToArray();
+                }
+                var peer = _discovery.GetPeerById(packet.SenderDeviceId);
+                if (peer == null || peer.StaticPublicBlob == null) return;
+                var peerKey = LookupPeerKey(peer);
+                if (peerKey == null) return;
+                var wrap = WrapWithAuth(peerKey, FleetMessageKind.ResetUserHwidAck,
+                    peer.DeviceId, ackWrap);
+                var sealed_ = FleetProtocol.Seal(_identity, peer.StaticPublicBlob,
+                    FleetMessageKind.ResetUserHwidAck, wrap, SharedPhraseBytes());
+                DispatchAsync(peer, sealed_);
+                try { EventLogger.Instance.Info("AdminReset", "remote HWID reset for " + username + ": " + detail); } catch { }
+            }
+            catch { }
+        }
+
+        private void HandleResetUserHwidAck(OpenedFleetPacket packet)
+        {
+            try
+            {
+                HardwareIdentity id; byte[] innerPayload;
+                if (!TryUnwrapAuth(packet, out innerPayload, out id)) return;
+                using (var br = new BinaryReader(new MemoryStream(innerPayload), Encoding.UTF8))
+                {
+                    if (br.ReadInt32() != 1) return;
+                    long corr = br.ReadInt64();
+                    string username = br.ReadString();
+                    bool ok = br.ReadBoolean();
+                    string detail = br.ReadString();
+                    var result = new ResetHwidResult
+                    {
+                        DeviceId = packet.SenderDeviceId,
+                        Username = username,
+                        Executed = ok,
+                        Detail = detail
+                    };
+                    PendingPeerRequest<ResetHwidResult> pending;
+                    // The acknowledgement completes only a request this sender was asked for; any
+                    // other one is dropped.
+                    if (TryTakeExpectedPending(_pendingResets, corr, packet.SenderDeviceId,
+                            out pending))
+                        pending.Completion.TrySetResult(result);
+                }
+            }
+            catch { }
+        }
+
+        // ---- Live login-event feed (disabled) --------------------------
+
+        /// <summary>The unsolicited login-event feed is deliberately disabled.</summary>
+        internal static bool UnsolicitedLoginFeedEnabled => false;
+
+        /// <summary>Disabled: returns a completed task without sending anything.</summary>
+        public Task BroadcastLoginEventAsync(LoginEvent loginEvent) => Task.FromResult(0);
+
+        /// <summary>Receiver handler for login-event reports; every packet is ignored while the feed is disabled.</summary>
+        private void HandleLoginEventReport(OpenedFleetPacket packet) { }
+
+        // ---- Admin-only gating: the receiving device must have explicitly
+        //      added the sender to its "Management fingerprints" list in
+        //      Settings. Otherwise we silently drop the packet — preventing
+        //      any device on the fleet from reading / resetting another. ----
+
+        private bool IsAuthorizedSender(string senderDeviceId,
+            RemotePermissions requiredSessionPermissions)
+        {
+            // An unknown sender yields a null fingerprint, which IsManagementFingerprintEnrolled
+            // rejects, so packets from undiscovered devices are dropped.
+            var peer = _discovery.GetPeerById(senderDeviceId);
+            return IsAuthorizedManagementSender(QuarivioSettings.Current,
+                peer == null ? null : peer.Fingerprint);
+        }
+        internal static bool IsAuthorizedManagementSender(QuarivioSettings settings,
+            string senderFingerprint)
+        {
+            // Management requests are not allowed to inherit the ephemeral
+            // remote-control session flags. Every attacker-controlled inner
+            // field is absent from this decision.
+            return IsAuthorizedManagementFingerprint(settings, senderFingerprint);
+        }
+        /// <summary>
+        /// Every session-related argument is ignored; the result depends only on settings and
+        /// fingerprint, exactly like the two-argument overload.
+        /// </summary>
+        internal static bool IsAuthorizedManagementSender(QuarivioSettings settings,
+            string senderFingerprint, bool sessionActive, string activeAdminDeviceId,
+            string senderDeviceId, RemotePermissions activePermissions,
+            RemotePermissions requiredSessionPermissions)
+        {
+            // Preserved overload for source compatibility; its session
+            // parameters are intentionally ignored by the new security model.
+            return IsAuthorizedManagementFingerprint(settings, senderFingerprint);
+        }
+        internal static bool IsAuthorizedManagementFingerprint(
+            QuarivioSettings settings, string senderFingerprint)
+        {
+            // Both the global AcceptFleetManagement switch and an enrolled fingerprint are
+            // required; a null settings object denies everything.
+            return settings != null &&
+                settings.AcceptFleetManagement &&
+                IsManagementFingerprintEnrolled(settings, senderFingerprint);
+        }
+        internal static bool IsManagementFingerprintEnrolled(
+            QuarivioSettings settings, string senderFingerprint)
+        {
+            // The sender fingerprint must itself be well formed before any list entry is compared,
+            // so a malformed or null sender never matches a malformed stored entry.
+            if (settings == null || !IsFullPublicKeyFingerprint(senderFingerprint)) return false;
+            var list = settings.SupportAdminFingerprints;
+            // Stored entries are also required to be full fingerprints, and comparison ignores
+            // case, so "AB12:..." and "ab12:..." enrol the same key.
+            return list != null && list.Any(fp =>
+                IsFullPublicKeyFingerprint(fp) &&
+                string.Equals(fp.Trim(), senderFingerprint.Trim(),
+                    StringComparison.OrdinalIgnoreCase));
+        }
+
+        // Preserve the original public Support API while routing old names
+        // through the stricter unified administrator trust decision.
+        internal static bool IsAuthorizedSupportFingerprint(QuarivioSettings settings,
+            string senderFingerprint)
+        {
+            // Routes to the same fingerprint check as management requests, so support and
+            // management trust never diverge.
+            return IsAuthorizedManagementFingerprint(settings, senderFingerprint);
+        }
+
+        /// <summary>
+        /// Public-key fingerprints accepted for fleet management: 64
+        /// hexadecimal digits in groups of four separated by colons, exactly
+        /// 79 characters, with no surrounding whitespace.
+        /// </summary>
+        public static bool IsFullPublicKeyFingerprint(string fingerprint)
+        {
+            // The fingerprint is 16 groups of four hex digits joined by 15 colons, so 16*4 + 15 =
+            // 79 characters; any leading or trailing whitespace changes the trimmed value and
+            // fails the equality check.
+            if (fingerprint == null || fingerprint.Length != 79 ||
+                !string.Equals(fingerprint, fingerprint.Trim(), StringComparison.Ordinal))
+                return false;
+            for (int i = 0; i < fingerprint.Length; i++)
+            {
+                // Every fifth character (indices 4, 9, ..., 74) must be a colon; for example i = 4
+                // gives (4+1) % 5 == 0, and the last index 78 gives 79 % 5 = 4, so the string ends
+                // on a hex digit.
+                bool wantsColon = ((i + 1) % 5) == 0;
+                char c = fingerprint[i];
+                if (wantsColon)
+                {
+                    if (c != ':') return false;
+                }
+                else
+                {
+                    bool hex = (c >= '0' && c <= '9') ||
+                               (c >= 'a' && c <= 'f') ||
+                               (c >= 'A' && c <= 'F');
+                    if (!hex) return false;
+                }
+            }
+            return true;
+        }
+    }
+}
