@@ -1,0 +1,43 @@
+// Stand-in for the WPF-UI package (Wpf.Ui.Controls.FluentWindow), which no registry serves here.
+// It holds only what Quarivio uses: a Window whose client area can extend over the title bar.
+using System.Windows;
+using System.Windows.Markup;
+using System.Windows.Shell;
+
+[assembly: XmlnsDefinition("http://schemas.lepo.co/wpfui/2022/xaml", "Wpf.Ui.Controls")]
+
+namespace Wpf.Ui.Controls
+{
+    public class FluentWindow : Window
+    {
+        public static readonly DependencyProperty ExtendsContentIntoTitleBarProperty =
+            DependencyProperty.Register(nameof(ExtendsContentIntoTitleBar), typeof(bool), typeof(FluentWindow),
+                new PropertyMetadata(false, OnExtendsContentIntoTitleBarChanged));
+
+        public bool ExtendsContentIntoTitleBar
+        {
+            get => (bool)GetValue(ExtendsContentIntoTitleBarProperty);
+            set => SetValue(ExtendsContentIntoTitleBarProperty, value);
+        }
+
+        private static void OnExtendsContentIntoTitleBarChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var window = (FluentWindow)d;
+            if ((bool)e.NewValue)
+            {
+                // The client area takes the whole frame; the caption strip stays draggable.
+                WindowChrome.SetWindowChrome(window, new WindowChrome
+                {
+                    CaptionHeight = SystemParameters.CaptionHeight,
+                    GlassFrameThickness = new Thickness(0),
+                    ResizeBorderThickness = SystemParameters.WindowResizeBorderThickness,
+                    UseAeroCaptionButtons = false
+                });
+            }
+            else
+            {
+                WindowChrome.SetWindowChrome(window, null);
+            }
+        }
+    }
+}
