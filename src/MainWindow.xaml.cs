@@ -18,6 +18,7 @@ using Quarivio.Themes;
 using Quarivio.Views;
 using SystemEnvironment = System.Environment;
 using SystemMath = System.Math;
+using Quarivio.Desktop;
 using WinForms = System.Windows.Forms;
 using Controls = System.Windows.Controls;
 

@@ -391,17 +391,6 @@ public enum ThreatCriticality
     UltraCritical,
 }
 
-public enum ThreatResponseAction
-{
-    Log,
-    PromptUser,
-    AutoQuarantine,
-    AutoQuarantineAndBlock,
-    AutoDelete,
-    Block,
-    AllowOnce,
-}
-
 public enum UpdateCheckResult
 {
     NotChecked,

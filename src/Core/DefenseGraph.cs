@@ -153,7 +153,7 @@ namespace Quarivio.Core
         {
             // A null signal is ignored. If settings cannot be read, the graph stays enabled.
             if (signal == null) return;
-            try { if (!Config.QuarivioSettings.Current.DefenseGraphEnabled) return; } catch { }
+            try { if (!QuarivioSettings.Current.DefenseGraphEnabled) return; } catch { }
 
             // An unset timestamp becomes the arrival time. A caller-supplied At is used as "now"
             // for decay and pruning.
@@ -266,7 +266,7 @@ namespace Quarivio.Core
                 // Anytime-valid escalation gate.
                 bool alwaysValidOk = true;
                 bool gateEnabled = false;
-                try { gateEnabled = Config.QuarivioSettings.Current.AnytimeValidEscalationEnabled; } catch { }
+                try { gateEnabled = QuarivioSettings.Current.AnytimeValidEscalationEnabled; } catch { }
                 if (gateEnabled)
                 {
                     // Negative pre-taint log-odds mean exculpation already outweighs positives. In
@@ -431,7 +431,7 @@ namespace Quarivio.Core
         {
             // Relation keys omit the remote IP, so a process links by hash, then pid, then
             // subject.
-            try { if (!Config.QuarivioSettings.Current.DefenseGraphEnabled) return; } catch { }
+            try { if (!QuarivioSettings.Current.DefenseGraphEnabled) return; } catch { }
             string parentKey = BuildKey(parentSubject, parentPid, parentHash, null);
             string childKey = BuildKey(childSubject, childPid, childHash, null);
             // A self-link is refused so a node can never taint itself.

@@ -1,5 +1,3 @@
-using Quarivio.Core.Config;
-
 namespace Quarivio.Core
 {
     public static class LicenseTier

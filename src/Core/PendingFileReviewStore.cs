@@ -9,6 +9,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Quarivio.Core.Analysis;
 using Quarivio.Models;
+using Quarivio.Desktop;
 
 namespace Quarivio.Core
 {

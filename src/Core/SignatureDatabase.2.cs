@@ -12,23 +12,6 @@ namespace Quarivio.Core
         // ═══════════════════════════════════════════════════════════════
 
         private const int MaxSourceEntries = 250000;
-        private const int MaxValidationIssueSamples = 20;
-
-        private SafeDict _signatures;
-        private HashSet<string> _maliciousMutexes;
-        private readonly Task _initTask;
-        private readonly string _source;
-        /// <summary>
-        /// Volatile because the loading task writes this and callers on other threads read it.
-        /// </summary>
-        private volatile SignatureDatabaseHealth _health;
-        private int _sourceEntryCount;
-        private int _rejectedMalformedHashCount;
-        private int _rejectedPlaceholderHashCount;
-        private int _rejectedSchemaCount;
-        private int _duplicateEntryCount;
-        private int _conflictingDuplicateCount;
-        private string _catalogSha256;
 
         // Blocks until initialization has completed.
         private void EnsureInit()

@@ -21,6 +21,9 @@ namespace Quarivio.Core
         private HashSet<string> _maliciousMutexes;
         private readonly Task _initTask;
         private readonly string _source;
+        /// <summary>
+        /// Volatile because the loading task writes this and callers on other threads read it.
+        /// </summary>
         private volatile SignatureDatabaseHealth _health;
 
         private int _sourceEntryCount;

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Quarivio.Core.Analysis;
 using Quarivio.Core.Logging;
 using Quarivio.Models;
+using Quarivio.Desktop;
 using Microsoft.Win32;
 
 namespace Quarivio.Core;

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Quarivio.Core;
 using Quarivio.Models;
+using Quarivio.Desktop;
 
 namespace Quarivio.Views
 {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Quarivio.Core;
 using Quarivio.Core.Optimization;
+using Quarivio.Desktop;
 using System.Windows; using System.Windows.Controls; using System.Windows.Automation; using System.Windows.Media; using System.Windows.Threading;
 
 public sealed class PersonalToolsView : UserControl

@@ -189,11 +189,11 @@ namespace Quarivio.Core.Analysis
         /// <param name="filePath">Path to the binary file.</param>
         /// <param name="maxInstructions">Maximum number of instructions to simulate.</param>
         /// <returns>Execution trace with simulated API calls and analysis.</returns>
-        public Quarivio.Models.EmulationTrace Emulate(string filePath, int maxInstructions)
+        public EmulationTrace Emulate(string filePath, int maxInstructions)
         {
             // The stopwatch starts before the file is read, so ExecutionTime includes file loading
             // and PE parsing as well as the simulation.
-            var trace = new Quarivio.Models.EmulationTrace();
+            var trace = new EmulationTrace();
             var sw = Stopwatch.StartNew();
 
             // Zero or a negative budget means "use the default" of 50000 rather than "do nothing".
@@ -257,7 +257,7 @@ namespace Quarivio.Core.Analysis
         /// <summary>
         /// Emulate with default max instructions.
         /// </summary>
-        public Quarivio.Models.EmulationTrace Emulate(string filePath)
+        public EmulationTrace Emulate(string filePath)
         {
             // This passes the default explicitly. Passing 0 would give the same result because of
             // the check in the main overload.
@@ -297,7 +297,7 @@ namespace Quarivio.Core.Analysis
             return sequence;
         }
 
-        private void SimulateExecution(Quarivio.Models.EmulationTrace trace, List<string> predictedApis, byte[] fileData, PeInfo pe, int maxInstructions)
+        private void SimulateExecution(EmulationTrace trace, List<string> predictedApis, byte[] fileData, PeInfo pe, int maxInstructions)
         {
             int simulatedInstructions = 0;
 
@@ -383,7 +383,7 @@ namespace Quarivio.Core.Analysis
             trace.InstructionsExecuted = simulatedInstructions;
         }
 
-        private void AnalyzeCodePatterns(Quarivio.Models.EmulationTrace trace, byte[] fileData, PeInfo pe, int remaining)
+        private void AnalyzeCodePatterns(EmulationTrace trace, byte[] fileData, PeInfo pe, int remaining)
         {
             // The remaining budget only decides whether the scan runs. It does not limit how many
             // bytes are scanned.
@@ -464,7 +464,7 @@ namespace Quarivio.Core.Analysis
         /// <summary>
         /// Calculate a suspicion score from 0.0 (benign) to 1.0 (highly suspicious) based on the trace.
         /// </summary>
-        public double ScoreTrace(Quarivio.Models.EmulationTrace trace)
+        public double ScoreTrace(EmulationTrace trace)
         {
             // A null trace scores 0.0.
             if (trace == null) return 0.0;

@@ -6,7 +6,7 @@ namespace Quarivio.Core.Fleet {
     internal sealed class FleetManagementLeaseActor
     {
         public string Username { get; internal set; }
-        public Models.UserRole Role { get; internal set; }
+        public UserRole Role { get; internal set; }
         public string BoundHwid { get; internal set; }
         public System.DateTime ExpiresAtUtc { get; internal set; }
     }

@@ -47,28 +47,3 @@ public enum TrackerCategory
     CryptocurrencyMining,
 }
 
-public enum UrlCategory
-{
-    Unknown,
-    Safe,
-    Malware,
-    Phishing,
-    Adult,
-    Gambling,
-    Social,
-    News,
-    Shopping,
-    Finance,
-    Education,
-    Government,
-    Technology,
-    Entertainment,
-    Streaming,
-    Gaming,
-    Advertising,
-    Tracking,
-    Cryptocurrency,
-    VPN,
-    FileSharing,
-    Messaging,
-}

@@ -54,3 +54,9 @@ namespace Quarivio.Core.Privacy
         }
     }
 }
+
+namespace Quarivio.Core.Privacy
+{
+// Placeholder declaration; the part's issue writes it.
+public sealed class TrackerBlocker { }
+}

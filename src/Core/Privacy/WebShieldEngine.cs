@@ -37,42 +37,6 @@ namespace Quarivio.Core.Privacy
     }
 
     /// <summary>
-    /// URL categorization result.
-    /// </summary>
-    public class UrlCategorization
-    {
-        public string Url { get; set; }
-        public string Domain { get; set; }
-        public UrlCategory Category { get; set; }
-        public bool IsBlocked { get; set; }
-        public string Reason { get; set; }
-        public double ThreatScore { get; set; }
-    }
-
-    /// <summary>
-    /// Download reputation assessment.
-    /// </summary>
-    public class DownloadReputation
-    {
-        public string Url { get; set; }
-        public string FileName { get; set; }
-        public string FileExtension { get; set; }
-        public bool IsSafe { get; set; }
-        public double RiskScore { get; set; }
-        public string Reason { get; set; }
-    }
-
-    /// <summary>
-    /// JavaScript analysis result.
-    /// </summary>
-    public class JavaScriptAnalysisResult
-    {
-        public bool IsMalicious { get; set; }
-        public double ThreatScore { get; set; }
-        public List<string> Indicators { get; set; } = new List<string>();
-    }
-
-    /// <summary>
     /// Web shield engine for browser protection.
     /// </summary>
     public class WebShieldEngine

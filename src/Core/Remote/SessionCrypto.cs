@@ -1,0 +1,5 @@
+// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
+namespace Quarivio.Core.Remote
+{
+public sealed class SessionCrypto : System.IDisposable { public void Dispose() { } }
+}
