@@ -1,5 +1,13 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
 namespace Quarivio.Core
 {
-public sealed class AdminCredentialBlob { }
+    /// <summary>
+    /// A PBKDF2-SHA256 password record: the random salt, the derived hash and the work factor
+    /// it was derived with. It holds no password.
+    /// </summary>
+    public sealed class AdminCredentialBlob
+    {
+        public byte[] Salt { get; set; }
+        public byte[] Hash { get; set; }
+        public int Iterations { get; set; }
+    }
 }

@@ -146,7 +146,7 @@ namespace Quarivio.Core
 
                 string currentHwid = SafeCurrentHardwareId();
                 var preflight = store.ValidateCurrentAccountActionIdentity(username, expectedBoundHwid, currentHwid);
-                if (preflight.Result != ElevationVerifyResult.Accepted)
+                if (preflight.Result != ElevationVerifyResult.Success)
                 {
                     error = preflight.Detail ??
                             "The signed-in account cannot authorize permanent seat deletion.";
@@ -189,7 +189,7 @@ namespace Quarivio.Core
                     password,
                     expectedBoundHwid,
                     currentHwid);
-                if (verified.Result != ElevationVerifyResult.Accepted)
+                if (verified.Result != ElevationVerifyResult.Success)
                 {
                     // Only wrong passwords count toward lockout; other rejections (identity or
                     // binding changes) leave the counters untouched.
@@ -323,7 +323,7 @@ namespace Quarivio.Core
                     SafeCurrentHardwareId());
                 // Username is compared case-sensitively, hardware binding case-insensitively,
                 // matching SameExactIdentity.
-                if (identity.Result != ElevationVerifyResult.Accepted ||
+                if (identity.Result != ElevationVerifyResult.Success ||
                     !string.Equals(grant.Username, username, StringComparison.Ordinal) ||
                     !string.Equals(grant.Username, identity.Username, StringComparison.Ordinal) ||
                     grant.Role != identity.Role ||

@@ -74,7 +74,7 @@ namespace Quarivio.Core
                 // Save the remembered login before the account mutation.
                 if (!RememberMeStore.Save(machineUser, strongPass)) return null;
                 if (!credStore.AddOrReplaceUser(
-                    machineUser, strongPass, UserRole.Standard, true))
+                    machineUser, strongPass, UserRole.EndUser, true))
                 {
                     RememberMeStore.Clear();
                     return null;
@@ -114,7 +114,7 @@ namespace Quarivio.Core
                     if (info != null && info.Granted)
                     {
                         s.LicensePlan = info.Plan ?? "";
-                        s.LicenseTier = info.Tier;
+                        s.LicenseTier = (int)info.Tier;
                         s.LicenseSeats = info.Seats;
                     }
                 }, out commitError))

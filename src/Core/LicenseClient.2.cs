@@ -108,7 +108,7 @@ namespace Quarivio.Core
                     !normalizedNames.Add(canonicalKey) ||
                     !role.HasValue ||
                     role.Value < (int)UserRole.EndUser ||
-                    role.Value > (int)UserRole.Admin ||
+                    role.Value > (int)UserRole.Owner ||
                     !createdUnix.HasValue ||
                     createdUnix.Value <= 0 ||
                     !claimedUnix.HasValue ||
@@ -328,7 +328,7 @@ namespace Quarivio.Core
             // The acting admin name is resolved here and replaces whatever the caller passed in.
             if (!TryResolveFleetManagementActor(out actingUsername, out string actorReason))
                 return (false, actorReason);
-            if (role < (int)UserRole.EndUser || role > (int)UserRole.Admin)
+            if (role < (int)UserRole.EndUser || role > (int)UserRole.Owner)
                 return (false, "role is outside the supported range");
             string resp = await UserOpAsync("/v1/users/upsert", licenseKey, deviceId,
                 username, role, note, null, actingUsername, ct).ConfigureAwait(false);
@@ -653,7 +653,7 @@ namespace Quarivio.Core
             long? role = ReadLong(json, "role");
             if (!role.HasValue ||
                 role.Value < (int)UserRole.EndUser ||
-                role.Value > (int)UserRole.Admin)
+                role.Value > (int)UserRole.Owner)
             {
                 return CurrentDeviceBindingResult.Recovery("malformed_binding_role");
             }
@@ -829,7 +829,7 @@ namespace Quarivio.Core
                 throw new InvalidDataException("Device identity is invalid.");
             if (!IsValidConsumerToken(token))
                 throw new InvalidDataException("Device token is unavailable or invalid.");
-            if (role < (int)UserRole.EndUser || role > (int)UserRole.Admin)
+            if (role < (int)UserRole.EndUser || role > (int)UserRole.Owner)
                 throw new InvalidDataException("Fleet user role is outside the supported range.");
             bool list = string.Equals(endpoint, "/v1/users/list", StringComparison.Ordinal);
             bool remove = string.Equals(endpoint, "/v1/users/remove", StringComparison.Ordinal);

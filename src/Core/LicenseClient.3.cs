@@ -101,7 +101,7 @@ namespace Quarivio.Core
                     TimeSpan.FromMinutes(10)).ConfigureAwait(false);
 
                 if (!resp.IsSuccessStatusCode) return new UpdatePublishResult { Ok = false, Reason = "HTTP " + (int)resp.StatusCode };
-                string body = await ReadBoundedResponseBodyAsync(resp.Content, ConsumerMaxResponseBytes, ct).ConfigureAwait(false);
+                byte[] body = await ReadBoundedResponseBodyAsync(resp.Content, ConsumerMaxResponseBytes, ct).ConfigureAwait(false);
                 string inner = OpenEnvelope(body, secret);
                 if (string.IsNullOrEmpty(inner)) return new UpdatePublishResult { Ok = false, Reason = "bad envelope" };
                 return new UpdatePublishResult

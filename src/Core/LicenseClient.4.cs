@@ -166,6 +166,550 @@ namespace Quarivio.Core
             }
         }
 
+        // ---------------- strict JSON readers for licensing replies ----------------
+
+        // Nesting deeper than this is treated as malformed rather than followed.
+        private const int MaximumJsonDepth = 64;
+
+        /// <summary>
+        /// Reads the string value of a top-level property. Null when the document is not one well
+        /// formed JSON object, the property is absent or repeated, or its value is not a string.
+        /// </summary>
+        private static string ReadString(string json, string key)
+        {
+            if (!TryFindSingleTopLevelJsonProperty(json, key, out int start, out _)) return null;
+            int cursor = start;
+            return TryParseJsonString(json, ref cursor, out string value) ? value : null;
+        }
+
+        /// <summary>
+        /// Reads a top-level integer property. Null when it is absent, repeated, not an integer
+        /// (a fraction or exponent counts as not an integer) or outside the range of long.
+        /// </summary>
+        private static long? ReadLong(string json, string key)
+        {
+            if (!TryFindSingleTopLevelJsonProperty(json, key, out int start, out int end)) return null;
+            int cursor = start;
+            try
+            {
+                long value = ReadExactSeatDeletionInteger(json, ref cursor);
+                return cursor == end ? value : (long?)null;
+            }
+            catch (InvalidDataException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>True only for a single top-level property whose value is the literal true.</summary>
+        private static bool ReadBool(string json, string key)
+        {
+            return TryReadBool(json, key, out bool value) && value;
+        }
+
+        /// <summary>
+        /// Succeeds only for a single top-level property whose value is a JSON boolean; a missing
+        /// property is kept apart from false.
+        /// </summary>
+        private static bool TryReadBool(string json, string key, out bool value)
+        {
+            value = false;
+            if (!TryFindSingleTopLevelJsonProperty(json, key, out int start, out int end)) return false;
+            int cursor = start;
+            try
+            {
+                value = ReadExactSeatDeletionBoolean(json, ref cursor);
+                return cursor == end;
+            }
+            catch (InvalidDataException)
+            {
+                value = false;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Finds the first top-level property with this exact name and returns the span of its
+        /// value (start inclusive, end exclusive). False when the document is not one well formed
+        /// JSON object or the property is absent.
+        /// </summary>
+        private static bool TryFindTopLevelJsonProperty(
+            string json, string key, out int valueStart, out int valueEndExclusive)
+        {
+            return TryScanTopLevelJsonProperty(json, key, out valueStart, out valueEndExclusive, out int count)
+                && count >= 1;
+        }
+
+        private static bool TryFindSingleTopLevelJsonProperty(
+            string json, string key, out int valueStart, out int valueEndExclusive)
+        {
+            return TryScanTopLevelJsonProperty(json, key, out valueStart, out valueEndExclusive, out int count)
+                && count == 1;
+        }
+
+        private static bool TryScanTopLevelJsonProperty(
+            string json, string key, out int valueStart, out int valueEndExclusive, out int count)
+        {
+            valueStart = -1;
+            valueEndExclusive = -1;
+            count = 0;
+            if (string.IsNullOrEmpty(json) || key == null) return false;
+            try
+            {
+                int cursor = 0;
+                SkipExactJsonWhitespace(json, ref cursor);
+                if (cursor >= json.Length || json[cursor] != '{') return false;
+                cursor++;
+                SkipExactJsonWhitespace(json, ref cursor);
+                if (cursor < json.Length && json[cursor] == '}')
+                {
+                    cursor++;
+                }
+                else
+                {
+                    while (true)
+                    {
+                        if (!TryParseJsonString(json, ref cursor, out string name)) return false;
+                        SkipExactJsonWhitespace(json, ref cursor);
+                        if (cursor >= json.Length || json[cursor] != ':') return false;
+                        cursor++;
+                        SkipExactJsonWhitespace(json, ref cursor);
+                        int start = cursor;
+                        SkipExactJsonValue(json, ref cursor, 1);
+                        if (string.Equals(name, key, StringComparison.Ordinal))
+                        {
+                            if (count == 0)
+                            {
+                                valueStart = start;
+                                valueEndExclusive = cursor;
+                            }
+                            count++;
+                        }
+                        SkipExactJsonWhitespace(json, ref cursor);
+                        if (cursor >= json.Length) return false;
+                        if (json[cursor] == ',')
+                        {
+                            cursor++;
+                            SkipExactJsonWhitespace(json, ref cursor);
+                            continue;
+                        }
+                        if (json[cursor] != '}') return false;
+                        cursor++;
+                        break;
+                    }
+                }
+                // Only whitespace may follow the object.
+                SkipExactJsonWhitespace(json, ref cursor);
+                if (cursor != json.Length)
+                {
+                    count = 0;
+                    return false;
+                }
+                return true;
+            }
+            catch (InvalidDataException)
+            {
+                count = 0;
+                return false;
+            }
+        }
+
+        /// <summary>Skips one JSON value of any kind, throwing InvalidDataException when it is malformed.</summary>
+        private static void SkipExactJsonValue(string json, ref int cursor, int depth)
+        {
+            if (depth > MaximumJsonDepth) throw new InvalidDataException("JSON nesting is too deep.");
+            if (cursor >= json.Length) throw new InvalidDataException("JSON value is missing.");
+            char c = json[cursor];
+            if (c == '"')
+            {
+                if (!TryParseJsonString(json, ref cursor, out _)) throw new InvalidDataException("JSON string is invalid.");
+                return;
+            }
+            if (c == '{' || c == '[')
+            {
+                char close = c == '{' ? '}' : ']';
+                cursor++;
+                SkipExactJsonWhitespace(json, ref cursor);
+                if (cursor < json.Length && json[cursor] == close) { cursor++; return; }
+                while (true)
+                {
+                    if (c == '{')
+                    {
+                        if (!TryParseJsonString(json, ref cursor, out _)) throw new InvalidDataException("JSON property name is invalid.");
+                        SkipExactJsonWhitespace(json, ref cursor);
+                        if (cursor >= json.Length || json[cursor] != ':') throw new InvalidDataException("JSON property separator is invalid.");
+                        cursor++;
+                        SkipExactJsonWhitespace(json, ref cursor);
+                    }
+                    SkipExactJsonValue(json, ref cursor, depth + 1);
+                    SkipExactJsonWhitespace(json, ref cursor);
+                    if (cursor >= json.Length) throw new InvalidDataException("JSON is truncated.");
+                    if (json[cursor] == ',')
+                    {
+                        cursor++;
+                        SkipExactJsonWhitespace(json, ref cursor);
+                        continue;
+                    }
+                    if (json[cursor] != close) throw new InvalidDataException("JSON separator is invalid.");
+                    cursor++;
+                    return;
+                }
+            }
+            if (c == 't' || c == 'f')
+            {
+                ReadExactSeatDeletionBoolean(json, ref cursor);
+                return;
+            }
+            if (c == 'n')
+            {
+                if (string.CompareOrdinal(json, cursor, "null", 0, 4) != 0) throw new InvalidDataException("JSON literal is invalid.");
+                cursor += 4;
+                return;
+            }
+            SkipExactJsonNumber(json, ref cursor);
+        }
+
+        private static void SkipExactJsonNumber(string json, ref int cursor)
+        {
+            int start = cursor;
+            if (cursor < json.Length && json[cursor] == '-') cursor++;
+            if (cursor >= json.Length || !IsAsciiDigit(json[cursor])) throw new InvalidDataException("JSON number is invalid.");
+            // A leading zero may not be followed by more digits.
+            if (json[cursor] == '0') cursor++;
+            else while (cursor < json.Length && IsAsciiDigit(json[cursor])) cursor++;
+            if (cursor < json.Length && json[cursor] == '.')
+            {
+                cursor++;
+                if (cursor >= json.Length || !IsAsciiDigit(json[cursor])) throw new InvalidDataException("JSON number is invalid.");
+                while (cursor < json.Length && IsAsciiDigit(json[cursor])) cursor++;
+            }
+            if (cursor < json.Length && (json[cursor] == 'e' || json[cursor] == 'E'))
+            {
+                cursor++;
+                if (cursor < json.Length && (json[cursor] == '+' || json[cursor] == '-')) cursor++;
+                if (cursor >= json.Length || !IsAsciiDigit(json[cursor])) throw new InvalidDataException("JSON number is invalid.");
+                while (cursor < json.Length && IsAsciiDigit(json[cursor])) cursor++;
+            }
+            if (cursor == start) throw new InvalidDataException("JSON number is invalid.");
+        }
+
+        private static bool IsAsciiDigit(char c) => c >= '0' && c <= '9';
+
+        /// <summary>Skips the four JSON whitespace characters and nothing else.</summary>
+        private static void SkipExactJsonWhitespace(string json, ref int cursor)
+        {
+            while (cursor < json.Length &&
+                   (json[cursor] == ' ' || json[cursor] == '\t' || json[cursor] == '\n' || json[cursor] == '\r'))
+            {
+                cursor++;
+            }
+        }
+
+        /// <summary>
+        /// Parses the JSON string starting at the cursor and moves the cursor past its closing
+        /// quote. Raw control characters, unknown escapes and unpaired surrogates fail.
+        /// </summary>
+        private static bool TryParseJsonString(string json, ref int cursor, out string value)
+        {
+            value = null;
+            if (json == null || cursor < 0 || cursor >= json.Length || json[cursor] != '"') return false;
+            var builder = new StringBuilder();
+            int i = cursor + 1;
+            while (i < json.Length)
+            {
+                char c = json[i];
+                if (c == '"')
+                {
+                    string text = builder.ToString();
+                    if (!IsWellFormedUtf16(text)) return false;
+                    value = text;
+                    cursor = i + 1;
+                    return true;
+                }
+                if (c < 0x20) return false;
+                if (c != '\\')
+                {
+                    builder.Append(c);
+                    i++;
+                    continue;
+                }
+                if (i + 1 >= json.Length) return false;
+                char escape = json[i + 1];
+                switch (escape)
+                {
+                    case '"': builder.Append('"'); i += 2; break;
+                    case '\\': builder.Append('\\'); i += 2; break;
+                    case '/': builder.Append('/'); i += 2; break;
+                    case 'b': builder.Append('\b'); i += 2; break;
+                    case 'f': builder.Append('\f'); i += 2; break;
+                    case 'n': builder.Append('\n'); i += 2; break;
+                    case 'r': builder.Append('\r'); i += 2; break;
+                    case 't': builder.Append('\t'); i += 2; break;
+                    case 'u':
+                        if (i + 6 > json.Length) return false;
+                        int code = 0;
+                        for (int k = i + 2; k < i + 6; k++)
+                        {
+                            int digit = HexValue(json[k]);
+                            if (digit < 0) return false;
+                            code = (code << 4) | digit;
+                        }
+                        builder.Append((char)code);
+                        i += 6;
+                        break;
+                    default:
+                        return false;
+                }
+            }
+            return false;
+        }
+
+        private static int HexValue(char c)
+        {
+            if (c >= '0' && c <= '9') return c - '0';
+            if (c >= 'a' && c <= 'f') return c - 'a' + 10;
+            if (c >= 'A' && c <= 'F') return c - 'A' + 10;
+            return -1;
+        }
+
+        private static bool IsWellFormedUtf16(string text)
+        {
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (char.IsHighSurrogate(text[i]))
+                {
+                    if (i + 1 >= text.Length || !char.IsLowSurrogate(text[i + 1])) return false;
+                    i++;
+                }
+                else if (char.IsLowSurrogate(text[i]))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Reads a JSON integer at the cursor: an optional minus and digits, with no fraction,
+        /// exponent or leading zero, within the range of long. Throws InvalidDataException
+        /// otherwise.
+        /// </summary>
+        private static long ReadExactSeatDeletionInteger(string json, ref int cursor)
+        {
+            int start = cursor;
+            SkipExactJsonNumber(json, ref cursor);
+            string text = json.Substring(start, cursor - start);
+            if (text.IndexOfAny(new[] { '.', 'e', 'E' }) >= 0 ||
+                !long.TryParse(text, System.Globalization.NumberStyles.AllowLeadingSign,
+                    System.Globalization.CultureInfo.InvariantCulture, out long value))
+            {
+                cursor = start;
+                throw new InvalidDataException("JSON integer is invalid.");
+            }
+            return value;
+        }
+
+        /// <summary>Reads the literal true or false at the cursor; anything else throws InvalidDataException.</summary>
+        private static bool ReadExactSeatDeletionBoolean(string json, ref int cursor)
+        {
+            if (json != null && cursor >= 0 && string.CompareOrdinal(json, cursor, "true", 0, 4) == 0)
+            {
+                cursor += 4;
+                return true;
+            }
+            if (json != null && cursor >= 0 && string.CompareOrdinal(json, cursor, "false", 0, 5) == 0)
+            {
+                cursor += 5;
+                return false;
+            }
+            throw new InvalidDataException("JSON boolean is invalid.");
+        }
+
+        /// <summary>
+        /// Writes a JSON string literal, quotes included. Quotes, backslashes, control characters
+        /// and unpaired surrogates are escaped; null is written as the empty string.
+        /// </summary>
+        private static string JsonString(string value)
+        {
+            var builder = new StringBuilder((value?.Length ?? 0) + 2);
+            builder.Append('"');
+            if (value != null)
+            {
+                for (int i = 0; i < value.Length; i++)
+                {
+                    char c = value[i];
+                    switch (c)
+                    {
+                        case '"': builder.Append("\\\""); break;
+                        case '\\': builder.Append("\\\\"); break;
+                        case '\n': builder.Append("\\n"); break;
+                        case '\r': builder.Append("\\r"); break;
+                        case '\t': builder.Append("\\t"); break;
+                        case '\b': builder.Append("\\b"); break;
+                        case '\f': builder.Append("\\f"); break;
+                        default:
+                            bool unpaired =
+                                (char.IsHighSurrogate(c) && (i + 1 >= value.Length || !char.IsLowSurrogate(value[i + 1]))) ||
+                                (char.IsLowSurrogate(c) && (i == 0 || !char.IsHighSurrogate(value[i - 1])));
+                            if (c < 0x20 || c == 0x7F || unpaired)
+                                builder.Append("\\u").Append(((int)c).ToString("x4", System.Globalization.CultureInfo.InvariantCulture));
+                            else
+                                builder.Append(c);
+                            break;
+                    }
+                }
+            }
+            builder.Append('"');
+            return builder.ToString();
+        }
+
+        /// <summary>
+        /// Serializes a consumer request with the wire names the authority expects. Optional text
+        /// fields are left out when empty and role only when one is expected; the pending-abort
+        /// request goes through its own exact serializer.
+        /// </summary>
+        private static string SerializeRequest(RequestPayload request)
+        {
+            if (request == null) throw new InvalidDataException("Licensing request is missing.");
+            if (string.Equals(request.Operation, "/v1/license/migration/pending/abort", StringComparison.Ordinal))
+                return SerializeOfficialMigrationPendingAbortRequest(request);
+            byte[] nonceBytes = null;
+            try
+            {
+                if (request.Version != ConsumerProtocolVersion ||
+                    string.IsNullOrEmpty(request.Operation) ||
+                    !TryDecodeBase64Url(request.Nonce, out nonceBytes) ||
+                    nonceBytes.Length != FleetDirectoryGenerationCharacters ||
+                    request.UnixSeconds <= 0 ||
+                    request.ExpectedRole < -1 ||
+                    request.ExpectedRole > (int)UserRole.Owner)
+                {
+                    throw new InvalidDataException("Licensing request is incomplete.");
+                }
+                var sb = new StringBuilder();
+                sb.Append('{');
+                sb.Append("\"v\":").Append(request.Version).Append(',');
+                sb.Append("\"op\":").Append(JsonString(request.Operation)).Append(',');
+                AppendOptionalJsonField(sb, "key", request.Key);
+                AppendOptionalJsonField(sb, "device", request.DeviceId);
+                AppendOptionalJsonField(sb, "conn", request.ConnectionId);
+                AppendOptionalJsonField(sb, "hwid", request.Hwid);
+                AppendOptionalJsonField(sb, "user", request.Username);
+                if (request.ExpectedRole >= 0)
+                    sb.Append("\"role\":").Append(request.ExpectedRole).Append(',');
+                AppendOptionalJsonField(sb, "bootstrap", request.Bootstrap);
+                AppendOptionalJsonField(sb, "token", request.Token);
+                AppendOptionalJsonField(sb, "machine", request.MachineName);
+                AppendOptionalJsonField(sb, "os_version", request.OsVersion);
+                AppendOptionalJsonField(sb, "app_version", request.AppVersion);
+                sb.Append("\"nonce\":").Append(JsonString(request.Nonce)).Append(',');
+                sb.Append("\"ts\":").Append(request.UnixSeconds);
+                sb.Append('}');
+                return sb.ToString();
+            }
+            finally
+            {
+                if (nonceBytes != null) Array.Clear(nonceBytes, 0, nonceBytes.Length);
+            }
+        }
+
+        private static void AppendOptionalJsonField(StringBuilder sb, string name, string value)
+        {
+            if (string.IsNullOrEmpty(value)) return;
+            sb.Append('"').Append(name).Append("\":").Append(JsonString(value)).Append(',');
+        }
+
+        // ---------------- fleet service envelope ----------------
+
+        private static readonly byte[] EnvelopeMagic = Encoding.ASCII.GetBytes("QVE1");
+        private static readonly byte[] EnvelopeKeyLabel = Encoding.UTF8.GetBytes("Quarivio.FleetEnvelope.v1");
+        private const int EnvelopeNonceBytes = 12;
+        private const int EnvelopeTagBytes = 16;
+
+        /// <summary>
+        /// Seals a JSON body for the fleet service: AES-256-GCM under a key derived (HKDF-SHA256)
+        /// from the fleet shared secret, laid out as magic, nonce, ciphertext and tag. The magic
+        /// is authenticated too. An empty secret is refused.
+        /// </summary>
+        public static byte[] SealEnvelope(string json, string secret)
+        {
+            if (json == null) throw new ArgumentNullException(nameof(json));
+            if (string.IsNullOrEmpty(secret)) throw new InvalidOperationException("The fleet shared secret is not configured.");
+            byte[] key = DeriveEnvelopeKey(secret);
+            byte[] plain = StrictUtf8.GetBytes(json);
+            try
+            {
+                var sealedBytes = new byte[EnvelopeMagic.Length + EnvelopeNonceBytes + plain.Length + EnvelopeTagBytes];
+                Buffer.BlockCopy(EnvelopeMagic, 0, sealedBytes, 0, EnvelopeMagic.Length);
+                var nonce = new Span<byte>(sealedBytes, EnvelopeMagic.Length, EnvelopeNonceBytes);
+                RandomNumberGenerator.Fill(nonce);
+                using (var aes = new AesGcm(key, EnvelopeTagBytes))
+                {
+                    aes.Encrypt(
+                        nonce,
+                        plain,
+                        new Span<byte>(sealedBytes, EnvelopeMagic.Length + EnvelopeNonceBytes, plain.Length),
+                        new Span<byte>(sealedBytes, sealedBytes.Length - EnvelopeTagBytes, EnvelopeTagBytes),
+                        EnvelopeMagic);
+                }
+                return sealedBytes;
+            }
+            finally
+            {
+                Array.Clear(key, 0, key.Length);
+                Array.Clear(plain, 0, plain.Length);
+            }
+        }
+
+        /// <summary>
+        /// Opens an envelope made by SealEnvelope. Returns null for an empty secret, a wrong magic,
+        /// a failed authentication or a body that is not strict UTF-8.
+        /// </summary>
+        public static string OpenEnvelope(byte[] sealedBytes, string secret)
+        {
+            if (sealedBytes == null || string.IsNullOrEmpty(secret) ||
+                sealedBytes.Length < EnvelopeMagic.Length + EnvelopeNonceBytes + EnvelopeTagBytes)
+                return null;
+            for (int i = 0; i < EnvelopeMagic.Length; i++)
+                if (sealedBytes[i] != EnvelopeMagic[i]) return null;
+            byte[] key = DeriveEnvelopeKey(secret);
+            int cipherLength = sealedBytes.Length - EnvelopeMagic.Length - EnvelopeNonceBytes - EnvelopeTagBytes;
+            var plain = new byte[cipherLength];
+            try
+            {
+                using (var aes = new AesGcm(key, EnvelopeTagBytes))
+                {
+                    aes.Decrypt(
+                        new ReadOnlySpan<byte>(sealedBytes, EnvelopeMagic.Length, EnvelopeNonceBytes),
+                        new ReadOnlySpan<byte>(sealedBytes, EnvelopeMagic.Length + EnvelopeNonceBytes, cipherLength),
+                        new ReadOnlySpan<byte>(sealedBytes, sealedBytes.Length - EnvelopeTagBytes, EnvelopeTagBytes),
+                        plain,
+                        EnvelopeMagic);
+                }
+                return StrictUtf8.GetString(plain);
+            }
+            catch (CryptographicException) { return null; }
+            catch (DecoderFallbackException) { return null; }
+            finally
+            {
+                Array.Clear(key, 0, key.Length);
+                Array.Clear(plain, 0, plain.Length);
+            }
+        }
+
+        private static byte[] DeriveEnvelopeKey(string secret)
+        {
+            byte[] ikm = StrictUtf8.GetBytes(secret);
+            try
+            {
+                return HKDF.DeriveKey(HashAlgorithmName.SHA256, ikm, 32, null, EnvelopeKeyLabel);
+            }
+            finally
+            {
+                Array.Clear(ikm, 0, ikm.Length);
+            }
+        }
+
         // ---------------- minimal bracket/brace matching helpers ----------------
         private static int MatchBracket(string s, int open)
         {
@@ -222,13 +766,13 @@ namespace Quarivio.Core
                 throw new InvalidOperationException("Licensing server URL is invalid.");
 
             // A production MSI must not carry a developer loopback target. The
-            // exact disposable harness URL is honored only by the staging
-            // gate, so ordinary release construction refuses it.
+            // disposable loopback harness URL configured as the active license
+            // server is honored only by the staging gate, so ordinary release
+            // construction refuses it.
             var loopbackDevelopment = string.Equals(
-                    baseUrl, "http://127.0.0.1:8843", StringComparison.Ordinal)
+                    baseUrl, LicenseConfig.GetActiveLicenseServerUrl(), StringComparison.Ordinal)
                 && string.Equals(root.Scheme, Uri.UriSchemeHttp, StringComparison.Ordinal)
                 && string.Equals(root.Host, "127.0.0.1", StringComparison.Ordinal)
-                && root.Port == 8843
                 && root.AbsolutePath == "/"
                 && LicenseConfig.IsStagingProvisioning();
             if (!string.Equals(root.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)

@@ -430,6 +430,116 @@ namespace Quarivio.Core
             return false;
         }
 
+        /// <summary>Result of authority discovery; Authority is set only when IsAuthoritative.</summary>
+        private sealed class LicenseAuthorityDiscovery
+        {
+            public bool IsAuthoritative;
+            public string Reason;
+            public DiscoveredLicenseAuthority Authority;
+        }
+
+        private sealed class DiscoveredLicenseAuthority
+        {
+            public string Url;
+            public int SchemaVersion;
+        }
+
+        /// <summary>
+        /// Fetches the official discovery document and checks it against the exact whitelist.
+        /// The active licensing authority is used for identity traffic only when the document is
+        /// exact and the configured authority is the canonical production authority it names;
+        /// any other outcome suppresses identity traffic with a reason.
+        /// </summary>
+        private async Task<LicenseAuthorityDiscovery> DiscoverAndActivateLicenseAuthorityAsync(CancellationToken ct)
+        {
+            int schemaVersion;
+            try
+            {
+                schemaVersion = await FetchOfficialDiscoverySchemaAsync(ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                return new LicenseAuthorityDiscovery
+                {
+                    IsAuthoritative = false,
+                    Reason = "Production authority discovery failed; identity traffic suppressed. " + ex.Message
+                };
+            }
+
+            string active = LicenseConfig.GetActiveLicenseServerUrl();
+            if (string.IsNullOrEmpty(active) ||
+                !LicenseConfig.IsCanonicalProductionLicenseAuthorityUrl(active) ||
+                !string.Equals(active.TrimEnd('/'), "https://symelix.com", StringComparison.OrdinalIgnoreCase))
+            {
+                return new LicenseAuthorityDiscovery
+                {
+                    IsAuthoritative = false,
+                    Reason = "The configured licensing authority is not the discovered production authority; identity traffic suppressed."
+                };
+            }
+            return new LicenseAuthorityDiscovery
+            {
+                IsAuthoritative = true,
+                Authority = new DiscoveredLicenseAuthority { Url = active, SchemaVersion = schemaVersion }
+            };
+        }
+
+        /// <summary>
+        /// True only when the exact discovery document is schema 2, the one that advertises the
+        /// migration-readiness endpoint. Any failure reads as not advertised.
+        /// </summary>
+        private async Task<bool> IsOfficialMigrationReadinessAdvertisedAsync(CancellationToken ct)
+        {
+            try
+            {
+                return await FetchOfficialDiscoverySchemaAsync(ct).ConfigureAwait(false) == 2;
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// GETs the discovery document (2xx, application/json, at most
+        /// OfficialAuthorityDiscoveryMaximumBytes, strict UTF-8), parses it exactly and returns
+        /// its schema version. Anything after the root object other than whitespace is refused.
+        /// </summary>
+        private static async Task<int> FetchOfficialDiscoverySchemaAsync(CancellationToken ct)
+        {
+            using (var request = new HttpRequestMessage(HttpMethod.Get, OfficialAuthorityDiscoveryUrl))
+            {
+                request.Headers.Accept.ParseAdd("application/json");
+                using (var response = await SendBoundedLicenseResponseAsync(
+                    OfficialAuthorityDiscoveryHttp, request, OfficialAuthorityDiscoveryMaximumBytes, ct)
+                    .ConfigureAwait(false))
+                {
+                    if (!response.IsSuccessStatusCode)
+                        throw new HttpRequestException("Discovery returned HTTP " + (int)response.StatusCode + ".");
+                    if (!string.Equals(response.Content?.Headers.ContentType?.MediaType, "application/json",
+                            StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("Discovery returned an unexpected content type.");
+                    byte[] body = await ReadBoundedResponseBodyAsync(
+                        response.Content, OfficialAuthorityDiscoveryMaximumBytes, ct).ConfigureAwait(false);
+                    string json = StrictUtf8.GetString(body);
+                    int cursor = 0;
+                    int schema = ParseExactOfficialDiscoveryRoot(json, ref cursor);
+                    SkipExactJsonWhitespace(json, ref cursor);
+                    if (cursor != json.Length)
+                        throw new InvalidDataException("Official discovery has trailing content.");
+                    return schema;
+                }
+            }
+        }
+
         /// <summary>
         /// Builds a pending-abort request from raw fields so tests can call the same validation and
         /// serialization path.

@@ -103,7 +103,7 @@ namespace Quarivio.Core
                     {
                         restartRequired = true;
                         var heartbeatResult = await SendHeartbeatDetailedAsync(deviceId, ct).ConfigureAwait(false);
-                        if (heartbeatResult != HeartbeatResult.Success)
+                        if (heartbeatResult != HeartbeatResult.Ok)
                         {
                             return (false, restartRequired, "The new license is saved. Reconnect to confirm it before retiring recovery data.");
                         }
@@ -116,7 +116,7 @@ namespace Quarivio.Core
 
                 // Before any source credential is persisted for an activation, prove ordinary
                 // verification still grants its known device and non-admin account on this PC.
-                if (await SendHeartbeatDetailedAsync(deviceId, ct).ConfigureAwait(false) != HeartbeatResult.Success)
+                if (await SendHeartbeatDetailedAsync(deviceId, ct).ConfigureAwait(false) != HeartbeatResult.Ok)
                 {
                     return (false, restartRequired, "Your current device license could not be verified. Nothing was switched.");
                 }
@@ -581,7 +581,7 @@ namespace Quarivio.Core
         {
             // Every field must be present and consistent with the tier. For example, Seats must be
             // between 1 and 100000, and IsBusiness must be true exactly when the tier is
-            // BusinessProtect or higher.
+            // BusinessBasic or higher.
             return info is not null
                 && info.Granted
                 && info.ExpiresAtUtc.HasValue
@@ -590,15 +590,15 @@ namespace Quarivio.Core
                 && info.DeviceBound
                 && info.ChassisBindingKnown
                 && info.ChassisBound
-                && info.Tier != LicenseTierLevel.None
+                && info.Tier != LicenseTierLevel.Unknown
                 && Enum.IsDefined(typeof(LicenseTierLevel), info.Tier)
                 && info.Seats >= 1 && info.Seats <= 100_000
                 && !string.IsNullOrWhiteSpace(info.Plan)
                 && info.Plan == info.Plan.Trim()
                 && Encoding.UTF8.GetByteCount(info.Plan) <= MaximumPublishDeviceIds
                 && info.Plan.IndexOfAny(new[] { '\r', '\n', '\0' }) < 0
-                && info.IsBusiness == (info.Tier >= LicenseTierLevel.BusinessProtect)
-                && info.IsPersonal == (info.Tier < LicenseTierLevel.BusinessProtect);
+                && info.IsBusiness == (info.Tier >= LicenseTierLevel.BusinessBasic)
+                && info.IsPersonal == (info.Tier < LicenseTierLevel.BusinessBasic);
         }
 
         internal static void ApplyUpgradeTarget(
@@ -614,7 +614,7 @@ namespace Quarivio.Core
             settings.LicenseLastValidatedAt = now;
             settings.LastServerBoundUsername = entry.Username;
             settings.LicensePlan = info.Plan;
-            settings.LicenseTier = info.Tier;
+            settings.LicenseTier = (int)info.Tier;
             settings.LicenseSeats = info.Seats;
             settings.SetupMode = info.IsBusiness ? "Business" : "Personal";
             ApplyVerifiedTokenAuthorityBinding(settings, entry.AuthorityEnvironment, entry.AuthorityGeneration);
@@ -648,6 +648,318 @@ namespace Quarivio.Core
                 CreatedAtUtc = entry.CreatedAtUtc,
                 FinalizedAtUtc = entry.FinalizedAtUtc
             };
+        }
+
+        /// <summary>
+        /// Reads a verify reply whose protocol metadata PostConsumerJsonAsync already checked.
+        /// granted must be a boolean; token, reason and licensed_to, when present, must be strings;
+        /// bootstrap_pending, when present, must be a boolean, and only then is it known. Any other
+        /// shape returns null, which callers treat as a malformed reply.
+        /// </summary>
+        private static ResponsePayload ParseResponse(string json)
+        {
+            if (string.IsNullOrWhiteSpace(json) || !TryReadBool(json, "granted", out bool granted))
+                return null;
+            var response = new ResponsePayload { Granted = granted };
+            if (!TryReadOptionalJsonString(json, "token", out response.Token) ||
+                !TryReadOptionalJsonString(json, "reason", out response.Reason) ||
+                !TryReadOptionalJsonString(json, "licensed_to", out response.LicensedTo))
+                return null;
+            if (TryFindTopLevelJsonProperty(json, "expires_unix", out _, out _))
+            {
+                long? expires = ReadLong(json, "expires_unix");
+                if (!expires.HasValue || expires.Value <= 0 || expires.Value > 253402300799L) return null;
+                response.ExpiresAtUtc = DateTimeOffset.FromUnixTimeSeconds(expires.Value).UtcDateTime;
+            }
+            if (TryFindTopLevelJsonProperty(json, "bootstrap_pending", out _, out _))
+            {
+                if (!TryReadBool(json, "bootstrap_pending", out bool pending)) return null;
+                response.BootstrapPending = pending;
+                response.BootstrapPendingKnown = true;
+            }
+            return response;
+        }
+
+        /// <summary>
+        /// An absent property gives null and succeeds; a present one must be a single string or
+        /// the JSON literal null.
+        /// </summary>
+        private static bool TryReadOptionalJsonString(string json, string key, out string value)
+        {
+            value = null;
+            if (!TryScanTopLevelJsonProperty(json, key, out int start, out int end, out int count)) return false;
+            if (count == 0) return true;
+            if (count != 1) return false;
+            if (end - start == 4 && string.CompareOrdinal(json, start, "null", 0, 4) == 0) return true;
+            value = ReadString(json, key);
+            return value != null;
+        }
+
+        /// <summary>
+        /// Asks the active licensing authority what it knows about a key for this device. Returns
+        /// null when the authority cannot be reached or its reply is malformed; a refused key comes
+        /// back with Granted false and the server's reason. Binding flags are Known only when the
+        /// reply states them.
+        /// </summary>
+        public async Task<LicenseInfo> LookupKeyAsync(string key, string deviceId, CancellationToken ct = default)
+        {
+            try
+            {
+                string normalisedKey = (key ?? string.Empty).Trim().ToUpperInvariant();
+                string normalisedDevice = (deviceId ?? string.Empty).Trim();
+                if (!IsValidActivationContextField(normalisedKey, 128) ||
+                    !IsValidAsciiIdentityField(normalisedDevice, 128))
+                    return null;
+                var request = new RequestPayload
+                {
+                    Version = ConsumerProtocolVersion,
+                    Operation = "/v1/license/info",
+                    Key = normalisedKey,
+                    DeviceId = normalisedDevice,
+                    ConnectionId = Fleet.FleetIdentity.DeriveConnectionId(normalisedDevice),
+                    Hwid = TryGetLocalHwid() ?? string.Empty,
+                    MachineName = Environment.MachineName ?? string.Empty,
+                    OsVersion = Environment.OSVersion?.VersionString ?? string.Empty,
+                    AppVersion = UpdateService.CurrentVersion,
+                    Nonce = NewConsumerNonce(),
+                    UnixSeconds = UnixNow()
+                };
+                string json = await PostConsumerJsonAsync(
+                    LicenseConfig.GetActiveLicenseServerUrl(),
+                    "/v1/license/info",
+                    request,
+                    ct).ConfigureAwait(false);
+                return ParseLicenseInfo(json);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                try { Logging.EventLogger.Instance.Warning("License", "key lookup failed: " + ex.Message); }
+                catch { }
+                return null;
+            }
+        }
+
+        private static LicenseInfo ParseLicenseInfo(string json)
+        {
+            if (string.IsNullOrWhiteSpace(json) || !TryReadBool(json, "granted", out bool granted))
+                return null;
+            var info = new LicenseInfo { Granted = granted };
+            if (!TryReadOptionalJsonString(json, "reason", out string reason) ||
+                !TryReadOptionalJsonString(json, "licensed_to", out string licensedTo) ||
+                !TryReadOptionalJsonString(json, "plan", out string plan))
+                return null;
+            info.Reason = reason;
+            info.LicensedTo = licensedTo;
+            info.Plan = plan;
+            if (!granted) return info;
+
+            long? tier = ReadLong(json, "tier");
+            info.Tier = tier.HasValue && tier.Value > 0 && tier.Value <= int.MaxValue &&
+                        Enum.IsDefined(typeof(LicenseTierLevel), (int)tier.Value)
+                ? (LicenseTierLevel)(int)tier.Value
+                : LicenseTierLevel.Unknown;
+            info.IsBusiness = info.Tier != LicenseTierLevel.Unknown && LicenseTier.IsBusiness(info.Tier);
+            info.IsPersonal = info.Tier != LicenseTierLevel.Unknown && LicenseTier.IsPersonal(info.Tier);
+            long? seats = ReadLong(json, "seats");
+            info.Seats = seats.HasValue && seats.Value > 0 && seats.Value <= int.MaxValue ? (int)seats.Value : 0;
+            long? expires = ReadLong(json, "expires_unix");
+            if (expires.HasValue && expires.Value > 0 && expires.Value <= 253402300799L)
+                info.ExpiresAtUtc = DateTimeOffset.FromUnixTimeSeconds(expires.Value).UtcDateTime;
+            info.DeviceBindingKnown = TryReadBool(json, "device_bound", out bool deviceBound);
+            info.DeviceBound = info.DeviceBindingKnown && deviceBound;
+            info.ChassisBindingKnown = TryReadBool(json, "chassis_bound", out bool chassisBound);
+            info.ChassisBound = info.ChassisBindingKnown && chassisBound;
+            return info;
+        }
+
+        /// <summary>
+        /// The client that fetches the authority discovery document: the same hardened handler
+        /// and timeout as the licensing client, kept separate so discovery never shares its
+        /// connection pool.
+        /// </summary>
+        private static HttpClient CreateOfficialAuthorityDiscoveryClient()
+        {
+            var http = new HttpClient(CreateHardenedHttpHandler()) { Timeout = TimeSpan.FromSeconds(8) };
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("Quarivio/" + UpdateService.CurrentVersion);
+            return http;
+        }
+
+        /// <summary>
+        /// Reads the account the authority binds to this device, for the setup wizard. Any failure
+        /// is a Recovery result, never Unbound.
+        /// </summary>
+        public async Task<CurrentDeviceBindingResult> FindClaimedFleetUsernameForCurrentDeviceAsync(
+            string licenseKey, string deviceId, CancellationToken ct = default)
+        {
+            if (string.IsNullOrWhiteSpace(licenseKey) || !IsValidAsciiIdentityField(deviceId, 128))
+                return CurrentDeviceBindingResult.Recovery("binding_identity_missing");
+            return await CurrentDeviceBindingOpAsync(
+                licenseKey.Trim().ToUpperInvariant(), deviceId, ct).ConfigureAwait(false) ??
+                CurrentDeviceBindingResult.Recovery("binding_lookup_failed");
+        }
+
+        /// <summary>
+        /// One verified page of the fleet account directory, read for the signed-in administrator
+        /// under a fresh management lease. When the server reports that the directory changed
+        /// under a continuation, the traversal restarts from the first page, at most
+        /// MaximumFleetDirectoryRestarts times. Null on any failure.
+        /// </summary>
+        public async Task<FleetUserPageResult> ListFleetUsersPageAsync(
+            string licenseKey, string deviceId, string directoryGeneration, string cursor,
+            CancellationToken ct = default)
+        {
+            if (!TryResolveFleetManagementActor(out string actingUsername, out _)) return null;
+            string generation = directoryGeneration ?? string.Empty;
+            string pageCursor = cursor ?? string.Empty;
+            int restarts = 0;
+            while (true)
+            {
+                string json;
+                try
+                {
+                    json = await UserOpAsync("/v1/users/list", licenseKey, deviceId, null,
+                        (int)UserRole.EndUser, null, null, actingUsername, ct,
+                        FleetUserPageSize, generation, pageCursor).ConfigureAwait(false);
+                }
+                catch (InvalidDataException)
+                {
+                    return null;
+                }
+                if (string.IsNullOrEmpty(json) ||
+                    !TryParseFleetUserPage(json, FleetUserPageSize, generation, pageCursor,
+                        out FleetUserPageResult page, out bool directoryChanged))
+                    return null;
+                if (!directoryChanged)
+                {
+                    page.WasRestarted = restarts > 0;
+                    page.RestartCount = restarts;
+                    return page;
+                }
+                if (++restarts > MaximumFleetDirectoryRestarts) return null;
+                generation = string.Empty;
+                pageCursor = string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Asks the authority to permanently delete this device's seat. Only the signed-in account
+        /// the seat is bound to may ask, with this device's token. ServerConfirmed is set only for
+        /// an exact, well-formed reply that grants the deletion.
+        /// </summary>
+        public async Task<SeatDeletionResult> DeleteCurrentDeviceSeatAsync(
+            string username, string deviceId, string connectionId, CancellationToken ct = default)
+        {
+            QuarivioSettings settings = QuarivioSettings.SnapshotCurrent(out _);
+            if (!HasLocalActivatedSeat(settings))
+                return SeatDeletion(SeatDeletionStatus.NoLocalSeat, false, "This device has no activated license seat.");
+            if (!Identity.UsernameIdentity.IsCanonicalDisplayName(username) ||
+                !string.Equals(settings.LastServerBoundUsername, username, StringComparison.Ordinal) ||
+                !IsValidAsciiIdentityField(deviceId, 128) ||
+                !string.Equals(Fleet.FleetIdentity.DeriveConnectionId(deviceId), connectionId, StringComparison.Ordinal))
+                return SeatDeletion(SeatDeletionStatus.InvalidLocalBinding, false,
+                    "The signed-in account or device identity does not match this seat.");
+            string token = UnprotectConsumerToken(settings.LicenseToken);
+            string hwid = TryGetLocalHwid();
+            if (!IsValidConsumerToken(token) || !IsValidAsciiIdentityField(hwid, MaximumFleetUserNoteUtf8Bytes))
+                return SeatDeletion(SeatDeletionStatus.InvalidLocalBinding, false,
+                    "The device token or hardware identity is unavailable.");
+            var request = new RequestPayload
+            {
+                Version = ConsumerProtocolVersion,
+                Operation = "/v1/license/seat/delete",
+                Key = settings.LicenseKey,
+                DeviceId = deviceId,
+                ConnectionId = connectionId,
+                Hwid = hwid,
+                Username = username,
+                Token = token,
+                Nonce = NewConsumerNonce(),
+                UnixSeconds = UnixNow()
+            };
+            try
+            {
+                string json = await PostConsumerJsonAsync(
+                    LicenseConfig.GetActiveLicenseServerUrl(),
+                    "/v1/license/seat/delete",
+                    request,
+                    ct).ConfigureAwait(false);
+                ExactSeatDeletionResponse response = ParseExactSeatDeletionResponse(json);
+                if (!response.Granted)
+                    return SeatDeletion(SeatDeletionStatus.Denied, false,
+                        response.Reason ?? "The licensing server refused to delete this seat.");
+                return string.Equals(response.Reason, "already_deleted", StringComparison.Ordinal)
+                    ? SeatDeletion(SeatDeletionStatus.AlreadyDeleted, true, "The seat was already deleted.")
+                    : SeatDeletion(SeatDeletionStatus.Deleted, true, response.Reason ?? "The seat was deleted.");
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                return SeatDeletion(SeatDeletionStatus.Unavailable, false,
+                    "The licensing server could not confirm the deletion: " + ex.Message);
+            }
+            finally
+            {
+                token = null;
+            }
+        }
+
+        private static SeatDeletionResult SeatDeletion(SeatDeletionStatus status, bool confirmed, string reason)
+        {
+            return new SeatDeletionResult { Status = status, ServerConfirmed = confirmed, Reason = reason };
+        }
+
+        /// <summary>
+        /// The seat-deletion reply must hold exactly these seven keys, once each, and nothing
+        /// else; reason may be null. Anything else throws InvalidDataException.
+        /// </summary>
+        private static ExactSeatDeletionResponse ParseExactSeatDeletionResponse(string json)
+        {
+            if (string.IsNullOrWhiteSpace(json)) throw new InvalidDataException("Seat deletion reply is empty.");
+            var response = new ExactSeatDeletionResponse();
+            var properties = new HashSet<string>(StringComparer.Ordinal);
+            int cursor = 0;
+            BeginExactOfficialDiscoveryObject(json, ref cursor);
+            do
+            {
+                string property = ReadExactOfficialDiscoveryProperty(json, ref cursor);
+                if (!properties.Add(property)) throw new InvalidDataException("Seat deletion reply repeats a property.");
+                switch (property)
+                {
+                    case "v": response.Version = ReadExactSeatDeletionInteger(json, ref cursor); break;
+                    case "op": response.Operation = ReadExactSeatDeletionString(json, ref cursor, false); break;
+                    case "granted": response.Granted = ReadExactSeatDeletionBoolean(json, ref cursor); break;
+                    case "reason": response.Reason = ReadExactSeatDeletionString(json, ref cursor, true); break;
+                    case "request_nonce": response.RequestNonce = ReadExactSeatDeletionString(json, ref cursor, false); break;
+                    case "server_nonce": response.ServerNonce = ReadExactSeatDeletionString(json, ref cursor, false); break;
+                    case "server_time": response.ServerTime = ReadExactSeatDeletionInteger(json, ref cursor); break;
+                    default: throw new InvalidDataException("Seat deletion reply holds an unknown property.");
+                }
+            } while (MoveToNextExactOfficialDiscoveryProperty(json, ref cursor));
+            SkipExactJsonWhitespace(json, ref cursor);
+            if (cursor != json.Length || properties.Count != 7 ||
+                response.Version != ConsumerProtocolVersion ||
+                !string.Equals(response.Operation, "/v1/license/seat/delete", StringComparison.Ordinal))
+                throw new InvalidDataException("Seat deletion reply is incomplete.");
+            return response;
+        }
+
+        private static string ReadExactSeatDeletionString(string json, ref int cursor, bool allowNull)
+        {
+            if (allowNull && string.CompareOrdinal(json, cursor, "null", 0, 4) == 0)
+            {
+                cursor += 4;
+                return null;
+            }
+            if (!TryParseJsonString(json, ref cursor, out string value))
+                throw new InvalidDataException("Seat deletion reply holds an invalid string.");
+            return value;
         }
 
         private static readonly TimeSpan ConsumerResponseTimeout = TimeSpan.FromSeconds(8);

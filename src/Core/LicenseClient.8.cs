@@ -23,6 +23,172 @@ public partial class LicenseClient
 {
     public enum HeartbeatResult { Ok, Unreachable, Denied }
 
+    /// <summary>How long a device that holds a verified token may run without reaching the authority.</summary>
+    private static readonly TimeSpan OfflineGraceLifetime = TimeSpan.FromHours(72);
+
+    /// <summary>
+    /// Sends this device's stored token to the authority. Ok when the authority grants it,
+    /// Denied when it refuses it or no usable token is stored, Unreachable when no well-formed
+    /// reply arrives. Only a cancellation requested through ct propagates.
+    /// </summary>
+    public async Task<HeartbeatResult> SendHeartbeatDetailedAsync(string deviceId, CancellationToken ct = default)
+    {
+        string token = null;
+        try
+        {
+            var settings = QuarivioSettings.SnapshotCurrent(out _);
+            token = UnprotectConsumerToken(settings?.LicenseToken);
+            string normalisedDevice = (deviceId ?? string.Empty).Trim();
+            if (settings == null || !IsValidConsumerToken(token) ||
+                !IsValidActivationContextField(settings.LicenseKey, 128) ||
+                !IsValidAsciiIdentityField(normalisedDevice, 128))
+            {
+                return HeartbeatResult.Denied;
+            }
+            var request = new RequestPayload
+            {
+                Version = ConsumerProtocolVersion,
+                Operation = "/v1/license/heartbeat",
+                Key = settings.LicenseKey,
+                DeviceId = normalisedDevice,
+                ConnectionId = Quarivio.Core.Fleet.FleetIdentity.DeriveConnectionId(normalisedDevice),
+                Hwid = TryGetLocalHwid() ?? string.Empty,
+                Username = settings.LastServerBoundUsername,
+                Token = token,
+                AppVersion = UpdateService.CurrentVersion,
+                Nonce = NewConsumerNonce(),
+                UnixSeconds = UnixNow()
+            };
+            var raw = await PostConsumerJsonAsync(
+                LicenseConfig.GetActiveLicenseServerUrl(),
+                "/v1/license/heartbeat",
+                request,
+                ct).ConfigureAwait(false);
+            var response = ParseResponse(raw);
+            if (response == null) return HeartbeatResult.Unreachable;
+            // A grant that names a different token does not vouch for the stored one.
+            if (response.Granted &&
+                (string.IsNullOrEmpty(response.Token) || ConstantTimeStringEquals(response.Token, token)))
+            {
+                return HeartbeatResult.Ok;
+            }
+            return HeartbeatResult.Denied;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            try { Quarivio.Core.Logging.EventLogger.Instance.Warning("License", $"heartbeat error: {ex.Message}"); } catch { }
+            return HeartbeatResult.Unreachable;
+        }
+        finally
+        {
+            token = null;
+        }
+    }
+
+    /// <summary>
+    /// Re-reads the plan of this device's key and commits plan, tier, seats and mode when the
+    /// authority reports a complete grant bound to this device. Only the server-bound account of
+    /// an activated seat may refresh. False when nothing verified could be applied.
+    /// </summary>
+    public async Task<bool> RefreshEntitlementsAsync(string username, string deviceId, CancellationToken ct = default)
+    {
+        var settings = QuarivioSettings.SnapshotCurrent(out _);
+        if (!HasLocalActivatedSeat(settings) ||
+            string.IsNullOrEmpty(username) ||
+            !string.Equals(settings.LastServerBoundUsername, username, StringComparison.Ordinal))
+        {
+            return false;
+        }
+        string key = settings.LicenseKey;
+        var info = await LookupKeyAsync(key, deviceId, ct).ConfigureAwait(false);
+        if (!IsUpgradeInfoValid(info, DateTime.UtcNow)) return false;
+        bool committed = QuarivioSettings.TryUpdateAndCommit(s =>
+        {
+            // The key must still be the one that was looked up; a swap in between wins.
+            if (!string.Equals(s.LicenseKey, key, StringComparison.Ordinal) ||
+                !string.Equals(s.LastServerBoundUsername, username, StringComparison.Ordinal))
+                throw new InvalidOperationException("The license changed during entitlement refresh.");
+            s.LicensePlan = info.Plan;
+            s.LicenseTier = (int)info.Tier;
+            s.LicenseSeats = info.Seats;
+            s.SetupMode = info.IsBusiness ? "Business" : "Personal";
+        }, out _);
+        if (!committed) return false;
+        var confirmed = QuarivioSettings.SnapshotCurrent(out _);
+        return confirmed.LicenseTier == (int)info.Tier &&
+               confirmed.LicenseSeats == info.Seats &&
+               string.Equals(confirmed.LicensePlan, info.Plan, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// The verdict when the authority could not be asked. Offline grace holds only for a stored,
+    /// readable device token bound to the exact active authority generation and last verified
+    /// within OfflineGraceLifetime (and not in the future); otherwise the offline window has
+    /// ended and the result is Expired.
+    /// </summary>
+    private static LicenseResult ApplyOfflineGrace(QuarivioSettings settings, string reason)
+    {
+        DateTime now = DateTime.UtcNow;
+        DateTime lastValidated = settings == null
+            ? DateTime.MinValue
+            : (settings.LicenseLastValidatedAt.Kind == DateTimeKind.Utc
+                ? settings.LicenseLastValidatedAt
+                : settings.LicenseLastValidatedAt.ToUniversalTime());
+        bool eligible = settings != null &&
+            HasValidProtectedConsumerToken(settings.LicenseToken) &&
+            LicenseConfig.TryGetActiveLicenseAuthorityBinding(out _, out _, out string activeGeneration) &&
+            HasExactOfflineGraceAuthorityBinding(settings, activeGeneration) &&
+            settings.LicenseLastValidatedAt != DateTime.MinValue &&
+            lastValidated <= now.AddSeconds(ConsumerClockSkewSeconds) &&
+            now - lastValidated <= OfflineGraceLifetime;
+        if (!eligible)
+        {
+            return new LicenseResult
+            {
+                Status = LicenseStatus.Expired,
+                Reason = (reason ?? "Licensing authority unavailable") +
+                         "; the offline verification window does not apply."
+            };
+        }
+        try { Quarivio.Core.Logging.EventLogger.Instance.Warning("License", $"offline grace: {reason}"); } catch { }
+        return new LicenseResult
+        {
+            Status = LicenseStatus.OfflineGrace,
+            Reason = reason ?? "Licensing authority unavailable",
+            ExpiresAtUtc = lastValidated + OfflineGraceLifetime
+        };
+    }
+
+    /// <summary>
+    /// Runs inside the pending-token commit. The bootstrap already staged for this activation is
+    /// kept as it is; when none is staged (it was cleared meanwhile) the exact context and the
+    /// protected secret are staged again so a later run can prove the same activation. A
+    /// bootstrap for another context or secret aborts the commit.
+    /// </summary>
+    private static void ApplyActivationBootstrapContext(
+        QuarivioSettings settings,
+        ActivationContext activation,
+        string bootstrapSecret,
+        DateTime stagedAt)
+    {
+        if (HasAnyActivationBootstrapState(settings))
+        {
+            RequireMatchingActivationBootstrap(settings, activation, bootstrapSecret);
+            return;
+        }
+        settings.LicenseBootstrapSecret = ProtectActivationBootstrapSecret(bootstrapSecret);
+        settings.LicenseBootstrapKey = activation.LicenseKey;
+        settings.LicenseBootstrapDeviceId = activation.DeviceId;
+        settings.LicenseBootstrapConnectionId = activation.ConnectionId;
+        settings.LicenseBootstrapHwid = activation.Hwid;
+        settings.LicenseBootstrapUsername = activation.Username;
+        settings.LicenseBootstrapCreatedAt = stagedAt;
+    }
+
     public async Task<LicenseResult> ValidateExistingOrBootstrapAsync(
         IProgress<string>? progress,
         CancellationToken ct,

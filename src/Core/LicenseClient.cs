@@ -179,7 +179,7 @@ namespace Quarivio.Core
                 return new LicenseResult { Status = LicenseStatus.ServerUnreachable, Reason = ex.Message };
             }
 
-            if (result.Status == LicenseStatus.Valid ||
+            if (result.Status == LicenseStatus.Verified ||
                 result.Status == LicenseStatus.OfflineGrace)
             {
                 string reason;
@@ -242,7 +242,7 @@ namespace Quarivio.Core
                         result = PendingActivationUnavailable(ex.Message);
                     }
 
-                    if (result.Status == LicenseStatus.Valid ||
+                    if (result.Status == LicenseStatus.Verified ||
                         result.Status == LicenseStatus.OfflineGrace)
                     {
                         string reason;
@@ -284,6 +284,314 @@ namespace Quarivio.Core
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Posts the bootstrap activation request and completes the two-step activation: the
+        /// first reply must carry a pending token, which is persisted beside the staged bootstrap
+        /// before the token alone is sent to be finalized; the finalized token is then committed
+        /// with the authority binding captured here. Transport failures throw, so the caller keeps
+        /// the bootstrap for a retry. On a refused finalization the request keeps the pending
+        /// token it sent.
+        /// </summary>
+        private async Task<LicenseResult> PostAsync(
+            RequestPayload request,
+            string authorityUrl,
+            string key,
+            string deviceId,
+            string hwid,
+            CancellationToken ct)
+        {
+            string bootstrapSecret = request?.Bootstrap;
+            if (request == null ||
+                !String.Equals(request.Key, key, StringComparison.Ordinal) ||
+                !String.Equals(request.DeviceId, deviceId, StringComparison.Ordinal) ||
+                !String.Equals(request.Hwid, hwid, StringComparison.Ordinal) ||
+                !IsValidActivationBootstrapSecret(bootstrapSecret))
+            {
+                return ActivationRecoveryRequired("The activation request does not match this device.");
+            }
+            string environment, generation;
+            if (!TryCaptureActiveAuthorityBinding(authorityUrl, out environment, out generation))
+            {
+                return PendingActivationUnavailable("The licensing authority changed before activation.");
+            }
+
+            ResponsePayload pending = ParseResponse(await PostConsumerJsonAsync(
+                authorityUrl, "/v1/license/verify", request, ct).ConfigureAwait(false));
+            if (pending == null)
+            {
+                return PendingActivationUnavailable("Malformed activation response");
+            }
+            if (!pending.Granted)
+            {
+                // An Owner proof rejection may clear the proof only when the server proves nothing
+                // is left pending.
+                if (IsOwnerEnrollmentProofRejectionReason(pending.Reason) &&
+                    !(pending.BootstrapPendingKnown && !pending.BootstrapPending))
+                {
+                    return ActivationRecoveryRequired(
+                        "Owner enrollment rejection did not prove that no activation is pending.");
+                }
+                return RejectedResult(pending.Reason);
+            }
+            if (!IsValidConsumerToken(pending.Token) ||
+                !(pending.BootstrapPendingKnown && pending.BootstrapPending))
+            {
+                return ActivationRecoveryRequired("Server did not return a pending activation token.");
+            }
+
+            DateTime issuedAt = DateTime.UtcNow;
+            string pendingProtectedToken = ProtectConsumerToken(pending.Token!);
+            string persistError;
+            if (!QuarivioSettings.TryUpdateAndCommit(s =>
+            {
+                // The staged proof must still be the one just sent for this key and device.
+                if (!String.Equals(s.LicenseBootstrapKey, key, StringComparison.Ordinal) ||
+                    !String.Equals(s.LicenseBootstrapDeviceId, deviceId, StringComparison.Ordinal) ||
+                    !String.Equals(s.LicenseBootstrapHwid, hwid, StringComparison.Ordinal) ||
+                    !ConstantTimeStringEquals(
+                        UnprotectActivationBootstrapSecret(s.LicenseBootstrapSecret), bootstrapSecret))
+                {
+                    throw new InvalidOperationException("Activation bootstrap state changed; recovery is required.");
+                }
+                s.LicenseToken = pendingProtectedToken;
+                s.LicenseTokenIssuedAt = issuedAt;
+                s.LicenseLastValidatedAt = issuedAt;
+                s.LicenseBootstrapLastUsedAt = issuedAt;
+            }, out persistError))
+            {
+                return ActivationRecoveryRequired("Pending activation token could not be persisted: " + persistError);
+            }
+
+            request.Token = pending.Token;
+            request.Bootstrap = null;
+            request.Nonce = NewConsumerNonce();
+            request.UnixSeconds = UnixNow();
+            ResponsePayload finalized = ParseResponse(await PostConsumerJsonAsync(
+                authorityUrl, "/v1/license/verify", request, ct).ConfigureAwait(false));
+            if (finalized == null)
+            {
+                return PendingActivationUnavailable("Malformed token finalization response");
+            }
+            if (!finalized.Granted)
+            {
+                return RejectedResult(finalized.Reason);
+            }
+            if (!IsValidConsumerToken(finalized.Token) ||
+                !ConstantTimeStringEquals(finalized.Token, pending.Token) ||
+                !(finalized.BootstrapPendingKnown && !finalized.BootstrapPending))
+            {
+                return ActivationRecoveryRequired("Server did not finalize the issued activation token.");
+            }
+            if (!AuthorityBindingMatches(authorityUrl, environment, generation))
+            {
+                return ActivationRecoveryRequired(
+                    "The protected licensing authority changed before activation finalization could be committed.");
+            }
+
+            DateTime finalizedAt = DateTime.UtcNow;
+            string finalizedProtectedToken = ProtectConsumerToken(finalized.Token!);
+            if (!QuarivioSettings.TryUpdateAndCommit(s =>
+            {
+                if (!ConstantTimeStringEquals(UnprotectConsumerToken(s.LicenseToken), pending.Token))
+                {
+                    throw new InvalidOperationException("Pending license token changed before finalization.");
+                }
+                s.LicenseKey = key;
+                s.LicenseToken = finalizedProtectedToken;
+                s.LicenseLastValidatedAt = finalizedAt;
+                ApplyVerifiedTokenAuthorityBinding(s, environment, generation);
+                ClearActivationBootstrapSettings(s);
+            }, out persistError))
+            {
+                return ActivationRecoveryRequired("Finalized activation could not be persisted: " + persistError);
+            }
+
+            try { Logging.EventLogger.Instance.Info("License", "device activation finalized"); } catch { }
+            return new LicenseResult
+            {
+                Status = LicenseStatus.Verified,
+                Token = finalized.Token,
+                LicensedTo = finalized.LicensedTo ?? pending.LicensedTo,
+                Reason = finalized.Reason ?? "OK",
+                ExpiresAtUtc = finalized.ExpiresAtUtc ?? pending.ExpiresAtUtc
+            };
+        }
+
+        /// <summary>
+        /// Reads the committed settings back after a successful contact: a readable token for
+        /// this key, validated no earlier than the request, bound to exactly the authority,
+        /// environment and generation captured before the request, with no bootstrap left (for
+        /// Verified); or the exact offline-grace binding (for OfflineGrace).
+        /// </summary>
+        private static bool TryConfirmPersistedAuthorisation(
+            ActivationContext context,
+            LicenseStatus status,
+            long requestUnixSeconds,
+            string authorityUrl,
+            string deploymentEnvironment,
+            string generation,
+            out string reason)
+        {
+            reason = null;
+            QuarivioSettings committed = QuarivioSettings.SnapshotCurrent(out _);
+            if (committed == null || context == null ||
+                !HasValidProtectedConsumerToken(committed.LicenseToken) ||
+                !AuthorityBindingMatches(authorityUrl, deploymentEnvironment, generation))
+            {
+                reason = "The persisted device token or licensing authority could not be confirmed.";
+                return false;
+            }
+            if (status == LicenseStatus.OfflineGrace)
+            {
+                if (!HasExactOfflineGraceAuthorityBinding(committed, generation))
+                {
+                    reason = "The offline grace authority binding could not be confirmed.";
+                    return false;
+                }
+                return true;
+            }
+            DateTime validated = committed.LicenseLastValidatedAt.Kind == DateTimeKind.Utc
+                ? committed.LicenseLastValidatedAt
+                : committed.LicenseLastValidatedAt.ToUniversalTime();
+            if (status != LicenseStatus.Verified ||
+                !String.Equals(committed.LicenseKey, context.LicenseKey, StringComparison.Ordinal) ||
+                committed.LicenseLastValidatedAt == DateTime.MinValue ||
+                validated < DateTimeOffset.FromUnixTimeSeconds(requestUnixSeconds).UtcDateTime ||
+                !HasExpectedVerifiedTokenAuthorityBinding(committed, deploymentEnvironment, generation) ||
+                HasAnyActivationBootstrapState(committed))
+            {
+                reason = "The verified activation could not be confirmed from protected settings.";
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// After activation, binds the signed-in account to this device on the authority and
+        /// records it as the server-bound account, but only while the activated key and token are
+        /// still the ones in settings.
+        /// </summary>
+        private async Task PushOwnerOnSuccessAsync(string username, CancellationToken ct)
+        {
+            QuarivioSettings settings = QuarivioSettings.SnapshotCurrent(out _);
+            string deviceId = QuarivioEngine.FleetIdentity?.DeviceId ?? String.Empty;
+            if (settings == null || String.IsNullOrEmpty(settings.LicenseKey) || String.IsNullOrEmpty(deviceId))
+            {
+                return;
+            }
+            string key = settings.LicenseKey;
+            string protectedToken = settings.LicenseToken;
+            var binding = await EnsureCurrentDeviceFleetBindingAsync(key, deviceId, username, ct).ConfigureAwait(false);
+            if (!binding.ok ||
+                !Quarivio.Identity.UsernameIdentity.TryNormalize(username, out string canonical, out _))
+            {
+                return;
+            }
+            QuarivioSettings.TryUpdateAndCommit(s =>
+            {
+                if (!String.Equals(s.LicenseKey, key, StringComparison.Ordinal) ||
+                    !String.Equals(s.LicenseToken, protectedToken, StringComparison.Ordinal))
+                {
+                    throw new InvalidOperationException("The activation changed before the account binding was recorded.");
+                }
+                s.LastServerBoundUsername = canonical;
+            }, out _);
+        }
+
+        /// <summary>
+        /// After activation, re-announces this device's running remote-support listener so it
+        /// carries the new token, while the same authority is still active.
+        /// </summary>
+        private static async Task PushCommandListenerOnSuccessAsync(
+            string deviceId,
+            string authorityUrl,
+            string deploymentEnvironment,
+            string generation)
+        {
+            if (!AuthorityBindingMatches(authorityUrl, deploymentEnvironment, generation)) return;
+            var identity = QuarivioEngine.FleetIdentity;
+            if (identity == null || !String.Equals(identity.DeviceId, deviceId, StringComparison.Ordinal)) return;
+            var rendezvous = QuarivioEngine.ExistingRendezvous;
+            if (rendezvous == null || !rendezvous.IsRunning) return;
+            await rendezvous.AnnounceAsync().ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A rejection that asks for a fresh privileged bootstrap, for a request made from this
+        /// exact device.
+        /// </summary>
+        private static bool IsPrivilegedActivationRecoveryResult(
+            LicenseResult result, string deviceId, string connectionId)
+        {
+            return result != null &&
+                   result.Status == LicenseStatus.Rejected &&
+                   String.Equals(result.Reason?.Trim(), PrivilegedActivationRecoveryFreshBootstrapReason,
+                       StringComparison.Ordinal) &&
+                   IsValidAsciiIdentityField(deviceId, 128) &&
+                   String.Equals(FleetIdentity.DeriveConnectionId(deviceId), connectionId, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// A rejection of the Owner enrollment proof that the authority proved left nothing
+        /// pending, so the spent proof is cleared.
+        /// </summary>
+        private static bool IsActivationOrBootstrapClearingResult(LicenseResult result)
+        {
+            return result != null &&
+                   result.Status == LicenseStatus.Rejected &&
+                   IsOwnerEnrollmentProofRejectionReason(result.Reason);
+        }
+
+        /// <summary>
+        /// This device holds a completed activation: setup finished, a key, a readable device
+        /// token with its issue time, a server-bound account and no pending bootstrap.
+        /// </summary>
+        internal static bool HasLocalActivatedSeat(QuarivioSettings settings)
+        {
+            return settings != null &&
+                   settings.SetupCompleted &&
+                   !String.IsNullOrWhiteSpace(settings.LicenseKey) &&
+                   HasValidProtectedConsumerToken(settings.LicenseToken) &&
+                   settings.LicenseTokenIssuedAt != DateTime.MinValue &&
+                   !String.IsNullOrEmpty(settings.LastServerBoundUsername) &&
+                   !HasAnyActivationBootstrapState(settings);
+        }
+
+        /// <summary>This device's current hardware id, or null when it cannot be read.</summary>
+        private static string? TryGetLocalHwid()
+        {
+            try
+            {
+                string id = new AdminAuthenticator().GetLocalHardwareIdentity()?.HardwareId;
+                return String.IsNullOrWhiteSpace(id) ? null : id;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// A readiness reply is a boolean ok with an exact status and never a grant: ok with
+        /// "ready" is Accepted, not ok with "not_ready" is Rejected, anything else Unavailable.
+        /// </summary>
+        private static OfficialAuthorityLicensePreflightResult InterpretMigrationReadinessResponse(string response)
+        {
+            if (String.IsNullOrWhiteSpace(response) ||
+                !TryReadBool(response, "ok", out bool ok) ||
+                TryFindTopLevelJsonProperty(response, "token", out _, out _) ||
+                TryFindTopLevelJsonProperty(response, "granted", out _, out _))
+            {
+                return OfficialAuthorityLicensePreflightResult.Unavailable;
+            }
+            string status = ReadString(response, "status");
+            if (ok && String.Equals(status, "ready", StringComparison.Ordinal))
+                return OfficialAuthorityLicensePreflightResult.Accepted;
+            if (!ok && String.Equals(status, "not_ready", StringComparison.Ordinal))
+                return OfficialAuthorityLicensePreflightResult.Rejected;
+            return OfficialAuthorityLicensePreflightResult.Unavailable;
         }
 
         // ---------- Activation proof and explicit recovery contract ----------

@@ -236,7 +236,7 @@ namespace Quarivio.Core
 
                 var installationId = QuarivioEngine.FleetIdentity?.ConnectionId ?? string.Empty;
                 var fallbackResult = await _client.ContactAsync(
-                    usernameAtTick, deviceId, installationId).ConfigureAwait(false);
+                    usernameAtTick, deviceId, installationId, null).ConfigureAwait(false);
 
                 var currentSettings = QuarivioSettings.SnapshotCurrent(out _);
                 // A null result fails this check, so fallbackResult is non-null past this point.
@@ -358,7 +358,7 @@ namespace Quarivio.Core
                 if (credentialStore is null || localAccount is null ||
                     !string.Equals(localAccount.Username, canonicalUsername, StringComparison.Ordinal) ||
                     localAccount.SharedCredential || string.IsNullOrWhiteSpace(localAccount.BoundHwid) ||
-                    serverRole < UserRole.ReadOnly || serverRole > UserRole.SuperAdmin)
+                    serverRole < UserRole.EndUser || serverRole > UserRole.Owner)
                 {
                     authorization?.ClearAuthenticatedSession();
                     error = "The protected local account no longer matches the server-bound session.";

@@ -64,7 +64,7 @@ internal sealed class ProtectedProvisioningWriteLease : IDisposable
 
             // The ACL applies only when this call creates the mutex; if another process created it
             // first, the existing security stays as it was.
-            mutex = new Mutex(false, MutexName, out _, security);
+            mutex = MutexAcl.Create(false, MutexName, out _, security);
             try
             {
                 // A wait that ends because the previous owner exited without releasing still

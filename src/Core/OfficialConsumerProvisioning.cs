@@ -116,7 +116,7 @@ namespace Quarivio.Core
                             probeResult = ProvisioningProbeResult.Error;
                         }
                         if (probeResult
-                            != ProvisioningProbeResult.NotProvisioned)
+                            != ProvisioningProbeResult.Missing)
                         {
                             error = "Existing protected licensing state is incomplete or untrusted.";
                             return OfficialConsumerProvisioningStatus.Rejected;
@@ -247,7 +247,7 @@ namespace Quarivio.Core
                     error = "The official authority did not recognize the protected license.";
                     return RetiredLocalAuthorityMigrationStatus.AuthorityRejected;
                 }
-                if (preflight != OfficialAuthorityLicensePreflightResult.AcceptedTransient)
+                if (preflight != OfficialAuthorityLicensePreflightResult.Accepted)
                 {
                     error = "The official authority preflight was unavailable.";
                     return RetiredLocalAuthorityMigrationStatus.AuthorityUnavailable;

@@ -658,7 +658,7 @@ namespace Quarivio.Views
                 s.LicensePlan = _info?.Plan ?? string.Empty;
                 // Missing license info stores empty and zero values rather than failing the
                 // commit.
-                s.LicenseTier = _info?.Tier ?? 0;
+                s.LicenseTier = (int)(_info?.Tier ?? 0);
                 s.LicenseSeats = _info?.Seats ?? 0;
             }, out commitError))
             {
