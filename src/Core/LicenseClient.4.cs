@@ -766,13 +766,13 @@ namespace Quarivio.Core
                 throw new InvalidOperationException("Licensing server URL is invalid.");
 
             // A production MSI must not carry a developer loopback target. The
-            // disposable loopback harness URL configured as the active license
-            // server is honored only by the staging gate, so ordinary release
-            // construction refuses it.
+            // exact disposable harness URL is honored only by the staging
+            // gate, so ordinary release construction refuses it.
             var loopbackDevelopment = string.Equals(
-                    baseUrl, LicenseConfig.GetActiveLicenseServerUrl(), StringComparison.Ordinal)
+                    baseUrl, "http://127.0.0.1:8843", StringComparison.Ordinal)
                 && string.Equals(root.Scheme, Uri.UriSchemeHttp, StringComparison.Ordinal)
                 && string.Equals(root.Host, "127.0.0.1", StringComparison.Ordinal)
+                && root.Port == 8843
                 && root.AbsolutePath == "/"
                 && LicenseConfig.IsStagingProvisioning();
             if (!string.Equals(root.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
