@@ -28,7 +28,13 @@ namespace Quarivio.Models
         Backdoor,
         Worm,
         Script,
-        ProcessDump
+        ProcessDump,
+        Exploit,
+        /// <summary>
+        /// Generic is malware of no named family, unlike Unknown, which means no type was assigned.
+        /// </summary>
+        Generic,
+        PUP
     }
 
     public enum FirewallAction
@@ -61,6 +67,18 @@ namespace Quarivio.Models
         AtRisk,
         Vulnerable,
         Offline,
+        /// <summary>
+        /// No Quarivio answered on the device.
+        /// </summary>
+        Unprotected,
+        /// <summary>
+        /// The device proved Quarivio earlier, but its session is closed.
+        /// </summary>
+        Disconnected,
+        /// <summary>
+        /// A connection to the device's Quarivio was attempted and failed.
+        /// </summary>
+        Error,
         /// <summary>
         /// Unknown is last, so a default status is Protected, not Unknown.
         /// </summary>

@@ -1,5 +1,10 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
 namespace Quarivio.Views
 {
-public enum ToastType { }
+    public enum ToastType
+    {
+        Info,
+        Success,
+        Warning,
+        Error
+    }
 }
