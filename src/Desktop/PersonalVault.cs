@@ -158,7 +158,7 @@ namespace Quarivio.Desktop
             SecurityIdentifier owner=WindowsIdentity.GetCurrent().User;
             // Inherited rules are removed, leaving only the current user with full control over
             // the folder and everything inside it.
-            var rules=new DirectorySecurity(); rules.SetAccessRuleProtection(true,false); rules.SetOwner(owner); rules.AddAccessRule(new FileSystemAccessRule(owner,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow)); Directory.SetAccessControl(directory,rules);
+            var rules=new DirectorySecurity(); rules.SetAccessRuleProtection(true,false); rules.SetOwner(owner); rules.AddAccessRule(new FileSystemAccessRule(owner,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow)); new DirectoryInfo(directory).SetAccessControl(rules);
             byte[] plaintext=Encode(entries); byte[] encrypted=null;
             string temp=Path.Combine(directory,Guid.NewGuid().ToString("N")+".pending");
             try { encrypted=Encrypt(plaintext,password); byte[] stored=ProtectedData.Protect(encrypted,Domain,DataProtectionScope.CurrentUser);

@@ -181,6 +181,11 @@ namespace Quarivio.Core.DataStructures
         }
 
         /// <summary>
+        /// Same byte form as BloomFilter, so both filters place an item at the same positions.
+        /// </summary>
+        private static byte[] ObjectToBytes(T item) => BloomFilter<T>.ObjectToBytes(item);
+
+        /// <summary>
         /// Clears all elements from the counting Bloom filter.
         /// Thread-safe - acquires a write lock during the operation.
         /// </summary>

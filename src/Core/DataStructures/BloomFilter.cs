@@ -118,6 +118,36 @@ namespace Quarivio.Core.DataStructures
             finally { _lock.ExitWriteLock(); }
         }
 
+        /// <summary>
+        /// Stable byte form of an item for hashing. It must not depend on the process (no
+        /// GetHashCode), because serialized filters are loaded again by later runs: strings are
+        /// UTF-8, byte arrays are used as they are, primitives use their fixed-width bytes and any
+        /// other value its invariant-culture text.
+        /// </summary>
+        internal static byte[] ObjectToBytes(T item)
+        {
+            switch (item)
+            {
+                case null: throw new ArgumentNullException(nameof(item));
+                case string text: return System.Text.Encoding.UTF8.GetBytes(text);
+                case byte[] bytes: return bytes;
+                case bool value: return BitConverter.GetBytes(value);
+                case char value: return BitConverter.GetBytes(value);
+                case short value: return BitConverter.GetBytes(value);
+                case ushort value: return BitConverter.GetBytes(value);
+                case int value: return BitConverter.GetBytes(value);
+                case uint value: return BitConverter.GetBytes(value);
+                case long value: return BitConverter.GetBytes(value);
+                case ulong value: return BitConverter.GetBytes(value);
+                case float value: return BitConverter.GetBytes(value);
+                case double value: return BitConverter.GetBytes(value);
+                case Guid value: return value.ToByteArray();
+                case IFormattable formattable:
+                    return System.Text.Encoding.UTF8.GetBytes(formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture));
+                default: return System.Text.Encoding.UTF8.GetBytes(item.ToString() ?? string.Empty);
+            }
+        }
+
         /// <summary>Serialize bloom filter for persistence.</summary>
         public byte[] Serialize()
         {

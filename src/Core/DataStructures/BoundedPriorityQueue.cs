@@ -351,6 +351,37 @@ namespace Quarivio.Core.DataStructures
             }
         }
 
+        /// <summary>
+        /// Sifts the entry at index down until neither child has a lower priority; the lower of the
+        /// two children is the one swapped up.
+        /// </summary>
+        private void BubbleDown(int index)
+        {
+            int count = _heap.Count;
+            while (true)
+            {
+                int smallest = index;
+                int left = LeftChild(index);
+                int right = RightChild(index);
+
+                if (left < count && _heap[left].Priority.CompareTo(_heap[smallest].Priority) < 0)
+                {
+                    smallest = left;
+                }
+                if (right < count && _heap[right].Priority.CompareTo(_heap[smallest].Priority) < 0)
+                {
+                    smallest = right;
+                }
+                if (smallest == index)
+                {
+                    break;
+                }
+
+                Swap(index, smallest);
+                index = smallest;
+            }
+        }
+
         private void Heapify()
         {
             // Bottom-up heapify for O(n) time complexity

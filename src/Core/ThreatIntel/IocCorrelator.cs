@@ -1007,4 +1007,28 @@ namespace Quarivio.Core.ThreatIntel
 
         #endregion
     }
+
+    internal static class IocCorrelatorStatistics
+    {
+        /// <summary>
+        /// Population standard deviation (the mean over every value, divided by n), so a set of
+        /// equal values gives 0 and an empty set gives 0.
+        /// </summary>
+        internal static double StandardDeviation(this IEnumerable<double> values)
+        {
+            if (values == null) throw new ArgumentNullException(nameof(values));
+            int count = 0;
+            double mean = 0.0;
+            double sumSquares = 0.0;
+            // Welford's running update keeps the sum of squared deviations accurate for large sets.
+            foreach (double value in values)
+            {
+                count++;
+                double delta = value - mean;
+                mean += delta / count;
+                sumSquares += delta * (value - mean);
+            }
+            return count == 0 ? 0.0 : Math.Sqrt(sumSquares / count);
+        }
+    }
 }
