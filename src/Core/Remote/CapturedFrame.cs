@@ -1,5 +1,15 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
+using System.Collections.Generic;
+using System.Drawing;
+
 namespace Quarivio.Core.Remote
 {
-public sealed class CapturedFrame { }
+    /// <summary>
+    /// One capture: the capturer's frame bitmap (reused by the next capture) and the changed
+    /// areas, or null DirtyRects when the whole frame counts as changed.
+    /// </summary>
+    public sealed class CapturedFrame
+    {
+        public Bitmap Frame;
+        public List<Rectangle> DirtyRects;
+    }
 }

@@ -1,5 +1,0 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
-namespace Quarivio.Core.Remote
-{
-public sealed class ChatMessage { }
-}
