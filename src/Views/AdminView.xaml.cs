@@ -456,8 +456,8 @@ namespace Quarivio.Views
                             // announce.
                             var remote = await rdv.LookupWithRetryAsync(
                                 digits,
-                                retries:    6,
-                                retryDelay: TimeSpan.FromSeconds(2)).ConfigureAwait(true);
+                                attempts:     6,
+                                delayBetween: TimeSpan.FromSeconds(2)).ConfigureAwait(true);
                             if (remote != null && !string.IsNullOrEmpty(remote.DeviceId))
                             {
                                 var remotePeer = new FleetPeer
