@@ -1,5 +1,6 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
 namespace Quarivio.Core
 {
-public class ProcessMonitor { }
+    public class ProcessMonitor
+    {
+    }
 }

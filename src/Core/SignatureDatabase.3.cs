@@ -124,9 +124,22 @@ namespace Quarivio.Core
             }
         }
 
-        internal SignatureDatabase(IEnumerable<SignatureDefinition> definitions)
+        /// <summary>
+        /// Loads the catalog that ships beside the program (Data/signatures.tsv).
+        /// </summary>
+        public SignatureDatabase()
+            : this(ReadCatalog(CatalogPath), CatalogPath)
         {
-            _source = "provided entries";
+        }
+
+        internal static string CatalogPath
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "signatures.tsv"); }
+        }
+
+        internal SignatureDatabase(IEnumerable<SignatureDefinition> definitions, string source = null)
+        {
+            _source = source ?? "provided entries";
             _health = SignatureDatabaseHealth.Initializing(_source);
             // Loading runs on a worker thread; every public query calls EnsureInit first so it
             // sees the finished catalog rather than a partly filled one.
@@ -164,6 +177,36 @@ namespace Quarivio.Core
                     FailInitialization(ex);
                 }
             });
+        }
+
+        /// <summary>
+        /// Reads the catalog lazily, so a missing or unreadable file fails inside the background
+        /// load and is reported through Health. Each line holds a SHA-256, a threat name, a
+        /// severity and a threat type, separated by tabs; blank lines and lines starting with '#'
+        /// are skipped. A line without four fields, or with a severity or type the schema does not
+        /// name, is passed on with an undefined value so the validator rejects it.
+        /// </summary>
+        private static IEnumerable<SignatureDefinition> ReadCatalog(string path)
+        {
+            foreach (string rawLine in File.ReadLines(path, Encoding.UTF8))
+            {
+                string line = rawLine.Trim();
+                if (line.Length == 0 || line[0] == '#')
+                    continue;
+                string[] fields = line.Split('\t');
+                if (fields.Length != 4)
+                {
+                    yield return new SignatureDefinition(fields[0].Trim(), null, ThreatSeverity.Low, ThreatType.Unknown);
+                    continue;
+                }
+                ThreatSeverity severity;
+                ThreatType threatType;
+                if (!Enum.TryParse(fields[2].Trim(), false, out severity) || int.TryParse(fields[2].Trim(), out _))
+                    severity = (ThreatSeverity)(-1);
+                if (!Enum.TryParse(fields[3].Trim(), false, out threatType) || int.TryParse(fields[3].Trim(), out _))
+                    threatType = (ThreatType)(-1);
+                yield return new SignatureDefinition(fields[0].Trim(), fields[1].Trim(), severity, threatType);
+            }
         }
 
         private void RecordValidationFailure(SignatureValidationFailure failure, string hash, string reason)
@@ -224,8 +267,8 @@ namespace Quarivio.Core
                 || _conflictingDuplicateCount > 0;
 
             _health = BuildHealth(hadRejectedEntries
-                ? SignatureDatabaseState.DegradedAcceptedInvalidEntries
-                : SignatureDatabaseState.Operational, null);
+                ? SignatureDatabaseState.Degraded
+                : SignatureDatabaseState.Healthy, null);
 
             try
             {
@@ -275,6 +318,11 @@ namespace Quarivio.Core
                 _duplicateEntryCount,
                 _conflictingDuplicateCount,
                 _catalogSha256,
+                catalogVersion: null,
+                catalogPublishedUtc: null,
+                provenanceReference: null,
+                hasAuthenticatedProvenance: false,
+                hasVerifiedFreshness: false,
                 validationIssueSamples: _validationIssueSamples,
                 lastError: error);
         }

@@ -948,35 +948,35 @@ public class ThreatActionEngine
     /// Convenience wrapper used by the legacy pipeline: maps a verdict to a ResponseAction
     /// and applies it. Returns the applied ResponseAction.
     /// </summary>
-    public async Task<ResponseAction> ApplyVerdictPolicyAsync(ThreatInfo threat, CancellationToken ct = default)
+    public async Task<Analysis.ResponseAction> ApplyVerdictPolicyAsync(ThreatInfo threat, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        if (threat == null) return ResponseAction.Monitor;
+        if (threat == null) return Analysis.ResponseAction.Monitor;
 
         // User allow list (e.g. expired "Allowed once" entries) is still honored when only a
         // ThreatVerdict is available; the full policy path (HandleThreatAsync) applies it first.
         if (_allowList != null && _allowList.IsAllowed(threat.FilePath, threat.Hash))
-            return ResponseAction.Monitor;
+            return Analysis.ResponseAction.Monitor;
 
         // Self-protection short-circuits every verdict.
         if (SelfTrust.IsSelfPath(threat.FilePath) ||
             SelfTrust.IsSelfHash(threat.Hash))
         {
-            return ResponseAction.Monitor;
+            return Analysis.ResponseAction.Monitor;
         }
 
         // Signed/critical OS images must not receive policy-driven quarantine blocks.
         if (!string.IsNullOrEmpty(threat.FilePath) &&
             SystemSafelist.ShouldProtectFromQuarantine(threat.FilePath))
         {
-            return ResponseAction.Monitor;
+            return Analysis.ResponseAction.Monitor;
         }
 
         var action = MapVerdictToAction(threat);
 
         // Never leave a detection silently missing because a containment helper failed:
         // preserve a human-review entry whenever containment does not complete successfully.
-        if (action == ResponseAction.Quarantine)
+        if (action == Analysis.ResponseAction.Quarantine)
         {
             if (!TryResolveThreatIdentity(
                     threat,
@@ -988,7 +988,7 @@ public class ThreatActionEngine
                 // An identity failure still leaves a review entry, so the detection is never
                 // silently dropped.
                 _pendingReview.Add(threat);
-                return ResponseAction.Alert;
+                return Analysis.ResponseAction.Alert;
             }
 
             var commitState = new QuarantineCommitState();
@@ -1001,7 +1001,7 @@ public class ThreatActionEngine
             {
                 // Even a successful quarantine is queued for review, marked as contained.
                 _pendingReview.Add(threat, threatContained: true);
-                return ResponseAction.Quarantine;
+                return Analysis.ResponseAction.Quarantine;
             }
 
             var blocked = RemediationSafety.TryApplyExecuteDeny(
@@ -1017,11 +1017,11 @@ public class ThreatActionEngine
             // Block_Pending_Review is reported only if the fallback deny really applied; otherwise
             // the result is Alert.
             return blocked
-                ? ResponseAction.Block_Pending_Review
-                : ResponseAction.Alert;
+                ? Analysis.ResponseAction.Block_Pending_Review
+                : Analysis.ResponseAction.Alert;
         }
 
-        if (action == ResponseAction.Block_Pending_Review)
+        if (action == Analysis.ResponseAction.Block_Pending_Review)
         {
             var blocked = false;
             if (TryResolveThreatIdentity(
@@ -1040,13 +1040,13 @@ public class ThreatActionEngine
             if (!blocked)
             {
                 LogVerdictFailure(threat, "Execution block failed: " + blockFailure);
-                return ResponseAction.Alert;
+                return Analysis.ResponseAction.Alert;
             }
 
-            return ResponseAction.Block_Pending_Review;
+            return Analysis.ResponseAction.Block_Pending_Review;
         }
 
-        if (action == ResponseAction.Alert)
+        if (action == Analysis.ResponseAction.Alert)
         {
             try
             {
@@ -1071,9 +1071,9 @@ public class ThreatActionEngine
         catch { }
     }
 
-    public ResponseAction MapVerdictToAction(ThreatInfo threat)
+    public Analysis.ResponseAction MapVerdictToAction(ThreatInfo threat)
     {
-        if (threat == null) return ResponseAction.Monitor;
+        if (threat == null) return Analysis.ResponseAction.Monitor;
 
         var sensitivity = QuarivioSettings.Current?.DetectionSensitivity
             ?? DetectionSensitivity.Balanced;
@@ -1087,7 +1087,7 @@ public class ThreatActionEngine
         if (threat.Verdict == ThreatVerdict.Confirmed_Malicious &&
             (confidence >= 0.95 || hasIocHardMatch))
         {
-            return ResponseAction.Quarantine;
+            return Analysis.ResponseAction.Quarantine;
         }
 
         // The confidence bands are half-open: 0.8 falls in this tier and 0.95 does not. A verdict
@@ -1096,20 +1096,20 @@ public class ThreatActionEngine
             (confidence >= 0.8 && confidence < 0.95))
         {
             if (sensitivity == DetectionSensitivity.Aggressive)
-                return ResponseAction.Quarantine;
-            return ResponseAction.Block_Pending_Review;
+                return Analysis.ResponseAction.Quarantine;
+            return Analysis.ResponseAction.Block_Pending_Review;
         }
 
         if (threat.Verdict == ThreatVerdict.Suspicious ||
             (confidence >= 0.5 && confidence < 0.8))
         {
             if (sensitivity == default(DetectionSensitivity))
-                return ResponseAction.Alert;
-            return ResponseAction.Block_Pending_Review;
+                return Analysis.ResponseAction.Alert;
+            return Analysis.ResponseAction.Block_Pending_Review;
         }
 
         // Anything below 0.5 with no qualifying verdict is only monitored.
-        return ResponseAction.Monitor;
+        return Analysis.ResponseAction.Monitor;
     }
 
     // Maps a threat to a criticality tier used to pick the response policy.

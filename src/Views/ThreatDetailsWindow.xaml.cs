@@ -126,7 +126,7 @@ namespace Quarivio.Views
             Title = "Quarantine Details";
             Height = 560;
             WindowTitleText.Text = "Quarantine Details";
-            HeroSubtitleText.Text = entry.RestoreState == QuarantineRestoreState.Quarantined
+            HeroSubtitleText.Text = entry.RestoreState == QuarantineRestoreState.None
                 ? "Review this isolated file's durable record before choosing restore or delete."
                 : "Review and safely resolve this interrupted durable restore transaction.";
             AutomationProperties.SetName(this, "Quarantine details");
@@ -150,7 +150,7 @@ namespace Quarivio.Views
             DetectedLabelText.Text = "Quarantined";
             DetectedAtText.Text = entry.QuarantinedAt == DateTime.MinValue
                 ? "-" : entry.QuarantinedAt.ToString("yyyy-MM-dd HH:mm:ss");
-            ScanDurationLabelText.Text = entry.RestoreState == QuarantineRestoreState.Quarantined
+            ScanDurationLabelText.Text = entry.RestoreState == QuarantineRestoreState.None
                 ? "Restore policy" : "Recovery policy";
             ScanDurationText.Text = "Verify first; never overwrite";
 
@@ -160,9 +160,9 @@ namespace Quarivio.Views
             VerdictSectionTitleText.Text = "Vault status";
             VerdictText.Foreground = sevColor;
             string threatName = string.IsNullOrWhiteSpace(entry.ThreatName) ? "This file" : entry.ThreatName;
-            // Any state other than Quarantined or PlaintextPublished falls to the last branch,
+            // Any state other than None or PlaintextPublished falls to the last branch,
             // which reports a pending restore.
-            if (entry.RestoreState == QuarantineRestoreState.Quarantined)
+            if (entry.RestoreState == QuarantineRestoreState.None)
             {
                 VerdictText.Text = "ISOLATED";
                 VerdictSubtitle.Text = "Encrypted payload retained in the local quarantine vault";
