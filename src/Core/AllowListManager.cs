@@ -358,7 +358,7 @@ namespace Quarivio.Core
             try
             {
                 // A missing state file is a valid first run and starts an empty, writable list.
-                if (result.Status == ProtectedStateReadStatus.Missing)
+                if (result.Status == ProtectedStateReadStatus.Absent)
                 {
                     ReplaceEntries(new List<AllowListEntry>());
                     _stateWritable = true;

@@ -192,7 +192,7 @@ namespace Quarivio.Core
             var plaintext = read.Plaintext;
             try
             {
-                if (read.Status == ProtectedStateReadStatus.Missing)
+                if (read.Status == ProtectedStateReadStatus.Absent)
                 {
                     _records.Clear();
                     _lastError = string.Empty;

@@ -110,7 +110,7 @@ namespace Quarivio.Core
                 try
                 {
                     List<VaultRecord> loaded;
-                    if (read.Status == ProtectedStateReadStatus.Missing)
+                    if (read.Status == ProtectedStateReadStatus.Absent)
                     {
                         loaded = new List<VaultRecord>();
                     }

@@ -204,7 +204,7 @@ namespace Quarivio.Core.Protection
                     foreach (var record in Parse(plaintext))
                         records[Key(record.Path)] = record;
                 }
-                else if (read.Status != ProtectedStateReadStatus.Missing)
+                else if (read.Status != ProtectedStateReadStatus.Absent)
                 {
                     throw new InvalidDataException(read.Error ?? "The protected provenance history is unavailable.");
                 }
