@@ -669,6 +669,28 @@ namespace Quarivio.Core
         }
 
         /// <summary>
+        /// Puts a path on the priority or the normal scan queue when that queue has a free slot.
+        /// A full queue drops the path and records the overflow, which the health view reports as
+        /// a coverage gap.
+        /// </summary>
+        private bool TryEnqueueBounded(string filePath, bool priority)
+        {
+            bool reserved = priority
+                ? TryReserveQueueSlot(ref _priorityQueueDepth, PriorityQueueCapacity)
+                : TryReserveQueueSlot(ref _scanQueueDepth, ScanQueueCapacity);
+            if (!reserved)
+            {
+                Interlocked.Increment(ref _droppedScanEvents);
+                Interlocked.Exchange(ref _lastQueueOverflowUtcTicks, DateTime.UtcNow.Ticks);
+                return false;
+            }
+
+            if (priority) _priorityQueue.Enqueue(filePath);
+            else _scanQueue.Enqueue(filePath);
+            return true;
+        }
+
+        /// <summary>
         /// Reserves one unit of a queue's depth counter with a compare-and-swap loop, so concurrent
         /// watcher callbacks never push the depth past capacity. For example, with capacity 4096
         /// and depth 4095, only one of two racing callers gets the last slot. Returns false,

@@ -7,6 +7,7 @@ using System.Management;
 using System.Threading;
 using Quarivio.Core.ThreatIntel;
 using Quarivio.Models;
+using ThreatSeverity = Quarivio.Models.ThreatSeverity;
 
 namespace Quarivio.Core.Behavioral
 {

@@ -1,5 +1,16 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
+using System;
+
 namespace Quarivio.Core.Behavioral
 {
-public sealed class HidInjectionDetector : System.IDisposable { public void Dispose() { } }
+    public sealed class HidInjectionDetector : IDisposable
+    {
+        private volatile bool _running;
+
+        public bool IsRunning => _running;
+        public string LastRuntimeError { get; private set; }
+
+        public void Start() { }
+        public void Stop() { }
+        public void Dispose() { Stop(); }
+    }
 }

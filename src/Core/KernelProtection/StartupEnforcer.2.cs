@@ -13,7 +13,19 @@ namespace Quarivio.Core.KernelProtection
     /// </summary>
     public partial class StartupEnforcer : IDisposable
     {
+        private const string CreatorOwnerSid = "S-1-3-0";
+        private const string OwnerRightsSid = "S-1-3-4";
+        private const string TrustedInstallerSid = "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
+
         private readonly object _lock = new object();
+        private volatile bool _running;
+        private bool _disposed;
+
+        public bool IsRunning => _running;
+
+        public void Start() { }
+
+        public void Stop() { }
 
         public TimeSpan CheckInterval { get; set; } = TimeSpan.FromMinutes(2);
 

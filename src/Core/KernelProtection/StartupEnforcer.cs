@@ -8,6 +8,23 @@ namespace Quarivio.Core.KernelProtection
 {
     public partial class StartupEnforcer : IDisposable
     {
+        /// <summary>
+        /// The only argument the logon task may pass: the app starts to the tray without showing
+        /// its window.
+        /// </summary>
+        internal const string TrayLaunchArgument = "--tray";
+
+        /// <summary>
+        /// Connects to the Task Scheduler 2.0 COM service on the local machine.
+        /// </summary>
+        private static dynamic ConnectTaskScheduler()
+        {
+            Type type = Type.GetTypeFromProgID("Schedule.Service", true);
+            dynamic service = Activator.CreateInstance(type);
+            service.Connect();
+            return service;
+        }
+
         private static bool ValidateRegisteredTask(string name, string executable, string triggerKind, out string failure) {
             failure = null;
             dynamic service = null;

@@ -1,5 +1,15 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
+using System;
+
 namespace Quarivio.Core.KernelProtection
 {
-public sealed class WatchdogSentinel : System.IDisposable { public void Dispose() { } }
+    public sealed class WatchdogSentinel : IDisposable
+    {
+        private volatile bool _running;
+
+        public bool IsRunning => _running;
+
+        public void Start() { }
+        public void Stop() { }
+        public void Dispose() { Stop(); }
+    }
 }

@@ -1,6 +1,4 @@
 using Quarivio.Core.Analysis;
-using Quarivio.Core.Mitigation;
-using Quarivio.Core.Scanning;
 
 namespace Quarivio.Core.Protection
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Quarivio.Core.Mitigation;
-using Quarivio.Core.Scanning;
 
 using Quarivio.Core.Logging;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Security.Cryptography;
-using Quarivio.Core.Scanning;
 
 namespace Quarivio.Core.Protection
 {
