@@ -17,15 +17,172 @@ namespace Quarivio.Core.KernelProtection
         private const string OwnerRightsSid = "S-1-3-4";
         private const string TrustedInstallerSid = "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
 
+        /// <summary>
+        /// The logon task, in the root task folder, that starts the tray for the installing user.
+        /// </summary>
+        private const string TaskName = "Quarivio Tray";
+
+        /// <summary>
+        /// Owner and group Administrators, inheritance blocked, full access for SYSTEM and
+        /// Administrators only: the shape TaskAclIsRestricted accepts.
+        /// </summary>
+        private const string RestrictedTaskSddl = "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)";
+
         private readonly object _lock = new object();
+        private System.Threading.Timer _timer;
+        private int _enforcing;
         private volatile bool _running;
         private bool _disposed;
 
         public bool IsRunning => _running;
 
-        public void Start() { }
+        /// <summary>
+        /// Checks the logon task at once and then every CheckInterval.
+        /// </summary>
+        public void Start()
+        {
+            lock (_lock)
+            {
+                if (_disposed) throw new ObjectDisposedException(nameof(StartupEnforcer));
+                if (_running) return;
+                _running = true;
+                _timer = new System.Threading.Timer(_ => EnforceOnce(), null, TimeSpan.Zero, CheckInterval);
+            }
+            try { Logging.EventLogger.Instance.Info("StartupEnforcer", "Armed"); } catch { }
+        }
 
-        public void Stop() { }
+        public void Stop()
+        {
+            System.Threading.Timer timer;
+            lock (_lock)
+            {
+                if (!_running) return;
+                _running = false;
+                timer = _timer;
+                _timer = null;
+            }
+            try { timer?.Dispose(); } catch { }
+            try { Logging.EventLogger.Instance.Info("StartupEnforcer", "Disarmed"); } catch { }
+        }
+
+        /// <summary>
+        /// Validates the registered logon task against the hardened definition. A missing or
+        /// altered task is re-registered when this process is elevated and runs from a protected
+        /// install, then validated again. Overlapping rounds are skipped.
+        /// </summary>
+        private void EnforceOnce()
+        {
+            if (!_running) return;
+            if (System.Threading.Interlocked.Exchange(ref _enforcing, 1) == 1) return;
+            try
+            {
+                string executable = SafeGetExePath();
+                string failure;
+                if (ValidateRegisteredTask(TaskName, executable, "ONLOGON", out failure)) return;
+
+                try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Logon task failed validation: " + failure); } catch { }
+                string repairFailure;
+                if (!TryRepairLogonTask(executable, out repairFailure))
+                {
+                    try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Logon task not repaired: " + repairFailure); } catch { }
+                    return;
+                }
+                if (ValidateRegisteredTask(TaskName, executable, "ONLOGON", out failure))
+                {
+                    try { Logging.EventLogger.Instance.Info("StartupEnforcer", "Logon task repaired"); } catch { }
+                }
+                else
+                {
+                    try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Repaired logon task still fails validation: " + failure); } catch { }
+                }
+            }
+            catch (Exception ex)
+            {
+                try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Enforcement round failed: " + ex.GetBaseException().Message); } catch { }
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _enforcing, 0);
+            }
+        }
+
+        /// <summary>
+        /// Registers (or replaces) the logon task with exactly the definition ValidateRegisteredTask
+        /// expects. Refused unless the image is a protected install and the process is elevated.
+        /// </summary>
+        private static bool TryRepairLogonTask(string executable, out string failure)
+        {
+            failure = null;
+            if (!IsProtectedInstallExecutable(executable, out failure)) return false;
+            string userSid = GetCurrentUserSid();
+            if (string.IsNullOrEmpty(userSid)) { failure = "current user SID is unavailable"; return false; }
+            try
+            {
+                using (var identity = WindowsIdentity.GetCurrent())
+                {
+                    if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
+                    {
+                        failure = "repair needs an elevated process";
+                        return false;
+                    }
+                }
+            }
+            catch (Exception ex) { failure = "elevation check failed: " + ex.Message; return false; }
+
+            dynamic service = null;
+            dynamic folder = null;
+            dynamic definition = null;
+            dynamic principal = null;
+            dynamic settings = null;
+            dynamic triggers = null;
+            dynamic trigger = null;
+            dynamic actions = null;
+            dynamic action = null;
+            dynamic registered = null;
+            try
+            {
+                service = ConnectTaskScheduler();
+                folder = service.GetFolder("\\");
+                definition = service.NewTask(0);
+                principal = definition.Principal;
+                principal.UserId = userSid;
+                principal.LogonType = 3;
+                principal.RunLevel = 1;
+                settings = definition.Settings;
+                settings.Enabled = true;
+                settings.Hidden = true;
+                settings.MultipleInstances = 2;
+                settings.RestartCount = 3;
+                settings.RestartInterval = "PT1M";
+                settings.ExecutionTimeLimit = "PT0S";
+                triggers = definition.Triggers;
+                trigger = triggers.Create(9);
+                trigger.UserId = userSid;
+                trigger.Enabled = true;
+                actions = definition.Actions;
+                action = actions.Create(0);
+                action.Path = executable;
+                action.Arguments = TrayLaunchArgument;
+                action.WorkingDirectory = Path.GetDirectoryName(executable);
+                // 6 is TASK_CREATE_OR_UPDATE and 3 is TASK_LOGON_INTERACTIVE_TOKEN.
+                registered = folder.RegisterTaskDefinition(TaskName, definition, 6, null, null, 3, RestrictedTaskSddl);
+                return registered != null;
+            }
+            catch (Exception ex) { failure = "task registration failed: " + ex.Message; return false; }
+            finally
+            {
+                ReleaseComObject(registered);
+                ReleaseComObject(action);
+                ReleaseComObject(actions);
+                ReleaseComObject(trigger);
+                ReleaseComObject(triggers);
+                ReleaseComObject(settings);
+                ReleaseComObject(principal);
+                ReleaseComObject(definition);
+                ReleaseComObject(folder);
+                ReleaseComObject(service);
+            }
+        }
 
         public TimeSpan CheckInterval { get; set; } = TimeSpan.FromMinutes(2);
 
