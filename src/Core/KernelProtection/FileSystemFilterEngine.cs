@@ -279,7 +279,7 @@ namespace Quarivio.Core.KernelProtection
         /// Returns the first enabled rule that fits, in priority order, or null. A rule whose
         /// Operations is null or empty matches every operation.
         /// </summary>
-        private FilterRule? MatchRule(FileSystemEvent evt)
+        internal FilterRule? MatchRule(FileSystemEvent evt)
         {
             lock (_ruleLock)
             {
