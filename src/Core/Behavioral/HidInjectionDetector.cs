@@ -192,11 +192,19 @@ namespace Quarivio.Core.Behavioral
                 device = _armedDevice;
             }
 
+            string detail = "Possible keystroke injection: a newly connected keyboard, " + device + ", typed " + BurstKeys +
+                " keys " + meanGap.ToString("0.0") + " ms apart on average";
+            try { EventLogger.Instance.Warning("HidGuard", detail); } catch { }
             try
             {
-                EventLogger.Instance.Warning("HidGuard",
-                    "Possible keystroke injection: a newly connected keyboard, " + device + ", typed " + BurstKeys +
-                    " keys " + meanGap.ToString("0.0") + " ms apart on average (T1200)");
+                DefenseGraph.AddSignal(device, 0, null, null, new DefenseSignal
+                {
+                    Kind = "HidInjection",
+                    Detector = "HidInjectionDetector",
+                    Detail = detail,
+                    Severity = Quarivio.Models.ThreatSeverity.High,
+                    MitreTechniqueId = "T1200"
+                });
             }
             catch { }
         }
