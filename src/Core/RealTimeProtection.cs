@@ -596,7 +596,7 @@ namespace Quarivio.Core
                                 {
                                     // Signed files from a recognized release identify their publisher.
                                     // Internet flags are provenance context, not proof that they are hostile.
-                                    motwBoost = !Quarivio.Core.Protection.SystemSafelist.IsSignedByTrustedPublisher(filePath, out _);
+                                    motwBoost = !SystemSafelist.IsSignedByTrustedPublisher(filePath, out _);
                                 }
 
                                 foreach (var threat in result.Threats)
