@@ -31,6 +31,7 @@ namespace Quarivio.Core.KernelProtection
         private readonly object _lock = new object();
         private System.Threading.Timer _timer;
         private int _enforcing;
+        private string _lastReportedFailure;
         private volatile bool _running;
         private bool _disposed;
 
@@ -78,15 +79,26 @@ namespace Quarivio.Core.KernelProtection
             {
                 string executable = SafeGetExePath();
                 string failure;
-                if (ValidateRegisteredTask(TaskName, executable, "ONLOGON", out failure)) return;
+                if (ValidateRegisteredTask(TaskName, executable, "ONLOGON", out failure))
+                {
+                    _lastReportedFailure = null;
+                    return;
+                }
 
-                try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Logon task failed validation: " + failure); } catch { }
                 string repairFailure;
                 if (!TryRepairLogonTask(executable, out repairFailure))
                 {
-                    try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Logon task not repaired: " + repairFailure); } catch { }
+                    // The same unrepairable state is logged once, not on every round.
+                    string report = failure + " / " + repairFailure;
+                    if (!string.Equals(report, _lastReportedFailure, StringComparison.Ordinal))
+                    {
+                        _lastReportedFailure = report;
+                        try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Logon task failed validation (" + failure + ") and was not repaired: " + repairFailure); } catch { }
+                    }
                     return;
                 }
+                _lastReportedFailure = null;
+                try { Logging.EventLogger.Instance.Warning("StartupEnforcer", "Logon task failed validation and was re-registered: " + failure); } catch { }
                 if (ValidateRegisteredTask(TaskName, executable, "ONLOGON", out failure))
                 {
                     try { Logging.EventLogger.Instance.Info("StartupEnforcer", "Logon task repaired"); } catch { }
