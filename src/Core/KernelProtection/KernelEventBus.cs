@@ -10,22 +10,12 @@ namespace Quarivio.Core.KernelProtection
     /// </summary>
     public class KernelEventBus
     {
-        public const int DefaultCapacity = 50000;
+        private const int Capacity = 50000;
 
         private readonly object _lock = new object();
-        private readonly KernelEvent[] _ring;
+        private readonly KernelEvent[] _ring = new KernelEvent[Capacity];
         private int _next;
         private int _count;
-
-        public KernelEventBus() : this(DefaultCapacity) { }
-
-        public KernelEventBus(int capacity)
-        {
-            if (capacity <= 0) throw new ArgumentOutOfRangeException(nameof(capacity));
-            _ring = new KernelEvent[capacity];
-        }
-
-        public int Count { get { lock (_lock) return _count; } }
 
         /// <summary>
         /// Adds one event. A null event is ignored.
