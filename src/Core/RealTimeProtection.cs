@@ -596,7 +596,7 @@ namespace Quarivio.Core
                                 {
                                     // Signed files from a recognized release identify their publisher.
                                     // Internet flags are provenance context, not proof that they are hostile.
-                                    motwBoost = !Quarivio.Core.Protection.SystemSafelist.IsSignedByTrustedPublisher(filePath, out _);
+                                    motwBoost = !SystemSafelist.IsSignedByTrustedPublisher(filePath, out _);
                                 }
 
                                 foreach (var threat in result.Threats)
@@ -666,6 +666,28 @@ namespace Quarivio.Core
         internal bool EnqueueForTesting(string filePath, bool priority = false)
         {
             return !string.IsNullOrWhiteSpace(filePath) && TryEnqueueBounded(filePath, priority);
+        }
+
+        /// <summary>
+        /// Puts a path on the priority or the normal scan queue when that queue has a free slot.
+        /// A full queue drops the path and records the overflow, which the health view reports as
+        /// a coverage gap.
+        /// </summary>
+        private bool TryEnqueueBounded(string filePath, bool priority)
+        {
+            bool reserved = priority
+                ? TryReserveQueueSlot(ref _priorityQueueDepth, PriorityQueueCapacity)
+                : TryReserveQueueSlot(ref _scanQueueDepth, ScanQueueCapacity);
+            if (!reserved)
+            {
+                Interlocked.Increment(ref _droppedScanEvents);
+                Interlocked.Exchange(ref _lastQueueOverflowUtcTicks, DateTime.UtcNow.Ticks);
+                return false;
+            }
+
+            if (priority) _priorityQueue.Enqueue(filePath);
+            else _scanQueue.Enqueue(filePath);
+            return true;
         }
 
         /// <summary>
