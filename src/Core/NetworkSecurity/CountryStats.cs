@@ -1,5 +1,15 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
+using System;
+
 namespace Quarivio.Core.NetworkSecurity
 {
-public sealed class CountryStats { }
+    /// <summary>
+    /// Lookup counter for one country, kept live by GeoIpDatabase.Lookup.
+    /// </summary>
+    public sealed class CountryStats
+    {
+        public string CountryCode { get; set; } = string.Empty;
+        public string CountryName { get; set; } = string.Empty;
+        public long LookupCount { get; set; }
+        public DateTime LastLookup { get; set; }
+    }
 }

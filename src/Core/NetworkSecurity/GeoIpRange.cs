@@ -1,5 +1,17 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
 namespace Quarivio.Core.NetworkSecurity
 {
-public sealed class GeoIpRange { }
+    /// <summary>
+    /// One row of the GeoIP table: an inclusive IPv4 range (as host-order numbers) and the place it
+    /// belongs to. GeoIpDatabase keeps these sorted by StartNum for its binary search.
+    /// </summary>
+    public sealed class GeoIpRange
+    {
+        public uint StartNum { get; set; }
+        public uint EndNum { get; set; }
+        public string CountryCode { get; set; } = string.Empty;
+        public string CountryName { get; set; } = string.Empty;
+        public string City { get; set; } = string.Empty;
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+    }
 }

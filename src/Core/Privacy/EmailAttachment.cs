@@ -1,5 +1,15 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
 namespace Quarivio.Core.Privacy
 {
-public sealed class EmailAttachment { }
+    /// <summary>
+    /// A MIME part sent as an attachment. Size is the length of the part's encoded content;
+    /// IsDangerous is set from the file extension.
+    /// </summary>
+    public sealed class EmailAttachment
+    {
+        public string FileName { get; set; } = string.Empty;
+        public string ContentType { get; set; } = string.Empty;
+        public string Encoding { get; set; } = string.Empty;
+        public int Size { get; set; }
+        public bool IsDangerous { get; set; }
+    }
 }
