@@ -4,7 +4,8 @@ namespace Quarivio.Core.Optimization
 {
     /// <summary>
     /// One cleanable file (or the Recycle Bin of a drive) found by DiskCleaner.Scan. Size and
-    /// LastModified are taken at scan time; only items with IsSelected set are deleted by Clean.
+    /// LastModified are taken at scan time; only items with IsSelected set are deleted by Clean, which marks
+    /// an item it could not delete as IsLocked with an ErrorMessage.
     /// </summary>
     public sealed class CleanupItem
     {
@@ -14,5 +15,7 @@ namespace Quarivio.Core.Optimization
         public long Size { get; set; }
         public bool IsSelected { get; set; }
         public DateTime LastModified { get; set; }
+        public bool IsLocked { get; set; }
+        public string ErrorMessage { get; set; } = string.Empty;
     }
 }
