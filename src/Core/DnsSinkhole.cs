@@ -756,11 +756,13 @@ namespace Quarivio.Core
 
                 // Attributes and the security descriptor are captured before any change so the
                 // replacement file can carry them and the commit can be compared against them.
+                // Security descriptors exist only on Windows; elsewhere there is none to carry.
                 var originalAttributes = hostsInfo.Attributes;
-                var originalSecurity = File.GetAccessControl(
-                    _hostsFilePath,
-                    AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group);
-                var originalSecurityDescriptor = originalSecurity.GetSecurityDescriptorSddlForm(
+                var originalSecurity = OperatingSystem.IsWindows()
+                    ? new FileInfo(_hostsFilePath).GetAccessControl(
+                        AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group)
+                    : null;
+                var originalSecurityDescriptor = originalSecurity?.GetSecurityDescriptorSddlForm(
                     AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group);
 
                 // UTF8Encoding(false, true) rejects invalid byte sequences instead of applying
@@ -875,7 +877,7 @@ namespace Quarivio.Core
                 }
 
                 // Preserve the original ownership, DACL and attributes on the replacement file.
-                File.SetAccessControl(temporaryPath, originalSecurity);
+                if (originalSecurity is not null) new FileInfo(temporaryPath).SetAccessControl(originalSecurity);
                 // The Directory and ReparsePoint bits are masked off because they cannot be
                 // applied to a regular file. Other attributes, such as ReadOnly or Hidden, are
                 // carried over.
@@ -911,8 +913,7 @@ namespace Quarivio.Core
                     throw new IOException("The committed DNS block list failed readback verification.");
                 }
 
-                var committedSecurityDescriptor = File.GetAccessControl(
-                    _hostsFilePath,
+                var committedSecurityDescriptor = originalSecurity is null ? null : new FileInfo(_hostsFilePath).GetAccessControl(
                     AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group)
                     .GetSecurityDescriptorSddlForm(
                         AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group);

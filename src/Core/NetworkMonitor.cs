@@ -731,7 +731,7 @@ namespace Quarivio.Core
                 // An unresolved owner is reported as "unknown" so the connection is still
                 // observed.
                 string process = ResolvePidToProcessName(row.OwningPid) ?? "unknown";
-                NetworkGraphAnomaly.ObserveConnection(process, imagePath: null, dstIp: remote, dstPort: row.RemotePort);
+                NetworkGraphAnomaly.ObserveConnection(process, sourceProcessHash: null, destHost: remote, destPort: row.RemotePort);
             }
         }
 

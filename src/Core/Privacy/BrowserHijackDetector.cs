@@ -8,6 +8,7 @@ using Quarivio.Core.Logging;
 using Quarivio.Core.ThreatIntel;
 using Quarivio.Models;
 using Microsoft.Win32;
+using ThreatSeverity = Quarivio.Models.ThreatSeverity;
 
 namespace Quarivio.Core.Privacy
 {
@@ -58,13 +59,13 @@ namespace Quarivio.Core.Privacy
             if (Interlocked.Exchange(ref _running, 1) == 1) return;
             try
             {
-                _monitor = new RegistryMonitor(intervalMs: 2500, monitorDeletions: false);
+                _monitor = new RegistryMonitor(pollIntervalMs: 2500, includeDefaultPaths: false);
                 foreach (var p in BrowserPolicyKeys)
                 {
                     // Each hive is added separately and its failure swallowed, so a path missing
                     // or unreadable in one hive still leaves the other watched.
-                    try { _monitor.AddMonitoredPath(RegistryHive.LocalMachine, p); } catch { }
-                    try { _monitor.AddMonitoredPath(RegistryHive.CurrentUser, p); } catch { }
+                    try { _monitor.AddMonitoredPath(RegistryHive.LocalMachine, p, valuesOnly: false); } catch { }
+                    try { _monitor.AddMonitoredPath(RegistryHive.CurrentUser, p, valuesOnly: false); } catch { }
                 }
                 // Subscribe before Start so a change picked up on the first poll is not lost.
                 _monitor.RegistryChanged += OnRegistryChanged;
