@@ -10,7 +10,8 @@ namespace Quarivio.Core
 {
     /// <summary>
     /// The program's settings, one machine-wide record kept as protected state under
-    /// ProgramData\Quarivio\Settings (DPAPI, machine scope) and read back on the next start.
+    /// ProgramData\Quarivio\Settings (sealed with DPAPI in machine scope, in a folder and file that
+    /// ProtectedMachineStateStorage keeps under the protected DACL) and read back on the next start.
     /// Callers read <see cref="Current"/> or take a <see cref="SnapshotCurrent"/> copy with its
     /// generation; every change goes through a mutation of a copy. TryUpdateAndCommit writes,
     /// reads back and only then publishes the copy; Update publishes at once and writes after a
@@ -169,6 +170,7 @@ namespace Quarivio.Core
         private static bool _writePending;
         private static Timer? _debounce;
         private static string? _productRoot;
+        private static bool _useCurrentUserAcl;
 
         /// <summary>Raised after every published change (commit or Update), outside the store lock.</summary>
         public static event EventHandler? Changed;
@@ -253,7 +255,8 @@ namespace Quarivio.Core
 
         /// <summary>
         /// Reads the protected record from disk, not the published copy: Missing when no record
-        /// exists, CorruptOrUntrusted when it cannot be unprotected or parsed, Valid otherwise.
+        /// exists, CorruptOrUntrusted when its file is not trusted or it cannot be unprotected or
+        /// parsed, Valid otherwise.
         /// </summary>
         internal static ProtectedSettingsReadStatus ReadProtectedStateStrict(out QuarivioSettings settings)
         {
@@ -301,8 +304,9 @@ namespace Quarivio.Core
         }
 
         /// <summary>
-        /// Points the store at another product root (tests use a scratch folder) and reloads
-        /// from it. Snapshots taken before stay stale.
+        /// Points the store at another product root and reloads from it; tests use a scratch
+        /// folder, held under the current user's ACL and DPAPI scope. Snapshots taken before
+        /// stay stale.
         /// </summary>
         internal static void UseProductRoot(string productRoot)
         {
@@ -311,6 +315,7 @@ namespace Quarivio.Core
                 _debounce?.Change(Timeout.Infinite, Timeout.Infinite);
                 _writePending = false;
                 _productRoot = productRoot;
+                _useCurrentUserAcl = true;
                 _current = null;
                 EnsureLoadedLocked();
                 _generation++;
@@ -411,51 +416,44 @@ namespace Quarivio.Core
             }
         }
 
+        private static DataProtectionScope Scope =>
+            _useCurrentUserAcl ? DataProtectionScope.CurrentUser : DataProtectionScope.LocalMachine;
+
         private static void WriteProtectedLocked(string json)
         {
             string path = SettingsPath;
+            string directory = Path.GetDirectoryName(path)!;
             byte[] plaintext = StrictUtf8.GetBytes(json);
             byte[]? protectedBytes = null;
-            string temp = path + ".tmp";
             try
             {
-                protectedBytes = ProtectedData.Protect(plaintext, Entropy, DataProtectionScope.LocalMachine);
-                if (protectedBytes.Length > MaximumStoredBytes)
-                    throw new IOException("The protected settings record is too large.");
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-                {
-                    stream.Write(protectedBytes, 0, protectedBytes.Length);
-                    stream.Flush(true);
-                }
-                File.Move(temp, path, true);
+                ProtectedMachineStateStorage.Prepare(Path.GetDirectoryName(directory)!, directory, path, _useCurrentUserAcl);
+                protectedBytes = ProtectedData.Protect(plaintext, Entropy, Scope);
+                ProtectedMachineStateStorage.WriteAtomic(path, protectedBytes, MaximumStoredBytes, false, _useCurrentUserAcl);
                 // The record counts as committed only when it reads back to exactly what was written.
                 if (!string.Equals(ReadProtectedLocked(path), json, StringComparison.Ordinal))
                     throw new IOException("Protected readback failed.");
             }
             finally
             {
-                Array.Clear(plaintext, 0, plaintext.Length);
-                if (protectedBytes != null) Array.Clear(protectedBytes, 0, protectedBytes.Length);
-                try { if (File.Exists(temp)) File.Delete(temp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                ProtectedMachineStateStorage.Clear(plaintext);
+                ProtectedMachineStateStorage.Clear(protectedBytes);
             }
         }
 
         private static string ReadProtectedLocked(string path)
         {
-            byte[] stored = File.ReadAllBytes(path);
+            byte[] stored = ProtectedMachineStateStorage.ReadExactTrusted(path, MaximumStoredBytes, _useCurrentUserAcl);
             byte[]? plaintext = null;
             try
             {
-                if (stored.Length == 0 || stored.Length > MaximumStoredBytes)
-                    throw new InvalidDataException("The protected settings record has an invalid size.");
-                plaintext = ProtectedData.Unprotect(stored, Entropy, DataProtectionScope.LocalMachine);
+                plaintext = ProtectedData.Unprotect(stored, Entropy, Scope);
                 return StrictUtf8.GetString(plaintext);
             }
             finally
             {
-                Array.Clear(stored, 0, stored.Length);
-                if (plaintext != null) Array.Clear(plaintext, 0, plaintext.Length);
+                ProtectedMachineStateStorage.Clear(stored);
+                ProtectedMachineStateStorage.Clear(plaintext);
             }
         }
 
