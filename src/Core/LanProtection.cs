@@ -967,4 +967,255 @@ namespace Quarivio.Core
             return ConstantStrEq(expected, ackHmac);
         }
     }
+
+    /// <summary>
+    /// LAN policy observation channel: every 30 s this device broadcasts which protections it
+    /// runs (a LanPolicyAnnouncement) on UDP 17581, and it listens for the announcements of
+    /// nearby Quarivio devices. Announcements are authenticated with the fleet admission key
+    /// (FleetKeyRing) and only counted and reported; they never change local settings.
+    /// </summary>
+    public sealed class LanPolicySync : IDisposable
+    {
+        public const int AnnouncePort = 17581;
+        private static readonly TimeSpan AnnounceInterval = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan PeerLifetime = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(5);
+        private static readonly byte[] Magic = { (byte)'Q', (byte)'L', (byte)'P', (byte)'A' };
+        private const byte WireVersion = 1;
+        private const int MacBytes = 32;
+        private const int MaxDatagramBytes = 2048;
+        private const int MaxTrackedPeers = 1024;
+
+        private readonly object _lock = new object();
+        private readonly ConcurrentDictionary<string, DateTime> _peers = new ConcurrentDictionary<string, DateTime>(StringComparer.Ordinal);
+        private UdpClient _socket;
+        private CancellationTokenSource _cts;
+        private Timer _announceTimer;
+        private byte[] _key;
+        private long _announcesReceived;
+        private bool _disposed;
+
+        /// <summary>An authenticated announcement from another device.</summary>
+        public event EventHandler<LanPolicyEventArgs> AnnouncementReceived;
+
+        public bool IsRunning { get; private set; }
+        public string LastRuntimeError { get; private set; }
+        public long AnnouncesReceived => Interlocked.Read(ref _announcesReceived);
+
+        /// <summary>Devices heard from within the last five minutes.</summary>
+        public int PeerCount
+        {
+            get
+            {
+                DateTime cutoff = DateTime.UtcNow - PeerLifetime;
+                return _peers.Count(p => p.Value >= cutoff);
+            }
+        }
+
+        public void Start()
+        {
+            lock (_lock)
+            {
+                if (_disposed) throw new ObjectDisposedException(nameof(LanPolicySync));
+                if (IsRunning) return;
+                try
+                {
+                    _key = FleetKeyRing.CurrentOuterKey();
+                    _socket = new UdpClient();
+                    _socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    _socket.EnableBroadcast = true;
+                    _socket.Client.Bind(new IPEndPoint(IPAddress.Any, AnnouncePort));
+                    _cts = new CancellationTokenSource();
+                    var token = _cts.Token;
+                    var socket = _socket;
+                    _ = Task.Run(() => ReceiveLoopAsync(socket, token));
+                    _announceTimer = new Timer(_ => Announce(socket, token), null, TimeSpan.FromSeconds(2), AnnounceInterval);
+                    IsRunning = true;
+                    LastRuntimeError = null;
+                }
+                catch (Exception ex)
+                {
+                    LastRuntimeError = ex.Message;
+                    StopLocked();
+                    try { EventLogger.Instance.Warning("LanPolicySync", "start failed: " + ex.Message); } catch { }
+                }
+            }
+        }
+
+        public void Stop()
+        {
+            lock (_lock) StopLocked();
+        }
+
+        private void StopLocked()
+        {
+            IsRunning = false;
+            try { _cts?.Cancel(); } catch { }
+            try { _announceTimer?.Dispose(); } catch { }
+            try { _socket?.Close(); } catch { }
+            try { _cts?.Dispose(); } catch { }
+            _cts = null;
+            _announceTimer = null;
+            _socket = null;
+            if (_key != null) Array.Clear(_key, 0, _key.Length);
+            _key = null;
+        }
+
+        public void Dispose()
+        {
+            lock (_lock)
+            {
+                if (_disposed) return;
+                _disposed = true;
+                StopLocked();
+            }
+        }
+
+        private void Announce(UdpClient socket, CancellationToken token)
+        {
+            if (token.IsCancellationRequested) return;
+            try
+            {
+                byte[] datagram = Encode(BuildLocalAnnouncement());
+                if (datagram == null) return;
+                socket.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Broadcast, AnnouncePort));
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
+            {
+            }
+        }
+
+        private static LanPolicyAnnouncement BuildLocalAnnouncement()
+        {
+            bool On(Func<bool> probe) { try { return probe(); } catch { return false; } }
+            var a = new LanPolicyAnnouncement
+            {
+                DeviceId = QuarivioEngine.FleetIdentity?.DeviceId ?? Environment.MachineName,
+                DeviceName = Environment.MachineName,
+                Timestamp = DateTime.UtcNow,
+                RealTime = On(() => QuarivioEngine.RealTime?.IsRunning == true),
+                Firewall = On(() => QuarivioEngine.Firewall?.IsEnabled == true),
+                Lan = On(() => QuarivioEngine.Lan?.IsRunning == true),
+                Honeypot = On(() => QuarivioEngine.Honeypot?.IsRunning == true),
+                Behavior = On(() => QuarivioEngine.Behavior?.IsRunning == true),
+                Execution = On(() => QuarivioEngine.Execution?.IsRunning == true),
+                Usb = On(() => QuarivioEngine.UsbScanner?.IsRunning == true),
+                Fileless = On(() => QuarivioEngine.FilelessDetector?.IsRunning == true),
+                BootGuard = On(() => QuarivioEngine.BootGuard?.IsRunning == true),
+                PatchGuard = On(() => QuarivioEngine.PatchGuard?.IsRunning == true),
+                SelfHealing = On(() => QuarivioEngine.SelfHealing?.IsRunning == true),
+                RansomCorrelator = On(() => QuarivioEngine.RansomCorrelator?.IsRunning == true),
+            };
+            a.ProtectionCount = new[] { a.RealTime, a.Firewall, a.Lan, a.Honeypot, a.Behavior, a.Execution,
+                a.Usb, a.Fileless, a.BootGuard, a.PatchGuard, a.SelfHealing, a.RansomCorrelator }.Count(b => b);
+            return a;
+        }
+
+        private async Task ReceiveLoopAsync(UdpClient socket, CancellationToken token)
+        {
+            string selfId = null;
+            try { selfId = QuarivioEngine.FleetIdentity?.DeviceId ?? Environment.MachineName; } catch { }
+            while (!token.IsCancellationRequested)
+            {
+                UdpReceiveResult result;
+                try { result = await socket.ReceiveAsync(token).ConfigureAwait(false); }
+                catch (OperationCanceledException) { return; }
+                catch (ObjectDisposedException) { return; }
+                catch (SocketException) { return; }
+
+                LanPolicyAnnouncement announcement = Decode(result.Buffer);
+                if (announcement == null ||
+                    string.Equals(announcement.DeviceId, selfId, StringComparison.Ordinal))
+                    continue;
+                if (_peers.Count >= MaxTrackedPeers && !_peers.ContainsKey(announcement.DeviceId))
+                {
+                    DateTime cutoff = DateTime.UtcNow - PeerLifetime;
+                    foreach (var stale in _peers.Where(p => p.Value < cutoff).ToList()) _peers.TryRemove(stale.Key, out _);
+                    if (_peers.Count >= MaxTrackedPeers) continue;
+                }
+                _peers[announcement.DeviceId] = DateTime.UtcNow;
+                Interlocked.Increment(ref _announcesReceived);
+                try { AnnouncementReceived?.Invoke(this, new LanPolicyEventArgs { Source = result.RemoteEndPoint?.Address, Announcement = announcement }); }
+                catch { }
+            }
+        }
+
+        private byte[] Encode(LanPolicyAnnouncement a)
+        {
+            byte[] key = _key;
+            if (key == null) return null;
+            using (var ms = new System.IO.MemoryStream())
+            using (var w = new System.IO.BinaryWriter(ms, System.Text.Encoding.UTF8))
+            {
+                w.Write(Magic);
+                w.Write(WireVersion);
+                w.Write(a.DeviceId ?? string.Empty);
+                w.Write(a.DeviceName ?? string.Empty);
+                w.Write(a.Timestamp.ToBinary());
+                foreach (bool flag in Flags(a)) w.Write(flag);
+                w.Write(a.ProtectionCount);
+                byte[] body = ms.ToArray();
+                using (var hmac = new System.Security.Cryptography.HMACSHA256(key))
+                {
+                    byte[] mac = hmac.ComputeHash(body);
+                    byte[] datagram = new byte[body.Length + MacBytes];
+                    Buffer.BlockCopy(body, 0, datagram, 0, body.Length);
+                    Buffer.BlockCopy(mac, 0, datagram, body.Length, MacBytes);
+                    return datagram;
+                }
+            }
+        }
+
+        private LanPolicyAnnouncement Decode(byte[] datagram)
+        {
+            byte[] key = _key;
+            if (key == null || datagram == null || datagram.Length < Magic.Length + 1 + MacBytes || datagram.Length > MaxDatagramBytes)
+                return null;
+            int bodyLength = datagram.Length - MacBytes;
+            byte[] expected;
+            using (var hmac = new System.Security.Cryptography.HMACSHA256(key))
+                expected = hmac.ComputeHash(datagram, 0, bodyLength);
+            int diff = 0;
+            for (int i = 0; i < MacBytes; i++) diff |= expected[i] ^ datagram[bodyLength + i];
+            if (diff != 0) return null;
+            try
+            {
+                using (var r = new System.IO.BinaryReader(new System.IO.MemoryStream(datagram, 0, bodyLength, false), System.Text.Encoding.UTF8))
+                {
+                    if (!r.ReadBytes(Magic.Length).SequenceEqual(Magic) || r.ReadByte() != WireVersion) return null;
+                    var a = new LanPolicyAnnouncement
+                    {
+                        DeviceId = r.ReadString(),
+                        DeviceName = r.ReadString(),
+                        Timestamp = DateTime.FromBinary(r.ReadInt64()),
+                        RealTime = r.ReadBoolean(), Firewall = r.ReadBoolean(), Lan = r.ReadBoolean(),
+                        Honeypot = r.ReadBoolean(), Behavior = r.ReadBoolean(), Execution = r.ReadBoolean(),
+                        Usb = r.ReadBoolean(), Fileless = r.ReadBoolean(), BootGuard = r.ReadBoolean(),
+                        PatchGuard = r.ReadBoolean(), SelfHealing = r.ReadBoolean(), RansomCorrelator = r.ReadBoolean(),
+                        ProtectionCount = r.ReadInt32(),
+                    };
+                    DateTime now = DateTime.UtcNow;
+                    if (r.BaseStream.Position != r.BaseStream.Length ||
+                        string.IsNullOrWhiteSpace(a.DeviceId) || a.DeviceId.Length > 128 ||
+                        (a.DeviceName?.Length ?? 0) > 256 ||
+                        a.ProtectionCount < 0 || a.ProtectionCount > 12 ||
+                        a.Timestamp.ToUniversalTime() < now - ClockSkew || a.Timestamp.ToUniversalTime() > now + ClockSkew)
+                        return null;
+                    return a;
+                }
+            }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is ArgumentException || ex is FormatException)
+            {
+                return null;
+            }
+        }
+
+        private static IEnumerable<bool> Flags(LanPolicyAnnouncement a)
+        {
+            yield return a.RealTime; yield return a.Firewall; yield return a.Lan;
+            yield return a.Honeypot; yield return a.Behavior; yield return a.Execution;
+            yield return a.Usb; yield return a.Fileless; yield return a.BootGuard;
+            yield return a.PatchGuard; yield return a.SelfHealing; yield return a.RansomCorrelator;
+        }
+    }
 }

@@ -662,9 +662,9 @@ namespace Quarivio.Core.Fleet
                 var hardener = QuarivioEngine.LanGuard;
                 if (hardener != null && source != null)
                 {
-                    // The discovery channel never speaks HTTP.
+                    // Discovery datagrams are not counted as broadcast traffic.
                     var pressure = hardener.Inspect(source.Address,
-                                                    datagram.Length, isHttp: false);
+                                                    datagram.Length, isBroadcast: false);
                     if (!pressure.Allowed)
                     {
                         return;
@@ -1605,7 +1605,7 @@ namespace Quarivio.Core.Fleet
         // Shared-secret plumbing
         // -----------------------------------------------------------------
 
-        private static byte[] SharedPhraseBytes()
+        internal static byte[] SharedPhraseBytes()
         {
             // Discovery and content channels share one phrase
             // (QuarivioSettings.LanSharedSecret). The same string on every

@@ -1,5 +1,13 @@
-// Placeholder declaration so that the build passes its declaration phase; the part's issue writes it.
+using System;
+
 namespace Quarivio.Core.Fleet
 {
-public sealed class FleetDiscoveryEvent : System.EventArgs { }
+    /// <summary>Raised by FleetDiscovery each time a peer record is inserted or refreshed.</summary>
+    public sealed class FleetDiscoveryEvent : EventArgs
+    {
+        /// <summary>A clone of the stored record.</summary>
+        public FleetPeer Peer { get; set; }
+        /// <summary>True when the DeviceId was not known before this sighting.</summary>
+        public bool IsNew { get; set; }
+    }
 }

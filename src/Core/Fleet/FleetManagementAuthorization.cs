@@ -409,7 +409,7 @@ namespace Quarivio.Core.Fleet
                 AdminAuthenticator authenticator = QuarivioEngine.AdminAuth;
                 // Falls back to a fresh authenticator when the engine has none.
                 if (authenticator == null) authenticator = new AdminAuthenticator();
-                LocalHardwareIdentity identity = authenticator.GetLocalHardwareIdentity();
+                HardwareIdentity identity = authenticator.GetLocalHardwareIdentity();
                 return identity == null ? string.Empty : identity.HardwareId ?? string.Empty;
             }
             catch

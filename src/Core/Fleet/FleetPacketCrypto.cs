@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using Quarivio.Core.Crypto;
 
 namespace Quarivio.Core.Fleet
 {
@@ -16,7 +20,7 @@ namespace Quarivio.Core.Fleet
     /// Device ID = first 12 bytes of SHA-256(public CNG blob) as lower-case hex (24 chars).
     /// Connection ID = SHA-256("quarivio-connection-id|" + DeviceId) reduced to 9 digits.
     /// </summary>
-    public class FleetIdentity : IDisposable
+    public class FleetIdentity : IDisposable, IFleetPacketKeys
     {
         internal const int CngPublicBlobBytes = 72;
         internal const int CngPrivateBlobBytes = 104;
@@ -840,6 +844,16 @@ namespace Quarivio.Core.Fleet
             }
         }
 
+        // FleetProtocol's view of this identity: the private-key operations above and the
+        // public-key statics.
+        byte[] IFleetPacketKeys.Sign(byte[] data) => Sign(data);
+
+        byte[] IFleetPacketKeys.DeriveSharedSecretEphemeral(out byte[] ephemeralPublicBlob, byte[] peerPublicBlob)
+            => DeriveSharedSecretEphemeral(out ephemeralPublicBlob, peerPublicBlob);
+
+        bool IFleetPacketKeys.VerifySignature(byte[] publicBlob, byte[] data, byte[] signature)
+            => VerifySignature(publicBlob, data, signature);
+
         public void Dispose()
         {
             lock (_lock)
@@ -881,5 +895,338 @@ namespace Quarivio.Core.Fleet
         public long Nonce { get; set; }
         public DateTime ReceivedAt { get; set; }
         public byte[] Plaintext { get; set; }
+    }
+
+    /// <summary>
+    /// The key operations FleetProtocol needs from a device identity. FleetIdentity provides
+    /// them with its CNG P-256 key; the public-key operations match FleetIdentity's statics.
+    /// </summary>
+    internal interface IFleetPacketKeys
+    {
+        /// <summary>72-byte CNG public blob of the static key.</summary>
+        byte[] StaticPublicBlob { get; }
+        /// <summary>64-byte P1363 ECDSA-SHA256 signature with the static key.</summary>
+        byte[] Sign(byte[] data);
+        /// <summary>SHA-256 of the ECDH secret between the static key and <paramref name="peerPublicBlob"/>.</summary>
+        byte[] DeriveSharedSecret(byte[] peerPublicBlob);
+        /// <summary>SHA-256 of the ECDH secret between a fresh key pair and <paramref name="peerPublicBlob"/>.</summary>
+        byte[] DeriveSharedSecretEphemeral(out byte[] ephemeralPublicBlob, byte[] peerPublicBlob);
+        bool VerifySignature(byte[] publicBlob, byte[] data, byte[] signature);
+    }
+
+    /// <summary>
+    /// Wire format of fleet datagrams.
+    ///
+    /// Discovery (opened with the LAN phrase alone, so any fleet member can read it):
+    ///   magic 0xDF13 (LE) | version 2 | kind | sender static blob (72) | nonce (8)
+    ///   | AEAD(IV 16 | CT | TAG 32) | signature (64)
+    /// keyed by HKDF(phrase) and signed by the sender's static key.
+    ///
+    /// Addressed packets (readable only by the recipient):
+    ///   magic 0xF1EE (LE) | version 2 | kind | sender static blob (72) | ephemeral blob (72)
+    ///   | nonce (8) | AEAD(IV 16 | CT | TAG 32) | signature (64)
+    /// keyed by HKDF(ECDH(ephemeral, recipient static), salt = phrase) with the recipient's
+    /// static key bound into the AEAD associated data, and signed by the sender's static key.
+    ///
+    /// The nonce carries the sender's clock: its upper bits are Unix milliseconds (shifted left
+    /// 16) and it grows strictly per sending process. TryAcceptReplay refuses a nonce outside the
+    /// freshness window or one already accepted from the same sender.
+    /// </summary>
+    public static class FleetProtocol
+    {
+        internal const ushort DiscoveryMagic = 0xDF13;
+        internal const ushort PacketMagic = 0xF1EE;
+        internal const byte Version = 2;
+        internal const int BlobBytes = FleetIdentity.CngPublicBlobBytes;
+        internal const int SignatureBytes = FleetIdentity.SignatureBytes;
+        internal const int MaxDatagramBytes = 65507;
+        internal static readonly TimeSpan ReplayWindow = TimeSpan.FromMinutes(2);
+        internal const int MaxReplayEntries = 65536;
+
+        private const int DiscoveryHeaderBytes = 2 + 1 + 1 + BlobBytes + 8;
+        private const int PacketHeaderBytes = 2 + 1 + 1 + BlobBytes + BlobBytes + 8;
+        private const int MinAeadBytes = AeadCbcHmac.IvBytes + 16 + AeadCbcHmac.TagBytes;
+
+        private static readonly byte[] DiscoverySalt = Encoding.ASCII.GetBytes("quarivio-fleet-discovery-v2");
+        private const string DiscoveryInfo = "quarivio-fleet-discovery-key";
+        private const string PacketInfo = "quarivio-fleet-packet-key";
+
+        private static long _lastNonce;
+        private static readonly ConcurrentDictionary<string, long> _seenDiscovery = new ConcurrentDictionary<string, long>(StringComparer.Ordinal);
+        private static readonly ConcurrentDictionary<string, long> _seenPackets = new ConcurrentDictionary<string, long>(StringComparer.Ordinal);
+
+        // ------------------------------------------------------------------ public API
+
+        /// <summary>Seals <paramref name="payload"/> for the peer whose static key is <paramref name="peerStaticPublic"/>.</summary>
+        public static byte[] Seal(FleetIdentity identity, byte[] peerStaticPublic, FleetMessageKind kind,
+            byte[] payload, byte[] sharedPhrase)
+            => Seal((IFleetPacketKeys)identity, peerStaticPublic, kind, payload, sharedPhrase);
+
+        /// <summary>Opens a packet addressed to <paramref name="identity"/>; null when it is not one, or fails any check.</summary>
+        public static OpenedFleetPacket Open(FleetIdentity identity, byte[] datagram, byte[] sharedPhrase)
+            => Open((IFleetPacketKeys)identity, datagram, sharedPhrase);
+
+        /// <summary>Seals a discovery datagram that any holder of the phrase can open.</summary>
+        public static byte[] SealDiscovery(FleetIdentity identity, FleetMessageKind kind, byte[] payload, byte[] sharedPhrase)
+            => SealDiscovery((IFleetPacketKeys)identity, kind, payload, sharedPhrase);
+
+        /// <summary>Opens a discovery datagram; null when it is malformed, forged or keyed by another phrase.</summary>
+        public static OpenedFleetPacket OpenDiscovery(byte[] datagram, byte[] sharedPhrase)
+            => OpenDiscovery(datagram, sharedPhrase, FleetIdentity.VerifySignature);
+
+        /// <summary>
+        /// Accepts each (sender, nonce) once while its timestamp lies within the freshness window.
+        /// Discovery and addressed packets keep separate tables.
+        /// </summary>
+        public static bool TryAcceptReplay(OpenedFleetPacket packet, bool discovery)
+        {
+            if (packet == null || string.IsNullOrEmpty(packet.SenderDeviceId) || packet.Nonce <= 0) return false;
+            long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            long sentMs = packet.Nonce >> 16;
+            long windowMs = (long)ReplayWindow.TotalMilliseconds;
+            if (sentMs < nowMs - windowMs || sentMs > nowMs + windowMs) return false;
+
+            var seen = discovery ? _seenDiscovery : _seenPackets;
+            if (seen.Count >= MaxReplayEntries) Purge(seen, nowMs);
+            if (seen.Count >= MaxReplayEntries) return false;
+            // Entries live as long as the nonce could still pass the window check above.
+            return seen.TryAdd(packet.SenderDeviceId + ":" + packet.Nonce.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                               sentMs + windowMs);
+        }
+
+        // ------------------------------------------------------------------ core
+
+        internal static byte[] Seal(IFleetPacketKeys keys, byte[] peerStaticPublic, FleetMessageKind kind,
+            byte[] payload, byte[] sharedPhrase)
+        {
+            if (keys == null) throw new ArgumentNullException(nameof(keys));
+            byte[] senderBlob = RequireBlob(keys.StaticPublicBlob, "sender");
+            byte[] recipientBlob = RequireBlob(NormalizePeer(peerStaticPublic), "recipient");
+            byte[] ephemeral = null;
+            byte[] secret = null;
+            byte[] key = null;
+            try
+            {
+                secret = keys.DeriveSharedSecretEphemeral(out ephemeral, recipientBlob);
+                RequireBlob(ephemeral, "ephemeral");
+                long nonce = NextNonce();
+                byte[] header = new byte[PacketHeaderBytes];
+                WriteHeaderStart(header, PacketMagic, kind);
+                Buffer.BlockCopy(senderBlob, 0, header, 4, BlobBytes);
+                Buffer.BlockCopy(ephemeral, 0, header, 4 + BlobBytes, BlobBytes);
+                WriteInt64(header, 4 + 2 * BlobBytes, nonce);
+
+                key = PacketKey(secret, sharedPhrase);
+                byte[] sealedBody = AeadCbcHmac.Encrypt(key, payload ?? Array.Empty<byte>(), Concat(header, recipientBlob));
+                return SignAndFrame(keys, header, sealedBody);
+            }
+            finally
+            {
+                Clear(secret);
+                Clear(key);
+            }
+        }
+
+        internal static OpenedFleetPacket Open(IFleetPacketKeys keys, byte[] datagram, byte[] sharedPhrase)
+        {
+            if (keys == null || datagram == null || datagram.Length > MaxDatagramBytes ||
+                datagram.Length < PacketHeaderBytes + MinAeadBytes + SignatureBytes ||
+                ReadUInt16(datagram, 0) != PacketMagic || datagram[2] != Version)
+                return null;
+
+            byte[] secret = null;
+            byte[] key = null;
+            try
+            {
+                byte[] senderBlob = Slice(datagram, 4, BlobBytes);
+                byte[] ephemeral = Slice(datagram, 4 + BlobBytes, BlobBytes);
+                if (!VerifyFrame(keys.VerifySignature, senderBlob, datagram)) return null;
+
+                byte[] recipientBlob = keys.StaticPublicBlob;
+                if (recipientBlob == null) return null;
+                secret = keys.DeriveSharedSecret(ephemeral);
+                key = PacketKey(secret, sharedPhrase);
+                byte[] header = Slice(datagram, 0, PacketHeaderBytes);
+                byte[] body = Slice(datagram, PacketHeaderBytes, datagram.Length - PacketHeaderBytes - SignatureBytes);
+                byte[] plaintext = AeadCbcHmac.Decrypt(key, body, Concat(header, recipientBlob));
+                return BuildOpened((FleetMessageKind)datagram[3], senderBlob, ReadInt64(datagram, 4 + 2 * BlobBytes), plaintext);
+            }
+            catch (CryptographicException) { return null; }
+            catch (ArgumentException) { return null; }
+            catch (InvalidOperationException) { return null; }
+            finally
+            {
+                Clear(secret);
+                Clear(key);
+            }
+        }
+
+        internal static byte[] SealDiscovery(IFleetPacketKeys keys, FleetMessageKind kind, byte[] payload, byte[] sharedPhrase)
+        {
+            if (keys == null) throw new ArgumentNullException(nameof(keys));
+            byte[] senderBlob = RequireBlob(keys.StaticPublicBlob, "sender");
+            byte[] key = null;
+            try
+            {
+                byte[] header = new byte[DiscoveryHeaderBytes];
+                WriteHeaderStart(header, DiscoveryMagic, kind);
+                Buffer.BlockCopy(senderBlob, 0, header, 4, BlobBytes);
+                WriteInt64(header, 4 + BlobBytes, NextNonce());
+                key = DiscoveryKey(sharedPhrase);
+                byte[] sealedBody = AeadCbcHmac.Encrypt(key, payload ?? Array.Empty<byte>(), header);
+                return SignAndFrame(keys, header, sealedBody);
+            }
+            finally
+            {
+                Clear(key);
+            }
+        }
+
+        internal static OpenedFleetPacket OpenDiscovery(byte[] datagram, byte[] sharedPhrase,
+            Func<byte[], byte[], byte[], bool> verifySignature)
+        {
+            if (verifySignature == null || datagram == null || datagram.Length > MaxDatagramBytes ||
+                datagram.Length < DiscoveryHeaderBytes + MinAeadBytes + SignatureBytes ||
+                ReadUInt16(datagram, 0) != DiscoveryMagic || datagram[2] != Version)
+                return null;
+
+            byte[] key = null;
+            try
+            {
+                byte[] senderBlob = Slice(datagram, 4, BlobBytes);
+                if (!VerifyFrame(verifySignature, senderBlob, datagram)) return null;
+                key = DiscoveryKey(sharedPhrase);
+                byte[] header = Slice(datagram, 0, DiscoveryHeaderBytes);
+                byte[] body = Slice(datagram, DiscoveryHeaderBytes, datagram.Length - DiscoveryHeaderBytes - SignatureBytes);
+                byte[] plaintext = AeadCbcHmac.Decrypt(key, body, header);
+                return BuildOpened((FleetMessageKind)datagram[3], senderBlob, ReadInt64(datagram, 4 + BlobBytes), plaintext);
+            }
+            catch (CryptographicException) { return null; }
+            catch (ArgumentException) { return null; }
+            finally
+            {
+                Clear(key);
+            }
+        }
+
+        // ------------------------------------------------------------------ helpers
+
+        private static OpenedFleetPacket BuildOpened(FleetMessageKind kind, byte[] senderBlob, long nonce, byte[] plaintext)
+        {
+            // The identity is computed from the key that signed the datagram, never taken from
+            // the payload.
+            return new OpenedFleetPacket
+            {
+                Kind = kind,
+                SenderStaticPublicBlob = senderBlob,
+                SenderDeviceId = FleetIdentity.ComputeDeviceIdForPublicKey(senderBlob),
+                SenderFingerprint = FleetIdentity.ComputeFingerprintForPublicKey(senderBlob),
+                Nonce = nonce,
+                ReceivedAt = DateTime.UtcNow,
+                Plaintext = plaintext,
+            };
+        }
+
+        private static byte[] SignAndFrame(IFleetPacketKeys keys, byte[] header, byte[] sealedBody)
+        {
+            byte[] signed = Concat(header, sealedBody);
+            byte[] signature = keys.Sign(signed);
+            if (signature == null || signature.Length != SignatureBytes)
+                throw new CryptographicException("Fleet identity produced an invalid signature.");
+            byte[] frame = Concat(signed, signature);
+            if (frame.Length > MaxDatagramBytes)
+                throw new InvalidDataException("Fleet packet exceeds the datagram limit.");
+            return frame;
+        }
+
+        private static bool VerifyFrame(Func<byte[], byte[], byte[], bool> verify, byte[] senderBlob, byte[] datagram)
+        {
+            byte[] signed = Slice(datagram, 0, datagram.Length - SignatureBytes);
+            byte[] signature = Slice(datagram, datagram.Length - SignatureBytes, SignatureBytes);
+            return verify(senderBlob, signed, signature);
+        }
+
+        private static byte[] DiscoveryKey(byte[] sharedPhrase)
+            => AeadCbcHmac.Hkdf(sharedPhrase ?? Array.Empty<byte>(), DiscoverySalt, DiscoveryInfo, AeadCbcHmac.KeyBytes);
+
+        private static byte[] PacketKey(byte[] ecdhSecret, byte[] sharedPhrase)
+        {
+            if (ecdhSecret == null || ecdhSecret.Length == 0) throw new CryptographicException("Key agreement failed.");
+            return AeadCbcHmac.Hkdf(ecdhSecret, sharedPhrase ?? Array.Empty<byte>(), PacketInfo, AeadCbcHmac.KeyBytes);
+        }
+
+        private static long NextNonce()
+        {
+            long floor = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() << 16;
+            while (true)
+            {
+                long last = Interlocked.Read(ref _lastNonce);
+                long next = Math.Max(last + 1, floor);
+                if (Interlocked.CompareExchange(ref _lastNonce, next, last) == last) return next;
+            }
+        }
+
+        private static void Purge(ConcurrentDictionary<string, long> seen, long nowMs)
+        {
+            foreach (var entry in seen.ToArray())
+                if (entry.Value < nowMs)
+                    seen.TryRemove(entry.Key, out _);
+        }
+
+        private static byte[] NormalizePeer(byte[] peerStaticPublic)
+        {
+            if (peerStaticPublic != null && peerStaticPublic.Length == FleetIdentity.SpkiPublicBlobBytes)
+                return FleetIdentity.SpkiToCngBlobP256(peerStaticPublic);
+            return peerStaticPublic;
+        }
+
+        private static byte[] RequireBlob(byte[] blob, string what)
+        {
+            if (blob == null || blob.Length != BlobBytes)
+                throw new ArgumentException("Fleet " + what + " key is not a 72-byte P-256 blob.");
+            return blob;
+        }
+
+        private static void WriteHeaderStart(byte[] header, ushort magic, FleetMessageKind kind)
+        {
+            header[0] = (byte)magic;
+            header[1] = (byte)(magic >> 8);
+            header[2] = Version;
+            header[3] = (byte)kind;
+        }
+
+        private static ushort ReadUInt16(byte[] b, int offset) => (ushort)(b[offset] | b[offset + 1] << 8);
+
+        private static void WriteInt64(byte[] b, int offset, long value)
+        {
+            for (int i = 0; i < 8; i++) b[offset + i] = (byte)(value >> (8 * i));
+        }
+
+        private static long ReadInt64(byte[] b, int offset)
+        {
+            long v = 0;
+            for (int i = 7; i >= 0; i--) v = (v << 8) | b[offset + i];
+            return v;
+        }
+
+        private static byte[] Slice(byte[] source, int offset, int count)
+        {
+            var copy = new byte[count];
+            Buffer.BlockCopy(source, offset, copy, 0, count);
+            return copy;
+        }
+
+        private static byte[] Concat(byte[] a, byte[] b)
+        {
+            var joined = new byte[a.Length + b.Length];
+            Buffer.BlockCopy(a, 0, joined, 0, a.Length);
+            Buffer.BlockCopy(b, 0, joined, a.Length, b.Length);
+            return joined;
+        }
+
+        private static void Clear(byte[] value)
+        {
+            if (value != null) Array.Clear(value, 0, value.Length);
+        }
     }
 }

@@ -780,6 +780,452 @@ namespace Quarivio.Core.Fleet
             catch { }
         }
 
+        // ---- Management requests: diagnostics, debug log, commands ------
+
+        /// <summary>Largest screenshot preview sent in one response (48 KB).</summary>
+        private const int MaxScreenshotBytes = 48 * 1024;
+        /// <summary>Log lines sent per debug-log request at most.</summary>
+        private const int MaxLogTailEntries = 500;
+        private const int MaxLogMessageChars = 512;
+
+        /// <summary>
+        /// Remote user mutations (HWID reset) stay off until their handlers keep durable
+        /// anti-replay state; both the sender and the receiver check this.
+        /// </summary>
+        internal static bool DurableManagementMutationsEnabled => false;
+
+        /// <summary>A peer administrator sent this device a notification.</summary>
+        public event EventHandler<string> InboundNotificationReceived;
+
+        private readonly ConcurrentDictionary<long, PendingPeerRequest<FleetUserReport>> _pendingUserReports =
+            new ConcurrentDictionary<long, PendingPeerRequest<FleetUserReport>>();
+        private readonly ConcurrentDictionary<long, PendingPeerRequest<ResetHwidResult>> _pendingResets =
+            new ConcurrentDictionary<long, PendingPeerRequest<ResetHwidResult>>();
+        private readonly ConcurrentDictionary<long, PendingPeerRequest<DiagnosticReport>> _pendingDiagnostics =
+            new ConcurrentDictionary<long, PendingPeerRequest<DiagnosticReport>>();
+        private readonly ConcurrentDictionary<long, PendingPeerRequest<LogTailReport>> _pendingLogs =
+            new ConcurrentDictionary<long, PendingPeerRequest<LogTailReport>>();
+        private readonly ConcurrentDictionary<long, PendingPeerRequest<CommandResult>> _pendingCommands =
+            new ConcurrentDictionary<long, PendingPeerRequest<CommandResult>>();
+
+        /// <summary>Read-only engine and counter report from an enrolled peer; null on refusal or timeout.</summary>
+        public Task<DiagnosticReport> RequestDiagnosticsAsync(FleetPeer peer, TimeSpan timeout)
+            => RequestAuthenticatedAsync(peer, _pendingDiagnostics, FleetMessageKind.DiagnosticRequest,
+                timeout, w => { });
+
+        /// <summary>The peer's last <paramref name="lastN"/> log entries; null on refusal or timeout.</summary>
+        public Task<LogTailReport> RequestLogsAsync(FleetPeer peer, int lastN, TimeSpan timeout)
+        {
+            if (lastN <= 0) return Task.FromResult<LogTailReport>(null);
+            int count = Math.Min(lastN, MaxLogTailEntries);
+            return RequestAuthenticatedAsync(peer, _pendingLogs, FleetMessageKind.LogTailRequest,
+                timeout, w => w.Write(count));
+        }
+
+        /// <summary>Asks the peer to run one support command and waits for its acknowledgement.</summary>
+        public async Task<CommandResult> SendCommandAsync(FleetPeer peer, SupportCommandKind kind, TimeSpan timeout)
+        {
+            if (!HasFreshAdministratorLease())
+            {
+                return new CommandResult
+                {
+                    DeviceId = peer?.DeviceId,
+                    Command = kind,
+                    Detail = "Fresh administrator authentication required",
+                    At = DateTime.UtcNow
+                };
+            }
+            CommandResult result = await RequestAuthenticatedAsync(peer, _pendingCommands,
+                FleetMessageKind.CommandRequest, timeout, w => w.Write((byte)kind)).ConfigureAwait(false);
+            return result ?? new CommandResult
+            {
+                DeviceId = peer?.DeviceId,
+                Command = kind,
+                Detail = "No acknowledgement",
+                At = DateTime.UtcNow
+            };
+        }
+
+        /// <summary>
+        /// Sends a correlated, authenticated request (version 1, correlation id, then the body
+        /// <paramref name="writeBody"/> writes) and waits for the matching report from the same
+        /// peer. Null when the peer is not addressable, the send fails or the wait times out.
+        /// </summary>
+        private async Task<T> RequestAuthenticatedAsync<T>(FleetPeer peer,
+            ConcurrentDictionary<long, PendingPeerRequest<T>> pendingMap, FleetMessageKind kind,
+            TimeSpan timeout, Action<BinaryWriter> writeBody) where T : class
+        {
+            if (peer == null || peer.StaticPublicBlob == null || timeout <= TimeSpan.Zero) return null;
+            if (RequiresFreshAdminAuthorization(kind) && !HasFreshAdministratorLease()) return null;
+            long corr;
+            PendingPeerRequest<T> pending;
+            if (!TryReservePending(pendingMap, peer.DeviceId, out corr, out pending)) return null;
+            try
+            {
+                byte[] inner;
+                using (var ms = new MemoryStream())
+                using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+                {
+                    bw.Write(1);
+                    bw.Write(corr);
+                    writeBody(bw);
+                    inner = ms.ToArray();
+                }
+                if (!await SendAuthenticatedAsync(peer, kind, inner).ConfigureAwait(false)) return null;
+                var winner = await Task.WhenAny(pending.Completion.Task, Task.Delay(timeout)).ConfigureAwait(false);
+                return winner == pending.Completion.Task ? pending.Completion.Task.Result : null;
+            }
+            catch { return null; }
+            finally
+            {
+                pendingMap.TryRemove(corr, out _);
+            }
+        }
+
+        /// <summary>Wraps <paramref name="inner"/> with the pairwise authentication envelope, seals and sends it.</summary>
+        private async Task<bool> SendAuthenticatedAsync(FleetPeer peer, FleetMessageKind kind, byte[] inner)
+        {
+            byte[] peerKey = LookupPeerKey(peer);
+            if (peerKey == null) return false;
+            byte[] envelope = null;
+            try
+            {
+                envelope = WrapWithAuth(peerKey, kind, peer.DeviceId, inner);
+                byte[] sealed_ = FleetProtocol.Seal(_identity, peer.StaticPublicBlob, kind, envelope, SharedPhraseBytes());
+                return await DispatchAsync(peer, sealed_).ConfigureAwait(false);
+            }
+            finally
+            {
+                ClearSecret(envelope);
+                ClearSecret(peerKey);
+            }
+        }
+
+        /// <summary>
+        /// Opens a management request from an enrolled administrator: the fingerprint check,
+        /// the authentication envelope and the version/correlation header. The reader is left
+        /// positioned at the request body.
+        /// </summary>
+        private bool TryOpenManagementRequest(OpenedFleetPacket packet, out FleetPeer peer,
+            out long correlationId, out BinaryReader body)
+        {
+            peer = null; correlationId = 0; body = null;
+            if (!IsAuthorizedSender(packet.SenderDeviceId, RemotePermissions.SystemInfo)) return false;
+            HardwareIdentity id; byte[] inner;
+            if (!TryUnwrapAuth(packet, out inner, out id)) return false;
+            var reader = new BinaryReader(new MemoryStream(inner, false), Encoding.UTF8);
+            if (inner.Length < 12 || reader.ReadInt32() != 1 || (correlationId = reader.ReadInt64()) <= 0)
+            {
+                reader.Dispose();
+                return false;
+            }
+            peer = _discovery.GetPeerById(packet.SenderDeviceId);
+            if (peer == null || peer.StaticPublicBlob == null) { reader.Dispose(); return false; }
+            body = reader;
+            return true;
+        }
+
+        /// <summary>Opens a management report and takes the pending request it answers.</summary>
+        private bool TryOpenManagementReport<T>(OpenedFleetPacket packet,
+            ConcurrentDictionary<long, PendingPeerRequest<T>> pendingMap,
+            out PendingPeerRequest<T> pending, out BinaryReader body)
+        {
+            pending = null; body = null;
+            HardwareIdentity id; byte[] inner;
+            if (!TryUnwrapAuth(packet, out inner, out id)) return false;
+            var reader = new BinaryReader(new MemoryStream(inner, false), Encoding.UTF8);
+            long corr;
+            if (inner.Length < 12 || reader.ReadInt32() != 1 || (corr = reader.ReadInt64()) <= 0 ||
+                !TryTakeExpectedPending(pendingMap, corr, packet.SenderDeviceId, out pending))
+            {
+                reader.Dispose();
+                return false;
+            }
+            body = reader;
+            return true;
+        }
+
+        private static byte[] BuildReport(long correlationId, Action<BinaryWriter> writeBody)
+        {
+            using (var ms = new MemoryStream())
+            using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+            {
+                bw.Write(1);
+                bw.Write(correlationId);
+                writeBody(bw);
+                return ms.ToArray();
+            }
+        }
+
+        private void HandleDiagnosticRequest(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            try
+            {
+                if (!TryOpenManagementRequest(packet, out FleetPeer peer, out long corr, out BinaryReader r)) return;
+                using (r) { if (r.BaseStream.Position != r.BaseStream.Length) return; }
+
+                var engines = CollectEngineStates();
+                int active = engines.Count(kv => kv.Value);
+                long quarantined = 0, ledger = 0, restorations = 0;
+                try { quarantined = QuarivioEngine.Quarantine?.Entries?.Count ?? 0; } catch { }
+                try { ledger = QuarivioEngine.Ledger?.EntryCount ?? 0; } catch { }
+                try { restorations = QuarivioEngine.TamperVault?.Restorations ?? 0; } catch { }
+                var counters = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+                try { if (QuarivioEngine.FleetDiscovery != null) counters["FleetPeers"] = QuarivioEngine.FleetDiscovery.FleetSize; } catch { }
+                try { if (QuarivioEngine.FleetIocs != null) counters["FleetIocs"] = QuarivioEngine.FleetIocs.Count; } catch { }
+
+                byte[] report = BuildReport(corr, w =>
+                {
+                    w.Write(_identity.DeviceName ?? Environment.MachineName);
+                    w.Write(UpdateService.CurrentVersion ?? string.Empty);
+                    w.Write(DateTime.UtcNow.ToBinary());
+                    w.Write(active);
+                    w.Write(quarantined);
+                    w.Write(ledger);
+                    w.Write(restorations);
+                    w.Write(engines.Count);
+                    foreach (var kv in engines) { w.Write(kv.Key); w.Write(kv.Value); }
+                    w.Write(counters.Count);
+                    foreach (var kv in counters) { w.Write(kv.Key); w.Write(kv.Value); }
+                });
+                _ = SendAuthenticatedAsync(peer, FleetMessageKind.DiagnosticReport, report);
+            }
+            catch { }
+        }
+
+        private void HandleDiagnosticReport(OpenedFleetPacket packet)
+        {
+            try
+            {
+                if (!TryOpenManagementReport(packet, _pendingDiagnostics, out var pending, out BinaryReader r)) return;
+                using (r)
+                {
+                    var report = new DiagnosticReport
+                    {
+                        DeviceId = packet.SenderDeviceId,
+                        DeviceName = r.ReadString(),
+                        Version = r.ReadString(),
+                        CapturedAt = DateTime.FromBinary(r.ReadInt64()),
+                        ActiveProtections = r.ReadInt32(),
+                        QuarantinedItems = r.ReadInt64(),
+                        LedgerEntries = r.ReadInt64(),
+                        TamperRestorations = r.ReadInt64(),
+                    };
+                    int engines = r.ReadInt32();
+                    if (engines < 0 || engines > 256) return;
+                    for (int i = 0; i < engines; i++) report.EngineRunning[r.ReadString()] = r.ReadBoolean();
+                    int counters = r.ReadInt32();
+                    if (counters < 0 || counters > 256) return;
+                    for (int i = 0; i < counters; i++) report.Counters[r.ReadString()] = r.ReadInt64();
+                    if (r.BaseStream.Position != r.BaseStream.Length ||
+                        !IsBoundedFleetText(report.DeviceName, 256, true) ||
+                        !IsBoundedFleetText(report.Version, 64, true)) return;
+                    pending.Completion.TrySetResult(report);
+                }
+            }
+            catch { }
+        }
+
+        private static Dictionary<string, bool> CollectEngineStates()
+        {
+            var d = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+            void Add(string name, Func<bool> running)
+            {
+                try { d[name] = running(); } catch { d[name] = false; }
+            }
+            Add("RealTime", () => QuarivioEngine.RealTime?.IsRunning == true);
+            Add("Firewall", () => QuarivioEngine.Firewall?.IsEnabled == true);
+            Add("LAN", () => QuarivioEngine.Lan?.IsRunning == true);
+            Add("Honeypot", () => QuarivioEngine.Honeypot?.IsRunning == true);
+            Add("Behavior", () => QuarivioEngine.Behavior?.IsRunning == true);
+            Add("Execution", () => QuarivioEngine.Execution?.IsRunning == true);
+            Add("USB", () => QuarivioEngine.UsbScanner?.IsRunning == true);
+            Add("Fileless", () => QuarivioEngine.FilelessDetector?.IsRunning == true);
+            Add("BootGuard", () => QuarivioEngine.BootGuard?.IsRunning == true);
+            Add("PatchGuard", () => QuarivioEngine.PatchGuard?.IsRunning == true);
+            Add("SelfHealing", () => QuarivioEngine.SelfHealing?.IsRunning == true);
+            Add("Shield", () => QuarivioEngine.Shield?.IsRunning == true);
+            Add("Fleet", () => QuarivioEngine.FleetDiscovery?.IsRunning == true);
+            return d;
+        }
+
+        private void HandleLogTailRequest(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            try
+            {
+                if (!TryOpenManagementRequest(packet, out FleetPeer peer, out long corr, out BinaryReader r)) return;
+                int lastN;
+                using (r)
+                {
+                    lastN = r.ReadInt32();
+                    if (r.BaseStream.Position != r.BaseStream.Length || lastN <= 0) return;
+                }
+                var entries = EventLogger.Instance.GetRecentEntries(Math.Min(lastN, MaxLogTailEntries)) ?? new List<Quarivio.Core.Logging.LogEntry>();
+                // The oldest lines are dropped until the report fits one authenticated envelope.
+                byte[] report;
+                int skip = 0;
+                do
+                {
+                    var slice = entries.Skip(skip).ToList();
+                    report = BuildReport(corr, w =>
+                    {
+                        w.Write(slice.Count);
+                        foreach (var e in slice)
+                        {
+                            w.Write(e.Timestamp.ToBinary());
+                            w.Write(Bounded(e.Source, 64));
+                            w.Write(e.Level.ToString());
+                            w.Write(Bounded(e.Message, MaxLogMessageChars));
+                        }
+                    });
+                    skip += Math.Max(1, (entries.Count - skip) / 4);
+                }
+                while (report.Length > MaxAuthenticatedInnerBytes && skip < entries.Count);
+                if (report.Length > MaxAuthenticatedInnerBytes) report = BuildReport(corr, w => w.Write(0));
+                _ = SendAuthenticatedAsync(peer, FleetMessageKind.LogTailReport, report);
+            }
+            catch { }
+        }
+
+        private static string Bounded(string value, int maxChars)
+        {
+            if (string.IsNullOrEmpty(value)) return string.Empty;
+            var clean = new string(value.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
+            return clean.Length <= maxChars ? clean : clean.Substring(0, maxChars);
+        }
+
+        private void HandleLogTailReport(OpenedFleetPacket packet)
+        {
+            try
+            {
+                if (!TryOpenManagementReport(packet, _pendingLogs, out var pending, out BinaryReader r)) return;
+                using (r)
+                {
+                    int count = r.ReadInt32();
+                    if (count < 0 || count > MaxLogTailEntries) return;
+                    var report = new LogTailReport { DeviceId = packet.SenderDeviceId };
+                    for (int i = 0; i < count; i++)
+                    {
+                        report.Entries.Add(new LogTailEntry
+                        {
+                            At = DateTime.FromBinary(r.ReadInt64()),
+                            Source = r.ReadString(),
+                            Severity = r.ReadString(),
+                            Message = r.ReadString(),
+                        });
+                    }
+                    if (r.BaseStream.Position != r.BaseStream.Length) return;
+                    pending.Completion.TrySetResult(report);
+                }
+            }
+            catch { }
+        }
+
+        private void HandleCommandRequest(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            try
+            {
+                if (!TryOpenManagementRequest(packet, out FleetPeer peer, out long corr, out BinaryReader r)) return;
+                SupportCommandKind kind;
+                using (r)
+                {
+                    kind = (SupportCommandKind)r.ReadByte();
+                    if (r.BaseStream.Position != r.BaseStream.Length) return;
+                }
+                bool executed = ExecuteCommand(kind, peer, out string detail);
+                try { EventLogger.Instance.Info("FleetCommand", kind + " from " + packet.SenderDeviceId + ": " + detail); } catch { }
+                byte[] ack = BuildReport(corr, w =>
+                {
+                    w.Write((byte)kind);
+                    w.Write(true);
+                    w.Write(executed);
+                    w.Write(Bounded(detail, 256));
+                });
+                _ = SendAuthenticatedAsync(peer, FleetMessageKind.CommandAck, ack);
+            }
+            catch { }
+        }
+
+        /// <summary>Runs one support command locally; false with a reason when it cannot run here.</summary>
+        private bool ExecuteCommand(SupportCommandKind kind, FleetPeer admin, out string detail)
+        {
+            switch (kind)
+            {
+                case SupportCommandKind.AcknowledgeOnly:
+                    detail = "acknowledged";
+                    return true;
+                case SupportCommandKind.SendNotification:
+                    try
+                    {
+                        InboundNotificationReceived?.Invoke(this,
+                            "Your fleet administrator (" + (admin?.DeviceName ?? admin?.DeviceId ?? "unknown device") + ") sent you a notification.");
+                    }
+                    catch { }
+                    detail = "notification shown";
+                    return true;
+                case SupportCommandKind.RunQuickScan:
+                {
+                    var scanner = QuarivioEngine.Scanner;
+                    if (scanner == null) { detail = "scanner unavailable"; return false; }
+                    _ = Task.Run(() => scanner.QuickScanAsync(new Progress<Quarivio.Models.ScanProgress>(), CancellationToken.None));
+                    detail = "quick scan started";
+                    return true;
+                }
+                case SupportCommandKind.RestartRealTime:
+                {
+                    bool enabled = false;
+                    try { enabled = QuarivioSettings.Current.RealTimeEnabled; } catch { }
+                    if (!enabled) { detail = "real-time protection is turned off on this device"; return false; }
+                    EngineControl.ApplyOne("RealTime", false);
+                    EngineApplyResult started = EngineControl.ApplyOne("RealTime", true);
+                    detail = started.Succeeded ? "real-time protection restarted" : started.Message;
+                    return started.Succeeded;
+                }
+                default:
+                    detail = "command not available on this device";
+                    return false;
+            }
+        }
+
+        private void HandleCommandAck(OpenedFleetPacket packet)
+        {
+            try
+            {
+                if (!TryOpenManagementReport(packet, _pendingCommands, out var pending, out BinaryReader r)) return;
+                using (r)
+                {
+                    var result = new CommandResult
+                    {
+                        DeviceId = packet.SenderDeviceId,
+                        Command = (SupportCommandKind)r.ReadByte(),
+                        Accepted = r.ReadBoolean(),
+                        Executed = r.ReadBoolean(),
+                        Detail = r.ReadString(),
+                        At = DateTime.UtcNow,
+                    };
+                    if (r.BaseStream.Position != r.BaseStream.Length) return;
+                    pending.Completion.TrySetResult(result);
+                }
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Update bundles are not taken from peers: updates install only through the signed
+        /// update service, so a pushed bundle is authenticated, logged and dropped.
+        /// </summary>
+        private void HandleUpdateBundlePush(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            try
+            {
+                if (!IsAuthorizedSender(packet.SenderDeviceId, RemotePermissions.Control)) return;
+                if (!TryUnwrapAuth(packet, out byte[] inner, out HardwareIdentity id)) return;
+                ClearSecret(inner);
+                try { EventLogger.Instance.Warning("FleetSupport", "update bundle from " + packet.SenderDeviceId + " ignored; updates come from the signed update service"); } catch { }
+            }
+            catch { }
+        }
+
         // ---- Live login-event feed (disabled) --------------------------
 
         /// <summary>The unsolicited login-event feed is deliberately disabled.</summary>

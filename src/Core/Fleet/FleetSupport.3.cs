@@ -1,11 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Quarivio.Core.Logging;
-using Quarivio.Core.Security;
 
 namespace Quarivio.Core.Fleet
 {
@@ -826,6 +826,237 @@ namespace Quarivio.Core.Fleet
                 Array.Clear(authenticatedMac, 0, authenticatedMac.Length);
                 if (expectedMac != null) Array.Clear(expectedMac, 0, expectedMac.Length);
             }
+        }
+
+        // ---- Keys, leases, nonces and the active-session envelope -------
+
+        /// <summary>
+        /// Largest inner payload an authenticated envelope carries; sized so a sealed packet
+        /// still fits one UDP datagram.
+        /// </summary>
+        internal const int MaxAuthenticatedInnerBytes = 56 * 1024;
+        /// <summary>Longest comma-joined LAN IP or MAC list in an authentication envelope.</summary>
+        internal const int MaxIdentityListBytes = 1024;
+        private const int MaxRememberedNonces = 8192;
+        private const byte ActiveSessionEnvelopeVersion = 1;
+
+        private static readonly ConcurrentDictionary<string, DateTime> _authenticatedNonces =
+            new ConcurrentDictionary<string, DateTime>(StringComparer.Ordinal);
+
+        private static void ClearSecret(byte[] secret)
+        {
+            if (secret != null) Array.Clear(secret, 0, secret.Length);
+        }
+
+        /// <summary>Discovery and the content channel share one phrase-derived key.</summary>
+        private static byte[] SharedPhraseBytes() => FleetDiscovery.SharedPhraseBytes();
+
+        /// <summary>
+        /// Pairwise key for the authentication envelope: the static-static ECDH secret with the
+        /// two device ids in ordinal order, so both ends derive the same key. Null for a peer
+        /// whose key does not match its id and fingerprint.
+        /// </summary>
+        private byte[] DerivePairwiseSupportKey(FleetPeer peer)
+        {
+            if (_identity == null || peer == null || !FleetDiscovery.ValidatePeerIdentity(peer)) return null;
+            byte[] shared = null, info = null;
+            try
+            {
+                shared = _identity.DeriveSharedSecret(peer.StaticPublicBlob);
+                string self = _identity.DeviceId;
+                string low = string.CompareOrdinal(self, peer.DeviceId) < 0 ? self : peer.DeviceId;
+                string high = ReferenceEquals(low, self) ? peer.DeviceId : self;
+                byte[] ids = Encoding.UTF8.GetBytes(low + "\0" + high);
+                info = new byte[PairwiseSupportDomain.Length + ids.Length];
+                Buffer.BlockCopy(PairwiseSupportDomain, 0, info, 0, PairwiseSupportDomain.Length);
+                Buffer.BlockCopy(ids, 0, info, PairwiseSupportDomain.Length, ids.Length);
+                using (var hmac = new HMACSHA256(shared)) return hmac.ComputeHash(info);
+            }
+            catch { return null; }
+            finally
+            {
+                ClearSecret(shared);
+                ClearSecret(info);
+            }
+        }
+
+        /// <summary>
+        /// The packet's sender as discovery has it pinned: same id, fingerprint and key, and a
+        /// key that derives that id.
+        /// </summary>
+        private bool TryGetPinnedPeer(OpenedFleetPacket packet, out FleetPeer peer)
+        {
+            peer = null;
+            if (packet == null || _discovery == null || !SupportSessionManager.IsValidDeviceId(packet.SenderDeviceId)) return false;
+            FleetPeer pinned = _discovery.GetPeerById(packet.SenderDeviceId);
+            if (!FleetDiscovery.ValidatePeerIdentity(pinned) ||
+                !string.Equals(pinned.DeviceId, packet.SenderDeviceId, StringComparison.Ordinal) ||
+                !string.Equals(pinned.Fingerprint, packet.SenderFingerprint, StringComparison.OrdinalIgnoreCase) ||
+                !FleetIdentity.PublicKeysEqual(pinned.StaticPublicBlob, packet.SenderStaticPublicBlob))
+                return false;
+            peer = pinned;
+            return true;
+        }
+
+        /// <summary>Records a sender's envelope nonce; false when it was already seen.</summary>
+        private static bool TryRememberAuthenticatedNonce(string senderDeviceId, byte[] nonce, DateTime expiresAtUtc)
+        {
+            if (!SupportSessionManager.IsValidDeviceId(senderDeviceId) || nonce == null || IsAllZero(nonce)) return false;
+            DateTime now = DateTime.UtcNow;
+            if (_authenticatedNonces.Count >= MaxRememberedNonces)
+            {
+                foreach (var entry in _authenticatedNonces.ToArray())
+                    if (entry.Value <= now) _authenticatedNonces.TryRemove(entry.Key, out _);
+                // With the table still full every new envelope is refused rather than forgetting
+                // nonces that could be replayed.
+                if (_authenticatedNonces.Count >= MaxRememberedNonces) return false;
+            }
+            return _authenticatedNonces.TryAdd(senderDeviceId + ":" + Convert.ToBase64String(nonce), expiresAtUtc);
+        }
+
+        private static bool HasActiveSession(out RemotePermissions permissions)
+        {
+            SupportSessionManager manager = SupportSessionManager.Instance;
+            permissions = manager.IsActive ? manager.Permissions : RemotePermissions.None;
+            return manager.IsActive;
+        }
+
+        private static bool TryGetFreshAdministratorLease(out FleetManagementLeaseActor actor, out string error)
+            => FleetManagementAuthorization.Current.TryGetFreshLease(out actor, out error);
+
+        private static bool HasFreshAdministratorLease()
+            => TryGetFreshAdministratorLease(out _, out _);
+
+        /// <summary>
+        /// Requests that read or change another device on an administrator's behalf; each needs
+        /// a fresh password lease on the sending side.
+        /// </summary>
+        internal static bool RequiresFreshAdminAuthorization(FleetMessageKind kind)
+        {
+            switch (kind)
+            {
+                case FleetMessageKind.DiagnosticRequest:
+                case FleetMessageKind.LogTailRequest:
+                case FleetMessageKind.CommandRequest:
+                case FleetMessageKind.UpdateBundlePush:
+                case FleetMessageKind.UserAdminPush:
+                case FleetMessageKind.UserCredentialQuery:
+                case FleetMessageKind.ResetUserHwidRequest:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Envelope for active-session traffic: version | kind | session id (32) | sequence (8)
+        /// | expiry ticks (8) | inner length (4) | inner | HMAC-SHA256 (32). The MAC key comes
+        /// from the session token, and the per-kind sequence is checked against the session's
+        /// replay window. Null when no session with this peer is active.
+        /// </summary>
+        private byte[] EncodeActiveSessionPayload(string peerDeviceId, FleetMessageKind kind, byte[] inner)
+        {
+            if (inner == null || inner.Length > MaxAuthenticatedInnerBytes) return null;
+            byte[] sessionId = null, token = null, key = null, body = null;
+            try
+            {
+                if (!SupportSessionManager.Instance.TryGetOutboundPacketContext(peerDeviceId, (byte)kind,
+                        out sessionId, out token, out long sequence, out long expiresTicks))
+                    return null;
+                using (var ms = new MemoryStream())
+                using (var bw = new BinaryWriter(ms, Encoding.UTF8))
+                {
+                    bw.Write(ActiveSessionEnvelopeVersion);
+                    bw.Write((byte)kind);
+                    bw.Write(sessionId);
+                    bw.Write(sequence);
+                    bw.Write(expiresTicks);
+                    bw.Write(inner.Length);
+                    bw.Write(inner);
+                    body = ms.ToArray();
+                }
+                key = DeriveSessionPacketKey(token, sessionId);
+                byte[] mac = ComputeSessionPacketMac(key, _identity.DeviceId, peerDeviceId, body);
+                byte[] envelope = new byte[body.Length + mac.Length];
+                Buffer.BlockCopy(body, 0, envelope, 0, body.Length);
+                Buffer.BlockCopy(mac, 0, envelope, body.Length, mac.Length);
+                return envelope;
+            }
+            finally
+            {
+                ClearSecret(sessionId);
+                ClearSecret(token);
+                ClearSecret(key);
+                ClearSecret(body);
+            }
+        }
+
+        /// <summary>Checks and strips the active-session envelope of an inbound packet.</summary>
+        private bool TryUnwrapActiveSessionPayload(OpenedFleetPacket packet, out byte[] inner)
+        {
+            inner = null;
+            byte[] payload = packet?.Plaintext;
+            const int fixedBytes = 1 + 1 + 32 + 8 + 8 + 4 + 32;
+            if (payload == null || payload.Length < fixedBytes || payload.Length > fixedBytes + MaxAuthenticatedInnerBytes ||
+                _identity == null)
+                return false;
+            byte[] token = null, key = null, expected = null;
+            try
+            {
+                byte[] sessionId;
+                long sequence, expiresTicks;
+                int length;
+                using (var br = new BinaryReader(new MemoryStream(payload, 0, payload.Length - 32, false), Encoding.UTF8))
+                {
+                    if (br.ReadByte() != ActiveSessionEnvelopeVersion || br.ReadByte() != (byte)packet.Kind) return false;
+                    sessionId = br.ReadBytes(32);
+                    sequence = br.ReadInt64();
+                    expiresTicks = br.ReadInt64();
+                    length = br.ReadInt32();
+                    if (length < 0 || length != payload.Length - fixedBytes) return false;
+                }
+                if (!SupportSessionManager.Instance.TryGetInboundVerificationContext(packet.SenderDeviceId, sessionId, expiresTicks, out token))
+                    return false;
+                key = DeriveSessionPacketKey(token, sessionId);
+                byte[] body = new byte[payload.Length - 32];
+                Buffer.BlockCopy(payload, 0, body, 0, body.Length);
+                expected = ComputeSessionPacketMac(key, packet.SenderDeviceId, _identity.DeviceId, body);
+                if (!ConstantEqualsAt(expected, payload, body.Length, 32)) return false;
+                // The sequence is committed only after the MAC passed, so forged packets cannot
+                // burn sequence numbers.
+                if (!SupportSessionManager.Instance.TryCommitInboundSequence(packet.SenderDeviceId, sessionId, (byte)packet.Kind, sequence))
+                    return false;
+                inner = new byte[length];
+                Buffer.BlockCopy(payload, fixedBytes - 32, inner, 0, length);
+                return true;
+            }
+            catch { return false; }
+            finally
+            {
+                ClearSecret(token);
+                ClearSecret(key);
+                ClearSecret(expected);
+            }
+        }
+
+        private static byte[] DeriveSessionPacketKey(byte[] token, byte[] sessionId)
+        {
+            byte[] input = new byte[SessionPacketKeyDomain.Length + sessionId.Length];
+            Buffer.BlockCopy(SessionPacketKeyDomain, 0, input, 0, SessionPacketKeyDomain.Length);
+            Buffer.BlockCopy(sessionId, 0, input, SessionPacketKeyDomain.Length, sessionId.Length);
+            try { using (var hmac = new HMACSHA256(token)) return hmac.ComputeHash(input); }
+            finally { ClearSecret(input); }
+        }
+
+        private static byte[] ComputeSessionPacketMac(byte[] key, string senderDeviceId, string recipientDeviceId, byte[] body)
+        {
+            byte[] ids = Encoding.UTF8.GetBytes(senderDeviceId + "\0" + recipientDeviceId + "\0");
+            byte[] input = new byte[SessionPacketDomain.Length + ids.Length + body.Length];
+            Buffer.BlockCopy(SessionPacketDomain, 0, input, 0, SessionPacketDomain.Length);
+            Buffer.BlockCopy(ids, 0, input, SessionPacketDomain.Length, ids.Length);
+            Buffer.BlockCopy(body, 0, input, SessionPacketDomain.Length + ids.Length, body.Length);
+            try { using (var hmac = new HMACSHA256(key)) return hmac.ComputeHash(input); }
+            finally { ClearSecret(input); }
         }
 
         private static bool TrySplitIdentityList(string csv, out List<string> values)

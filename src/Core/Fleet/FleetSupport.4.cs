@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -8,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Quarivio.Core.Remote;
-using Quarivio.Core.Settings;
 
 namespace Quarivio.Core.Fleet
 {
@@ -390,6 +393,888 @@ namespace Quarivio.Core.Fleet
             try { MediaSessionManager.Instance.CloseAll(); } catch { }
         }
 
+        // ---- Remote session: events, host streams and the message handlers ----
+
+        public event EventHandler<RemoteTilesReceived> RemoteTilesArrived;
+        public event EventHandler<RemoteCursorReceived> RemoteCursorArrived;
+        public event EventHandler<string> RemoteChatReceived;
+        public event EventHandler<MonitorListEventArgs> RemoteMonitorListReceived;
+        public event EventHandler<int> RemotePongReceived;
+        public event EventHandler<RemoteResumeAckEventArgs> RemoteSessionResumeAckReceived;
+        public event EventHandler<RemoteFileAckEventArgs> RemoteFileAckReceived;
+        public event EventHandler<int> RemoteMediaRttChanged;
+        public event EventHandler<string> RemoteTransportModeChanged;
+
+        private const byte RemoteWireVersion = 1;
+        private const int MaxMonitors = 16;
+
+        /// <summary>The admin this host streams to while a session is active.</summary>
+        private volatile FleetPeer _activeAdminPeer;
+        private Timer _adminMediaRttTimer;
+        /// <summary>One frame in flight on the fleet lane; a frame that finds it taken is dropped.</summary>
+        private readonly SemaphoreSlim _frameSendSlot = new SemaphoreSlim(1, 1);
+        private long _lastFrameAtMs;
+        private HostStreamPipeline _pipeline;
+        private readonly object _streamLock = new object();
+        private volatile bool _hostViewOnly;
+        private volatile bool _hostInputBlocked;
+        private volatile bool _hostBlanked;
+
+        /// <summary>The packet's sender as discovery knows it, or null.</summary>
+        private FleetPeer SenderPeerFromPacket(OpenedFleetPacket packet)
+        {
+            if (packet == null || !SupportSessionManager.IsValidDeviceId(packet.SenderDeviceId)) return null;
+            try { return _discovery.GetPeerById(packet.SenderDeviceId); }
+            catch { return null; }
+        }
+
+        /// <summary>
+        /// Host side of an accepted session: streams the screen (and cursor) to the admin while
+        /// the grant includes View.
+        /// </summary>
+        private void StartActiveSessionStreams(FleetPeer adminPeer)
+        {
+            if (adminPeer == null) return;
+            lock (_streamLock)
+            {
+                _activeAdminPeer = adminPeer;
+                _hostViewOnly = false;
+                if ((SupportSessionManager.Instance.Permissions & RemotePermissions.View) == 0) return;
+                if (_pipeline != null) { _pipeline.ForceKeyframe(); return; }
+                var pipeline = new HostStreamPipeline(adminPeer.IsRemoteOnly, SendFrame, SendCursor);
+                _pipeline = pipeline;
+                pipeline.Start();
+                RemoteDiag.Info("RemoteSupport", "host streams started for " + adminPeer.DeviceId);
+            }
+        }
+
+        private void StopActiveSessionStreams()
+        {
+            HostStreamPipeline pipeline;
+            lock (_streamLock)
+            {
+                pipeline = _pipeline;
+                _pipeline = null;
+                _activeAdminPeer = null;
+            }
+            if (pipeline != null)
+            {
+                try { pipeline.Dispose(); } catch { }
+                RemoteDiag.Info("RemoteSupport", "host streams stopped");
+            }
+            if (_hostInputBlocked) { _hostInputBlocked = false; HostInput.SetInputBlocked(false); }
+            if (_hostBlanked) { _hostBlanked = false; HostInput.SetDisplayBlanked(false); }
+            _hostViewOnly = false;
+            AnnotationOverlay.Close();
+            CloseAllMediaSessions();
+        }
+
+        private bool SendFrame(List<byte[]> datagrams)
+        {
+            if (datagrams == null || datagrams.Count == 0) return true;
+            if (TrySendFrameViaMedia(datagrams)) return true;
+            FleetPeer peer = _activeAdminPeer;
+            if (peer == null || !_frameSendSlot.Wait(0)) return false;
+            _ = SendFrameLaneAsync(peer, datagrams, CancellationToken.None);
+            return true;
+        }
+
+        private void SendCursor(byte[] message)
+        {
+            FleetPeer peer = _activeAdminPeer;
+            if (peer != null && message != null) _ = SendInnerAsync(peer, FleetMessageKind.RemoteCursorUpdate, message);
+        }
+
+        /// <summary>Admin side: a tile datagram from the direct media link.</summary>
+        private void DeliverTileDatagram(byte[] bytes, int rttMs)
+        {
+            ParsedTileFrame frame = TileFrameParser.Parse(bytes);
+            if (frame == null) return;
+            try { RemoteTilesArrived?.Invoke(this, new RemoteTilesReceived { Frame = frame, Raw = bytes, LatencyMs = rttMs }); }
+            catch { }
+        }
+
+        // ---- admin -> host senders ----
+
+        public Task<bool> SendRemoteInputAsync(FleetPeer peer, RemoteInputEvent ev, CancellationToken cancellationToken)
+        {
+            if (ev == null || cancellationToken.IsCancellationRequested) return Task.FromResult(false);
+            return SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteInputEvent, Build(w =>
+            {
+                w.Write((byte)ev.Kind);
+                w.Write(ev.XNorm);
+                w.Write(ev.YNorm);
+                w.Write((byte)ev.Button);
+                w.Write(ev.WheelDelta);
+                w.Write(ev.VirtualKey);
+                w.Write(ev.ScanCode);
+                w.Write(ev.Extended);
+            }));
+        }
+
+        public Task<bool> SendRemoteSessionConfigAsync(FleetPeer peer, RemoteQualityPreset preset, int monitorIndex, bool viewOnly)
+        {
+            if (monitorIndex < 0 || monitorIndex >= MaxMonitors) return Task.FromResult(false);
+            return SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteSessionConfig, Build(w =>
+            {
+                w.Write((byte)preset);
+                w.Write(monitorIndex);
+                w.Write(viewOnly);
+            }));
+        }
+
+        public Task SendRemoteSessionStateAsync(FleetPeer peer, bool paused, bool inputBlocked, bool blanked)
+            => SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteSessionState, Build(w =>
+            {
+                w.Write(paused);
+                w.Write(inputBlocked);
+                w.Write(blanked);
+            }));
+
+        public Task SendRemoteAnnotationAsync(FleetPeer peer, AnnotationEvent annotation)
+        {
+            if (annotation == null) return Task.CompletedTask;
+            return SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteAnnotation, AnnotationService.Encode(annotation));
+        }
+
+        public Task SendRemoteClickPulseAsync(FleetPeer peer, double xNorm, double yNorm)
+            => SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteClickPulse, Build(w =>
+            {
+                w.Write(Clamp01(xNorm));
+                w.Write(Clamp01(yNorm));
+            }));
+
+        public Task SendRemoteKeyframeRequestAsync(FleetPeer peer)
+        {
+            // A connected media link carries the request directly as well.
+            try { if (peer != null) MediaSessionManager.Instance.Get(peer.DeviceId)?.RequestKeyframe(); } catch { }
+            return SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteKeyframeRequest, Build(w => { }));
+        }
+
+        public Task SendRemoteLockWorkstationAsync(FleetPeer peer)
+            => SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteLockWorkstation, Build(w => { }));
+
+        /// <summary>Pings the peer; the pong's round trip is raised through RemotePongReceived.</summary>
+        public Task SendRemotePingAsync(FleetPeer peer)
+            => SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemotePingRequest,
+                Build(w => w.Write(Stopwatch.GetTimestamp())));
+
+        public Task RequestRemoteMonitorListAsync(FleetPeer peer)
+            => SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteMonitorListRequest, Build(w => { }));
+
+        private static byte[] Build(Action<BinaryWriter> body)
+        {
+            using (var ms = new MemoryStream())
+            using (var w = new BinaryWriter(ms, Encoding.UTF8))
+            {
+                w.Write(RemoteWireVersion);
+                body(w);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>Reads a version-1 remote message; <paramref name="body"/> must consume it exactly.</summary>
+        private static bool TryRead(OpenedFleetPacket packet, Action<BinaryReader> body)
+        {
+            byte[] data = packet?.Plaintext;
+            if (data == null || data.Length < 1 || data[0] != RemoteWireVersion) return false;
+            try
+            {
+                using (var r = new BinaryReader(new MemoryStream(data, 1, data.Length - 1, false), Encoding.UTF8))
+                {
+                    body(r);
+                    return r.BaseStream.Position == r.BaseStream.Length;
+                }
+            }
+            catch { return false; }
+        }
+
+        private static double Clamp01(double v) => double.IsNaN(v) ? 0 : Math.Max(0, Math.Min(1, v));
+
+        // ---- host-side handlers ----
+
+        private void HandleRemoteInputEvent(OpenedFleetPacket packet)
+        {
+            var ev = new RemoteInputEvent();
+            if (!TryRead(packet, r =>
+            {
+                ev.Kind = (RemoteInputKind)r.ReadByte();
+                ev.XNorm = Clamp01(r.ReadDouble());
+                ev.YNorm = Clamp01(r.ReadDouble());
+                ev.Button = (RemoteMouseButton)r.ReadByte();
+                ev.WheelDelta = r.ReadInt32();
+                ev.VirtualKey = r.ReadUInt16();
+                ev.ScanCode = r.ReadUInt16();
+                ev.Extended = r.ReadBoolean();
+            })) return;
+            // View-only drops everything except the release that lifts held keys and buttons.
+            if (_hostViewOnly && ev.Kind != RemoteInputKind.ReleaseAll) return;
+            Rectangle bounds = _pipeline?.MonitorBounds ?? Rectangle.Empty;
+            try { HostInput.Inject(ev, bounds); }
+            catch (Exception ex) { RemoteDiag.WarnThrottled("RemoteSupport", "input", "input injection failed: " + ex.Message); }
+        }
+
+        private void HandleRemoteClipboardSync(OpenedFleetPacket packet)
+        {
+            if (ClipboardSyncService.TryDecode(packet.Plaintext, out string text))
+                ClipboardSyncService.ApplyIncoming(text);
+        }
+
+        private void HandleRemoteFileChunk(OpenedFleetPacket packet)
+        {
+            if (!FileTransferService.TryDecodeChunk(packet.Plaintext, out FileChunk chunk)) return;
+            byte status = FileTransferService.ReceiveChunk(chunk, out long received);
+            // Progress is acknowledged on every 16th chunk; the end of a file always is.
+            bool report = status != FileTransferService.StatusProgress ||
+                          (chunk.Offset / FileTransferService.ChunkBytes) % 16 == 0;
+            FleetPeer peer = SenderPeerFromPacket(packet);
+            if (!report || peer == null) return;
+            _ = SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteFileAck, Build(w =>
+            {
+                w.Write(chunk.FileId ?? string.Empty);
+                w.Write(chunk.FileName ?? string.Empty);
+                w.Write(received);
+                w.Write(chunk.TotalBytes);
+                w.Write(status);
+            }));
+        }
+
+        private void HandleRemoteChatMessage(OpenedFleetPacket packet)
+        {
+            if (!ChatService.TryDecode(packet.Plaintext, out string from, out string text)) return;
+            try { ChatService.AppendLocal(from, text); } catch { }
+            try { RemoteChatReceived?.Invoke(this, text); } catch { }
+        }
+
+        private void HandleRemoteMonitorListRequest(OpenedFleetPacket packet, IPEndPoint source)
+        {
+            FleetPeer peer = SenderPeerFromPacket(packet);
+            if (peer == null || !TryRead(packet, r => { })) return;
+            System.Windows.Forms.Screen[] screens;
+            try { screens = System.Windows.Forms.Screen.AllScreens.Take(MaxMonitors).ToArray(); }
+            catch { return; }
+            _ = SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteMonitorListResponse, Build(w =>
+            {
+                w.Write(screens.Length);
+                for (int i = 0; i < screens.Length; i++)
+                {
+                    var b = screens[i].Bounds;
+                    w.Write(i);
+                    w.Write(b.X); w.Write(b.Y); w.Write(b.Width); w.Write(b.Height);
+                    w.Write(screens[i].Primary);
+                    w.Write(Bounded(screens[i].DeviceName, 64));
+                }
+            }));
+        }
+
+        private void HandleRemoteSessionState(OpenedFleetPacket packet)
+        {
+            bool paused = false, blocked = false, blanked = false;
+            if (!TryRead(packet, r => { paused = r.ReadBoolean(); blocked = r.ReadBoolean(); blanked = r.ReadBoolean(); })) return;
+            var pipeline = _pipeline;
+            if (pipeline != null) pipeline.Paused = paused;
+            if (blocked != _hostInputBlocked) { _hostInputBlocked = blocked; HostInput.SetInputBlocked(blocked); }
+            if (blanked != _hostBlanked) { _hostBlanked = blanked; HostInput.SetDisplayBlanked(blanked); }
+        }
+
+        private void HandleRemoteAnnotation(OpenedFleetPacket packet)
+        {
+            if (!AnnotationService.TryDecode(packet.Plaintext, out AnnotationEvent annotation)) return;
+            Rectangle bounds = _pipeline?.MonitorBounds ?? Rectangle.Empty;
+            AnnotationOverlay.Show(annotation, bounds);
+        }
+
+        private void HandleRemoteClickPulse(OpenedFleetPacket packet)
+        {
+            double x = 0, y = 0;
+            if (!TryRead(packet, r => { x = Clamp01(r.ReadDouble()); y = Clamp01(r.ReadDouble()); })) return;
+            ClickPulseService.ShowPulse(x, y);
+        }
+
+        private void HandleRemoteKeyframeRequest(OpenedFleetPacket packet)
+        {
+            if (!TryRead(packet, r => { })) return;
+            _pipeline?.ForceKeyframe();
+        }
+
+        private void HandleRemoteLockWorkstation(OpenedFleetPacket packet)
+        {
+            if (!TryRead(packet, r => { })) return;
+            if (!HostInput.LockWorkstation())
+                RemoteDiag.Warn("RemoteSupport", "workstation lock failed");
+        }
+
+        private void HandleRemoteSessionConfig(OpenedFleetPacket packet)
+        {
+            byte preset = 0; int monitor = 0; bool viewOnly = false;
+            if (!TryRead(packet, r => { preset = r.ReadByte(); monitor = r.ReadInt32(); viewOnly = r.ReadBoolean(); })) return;
+            if (preset > (byte)RemoteQualityPreset.Auto || monitor < 0 || monitor >= MaxMonitors) return;
+            _hostViewOnly = viewOnly;
+            if (viewOnly) { try { HostInput.Inject(new RemoteInputEvent { Kind = RemoteInputKind.ReleaseAll }, Rectangle.Empty); } catch { } }
+            _pipeline?.Configure((RemoteQualityPreset)preset, monitor);
+        }
+
+        private void HandleRemotePingRequest(OpenedFleetPacket packet)
+        {
+            long stamp = 0;
+            if (!TryRead(packet, r => stamp = r.ReadInt64())) return;
+            FleetPeer peer = SenderPeerFromPacket(packet);
+            if (peer != null)
+                _ = SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemotePingResponse, Build(w => w.Write(stamp)));
+        }
+
+        private void HandleRemoteSessionResumeRequest(OpenedFleetPacket packet)
+        {
+            byte[] token = null;
+            try
+            {
+                token = packet.Plaintext;
+                if (token == null || token.Length != SupportSessionManager.SessionTokenSize) return;
+                FleetPeer peer = SenderPeerFromPacket(packet);
+                if (peer == null) return;
+                SupportSessionManager manager = SupportSessionManager.Instance;
+                bool granted = manager.ValidateToken(token) && manager.IsAuthorizedSender(peer.DeviceId);
+                if (granted)
+                {
+                    StartActiveSessionStreams(peer);
+                    _pipeline?.ForceKeyframe();
+                }
+                int remaining = granted ? (int)Math.Ceiling(manager.TimeRemaining.TotalMinutes) : 0;
+                RemotePermissions permissions = granted ? manager.Permissions : RemotePermissions.None;
+                _ = SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteSessionResumeAck, Build(w =>
+                {
+                    w.Write(granted);
+                    w.Write(remaining);
+                    w.Write((int)permissions);
+                }));
+            }
+            finally
+            {
+                ClearSecret(token);
+            }
+        }
+
+        // ---- admin-side handlers ----
+
+        private void HandleRemoteTileFrame(OpenedFleetPacket packet)
+        {
+            ParsedTileFrame frame = TileFrameParser.Parse(packet.Plaintext);
+            if (frame == null) return;
+            Interlocked.Exchange(ref _lastFrameAtMs, Environment.TickCount);
+            try { RemoteTilesArrived?.Invoke(this, new RemoteTilesReceived { Frame = frame, Raw = packet.Plaintext, LatencyMs = 0 }); }
+            catch { }
+        }
+
+        private void HandleRemoteCursorUpdate(OpenedFleetPacket packet)
+        {
+            CursorUpdateCodec.ParsedCursorUpdate update = CursorUpdateCodec.Parse(packet.Plaintext);
+            if (update == null) return;
+            try { RemoteCursorArrived?.Invoke(this, new RemoteCursorReceived { Update = update }); } catch { }
+        }
+
+        private void HandleRemoteFileAck(OpenedFleetPacket packet)
+        {
+            var ack = new RemoteFileAckEventArgs();
+            if (!TryRead(packet, r =>
+            {
+                ack.FileId = r.ReadString();
+                ack.FileName = r.ReadString();
+                ack.BytesReceived = r.ReadInt64();
+                ack.TotalBytes = r.ReadInt64();
+                ack.Status = r.ReadByte();
+            })) return;
+            try { RemoteFileAckReceived?.Invoke(this, ack); } catch { }
+        }
+
+        private void HandleRemoteMonitorListResponse(OpenedFleetPacket packet)
+        {
+            var list = new MonitorListEventArgs { Monitors = new List<RemoteMonitorInfo>() };
+            if (!TryRead(packet, r =>
+            {
+                int count = r.ReadInt32();
+                if (count < 0 || count > MaxMonitors) throw new InvalidDataException();
+                list.Count = count;
+                for (int i = 0; i < count; i++)
+                {
+                    list.Monitors.Add(new RemoteMonitorInfo
+                    {
+                        Index = r.ReadInt32(),
+                        X = r.ReadInt32(), Y = r.ReadInt32(), Width = r.ReadInt32(), Height = r.ReadInt32(),
+                        Primary = r.ReadBoolean(),
+                        Name = r.ReadString(),
+                    });
+                }
+            })) return;
+            try { RemoteMonitorListReceived?.Invoke(this, list); } catch { }
+        }
+
+        private void HandleRemotePingResponse(OpenedFleetPacket packet)
+        {
+            long stamp = 0;
+            if (!TryRead(packet, r => stamp = r.ReadInt64())) return;
+            long elapsed = Stopwatch.GetTimestamp() - stamp;
+            if (stamp <= 0 || elapsed < 0) return;
+            int rttMs = (int)Math.Min(int.MaxValue, elapsed * 1000 / Stopwatch.Frequency);
+            try { RemotePongReceived?.Invoke(this, rttMs); } catch { }
+        }
+
+        private void HandleRemoteSessionResumeAck(OpenedFleetPacket packet)
+        {
+            var ack = new RemoteResumeAckEventArgs();
+            if (!TryRead(packet, r =>
+            {
+                ack.Granted = r.ReadBoolean();
+                ack.RemainingMinutes = r.ReadInt32();
+                ack.GrantedPermissions = (RemotePermissions)r.ReadInt32();
+            })) return;
+            try { RemoteSessionResumeAckReceived?.Invoke(this, ack); } catch { }
+        }
+
+        private void HandleRemoteSessionDeny(OpenedFleetPacket packet)
+        {
+            HandleSessionResponse(packet, false);
+        }
+
+        // ---- kinds this build neither sends nor serves ----
+
+        // No part of the program sends system statistics, shell commands or process-control
+        // requests, so these arrive only from another build; they are logged and dropped.
+        private void HandleRemoteSystemStats(OpenedFleetPacket packet) => NoteUnservedKind(packet);
+        private void HandleRemoteShellExec(OpenedFleetPacket packet, IPEndPoint source) => NoteUnservedKind(packet);
+        private void HandleRemoteShellOutput(OpenedFleetPacket packet) => NoteUnservedKind(packet);
+        private void HandleRemoteProcessList(OpenedFleetPacket packet) => NoteUnservedKind(packet);
+        private void HandleRemoteProcessKill(OpenedFleetPacket packet) => NoteUnservedKind(packet);
+
+        private static void NoteUnservedKind(OpenedFleetPacket packet)
+            => RemoteDiag.WarnThrottled("RemoteSupport", "unserved:" + packet?.Kind, (packet?.Kind + " is not served by this device"));
+
+        /// <summary>
+        /// Host capture loop: captures the selected monitor, encodes changed tiles at the
+        /// bandwidth controller's current rung and hands each frame to the send callback; the
+        /// cursor travels separately when the capturer reports it.
+        /// </summary>
+        private sealed class HostStreamPipeline : IDisposable
+        {
+            internal BandwidthController Controller { get; }
+            private readonly Func<List<byte[]>, bool> _sendFrame;
+            private readonly Action<byte[]> _sendCursor;
+            private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+            private Thread _thread;
+            private volatile bool _forceKeyframe = true;
+            private volatile int _monitorIndex;
+            private volatile bool _paused;
+            private Rectangle _bounds;
+            private readonly object _boundsLock = new object();
+
+            internal HostStreamPipeline(bool remoteOnly, Func<List<byte[]>, bool> sendFrame, Action<byte[]> sendCursor)
+            {
+                Controller = new BandwidthController(RemoteQualityPreset.Auto, remoteOnly);
+                _sendFrame = sendFrame;
+                _sendCursor = sendCursor;
+            }
+
+            internal Rectangle MonitorBounds { get { lock (_boundsLock) return _bounds; } }
+            internal bool Paused { get => _paused; set { _paused = value; if (!value) _forceKeyframe = true; } }
+
+            internal void ForceKeyframe() => _forceKeyframe = true;
+
+            internal void Configure(RemoteQualityPreset preset, int monitorIndex)
+            {
+                Controller.Configure(preset);
+                _monitorIndex = monitorIndex;
+                _forceKeyframe = true;
+            }
+
+            internal void Start()
+            {
+                _thread = new Thread(() => Run(_cts.Token)) { IsBackground = true, Name = "Quarivio host stream" };
+                _thread.Start();
+            }
+
+            private void Run(CancellationToken ct)
+            {
+                IScreenCapturer capturer = null;
+                int capturerMonitor = -1;
+                int seq = 0;
+                var encoder = new TileEncoder();
+                try
+                {
+                    while (!ct.IsCancellationRequested)
+                    {
+                        if (_paused) { ct.WaitHandle.WaitOne(100); continue; }
+                        int wanted = _monitorIndex;
+                        if (capturer == null || capturerMonitor != wanted)
+                        {
+                            try { capturer?.Dispose(); } catch { }
+                            capturer = CreateCapturer(wanted);
+                            if (capturer == null) { ct.WaitHandle.WaitOne(1000); continue; }
+                            capturerMonitor = wanted;
+                            lock (_boundsLock) _bounds = capturer.MonitorBounds;
+                            encoder.Reset();
+                            _forceKeyframe = true;
+                        }
+
+                        EncodeParams ep = Controller.Current();
+                        long started = Environment.TickCount64;
+                        bool keyframe = _forceKeyframe;
+                        CaptureOutcome outcome = capturer.TryCapture(ep.FrameIntervalMs, keyframe, out CapturedFrame frame);
+                        if (outcome == CaptureOutcome.Reinitialize)
+                        {
+                            try { capturer.Dispose(); } catch { }
+                            capturer = null;
+                            continue;
+                        }
+                        if (outcome == CaptureOutcome.TransientError) { ct.WaitHandle.WaitOne(50); continue; }
+
+                        if (outcome == CaptureOutcome.Frame && frame?.Frame != null)
+                        {
+                            _forceKeyframe = false;
+                            List<byte[]> datagrams = encoder.Encode(frame.Frame, keyframe ? null : frame.DirtyRects, ep, ++seq, keyframe);
+                            if (datagrams.Count > 0) Controller.NoteSendOutcome(_sendFrame(datagrams));
+                        }
+                        if (capturer.ProvidesCursor) SendCursorUpdate(capturer.GetPendingCursorUpdate(), encoder);
+
+                        int wait = ep.FrameIntervalMs - (int)(Environment.TickCount64 - started);
+                        if (wait > 0) ct.WaitHandle.WaitOne(wait);
+                    }
+                }
+                catch (Exception ex) { RemoteDiag.Warn("RemoteSupport", "host stream stopped: " + ex.Message); }
+                finally
+                {
+                    try { capturer?.Dispose(); } catch { }
+                    try { encoder.Dispose(); } catch { }
+                }
+            }
+
+            private static IScreenCapturer CreateCapturer(int monitorIndex)
+            {
+                string reason;
+                if (Quarivio.Core.Remote.Dxgi.DxgiCapturer.IsLikelySupported && !Quarivio.Core.Remote.Dxgi.DxgiCapturer.IsCoolingDown)
+                {
+                    var dxgi = new Quarivio.Core.Remote.Dxgi.DxgiCapturer();
+                    if (dxgi.Initialize(monitorIndex, out reason)) return dxgi;
+                    dxgi.Dispose();
+                    Quarivio.Core.Remote.Dxgi.DxgiCapturer.NoteInitFailure(reason);
+                }
+                var gdi = new GdiCapturer { DrawCursor = false };
+                if (gdi.Initialize(monitorIndex, out reason)) return gdi;
+                gdi.Dispose();
+                RemoteDiag.WarnThrottled("RemoteSupport", "capture", "screen capture unavailable: " + reason);
+                return null;
+            }
+
+            /// <summary>Cursor positions go out in the encoded frame's pixel space.</summary>
+            private void SendCursorUpdate(CursorUpdate update, TileEncoder encoder)
+            {
+                if (update == null) return;
+                Rectangle bounds = MonitorBounds;
+                double sx = bounds.Width > 0 && encoder.ScaledWidth > 0 ? (double)encoder.ScaledWidth / bounds.Width : 1;
+                double sy = bounds.Height > 0 && encoder.ScaledHeight > 0 ? (double)encoder.ScaledHeight / bounds.Height : 1;
+                int x = (int)Math.Round(update.X * sx), y = (int)Math.Round(update.Y * sy);
+                byte[] message;
+                if (update.ShapeChanged && update.ShapeId == CursorUpdateCodec.ShapeUnknown &&
+                    update.ShapeBgra != null && update.ShapeWidth > 0 && update.ShapeHeight > 0)
+                {
+                    byte[] png = BgraToPng(update.ShapeBgra, update.ShapeWidth, update.ShapeHeight);
+                    message = CursorUpdateCodec.EncodeShape(x, y, update.Visible,
+                        (int)Math.Round(update.HotX * sx), (int)Math.Round(update.HotY * sy),
+                        (int)Math.Round(update.ShapeWidth * sx), (int)Math.Round(update.ShapeHeight * sy), png);
+                }
+                else
+                {
+                    message = CursorUpdateCodec.EncodePosition(x, y, update.Visible, update.ShapeId);
+                }
+                _sendCursor(message);
+            }
+
+            private static byte[] BgraToPng(byte[] bgra, int width, int height)
+            {
+                if (bgra.Length < width * height * 4) return null;
+                using (var bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb))
+                {
+                    BitmapData data = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                    try
+                    {
+                        for (int row = 0; row < height; row++)
+                            Marshal.Copy(bgra, row * width * 4, data.Scan0 + row * data.Stride, width * 4);
+                    }
+                    finally { bmp.UnlockBits(data); }
+                    using (var ms = new MemoryStream())
+                    {
+                        bmp.Save(ms, ImageFormat.Png);
+                        return ms.ToArray();
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                try { _cts.Cancel(); } catch { }
+                try { if (_thread != null && _thread != Thread.CurrentThread) _thread.Join(2000); } catch { }
+                try { _cts.Dispose(); } catch { }
+            }
+        }
+
+        /// <summary>Windows input injection and the session's lock/blank controls (user32).</summary>
+        private static class HostInput
+        {
+            private const uint INPUT_MOUSE = 0, INPUT_KEYBOARD = 1;
+            private const uint MOUSEEVENTF_MOVE = 0x0001, MOUSEEVENTF_LEFTDOWN = 0x0002, MOUSEEVENTF_LEFTUP = 0x0004,
+                MOUSEEVENTF_RIGHTDOWN = 0x0008, MOUSEEVENTF_RIGHTUP = 0x0010, MOUSEEVENTF_MIDDLEDOWN = 0x0020,
+                MOUSEEVENTF_MIDDLEUP = 0x0040, MOUSEEVENTF_XDOWN = 0x0080, MOUSEEVENTF_XUP = 0x0100,
+                MOUSEEVENTF_WHEEL = 0x0800, MOUSEEVENTF_VIRTUALDESK = 0x4000, MOUSEEVENTF_ABSOLUTE = 0x8000;
+            private const uint KEYEVENTF_EXTENDEDKEY = 0x0001, KEYEVENTF_KEYUP = 0x0002;
+            private const int XBUTTON1 = 1, XBUTTON2 = 2;
+            private const int WM_SYSCOMMAND = 0x0112, SC_MONITORPOWER = 0xF170;
+            private static readonly IntPtr HWND_BROADCAST = new IntPtr(0xFFFF);
+
+            private static readonly object _lock = new object();
+            private static readonly HashSet<ushort> _heldKeys = new HashSet<ushort>();
+            private static RemoteMouseButton _heldButtons;
+
+            [StructLayout(LayoutKind.Sequential)]
+            private struct MOUSEINPUT { public int dx, dy; public uint mouseData, dwFlags, time; public IntPtr dwExtraInfo; }
+            [StructLayout(LayoutKind.Sequential)]
+            private struct KEYBDINPUT { public ushort wVk, wScan; public uint dwFlags, time; public IntPtr dwExtraInfo; }
+            [StructLayout(LayoutKind.Explicit)]
+            private struct INPUTUNION { [FieldOffset(0)] public MOUSEINPUT mi; [FieldOffset(0)] public KEYBDINPUT ki; }
+            [StructLayout(LayoutKind.Sequential)]
+            private struct INPUT { public uint type; public INPUTUNION u; }
+
+            [DllImport("user32.dll", SetLastError = true)]
+            private static extern uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize);
+            [DllImport("user32.dll", EntryPoint = "LockWorkStation", SetLastError = true)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            private static extern bool LockWorkStationApi();
+            [DllImport("user32.dll", SetLastError = true)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            private static extern bool BlockInput([MarshalAs(UnmanagedType.Bool)] bool fBlockIt);
+            [DllImport("user32.dll")]
+            private static extern IntPtr PostMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+            internal static bool LockWorkstation() => LockWorkStationApi();
+
+            internal static void SetInputBlocked(bool blocked)
+            {
+                try { BlockInput(blocked); } catch { }
+            }
+
+            /// <summary>Turns the displays off (2) or back on (-1).</summary>
+            internal static void SetDisplayBlanked(bool blanked)
+            {
+                try { PostMessage(HWND_BROADCAST, WM_SYSCOMMAND, new IntPtr(SC_MONITORPOWER), new IntPtr(blanked ? 2 : -1)); } catch { }
+            }
+
+            internal static void Inject(RemoteInputEvent ev, Rectangle monitor)
+            {
+                lock (_lock)
+                {
+                    switch (ev.Kind)
+                    {
+                        case RemoteInputKind.MouseMove:
+                            Send(Mouse(ev, monitor, MOUSEEVENTF_MOVE, 0));
+                            break;
+                        case RemoteInputKind.MouseDown:
+                        case RemoteInputKind.MouseUp:
+                        {
+                            bool down = ev.Kind == RemoteInputKind.MouseDown;
+                            uint flags = ButtonFlags(ev.Button, down, out uint data);
+                            if (flags == 0) return;
+                            Send(Mouse(ev, monitor, MOUSEEVENTF_MOVE | flags, data));
+                            if (down) _heldButtons |= ev.Button; else _heldButtons &= ~ev.Button;
+                            break;
+                        }
+                        case RemoteInputKind.MouseWheel:
+                            Send(Mouse(ev, monitor, MOUSEEVENTF_MOVE | MOUSEEVENTF_WHEEL, unchecked((uint)ev.WheelDelta)));
+                            break;
+                        case RemoteInputKind.KeyDown:
+                        case RemoteInputKind.KeyUp:
+                        {
+                            if (ev.VirtualKey == 0 && ev.ScanCode == 0) return;
+                            bool down = ev.Kind == RemoteInputKind.KeyDown;
+                            Send(Key(ev.VirtualKey, ev.ScanCode, ev.Extended, !down));
+                            if (down) _heldKeys.Add(ev.VirtualKey); else _heldKeys.Remove(ev.VirtualKey);
+                            break;
+                        }
+                        case RemoteInputKind.ReleaseAll:
+                        {
+                            var inputs = new List<INPUT>();
+                            foreach (ushort vk in _heldKeys) inputs.Add(Key(vk, 0, false, true));
+                            foreach (RemoteMouseButton b in new[] { RemoteMouseButton.Left, RemoteMouseButton.Right, RemoteMouseButton.Middle, RemoteMouseButton.X1, RemoteMouseButton.X2 })
+                            {
+                                if ((_heldButtons & b) == 0) continue;
+                                uint flags = ButtonFlags(b, false, out uint data);
+                                inputs.Add(new INPUT { type = INPUT_MOUSE, u = new INPUTUNION { mi = new MOUSEINPUT { dwFlags = flags, mouseData = data } } });
+                            }
+                            _heldKeys.Clear();
+                            _heldButtons = RemoteMouseButton.None;
+                            if (inputs.Count > 0) Send(inputs.ToArray());
+                            break;
+                        }
+                    }
+                }
+            }
+
+            private static uint ButtonFlags(RemoteMouseButton button, bool down, out uint data)
+            {
+                data = 0;
+                switch (button)
+                {
+                    case RemoteMouseButton.Left: return down ? MOUSEEVENTF_LEFTDOWN : MOUSEEVENTF_LEFTUP;
+                    case RemoteMouseButton.Right: return down ? MOUSEEVENTF_RIGHTDOWN : MOUSEEVENTF_RIGHTUP;
+                    case RemoteMouseButton.Middle: return down ? MOUSEEVENTF_MIDDLEDOWN : MOUSEEVENTF_MIDDLEUP;
+                    case RemoteMouseButton.X1: data = XBUTTON1; return down ? MOUSEEVENTF_XDOWN : MOUSEEVENTF_XUP;
+                    case RemoteMouseButton.X2: data = XBUTTON2; return down ? MOUSEEVENTF_XDOWN : MOUSEEVENTF_XUP;
+                    default: return 0;
+                }
+            }
+
+            /// <summary>Maps a normalized point on the streamed monitor to absolute virtual-desktop units.</summary>
+            private static INPUT[] Mouse(RemoteInputEvent ev, Rectangle monitor, uint flags, uint data)
+            {
+                Rectangle desk = System.Windows.Forms.SystemInformation.VirtualScreen;
+                if (monitor.Width <= 0 || monitor.Height <= 0) monitor = System.Windows.Forms.Screen.PrimaryScreen?.Bounds ?? desk;
+                double px = monitor.X + ev.XNorm * Math.Max(0, monitor.Width - 1);
+                double py = monitor.Y + ev.YNorm * Math.Max(0, monitor.Height - 1);
+                int ax = desk.Width > 1 ? (int)Math.Round((px - desk.X) * 65535.0 / (desk.Width - 1)) : 0;
+                int ay = desk.Height > 1 ? (int)Math.Round((py - desk.Y) * 65535.0 / (desk.Height - 1)) : 0;
+                return new[]
+                {
+                    new INPUT
+                    {
+                        type = INPUT_MOUSE,
+                        u = new INPUTUNION { mi = new MOUSEINPUT { dx = ax, dy = ay, mouseData = data, dwFlags = flags | MOUSEEVENTF_ABSOLUTE | MOUSEEVENTF_VIRTUALDESK } }
+                    }
+                };
+            }
+
+            private static INPUT Key(ushort vk, ushort scan, bool extended, bool up)
+            {
+                uint flags = (extended ? KEYEVENTF_EXTENDEDKEY : 0) | (up ? KEYEVENTF_KEYUP : 0);
+                return new INPUT { type = INPUT_KEYBOARD, u = new INPUTUNION { ki = new KEYBDINPUT { wVk = vk, wScan = scan, dwFlags = flags } } };
+            }
+
+            private static void Send(params INPUT[] inputs)
+            {
+                if (inputs.Length == 0) return;
+                SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
+            }
+        }
+
+        /// <summary>
+        /// Draws the admin's annotations over the streamed monitor in a transparent,
+        /// click-through window; Clear removes them.
+        /// </summary>
+        private static class AnnotationOverlay
+        {
+            private const int GWL_EXSTYLE = -20;
+            private const int WS_EX_TRANSPARENT = 0x00000020, WS_EX_TOOLWINDOW = 0x00000080, WS_EX_NOACTIVATE = 0x08000000;
+
+            [DllImport("user32.dll")]
+            private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+            [DllImport("user32.dll")]
+            private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
+
+            private static System.Windows.Window _window;
+            private static System.Windows.Controls.Canvas _canvas;
+
+            internal static void Close()
+            {
+                var app = System.Windows.Application.Current;
+                if (app == null) return;
+                app.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    try { _window?.Close(); } catch { }
+                    _window = null;
+                    _canvas = null;
+                }));
+            }
+
+            internal static void Show(AnnotationEvent annotation, Rectangle monitor)
+            {
+                var app = System.Windows.Application.Current;
+                if (app == null || annotation == null) return;
+                app.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    try
+                    {
+                        if (annotation.Kind == AnnotationKind.Clear)
+                        {
+                            _canvas?.Children.Clear();
+                            return;
+                        }
+                        EnsureWindow(monitor);
+                        double w = _window.Width, h = _window.Height;
+                        var brush = ParseBrush(annotation.Color);
+                        var points = annotation.XNorms.Zip(annotation.YNorms, (x, y) => new System.Windows.Point(Clamp01(x) * w, Clamp01(y) * h)).ToList();
+                        if (points.Count == 0) return;
+                        System.Windows.Shapes.Shape shape;
+                        if (annotation.Kind == AnnotationKind.Rect && points.Count >= 2)
+                        {
+                            var a = points[0]; var b = points[points.Count - 1];
+                            shape = new System.Windows.Shapes.Rectangle { Width = Math.Abs(b.X - a.X), Height = Math.Abs(b.Y - a.Y) };
+                            System.Windows.Controls.Canvas.SetLeft(shape, Math.Min(a.X, b.X));
+                            System.Windows.Controls.Canvas.SetTop(shape, Math.Min(a.Y, b.Y));
+                        }
+                        else
+                        {
+                            var line = new System.Windows.Shapes.Polyline();
+                            foreach (var p in points) line.Points.Add(p);
+                            shape = line;
+                        }
+                        shape.Stroke = brush;
+                        shape.StrokeThickness = 4;
+                        shape.IsHitTestVisible = false;
+                        _canvas.Children.Add(shape);
+                    }
+                    catch { }
+                }));
+            }
+
+            private static System.Windows.Media.Brush ParseBrush(string color)
+            {
+                try { return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color ?? "#4DD0E1")); }
+                catch { return System.Windows.Media.Brushes.Cyan; }
+            }
+
+            private static void EnsureWindow(Rectangle monitor)
+            {
+                if (monitor.Width <= 0 || monitor.Height <= 0)
+                    monitor = System.Windows.Forms.Screen.PrimaryScreen?.Bounds ?? new Rectangle(0, 0, 1280, 720);
+                if (_window != null)
+                {
+                    _window.Left = monitor.X; _window.Top = monitor.Y;
+                    _window.Width = monitor.Width; _window.Height = monitor.Height;
+                    return;
+                }
+                _canvas = new System.Windows.Controls.Canvas { IsHitTestVisible = false };
+                _window = new System.Windows.Window
+                {
+                    WindowStyle = System.Windows.WindowStyle.None,
+                    AllowsTransparency = true,
+                    Background = System.Windows.Media.Brushes.Transparent,
+                    ShowInTaskbar = false,
+                    Topmost = true,
+                    ShowActivated = false,
+                    IsHitTestVisible = false,
+                    ResizeMode = System.Windows.ResizeMode.NoResize,
+                    Left = monitor.X, Top = monitor.Y, Width = monitor.Width, Height = monitor.Height,
+                    Content = _canvas,
+                };
+                // Clicks pass through to the desktop below, as with the click pulse.
+                _window.SourceInitialized += (sender, e) =>
+                {
+                    try
+                    {
+                        var hwnd = new System.Windows.Interop.WindowInteropHelper(_window).Handle;
+                        SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE) | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE);
+                    }
+                    catch { }
+                };
+                _window.Show();
+            }
+        }
+
         /// <summary>Sends one frame's tile datagrams over the fleet channel, records the send duration
         /// and releases the frame send slot.</summary>
         async Task SendFrameLaneAsync(FleetPeer peer, List<byte[]> datagrams, CancellationToken ct) {
@@ -401,7 +1286,7 @@ namespace Quarivio.Core.Fleet
                     // the send slot.
                     if (ct.IsCancellationRequested) break;
                     if (bytes == null || bytes.Length == 0) continue;
-                    await SendInnerAsync(peer, FleetMessageKind.RemoteTiles, bytes).ConfigureAwait(false);
+                    await SendInnerAsync(peer, FleetMessageKind.RemoteTileFrame, bytes).ConfigureAwait(false);
                 }
                 // Recorded after the loop even if cancellation cut it short, but not when a send
                 // throws.

@@ -6,6 +6,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -13,8 +14,6 @@ using System.Threading.Tasks;
 using Quarivio.Core.Logging;
 using Quarivio.Core.Protection;
 using Quarivio.Core.Remote;
-using Quarivio.Core.Sessions;
-using Quarivio.UI.Remote;
 using Quarivio.Core;
 
 namespace Quarivio.Core.Fleet
@@ -1061,6 +1060,222 @@ public partial class FleetSupport : IDisposable
     private void HandleSupportSessionAck(OpenedFleetPacket packet)
     {
         HandleSessionResponse(packet, true);
+    }
+
+    // ── State, transport and lifecycle ───────────────────────────────────────
+
+    /// <summary>Longest detail text a session or screenshot response may carry.</summary>
+    internal const int MaxSessionDetailBytes = 512;
+
+    private readonly FleetIdentity _identity;
+    private readonly FleetDiscovery _discovery;
+    private readonly ConcurrentDictionary<long, PendingPeerRequest<SessionRequestResult>> _pendingSessions =
+        new ConcurrentDictionary<long, PendingPeerRequest<SessionRequestResult>>();
+    private readonly ConcurrentDictionary<long, PendingPeerRequest<ScreenshotResult>> _pendingScreenshots =
+        new ConcurrentDictionary<long, PendingPeerRequest<ScreenshotResult>>();
+    /// <summary>Unbound socket every instance sends LAN datagrams from; guarded by _sendClientLock.</summary>
+    private static UdpClient _sendClient;
+    private int _disposed;
+
+    public FleetSupport(FleetIdentity identity, FleetDiscovery discovery)
+    {
+        _identity = identity ?? throw new ArgumentNullException(nameof(identity));
+        _discovery = discovery ?? throw new ArgumentNullException(nameof(discovery));
+        SupportSessionManager.Instance.StateChanged += OnSupportSessionStateChanged;
+    }
+
+    /// <summary>
+    /// A datagram that arrived through the rendezvous relay rather than the LAN listener. It
+    /// goes through the same open, pinning and replay checks; a sender the relay knows but
+    /// discovery does not is looked up first.
+    /// </summary>
+    public void InjectInboundDatagram(byte[] datagram, IPEndPoint source)
+    {
+        if (datagram == null || Volatile.Read(ref _disposed) != 0) return;
+        OpenedFleetPacket packet;
+        try { packet = FleetProtocol.Open(_identity, datagram, SharedPhraseBytes()); }
+        catch { return; }
+        if (packet == null || !FleetDiscovery.RoutesToFleetSupport(packet.Kind)) return;
+
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                if (_discovery.GetPeerById(packet.SenderDeviceId) == null)
+                    await EnsureRemoteSenderKnownAsync(packet.SenderDeviceId).ConfigureAwait(false);
+                // Only a peer pinned under the same key is accepted; the relay itself is not
+                // trusted with identities.
+                if (!_discovery.ValidatePinnedSender(packet, source?.Address, remoteOnly: true) ||
+                    !FleetProtocol.TryAcceptReplay(packet, false))
+                    return;
+                HandleIncoming(packet, source);
+            }
+            catch (Exception ex)
+            {
+                try { EventLogger.Instance.Warning("FleetSupport", "relayed packet dropped: " + ex.Message); } catch { }
+            }
+        });
+    }
+
+    /// <summary>
+    /// Looks a device up on the rendezvous service by its connection id and registers it as a
+    /// remote-only peer. Discovery validates that the key matches the id and fingerprint.
+    /// </summary>
+    private async Task EnsureRemoteSenderKnownAsync(string deviceId)
+    {
+        if (!SupportSessionManager.IsValidDeviceId(deviceId)) return;
+        RendezvousService rendezvous = QuarivioEngine.ExistingRendezvous;
+        if (rendezvous == null) return;
+        RendezvousPeerInfo info = await rendezvous.LookupWithRetryAsync(
+            FleetIdentity.DeriveConnectionId(deviceId), 2, TimeSpan.FromSeconds(2)).ConfigureAwait(false);
+        if (info == null || !string.Equals(info.DeviceId, deviceId, StringComparison.Ordinal)) return;
+        _discovery.RegisterRemotePeer(new FleetPeer
+        {
+            DeviceId = info.DeviceId,
+            DeviceName = info.DeviceName,
+            Fingerprint = info.Fingerprint,
+            StaticPublicBlob = info.StaticPublicBlob ?? (info.StaticPublicSpki != null ? FleetIdentity.SpkiToCngBlobP256(info.StaticPublicSpki) : null),
+            Status = FleetPeerStatus.HasQuarivio,
+            IsRemoteOnly = true,
+            FirstSeen = DateTime.UtcNow,
+            LastSeen = DateTime.UtcNow,
+        });
+    }
+
+    /// <summary>
+    /// Wraps <paramref name="inner"/> in the active session's envelope (session id, sequence,
+    /// token-keyed MAC), seals it for the peer and sends it. False when no session with this
+    /// peer is active or the send fails.
+    /// </summary>
+    private async Task<bool> SendInnerAsync(FleetPeer peer, FleetMessageKind kind, byte[] inner)
+    {
+        if (peer?.StaticPublicBlob == null || _identity == null) return false;
+        byte[] envelope = null;
+        try
+        {
+            envelope = EncodeActiveSessionPayload(peer.DeviceId, kind, inner ?? Array.Empty<byte>());
+            if (envelope == null) return false;
+            byte[] packet = FleetProtocol.Seal(_identity, peer.StaticPublicBlob, kind, envelope, SharedPhraseBytes());
+            return await DispatchAsync(peer, packet).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            RemoteDiag.WarnThrottled("RemoteSupport", "send:" + kind, "session send failed: " + ex.Message);
+            return false;
+        }
+        finally
+        {
+            ClearSecret(envelope);
+        }
+    }
+
+    /// <summary>
+    /// Sends a sealed packet: over UDP to the peer's fleet port on the LAN, or through the
+    /// running rendezvous relay for a remote-only peer.
+    /// </summary>
+    private async Task<bool> DispatchAsync(FleetPeer peer, byte[] packet)
+    {
+        if (peer == null || packet == null || packet.Length == 0) return false;
+        if (!peer.IsRemoteOnly && peer.IpAddress != null)
+            return SendLan(peer.IpAddress, packet);
+        RendezvousService rendezvous = QuarivioEngine.ExistingRendezvous;
+        if (rendezvous == null) return false;
+        return await rendezvous.SendAsync(FleetIdentity.DeriveConnectionId(peer.DeviceId), packet).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Like DispatchAsync, but for an explicit administrator request: a remote-only peer may be
+    /// reached by starting the rendezvous relay.
+    /// </summary>
+    private async Task<bool> DispatchWithAuthorizedWanAsync(FleetPeer peer, byte[] packet, CancellationToken ct)
+    {
+        if (peer == null || packet == null || packet.Length == 0) return false;
+        if (!peer.IsRemoteOnly && peer.IpAddress != null)
+            return SendLan(peer.IpAddress, packet);
+        RendezvousService rendezvous = QuarivioEngine.GetOrStartRendezvous();
+        if (rendezvous == null) return false;
+        return await rendezvous.SendAsync(FleetIdentity.DeriveConnectionId(peer.DeviceId), packet, ct).ConfigureAwait(false);
+    }
+
+    private static bool SendLan(IPAddress address, byte[] packet)
+    {
+        if (packet.Length > FleetProtocol.MaxDatagramBytes) return false;
+        try
+        {
+            lock (_sendClientLock)
+            {
+                if (_sendClient == null) _sendClient = new UdpClient(address.AddressFamily);
+                if (_sendClient.Client.AddressFamily != address.AddressFamily)
+                {
+                    _sendClient.Dispose();
+                    _sendClient = new UdpClient(address.AddressFamily);
+                }
+                return _sendClient.Send(packet, packet.Length, new IPEndPoint(address, FleetDiscovery.FleetPort)) == packet.Length;
+            }
+        }
+        catch (SocketException) { return false; }
+        catch (ObjectDisposedException) { return false; }
+    }
+
+    /// <summary>Sends an encoded PropagationSignal (see FleetPeerMesh.Encode) to one peer.</summary>
+    public async Task<bool> SendPropagationSignalAsync(FleetPeer peer, byte[] payload)
+    {
+        if (peer?.StaticPublicBlob == null || payload == null || payload.Length == 0) return false;
+        try
+        {
+            byte[] packet = FleetProtocol.Seal(_identity, peer.StaticPublicBlob, FleetMessageKind.PropagationSignal, payload, SharedPhraseBytes());
+            return await DispatchAsync(peer, packet).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            try { EventLogger.Instance.Warning("FleetSupport", "propagation send failed: " + ex.Message); } catch { }
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Sends a message of the active session (chat, clipboard, file chunk...). Refused unless a
+    /// session with this peer is active and its grant covers the kind.
+    /// </summary>
+    public Task<bool> SendSessionBoundPayloadAsync(FleetPeer peer, FleetMessageKind kind, byte[] payload)
+    {
+        SupportSessionManager manager = SupportSessionManager.Instance;
+        if (peer == null || ClassifySessionPacket(kind) != SessionPacketClass.ActiveSession ||
+            !manager.IsAuthorizedSender(peer.DeviceId) ||
+            !HasSessionPermissionsForMessage(kind, manager.Permissions))
+            return Task.FromResult(false);
+        return SendInnerAsync(peer, kind, payload ?? Array.Empty<byte>());
+    }
+
+    /// <summary>Asks the host to resume streaming for the session this token belongs to.</summary>
+    public async Task SendSessionResumeAsync(FleetPeer peer, byte[] token)
+    {
+        if (token == null || token.Length != SupportSessionManager.SessionTokenSize) return;
+        byte[] body = new byte[token.Length];
+        Buffer.BlockCopy(token, 0, body, 0, token.Length);
+        try { await SendInnerAsync(peer, FleetMessageKind.RemoteSessionResumeRequest, body).ConfigureAwait(false); }
+        finally { ClearSecret(body); }
+    }
+
+    /// <summary>Tells the peer that this side ended the session (payload: a single 1).</summary>
+    public async Task SendSupportSessionEndAsync(FleetPeer peer)
+    {
+        await SendInnerAsync(peer, FleetMessageKind.SupportSessionEnd, new byte[] { 1 }).ConfigureAwait(false);
+    }
+
+    private void OnSupportSessionStateChanged(object sender, EventArgs e)
+    {
+        // Streams and media sessions live only as long as the session they serve.
+        if (!SupportSessionManager.Instance.IsActive)
+            StopActiveSessionStreams();
+    }
+
+    public void Dispose()
+    {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
+        try { SupportSessionManager.Instance.StateChanged -= OnSupportSessionStateChanged; } catch { }
+        StopActiveSessionStreams();
+        CloseAllMediaSessions();
     }
 
 }
