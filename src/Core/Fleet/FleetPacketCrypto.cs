@@ -952,6 +952,7 @@ namespace Quarivio.Core.Fleet
         private const string PacketInfo = "quarivio-fleet-packet-key";
 
         private static long _lastNonce;
+        private static long _replayChecks;
         private static readonly ConcurrentDictionary<string, long> _seenDiscovery = new ConcurrentDictionary<string, long>(StringComparer.Ordinal);
         private static readonly ConcurrentDictionary<string, long> _seenPackets = new ConcurrentDictionary<string, long>(StringComparer.Ordinal);
 
@@ -987,7 +988,8 @@ namespace Quarivio.Core.Fleet
             if (sentMs < nowMs - windowMs || sentMs > nowMs + windowMs) return false;
 
             var seen = discovery ? _seenDiscovery : _seenPackets;
-            if (seen.Count >= MaxReplayEntries) Purge(seen, nowMs);
+            // Expired entries are swept every 1024 checks and whenever the table is full.
+            if ((Interlocked.Increment(ref _replayChecks) & 1023) == 0 || seen.Count >= MaxReplayEntries) Purge(seen, nowMs);
             if (seen.Count >= MaxReplayEntries) return false;
             // Entries live as long as the nonce could still pass the window check above.
             return seen.TryAdd(packet.SenderDeviceId + ":" + packet.Nonce.ToString(System.Globalization.CultureInfo.InvariantCulture),
