@@ -2,13 +2,17 @@
 // free port, speaks the JSON wire format LicenseClient sends (protocol v4: the request's op and
 // nonce echoed, a fresh server nonce and the server time) and ALWAYS refuses: every licence
 // operation answers a well-formed reply with granted false, every account operation ok false.
-// It never issues a token. A request that is not well formed gets HTTP 400.
+// It never issues a token. A request that is not well formed gets HTTP 400. The client accepts a
+// staging authority other than its fixed harness only over HTTPS, so the stand-in can serve TLS
+// with a self-signed certificate for 127.0.0.1 (CreateLoopbackCertificate) that the test trusts.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -27,20 +31,49 @@ namespace Quarivio.Stubs.LicenseServer
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private readonly Task _acceptLoop;
         private readonly List<string> _operations = new List<string>();
+        private readonly X509Certificate2? _certificate;
 
-        private LicenseServerStandIn()
+        private LicenseServerStandIn(X509Certificate2? certificate)
         {
+            _certificate = certificate;
             _listener = new TcpListener(IPAddress.Loopback, 0);
             _listener.Start();
             int port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            BaseUrl = "http://127.0.0.1:" + port;
+            BaseUrl = (certificate == null ? "http" : "https") + "://127.0.0.1:" + port;
             _acceptLoop = Task.Run(AcceptLoopAsync);
         }
 
-        /// <summary>Starts the stand-in on 127.0.0.1 on a port the system picks.</summary>
-        public static LicenseServerStandIn Start() => new LicenseServerStandIn();
+        /// <summary>
+        /// Starts the stand-in on 127.0.0.1 on a port the system picks, over TLS with the given
+        /// certificate (it must hold its private key), or over plain HTTP when it is null.
+        /// </summary>
+        public static LicenseServerStandIn Start(X509Certificate2? certificate = null) => new LicenseServerStandIn(certificate);
 
-        /// <summary>For example http://127.0.0.1:49152, without a trailing slash.</summary>
+        /// <summary>
+        /// A self-signed server certificate for the IP address 127.0.0.1, valid for one hour, with
+        /// its private key.
+        /// </summary>
+        public static X509Certificate2 CreateLoopbackCertificate()
+        {
+            using (RSA rsa = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var names = new SubjectAlternativeNameBuilder();
+                names.AddIpAddress(IPAddress.Loopback);
+                request.CertificateExtensions.Add(names.Build());
+                request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
+                    new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
+                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                using (X509Certificate2 created = request.CreateSelfSigned(
+                    DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1)))
+                {
+                    // Reloaded from PKCS#12 so the key is usable by SslStream on every platform.
+                    return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+                }
+            }
+        }
+
+        /// <summary>For example https://127.0.0.1:49152, without a trailing slash.</summary>
         public string BaseUrl { get; }
 
         /// <summary>The op of every well-formed request answered so far, in order.</summary>
@@ -76,7 +109,16 @@ namespace Quarivio.Stubs.LicenseServer
                 timeout.CancelAfter(ClientTimeout);
                 try
                 {
-                    NetworkStream stream = client.GetStream();
+                    Stream stream = client.GetStream();
+                    if (_certificate != null)
+                    {
+                        var tls = new SslStream(stream, false);
+                        await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
+                        {
+                            ServerCertificate = _certificate
+                        }, timeout.Token).ConfigureAwait(false);
+                        stream = tls;
+                    }
                     var (method, path, body) = await ReadRequestAsync(stream, timeout.Token).ConfigureAwait(false);
                     int status;
                     string reply;
@@ -107,7 +149,7 @@ namespace Quarivio.Stubs.LicenseServer
         }
 
         private static async Task<(string Method, string Path, byte[] Body)> ReadRequestAsync(
-            NetworkStream stream, CancellationToken ct)
+            Stream stream, CancellationToken ct)
         {
             var header = new MemoryStream();
             var one = new byte[1];
