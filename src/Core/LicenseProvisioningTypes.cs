@@ -1,9 +1,9 @@
-namespace Quarivio.Core;
-
 using System;
 using System.Collections.Generic;
 using System.Security.AccessControl;
 using Microsoft.Win32;
+
+namespace Quarivio.Core;
 
 internal sealed class OfficialMigrationActivationResult
 {
