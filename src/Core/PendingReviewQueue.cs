@@ -61,7 +61,7 @@ namespace Quarivio.Core
                 }
                 Refresh();
             }
-            PendingReviewItem visible = Items.FirstOrDefault(item => item.Id == committed.Id) ?? committed;
+            PendingReviewItem visible = committed;
             if (created)
             {
                 try { ItemAdded?.Invoke(this, visible); } catch { }
@@ -165,7 +165,7 @@ namespace Quarivio.Core
                     return null;
                 Refresh();
             }
-            PendingReviewItem visible = Items.FirstOrDefault(item => item.Id == committed.Id) ?? ToItem(committed);
+            PendingReviewItem visible = ToItem(committed);
             try { ItemAdded?.Invoke(this, visible); } catch { }
             return visible;
         }
@@ -293,15 +293,40 @@ namespace Quarivio.Core
 
         // ---------------- view -----------------
 
+        /// <summary>
+        /// Items is bound by the views, so when a change happens off the UI thread the new list is
+        /// posted to it, as the alert list does.
+        /// </summary>
         private void Refresh()
         {
-            var files = _files.GetVisibleRecords();
-            var processes = _processes.GetVisibleRecords();
+            var snapshot = _files.GetVisibleRecords().Concat(_processes.GetVisibleRecords().Select(ToItem)).ToList();
+            if (!TryPostToUi(() => ReplaceItems(snapshot)))
+                ReplaceItems(snapshot);
+        }
+
+        private void ReplaceItems(System.Collections.Generic.List<PendingReviewItem> items)
+        {
             Items.Clear();
-            foreach (var item in files)
+            foreach (var item in items)
                 Items.Add(item);
-            foreach (var record in processes)
-                Items.Add(ToItem(record));
+        }
+
+        /// <summary>
+        /// False when there is no UI thread or this already is it; the caller then applies the
+        /// change itself.
+        /// </summary>
+        private static bool TryPostToUi(Action work)
+        {
+            try { return PostToUi(work); } catch { return false; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool PostToUi(Action work)
+        {
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess()) return false;
+            dispatcher.BeginInvoke(work);
+            return true;
         }
 
         private static PendingReviewItem ToItem(SuspendedProcessRecord record)

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -598,29 +599,61 @@ namespace Quarivio.Core
             }
         }
 
+        /// <summary>
+        /// Entries is bound by the views, so when a change happens off the UI thread the new list
+        /// is posted to it, as the alert list does.
+        /// </summary>
         private void RefreshEntries()
         {
+            var snapshot = _records.Select(ToEntry).ToList();
+            if (!TryPostToUi(() => ReplaceEntries(snapshot)))
+                ReplaceEntries(snapshot);
+        }
+
+        private void ReplaceEntries(List<QuarantineEntry> entries)
+        {
             Entries.Clear();
-            foreach (var record in _records)
+            foreach (var entry in entries)
+                Entries.Add(entry);
+        }
+
+        private QuarantineEntry ToEntry(VaultRecord record)
+        {
+            return new QuarantineEntry
             {
-                Entries.Add(new QuarantineEntry
-                {
-                    Id = record.Id,
-                    OriginalPath = record.OriginalPath,
-                    QuarantinePath = PayloadPath(record.Id),
-                    ThreatName = record.ThreatName,
-                    Severity = record.Severity,
-                    QuarantinedAt = record.QuarantinedAtUtc.ToLocalTime(),
-                    FileSize = record.FileSize,
-                    FileHash = record.FileHash,
-                    RestoreState = record.RestoreState,
-                    RestoreVolumeSerialNumber = record.RestoreVolumeSerialNumber,
-                    RestoreFileIndex = record.RestoreFileIndex,
-                    RestoreNumberOfLinks = record.RestoreNumberOfLinks,
-                    RestoreLength = record.RestoreLength,
-                    RestoreLastWriteFileTimeUtc = record.RestoreLastWriteFileTimeUtc
-                });
-            }
+                Id = record.Id,
+                OriginalPath = record.OriginalPath,
+                QuarantinePath = PayloadPath(record.Id),
+                ThreatName = record.ThreatName,
+                Severity = record.Severity,
+                QuarantinedAt = record.QuarantinedAtUtc.ToLocalTime(),
+                FileSize = record.FileSize,
+                FileHash = record.FileHash,
+                RestoreState = record.RestoreState,
+                RestoreVolumeSerialNumber = record.RestoreVolumeSerialNumber,
+                RestoreFileIndex = record.RestoreFileIndex,
+                RestoreNumberOfLinks = record.RestoreNumberOfLinks,
+                RestoreLength = record.RestoreLength,
+                RestoreLastWriteFileTimeUtc = record.RestoreLastWriteFileTimeUtc
+            };
+        }
+
+        /// <summary>
+        /// False when there is no UI thread or this already is it; the caller then applies the
+        /// change itself.
+        /// </summary>
+        private static bool TryPostToUi(Action work)
+        {
+            try { return PostToUi(work); } catch { return false; }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool PostToUi(Action work)
+        {
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess()) return false;
+            dispatcher.BeginInvoke(work);
+            return true;
         }
 
         private static XDocument Serialize(IEnumerable<VaultRecord> records)
