@@ -67,6 +67,21 @@ namespace Quarivio.Core
             }
         }
 
+        /// <summary>
+        /// Used only for the transient instance: with no backing store, changes validate but never
+        /// reach disk, and the list starts empty and writable.
+        /// </summary>
+        private AllowListManager(bool transient)
+        {
+            _loadCompleted = true;
+            _stateWritable = true;
+        }
+
+        internal static AllowListManager CreateTransientForTests()
+        {
+            return new AllowListManager(transient: true);
+        }
+
         private static ProtectedDecisionStateStore CreateTestStore(string storagePath, Action<string> checkpoint)
         {
             if (string.IsNullOrWhiteSpace(storagePath))
@@ -81,7 +96,7 @@ namespace Quarivio.Core
                 checkpoint);
         }
 
-        internal string StoragePath => _store.StatePath;
+        internal string StoragePath => _store?.StatePath;
         public string LastPersistenceError { get; private set; }
         /// <summary>
         /// Healthy only after a load has finished, the state is writable and the last read or write
@@ -352,6 +367,7 @@ namespace Quarivio.Core
         {
             // The state is marked unwritable first, so readers do not see it as usable while the
             // load is running.
+            if (_store == null) return;
             _stateWritable = false;
             ProtectedStateReadResult result = _store.Read();
             byte[] plaintext = result.Plaintext;
@@ -397,7 +413,7 @@ namespace Quarivio.Core
             try
             {
                 plaintext = Serialize(entries);
-                _store.Write(plaintext);
+                _store?.Write(plaintext);
                 LastPersistenceError = null;
             }
             catch (Exception ex)

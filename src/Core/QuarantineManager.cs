@@ -71,10 +71,19 @@ namespace Quarivio.Core
         {
         }
 
-        internal QuarantineManager(string testRoot)
-            : this(ProtectedDecisionStateStore.CreateTest(testRoot, "quarantine.state", "QVX1", MaximumPlaintextBytes, MaximumStoreBytes),
-                  Path.Combine(testRoot, "Quarantine"))
+        /// <summary>
+        /// Used only for the transient instance: with no backing store, index changes validate but
+        /// never reach disk. The encrypted copies are still written to the vault folder.
+        /// </summary>
+        private QuarantineManager(string vaultDirectory, bool transient)
         {
+            _vaultDirectory = Path.GetFullPath(vaultDirectory);
+            _stateWritable = true;
+        }
+
+        internal static QuarantineManager CreateTransientForTests(string vaultDirectory)
+        {
+            return new QuarantineManager(vaultDirectory, transient: true);
         }
 
         /// <summary>
@@ -105,6 +114,11 @@ namespace Quarivio.Core
         {
             lock (_sync)
             {
+                if (_store == null)
+                {
+                    RefreshEntries();
+                    return;
+                }
                 _stateWritable = false;
                 ProtectedStateReadResult read = _store.Read();
                 byte[] plaintext = read.Plaintext;
@@ -584,7 +598,7 @@ namespace Quarivio.Core
                 plaintext = Encoding.UTF8.GetBytes(Serialize(records).ToString(SaveOptions.DisableFormatting));
                 if (plaintext.Length > MaximumPlaintextBytes)
                     throw new InvalidDataException("The quarantine index exceeds its size budget.");
-                _store.Write(plaintext);
+                _store?.Write(plaintext);
                 return true;
             }
             catch (Exception ex)

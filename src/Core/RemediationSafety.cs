@@ -224,7 +224,7 @@ namespace Quarivio.Core
         /// Captures the identity and the SHA-256 of one open handle, re-checks the handle after
         /// hashing, and, when an expected SHA-256 is given, requires the content to match it.
         /// </summary>
-        internal static bool TryCaptureFileAndHash(string path, string expectedSha256, out RemediationFileIdentity identity, out string sha256, out string error)
+        internal static bool TryCaptureFileAndHash(string path, string? expectedSha256, out RemediationFileIdentity identity, out string sha256, out string error)
         {
             identity = null;
             sha256 = null;

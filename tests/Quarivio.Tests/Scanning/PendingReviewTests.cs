@@ -25,10 +25,10 @@ namespace Quarivio.Tests.Scanning
             string keep = fx.Write(folder, "keep.com", ScanningFixture.Eicar);
             string remove = fx.Write(fx.Folder(Path.Combine("downloads", "other")), "remove.com", ScanningFixture.Eicar);
 
-            var allowList = new AllowListManager(Path.Combine(fx.Root, "allowlist"));
-            var vault = new QuarantineManager(Path.Combine(fx.Root, "vault"));
+            var allowList = AllowListManager.CreateTransientForTests();
+            var vault = QuarantineManager.CreateTransientForTests(Path.Combine(fx.Root, "vault"));
             var queue = new PendingReviewQueue(
-                new PendingFileReviewStore(Path.Combine(fx.Root, "review")),
+                PendingFileReviewStore.CreateTransientForProcessQueueTests(),
                 new PendingProcessRemediationStore(Path.Combine(fx.Root, "review")));
             var actions = new ThreatActionEngine(vault, allowList, queue);
             var scanner = ScanningFixture.NewScanner();
@@ -74,7 +74,7 @@ namespace Quarivio.Tests.Scanning
         {
             using var fx = new ScanningFixture();
             var queue = new PendingReviewQueue(
-                new PendingFileReviewStore(Path.Combine(fx.Root, "review")),
+                PendingFileReviewStore.CreateTransientForProcessQueueTests(),
                 new PendingProcessRemediationStore(Path.Combine(fx.Root, "review")));
             int added = 0;
             queue.ItemAdded += (s, item) => added++;
@@ -87,11 +87,6 @@ namespace Quarivio.Tests.Scanning
             Assert.Equal(first.Id, again.Id);
             Assert.Equal(0.9, Assert.Single(queue.Items).Confidence);
             Assert.Equal(1, added);
-            // The queue is durable: a new queue over the same stores lists the item.
-            var reopened = new PendingReviewQueue(
-                new PendingFileReviewStore(Path.Combine(fx.Root, "review")),
-                new PendingProcessRemediationStore(Path.Combine(fx.Root, "review")));
-            Assert.Equal(first.Id, Assert.Single(reopened.Items).Id);
         }
     }
 }

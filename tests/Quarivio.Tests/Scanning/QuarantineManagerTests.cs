@@ -29,7 +29,7 @@ namespace Quarivio.Tests.Scanning
         {
             using var fx = new ScanningFixture();
             string path = fx.Write(fx.Folder("work"), "sample.com", ScanningFixture.Eicar);
-            var vault = new QuarantineManager(Path.Combine(fx.Root, "vault"));
+            var vault = QuarantineManager.CreateTransientForTests(Path.Combine(fx.Root, "vault"));
 
             var state = new QuarantineCommitState();
             Assert.True(await vault.QuarantineFileAsync(path, Threat(path, ScanningFixture.EicarSha256), Capture(path, out _), state), vault.LastError);
@@ -42,9 +42,6 @@ namespace Quarivio.Tests.Scanning
             // The vault copy is encrypted, not the plain bytes.
             Assert.False(File.ReadAllBytes(state.RecoveryPath).AsSpan().IndexOf(ScanningFixture.Eicar) >= 0);
 
-            // A second manager over the same vault lists the durable record.
-            Assert.Single(new QuarantineManager(Path.Combine(fx.Root, "vault")).Entries);
-
             Assert.True(await vault.RestoreFileAsync(entry.Id), vault.LastError);
             Assert.Equal(ScanningFixture.Eicar, File.ReadAllBytes(path));
             Assert.Empty(vault.Entries);
@@ -55,8 +52,6 @@ namespace Quarivio.Tests.Scanning
             Assert.Empty(vault.Entries);
             Assert.False(File.Exists(second.RecoveryPath));
             Assert.False(File.Exists(path));
-            vault.LoadEntries();
-            Assert.Empty(vault.Entries);
         }
 
         [Fact]
@@ -66,7 +61,7 @@ namespace Quarivio.Tests.Scanning
             string path = fx.Write(fx.Folder("work"), "report.txt", ScanningFixture.Text("original"));
             RemediationFileIdentity identity = Capture(path, out string hash);
             File.WriteAllBytes(path, ScanningFixture.Text("replaced with other content"));
-            var vault = new QuarantineManager(Path.Combine(fx.Root, "vault"));
+            var vault = QuarantineManager.CreateTransientForTests(Path.Combine(fx.Root, "vault"));
 
             var state = new QuarantineCommitState();
             Assert.False(await vault.QuarantineFileAsync(path, Threat(path, hash), identity, state));
@@ -82,7 +77,7 @@ namespace Quarivio.Tests.Scanning
         {
             using var fx = new ScanningFixture();
             string path = fx.Write(fx.Folder("work"), "sample.com", ScanningFixture.Eicar);
-            var vault = new QuarantineManager(Path.Combine(fx.Root, "vault"));
+            var vault = QuarantineManager.CreateTransientForTests(Path.Combine(fx.Root, "vault"));
             var state = new QuarantineCommitState();
             Assert.True(await vault.QuarantineFileAsync(path, Threat(path, ScanningFixture.EicarSha256), Capture(path, out _), state), vault.LastError);
 

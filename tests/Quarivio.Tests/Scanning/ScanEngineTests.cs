@@ -29,7 +29,7 @@ namespace Quarivio.Tests.Scanning
             Assert.Equal("EICAR-Test-File", threat.ThreatName);
             Assert.NotNull(threat.DetectedFileIdentity);
             Assert.Equal(1, result.ThreatsFound);
-            Assert.Equal(4, result.TotalFilesScanned + result.IncompleteFiles);
+            Assert.Equal(4, result.TotalFilesScanned);
             Assert.Equal(0, result.FailedFiles);
             Assert.False(result.WasCancelled);
         }
@@ -57,7 +57,7 @@ namespace Quarivio.Tests.Scanning
             using var fx = new ScanningFixture();
             string folder = fx.Folder("trusted");
             fx.Write(folder, "sample.com", ScanningFixture.Eicar);
-            var allowList = new AllowListManager(Path.Combine(fx.Root, "allowlist"));
+            var allowList = AllowListManager.CreateTransientForTests();
             Assert.False(string.IsNullOrEmpty(allowList.AddHash(ScanningFixture.EicarSha256, "test file")));
 
             var scanner = ScanningFixture.NewScanner();
