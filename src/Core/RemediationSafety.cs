@@ -395,13 +395,15 @@ namespace Quarivio.Core
             }
             try
             {
+                // The held handle pins the verified object while its access list is changed.
                 using (var stream = new FileStream(identity.FullPath, FileMode.Open, FileAccess.Read, CaptureShare))
                 {
                     if (!MatchesOpenFile(stream, identity, out failure))
                         return false;
-                    var security = stream.GetAccessControl();
+                    var info = new FileInfo(identity.FullPath);
+                    var security = info.GetAccessControl();
                     security.AddAccessRule(ExecuteDenyRule());
-                    stream.SetAccessControl(security);
+                    info.SetAccessControl(security);
                 }
                 if (!HasExecuteDeny(identity.FullPath))
                 {
