@@ -1951,7 +1951,7 @@ namespace Quarivio.Views
                 var lc = new LicenseClient();
                 LicenseClient.UpdatePublishResult result;
                 try
-                { result = await lc.PublishUpdateAsync(lic, deviceId, authorizedManager!.Username, "app", version, "", dryRun: false, targetMode: "all", targetTags: null, installerBytes: artifact); }
+                { result = await lc.PublishUpdateAsync(lic, deviceId, authorizedManager!.Username, "app", version, "", mandatory: false, targetMode: "all", deviceIds: null, artifact: artifact); }
                 finally { Array.Clear(artifact, 0, artifact.Length); }
                 if (result != null && result.Ok)
                 {
@@ -2032,7 +2032,7 @@ namespace Quarivio.Views
                 var lc = new LicenseClient();
                 // Policy history reads up to 200 audit entries from the beginning, then keeps the
                 // five newest PolicyUpdated events.
-                var all = await lc.ListAuditAsync(lic, deviceId, sinceUnix: 0, limit: 200);
+                var all = await lc.ListAuditAsync(lic, deviceId, afterUnix: 0, limit: 200);
                 if (all == null) { PolicyHistoryStatus.Text = HasFreshFleetReadLease() ? "Couldn't reach the configured fleet audit service." : "Policy history is locked until the signed-in Manager or Owner is verified."; return; }
                 // Filter to policy-update entries, newest first, last 5.
                 var filtered = all
