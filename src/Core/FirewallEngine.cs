@@ -2056,7 +2056,7 @@ namespace Quarivio.Core
                     foreach (var r in _appRules)
                     {
                         if (r == null || !r.IsEnabled) continue;
-                        if (r.Scope != AppRuleScope.Both && r.Scope != currentScope) continue;
+                        if (r.Scope != AppRuleScope.All && r.Scope != currentScope) continue;
                         if (!LooseProcessMatch(r.ProcessName, pn)) continue;
                         // Hits is capped at int.MaxValue so it never wraps negative, which the
                         // parser would reject as corrupt. The count lives only in memory until the

@@ -173,8 +173,8 @@ namespace Quarivio.Views
                 // The runtime can be active while the saved setting is off. That case is shown as
                 // Faulted no matter what the health capture reports, so the mismatch is visible.
                 var runtimeWithoutIntent = runtimeOn && !configuredOn;
-                var firewallHealth = Core.ProtectionHealth.CaptureEngine("Firewall", "Firewall", configuredOn, licensed: true,
-                    safe: true, kind: Core.ProtectionCapabilityKind.Preventive);
+                var firewallHealth = Core.ProtectionHealth.CaptureEngine("Firewall", "Firewall", configuredOn, recommended: true,
+                    critical: true, capabilityKind: Core.ProtectionCapabilityKind.Preventive);
                 var firewallState = runtimeWithoutIntent ? Core.EngineRuntimeState.Faulted : firewallHealth.State;
                 switch (firewallState)
                 {
