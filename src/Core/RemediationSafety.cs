@@ -224,7 +224,7 @@ namespace Quarivio.Core
         /// Captures the identity and the SHA-256 of one open handle, re-checks the handle after
         /// hashing, and, when an expected SHA-256 is given, requires the content to match it.
         /// </summary>
-        internal static bool TryCaptureFileAndHash(string path, string expectedSha256, out RemediationFileIdentity identity, out string sha256, out string error)
+        internal static bool TryCaptureFileAndHash(string path, string? expectedSha256, out RemediationFileIdentity identity, out string sha256, out string error)
         {
             identity = null;
             sha256 = null;
@@ -395,13 +395,15 @@ namespace Quarivio.Core
             }
             try
             {
+                // The held handle pins the verified object while its access list is changed.
                 using (var stream = new FileStream(identity.FullPath, FileMode.Open, FileAccess.Read, CaptureShare))
                 {
                     if (!MatchesOpenFile(stream, identity, out failure))
                         return false;
-                    var security = stream.GetAccessControl();
+                    var info = new FileInfo(identity.FullPath);
+                    var security = info.GetAccessControl();
                     security.AddAccessRule(ExecuteDenyRule());
-                    stream.SetAccessControl(security);
+                    info.SetAccessControl(security);
                 }
                 if (!HasExecuteDeny(identity.FullPath))
                 {
