@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Quarivio.Core;
+using Quarivio.Models;
+using Xunit;
+
+namespace Quarivio.Tests.Network
+{
+    public sealed class FirewallBlockRuleTests : IDisposable
+    {
+        private readonly string _scratch = Path.Combine(Path.GetTempPath(), "quarivio-fw-" + Guid.NewGuid().ToString("N"));
+        private readonly List<string[]> _calls = new List<string[]>();
+        private readonly List<string> _windowsRules = new List<string>();
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_scratch, recursive: true); } catch { }
+        }
+
+        // Stands in for netsh: "add rule" records a rule under its name, "delete rule" drops it,
+        // and the verbose "show rule" dump lists the names, as Windows Firewall would.
+        private string FakeNetsh(IReadOnlyList<string> args)
+        {
+            _calls.Add(args.ToArray());
+            string name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.Ordinal))?.Substring(5);
+            if (args.Contains("add")) _windowsRules.Add(name);
+            else if (args.Contains("delete")) _windowsRules.RemoveAll(r => r == name);
+            else if (args.Contains("show"))
+                return string.Join("\n", _windowsRules.Select(r => "Rule Name:                            " + r));
+            return "Ok.";
+        }
+
+        [Fact]
+        public void BlockRuleIsFormedForTheAddressAndRefusedForAMalformedOne()
+        {
+            Directory.CreateDirectory(_scratch);
+            var firewall = new FirewallEngine(_scratch, netshOverride: FakeNetsh) { IsEnabled = true };
+
+            Assert.True(firewall.BlockIp("203.0.113.7"));
+            var adds = _calls.Where(c => c.Contains("add")).ToList();
+            Assert.Equal(new[] { "dir=in", "dir=out" }, adds.Select(c => c.Single(a => a.StartsWith("dir=", StringComparison.Ordinal))));
+            Assert.All(adds, c =>
+            {
+                Assert.Contains("action=block", c);
+                Assert.Contains("remoteip=203.0.113.7", c);
+            });
+            var rule = Assert.Single(firewall.Rules);
+            Assert.Equal("203.0.113.7", rule.RemoteAddress);
+            Assert.Equal(FirewallAction.Block, rule.Action);
+
+            int before = _calls.Count;
+            Assert.False(firewall.BlockIp("203.0.113.8 dir=in action=allow"));
+            Assert.False(firewall.BlockIp("evil.example"));
+            Assert.Equal(before, _calls.Count);
+
+            Assert.True(firewall.UnblockIp("203.0.113.7"));
+            Assert.Empty(firewall.Rules);
+            Assert.Empty(_windowsRules);
+        }
+    }
+}
