@@ -235,7 +235,7 @@ namespace Quarivio.Core.KernelProtection
             }
         }
 
-        private static bool VerifyEntries(
+        internal static bool VerifyEntries(
             IReadOnlyList<LedgerEntry> entries,
             string anchor,
             string expectedRoot,
@@ -305,7 +305,7 @@ namespace Quarivio.Core.KernelProtection
         /// digest. The entry's own Hash is not included, and changing the field order or encoding
         /// invalidates every stored hash.
         /// </summary>
-        private static string ComputeEntryHash(LedgerEntry entry)
+        internal static string ComputeEntryHash(LedgerEntry entry)
         {
             using (var stream = new MemoryStream())
             using (var writer = new BinaryWriter(stream, StrictUtf8))
@@ -327,7 +327,7 @@ namespace Quarivio.Core.KernelProtection
         /// Odd levels pair the last node with itself: for hashes A, B, C the root is H(H(A||B) ||
         /// H(C||C)), each H over the 64 raw digest bytes. An empty list gives the all-zero hash.
         /// </summary>
-        private static string ComputeMerkleRoot(IReadOnlyList<LedgerEntry> entries)
+        internal static string ComputeMerkleRoot(IReadOnlyList<LedgerEntry> entries)
         {
             if (entries == null || entries.Count == 0)
                 return ZeroHash;
