@@ -388,7 +388,7 @@ namespace Quarivio.Core.KernelProtection
                 var read = _baselineStore.Read();
                 // A missing record leaves _baselineAvailable set, so a later SaveBootSectorHash
                 // can still enroll one.
-                if (read.Status == ProtectedStateReadStatus.Missing)
+                if (read.Status == ProtectedStateReadStatus.Absent)
                 {
                     _hasBaseline = false;
                     currentInfo.IsModified = true;
@@ -440,7 +440,7 @@ namespace Quarivio.Core.KernelProtection
             try
             {
                 var read = _baselineStore.Read();
-                if (read.Status == ProtectedStateReadStatus.Missing)
+                if (read.Status == ProtectedStateReadStatus.Absent)
                 {
                     _baselineAvailable = true;
                     _hasBaseline = false;

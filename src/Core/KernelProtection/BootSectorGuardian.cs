@@ -241,7 +241,7 @@ namespace Quarivio.Core.KernelProtection
             try
             {
                 var read = _baselineStore.Read();
-                if (read.Status == ProtectedStateReadStatus.BaselineUnavailable)
+                if (read.Status == ProtectedStateReadStatus.Absent)
                 {
                     _baselineHealthy = true;
                     _hasBaseline = false;

@@ -181,7 +181,7 @@ namespace Quarivio.Core.KernelProtection
                     var read = _stateStore.Read();
                     // Missing state is the only read outcome treated as a fresh, healthy, empty
                     // ledger; any other non-loaded status is a rejection.
-                    if (read.Status == ProtectedStateReadStatus.Missing)
+                    if (read.Status == ProtectedStateReadStatus.Absent)
                     {
                         _persistenceHealthy = true;
                         return;
