@@ -16,7 +16,6 @@ using System.Net.NetworkInformation;
 using System.Net.Http;
 using System;
 using System.Management;
-using Quarivio.Core.LiveEvidence;
 using Quarivio.Core.Logging;
 
 public partial class LicenseClient
