@@ -88,7 +88,7 @@ namespace Quarivio.Core
                     ReadCore(out entry, out canonical);
                     return entry == null
                         ? LicenseUpgradeJournalReadStatus.Absent
-                        : LicenseUpgradeJournalReadStatus.Present;
+                        : LicenseUpgradeJournalReadStatus.Valid;
                 }
             }
             catch (Exception ex)
@@ -147,7 +147,7 @@ namespace Quarivio.Core
                         StatePath,
                         protectedPayload,
                         MaximumStoredBytes,
-                        preserveExisting: false,
+                        replaceUntrustedExisting: false,
                         useCurrentUserAcl: _useCurrentUserAcl
                     );
                     Checkpoint("write.after-commit");
@@ -458,7 +458,7 @@ namespace Quarivio.Core
                 : new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             security.AddAccessRule(new MutexAccessRule(owner, MutexRights.FullControl, AccessControlType.Allow));
             bool created;
-            var mutex = new Mutex(false, _mutexName, out created, security);
+            var mutex = MutexAcl.Create(false, _mutexName, out created, security);
             bool acquired = false;
             try
             {

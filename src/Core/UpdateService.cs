@@ -135,13 +135,13 @@ namespace Quarivio.Core
         {
             if (!UpdatePipelineGuard.IsStrictVersion(offeredVersion))
                 throw new InvalidDataException("offered update version is invalid");
-            PackageLayoutEvidence evidence = PackageLayoutEvidence.Inspect(executablePath);
+            PackageLayoutInspection evidence = PackageLayoutEvidence.Inspect(executablePath);
             return evidence.BlocksExecutableOnlyUpdate;
         }
 
         internal static void DemandExecutableOnlyUpdateAllowed(string executablePath)
         {
-            PackageLayoutEvidence evidence = PackageLayoutEvidence.Inspect(executablePath);
+            PackageLayoutInspection evidence = PackageLayoutEvidence.Inspect(executablePath);
             if (evidence.BlocksExecutableOnlyUpdate)
             {
                 throw new InvalidOperationException(
