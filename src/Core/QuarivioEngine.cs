@@ -440,8 +440,8 @@ namespace Quarivio.Core
                 // Mitigation below receives null.
                 try { Ledger = new MerkleIntegrityLedger(); Ledger.Append("engine", "init", "QuarivioEngine initialized"); } catch { }
                 try { LanSync = new LanPolicySync(); } catch { }
-                try { NetAnomaly = new NetworkAnomalyStream(); } catch { }
-                try { SideChannel = new SideChannelEstimator(); } catch { }
+                try { NetAnomaly = new NetworkAnomalyStream(); NetAnomaly.Start(); } catch { }
+                try { SideChannel = new SideChannelEstimator(); SideChannel.Start(); } catch { }
                 try { Telemetry = new ThreatTelemetryAggregator(); Telemetry.Start(); } catch { }
                 try { Mitigation = new ActiveMitigationOrchestrator(ThreatActions, Ledger); } catch { }
                 try { Shield = new ProcessShield(); } catch { }
@@ -463,8 +463,8 @@ namespace Quarivio.Core
                 // Builds a store only when none was supplied through SetPreCreatedUsers.
                 try { if (Users == null && !_usersWereProvided) Users = new UserCredentialStore(); } catch { }
                 try { Registry = new DeviceRegistry(); } catch { }
-                // WanIp is always left unset here, so every use of it must check for null.
-                WanIp = null!;
+                // Fleet discovery announces the WAN address this probe publishes.
+                try { WanIp = new WanIpProbe(); WanIp.Start(); } catch { }
                 try { LanGuard = new FleetFirewallHardener(); LanGuard.Start(); } catch { }
                 try { ArpWatch = new Quarivio.Core.NetworkSecurity.ArpWatch(); } catch { }
                 try { BruteForce = new Quarivio.Core.NetworkSecurity.BruteForceGuard(); } catch { }
@@ -662,6 +662,13 @@ namespace Quarivio.Core
                 catch (Exception ex)
                 {
                     try { EventLogger.Instance.Error("FleetState", "Authenticated service start failed: " + ex.Message); }
+                    catch { }
+                }
+                // The LAN-master election asks the licence server, so it starts with the session.
+                try { LanMasterService.EnsureStarted(); }
+                catch (Exception ex)
+                {
+                    try { EventLogger.Instance.Error("LanMaster", "Authenticated service start failed: " + ex.Message); }
                     catch { }
                 }
 
