@@ -743,8 +743,8 @@ namespace Quarivio.Core
             {
                 try
                 {
-                    // Results from the baselining phase are not evidence and are dropped.
-                    if (a == null || a.Verdict == Quarivio.Core.Protection.GraphAnomalyVerdict.Baselining) return;
+                    // Normal results, such as those of the baselining phase, are not evidence and are dropped.
+                    if (a == null || a.Verdict == Quarivio.Core.Protection.GraphAnomalyVerdict.Normal) return;
                     bool lateral = a.Verdict == Quarivio.Core.Protection.GraphAnomalyVerdict.LateralMovementSuspected;
                     DefenseGraph.AddSignal(a.SourceProcess, 0, null, a.DestinationHost, new DefenseSignal
                     {

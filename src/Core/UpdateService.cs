@@ -298,7 +298,7 @@ namespace Quarivio.Core
             }
             catch
             {
-                Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Error);
+                Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Unavailable);
                 throw;
             }
             finally
@@ -313,7 +313,7 @@ namespace Quarivio.Core
             // Callers hold _checkGate, so the whole poll/verify/publish
             // transaction is serialized and a delayed older envelope cannot
             // replace a newer state.
-            Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.NetworkError);
+            Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Checking);
             if (!UpdateManifestVerifier.HasProductionTrustAnchor)
             {
                 throw new InvalidDataException(
@@ -329,7 +329,7 @@ namespace Quarivio.Core
                 Volatile.Write(ref _requiredMinimumVersion, null);
                 Volatile.Write(
                     ref _lastCheckResult,
-                    (int)UpdateCheckResult.Error);
+                    (int)UpdateCheckResult.Unavailable);
                 return false;
             }
 
@@ -386,7 +386,7 @@ namespace Quarivio.Core
                             "signed full-installer requirement does not apply to this build");
                     }
                     // The rollback store accepts the manifest before any state changes. If Accept
-                    // throws, the catch below clears the pending offer and records Error.
+                    // throws, the catch below clears the pending offer and records Unavailable.
                     new UpdateRollbackStateStore(
                         _updateProductRootOverride,
                         _useCurrentUserUpdateAcl).Accept(manifest);
@@ -398,7 +398,7 @@ namespace Quarivio.Core
                         manifest.MinimumVersion);
                     Volatile.Write(
                         ref _lastCheckResult,
-                        (int)UpdateCheckResult.RequiresInstaller);
+                        (int)UpdateCheckResult.FullInstallerRequired);
                     try
                     {
                         EventLogger.Instance.Warning("Update",
@@ -432,7 +432,7 @@ namespace Quarivio.Core
                         manifest.Version);
                     Volatile.Write(
                         ref _lastCheckResult,
-                        (int)UpdateCheckResult.RequiresInstaller);
+                        (int)UpdateCheckResult.FullInstallerRequired);
                     try
                     {
                         EventLogger.Instance.Warning(
@@ -462,7 +462,7 @@ namespace Quarivio.Core
                 ClearPendingUpdate();
                 Volatile.Write(
                     ref _lastCheckResult,
-                    (int)UpdateCheckResult.Error);
+                    (int)UpdateCheckResult.Unavailable);
                 try
                 {
                     EventLogger.Instance.Warning(
@@ -474,7 +474,7 @@ namespace Quarivio.Core
             }
 
             // This URI check sits outside the catch above. A failure here propagates to the
-            // calling wrapper, which records Error without clearing _pending.
+            // calling wrapper, which records Unavailable without clearing _pending.
             targetedPending = new PendingUpdateSnapshot(
                 manifest.Version,
                 manifest.Sha256,
@@ -493,11 +493,11 @@ namespace Quarivio.Core
                 manifest.ExpiresUnix,
                 envelope.AuthorizationExpiresUnix);
             // The offer is published before the result and the event, so subscribers and pollers
-            // of Available already see the new snapshot.
+            // of UpdateAvailable already see the new snapshot.
             PublishPending(targetedPending);
             Volatile.Write(
                 ref _lastCheckResult,
-                (int)UpdateCheckResult.Available);
+                (int)UpdateCheckResult.UpdateAvailable);
             // Kept at Info level so update activity shows up in the log.
             try
             {
@@ -635,7 +635,7 @@ namespace Quarivio.Core
             }
             catch
             {
-                Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Error);
+                Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Unavailable);
                 throw;
             }
             finally
@@ -651,7 +651,7 @@ namespace Quarivio.Core
             await _checkGate.WaitAsync(ct).ConfigureAwait(false);
             Volatile.Write(
                 ref _lastCheckResult,
-                (int)UpdateCheckResult.NetworkError);
+                (int)UpdateCheckResult.Checking);
             try
             {
                 try
@@ -668,7 +668,7 @@ namespace Quarivio.Core
                 catch (Exception pinEx)
                 {
                     ClearPendingUpdate();
-                    Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Error);
+                    Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Unavailable);
                     try
                     {
                         EventLogger.Instance.Warning(
@@ -685,7 +685,7 @@ namespace Quarivio.Core
                 }
                 catch (Exception t)
                 {
-                    Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Error);
+                    Volatile.Write(ref _lastCheckResult, (int)UpdateCheckResult.Unavailable);
                     try
                     {
                         EventLogger.Instance.Warning(
