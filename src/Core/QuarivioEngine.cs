@@ -464,7 +464,8 @@ namespace Quarivio.Core
                 try { if (Users == null && !_usersWereProvided) Users = new UserCredentialStore(); } catch { }
                 try { Registry = new DeviceRegistry(); } catch { }
                 // Fleet discovery announces the WAN address this probe publishes.
-                try { WanIp = new WanIpProbe(); WanIp.Start(); } catch { }
+                // WanIp is always left unset here, so every use of it must check for null.
+                WanIp = null!;
                 try { LanGuard = new FleetFirewallHardener(); LanGuard.Start(); } catch { }
                 try { ArpWatch = new Quarivio.Core.NetworkSecurity.ArpWatch(); } catch { }
                 try { BruteForce = new Quarivio.Core.NetworkSecurity.BruteForceGuard(); } catch { }
