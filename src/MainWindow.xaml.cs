@@ -44,7 +44,6 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private SupportView? _supportView;
     private PersonalToolsView? _personalToolsView;
     private AdminView? _adminView;
-    private RemoteSupportView? _remoteView;
     private long _contentTransitionGeneration;
 
     /// <summary>
@@ -1572,9 +1571,11 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         _adminView ??= new AdminView(_authenticatedRole, _authenticatedUsername, _authenticatedBoundHwid, _authenticatedSharedCredential);
     }
 
+    // Connect by ID, remote sessions and diagnostics live in AdminView, so the Remote Control tab
+    // shares that view.
     private void EnsureRemoteView()
     {
-        _remoteView ??= new RemoteSupportView();
+        EnsureAdminView();
     }
 
 
@@ -1651,12 +1652,12 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     EnsureSupportView();
                     content = _supportView;
                     break;
-                // The "Admin" tab hosts the remote-support view, and "FleetAdmin" hosts the admin
-                // view. The names do not match the view types, so keep this mapping and
+                // The "Admin" tab (Remote Control) and "FleetAdmin" both host the admin view. The
+                // names do not match the view type, so keep this mapping and
                 // BuildNavigationErrorState in step.
                 case "Admin":
                     EnsureRemoteView();
-                    content = _remoteView;
+                    content = _adminView;
                     break;
                 case "FleetAdmin":
                     EnsureAdminView();
