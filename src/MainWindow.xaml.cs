@@ -2204,7 +2204,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     // An account transition deliberately exits the application. Call the same
     // engine teardown used by shutdown BEFORE relaunching the replacement
     // process, so logoff cannot leak monitors, timers or tray/IPC state.
-    private void ExitForAccountTransition(bool relaunchLocked)
+    internal void ExitForAccountTransition(bool relaunchLocked)
     {
         // Set before any shutdown call, so the Closing handler that Application.Shutdown triggers
         // exits instead of hiding to the tray.

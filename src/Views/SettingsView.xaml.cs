@@ -2030,11 +2030,11 @@ namespace Quarivio.Views {
                 QuarivioEngine.ThreatActions != null)
             {
                 // This reads the committed value rather than the checkbox. AutoBlockCritical on
-                // maps the engine's DefaultPolicyHigh to Remediate, and off maps it to
-                // OfferContainment.
+                // maps the engine's DefaultPolicyHigh to AutoQuarantineAndBlock, and off maps it
+                // to PromptUser.
                 QuarivioEngine.ThreatActions.DefaultPolicyHigh = QuarivioSettings.Current.AutoBlockCritical
-                    ? ThreatResponseAction.Remediate
-                    : ThreatResponseAction.OfferContainment;
+                    ? ThreatResponseAction.AutoQuarantineAndBlock
+                    : ThreatResponseAction.PromptUser;
             }
         }
 
