@@ -602,7 +602,7 @@ public partial class App
                 Guid.NewGuid,
                 LicenseClient.TryInvalidateAuthorityBoundActivationForAuthoritySwitch,
                 out _);
-            return MapOfficialConsumerProvisioningExitCode(status);
+            return AppRules.MapOfficialConsumerProvisioningExitCode(status);
         }
         catch
         {
@@ -628,7 +628,7 @@ public partial class App
                 key => new LicenseClient().PreflightOfficialAuthorityMigrationReadinessAsync(key, deviceId, hwid)
                     .GetAwaiter().GetResult(),
                 out _);
-            return MapRetiredLocalAuthorityMigrationExitCode(status);
+            return AppRules.MapRetiredLocalAuthorityMigrationExitCode(status);
         }
         catch
         {
@@ -641,7 +641,7 @@ public partial class App
         if (args.Length != 1 || !IsElevated()) return OwnerProvisioningPreflightExitCode.ExecutionRejected;
         try
         {
-            return MapOwnerProvisioningPreflightExitCode(new UserCredentialStore().ProbeVaultState());
+            return AppRules.MapOwnerProvisioningPreflightExitCode(new UserCredentialStore().ProbeVaultState());
         }
         catch
         {

@@ -6,7 +6,7 @@ namespace Quarivio.Tests.Shell
     public class AppRulesTests
     {
         private static CompletedStartupAdmissionAction Classify(LicenseStatus status, bool graceStillValid)
-            => App.ClassifyCompletedStartupOutcome(new LicenseResult { Status = status }, graceStillValid);
+            => AppRules.ClassifyCompletedStartupOutcome(new LicenseResult { Status = status }, graceStillValid);
 
         [Fact]
         public void StartupOutcomeAdmitsOnlyVerifiedOrValidGrace()
@@ -18,17 +18,17 @@ namespace Quarivio.Tests.Shell
             Assert.Equal(CompletedStartupAdmissionAction.BlockPreserve, Classify(LicenseStatus.Expired, true));
             Assert.Equal(CompletedStartupAdmissionAction.BlockPreserve, Classify(LicenseStatus.ServerUnreachable, true));
             Assert.Equal(CompletedStartupAdmissionAction.BlockPreserve, Classify(LicenseStatus.Unknown, true));
-            Assert.Equal(CompletedStartupAdmissionAction.BlockPreserve, App.ClassifyCompletedStartupOutcome(null!, true));
+            Assert.Equal(CompletedStartupAdmissionAction.BlockPreserve, AppRules.ClassifyCompletedStartupOutcome(null!, true));
         }
 
         [Fact]
         public void OnlyTheExactCanonicalFormIsASaneUsername()
         {
-            Assert.True(App.IsSaneCanonicalUsername("Am\u00e9lie"));
+            Assert.True(AppRules.IsSaneCanonicalUsername("Am\u00e9lie"));
             // The same name decomposed (not NFC), and with surrounding whitespace.
-            Assert.False(App.IsSaneCanonicalUsername("Ame\u0301lie"));
-            Assert.False(App.IsSaneCanonicalUsername(" Am\u00e9lie"));
-            Assert.False(App.IsSaneCanonicalUsername(null));
+            Assert.False(AppRules.IsSaneCanonicalUsername("Ame\u0301lie"));
+            Assert.False(AppRules.IsSaneCanonicalUsername(" Am\u00e9lie"));
+            Assert.False(AppRules.IsSaneCanonicalUsername(null));
         }
 
         [Fact]
@@ -36,55 +36,55 @@ namespace Quarivio.Tests.Shell
         {
             var settings = new QuarivioSettings { LastServerBoundUsername = "alice" };
 
-            Assert.True(App.HasExactServerBoundIdentity(settings, "alice"));
-            Assert.False(App.HasExactServerBoundIdentity(settings, "Alice"));
-            Assert.False(App.HasExactServerBoundIdentity(new QuarivioSettings(), string.Empty));
-            Assert.False(App.HasExactServerBoundIdentity(null!, "alice"));
+            Assert.True(AppRules.HasExactServerBoundIdentity(settings, "alice"));
+            Assert.False(AppRules.HasExactServerBoundIdentity(settings, "Alice"));
+            Assert.False(AppRules.HasExactServerBoundIdentity(new QuarivioSettings(), string.Empty));
+            Assert.False(AppRules.HasExactServerBoundIdentity(null!, "alice"));
         }
 
         [Fact]
         public void ProvisioningModeExitCodes()
         {
             Assert.Equal(OfficialConsumerProvisioningExitCode.Success,
-                App.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.Provisioned));
+                AppRules.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.Provisioned));
             Assert.Equal(OfficialConsumerProvisioningExitCode.Success,
-                App.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.AlreadyProvisioned));
+                AppRules.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.AlreadyProvisioned));
             Assert.Equal(OfficialConsumerProvisioningExitCode.StateRejected,
-                App.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.Rejected));
+                AppRules.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.Rejected));
             Assert.Equal(OfficialConsumerProvisioningExitCode.CommitFailed,
-                App.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.Failed));
+                AppRules.MapOfficialConsumerProvisioningExitCode(OfficialConsumerProvisioningStatus.Failed));
         }
 
         [Fact]
         public void MigrationModeExitCodes()
         {
             Assert.Equal(RetiredLocalAuthorityMigrationExitCode.Success,
-                App.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.Migrated));
+                AppRules.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.Migrated));
             Assert.Equal(RetiredLocalAuthorityMigrationExitCode.Success,
-                App.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.AlreadyMigrated));
+                AppRules.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.AlreadyMigrated));
             Assert.Equal(RetiredLocalAuthorityMigrationExitCode.StateRejected,
-                App.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.StateRejected));
+                AppRules.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.StateRejected));
             Assert.Equal(RetiredLocalAuthorityMigrationExitCode.AuthorityRejected,
-                App.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.AuthorityRejected));
+                AppRules.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.AuthorityRejected));
             Assert.Equal(RetiredLocalAuthorityMigrationExitCode.AuthorityUnavailable,
-                App.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.AuthorityUnavailable));
+                AppRules.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.AuthorityUnavailable));
             Assert.Equal(RetiredLocalAuthorityMigrationExitCode.CommitFailed,
-                App.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.CommitFailed));
+                AppRules.MapRetiredLocalAuthorityMigrationExitCode(RetiredLocalAuthorityMigrationStatus.CommitFailed));
         }
 
         [Fact]
         public void OwnerPreflightModeExitCodesNeverSignalSuccess()
         {
             Assert.Equal(OwnerProvisioningPreflightExitCode.ValidUnconfigured,
-                App.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.Empty));
+                AppRules.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.Empty));
             Assert.Equal(OwnerProvisioningPreflightExitCode.ActiveOrCompleted,
-                App.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.HasAccounts));
+                AppRules.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.HasAccounts));
             Assert.Equal(OwnerProvisioningPreflightExitCode.PendingOrInconsistent,
-                App.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.RecoveryRequired));
+                AppRules.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.RecoveryRequired));
             Assert.Equal(OwnerProvisioningPreflightExitCode.CorruptOrUntrusted,
-                App.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.CorruptOrUntrusted));
+                AppRules.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.CorruptOrUntrusted));
             Assert.Equal(OwnerProvisioningPreflightExitCode.LegacySecureReenrollmentRequired,
-                App.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.LegacySecureReenrollmentRequired));
+                AppRules.MapOwnerProvisioningPreflightExitCode(CredentialVaultProbeState.LegacySecureReenrollmentRequired));
         }
     }
 }
