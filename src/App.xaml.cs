@@ -1,4 +1,6 @@
 using System;
+using System.Windows;
+using Quarivio.Core;
 
 namespace Quarivio;
 
@@ -12,6 +14,8 @@ internal static class NativeMethods
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+
+    internal const int SW_RESTORE = 9;
 }
 
 /// <summary>
@@ -64,4 +68,29 @@ internal enum CompletedStartupAdmissionAction
     AdmitOfflineGrace,
     /// <summary>Abandon stale setup context and admit re-enrollment.</summary>
     ResetAndReenroll,
+}
+
+/// <summary>
+/// The start of the program. The start sequence is in App.Startup.cs; the session rules the other
+/// parts call through App are in AppRules.
+/// </summary>
+public partial class App : Application
+{
+    internal static bool IsSaneCanonicalUsername(string? canonicalUsername)
+        => AppRules.IsSaneCanonicalUsername(canonicalUsername);
+
+    internal static bool HasExactServerBoundIdentity(QuarivioSettings settings, string? canonicalUsername)
+        => AppRules.HasExactServerBoundIdentity(settings, canonicalUsername);
+
+    internal static bool IsVerifiedRunningSessionEligible(QuarivioSettings settings, string? username, DateTime utcNow)
+        => AppRules.IsVerifiedRunningSessionEligible(settings, username, utcNow);
+
+    internal static bool IsOfflineGraceEligible(QuarivioSettings settings, string? username, DateTime utcNow)
+        => AppRules.IsOfflineGraceEligible(settings, username, utcNow);
+
+    internal static bool IsLocallyBoundAuthenticatedUser(UserAccount account, string boundHwid)
+        => AppRules.IsLocallyBoundAuthenticatedUser(account, boundHwid);
+
+    internal static CompletedStartupAdmissionAction ClassifyCompletedStartupOutcome(LicenseResult result, bool graceStillValid)
+        => AppRules.ClassifyCompletedStartupOutcome(result, graceStillValid);
 }
