@@ -23,7 +23,7 @@ public partial class LicenseClient
     public enum HeartbeatResult { Ok, Unreachable, Denied }
 
     /// <summary>How long a device that holds a verified token may run without reaching the authority.</summary>
-    private static readonly TimeSpan OfflineGraceLifetime = TimeSpan.FromHours(72);
+    internal static readonly TimeSpan OfflineGraceLifetime = TimeSpan.FromHours(72);
 
     /// <summary>
     /// Sends this device's stored token to the authority. Ok when the authority grants it,

@@ -187,6 +187,32 @@ namespace Quarivio.Core
         }
 
         /// <summary>
+        /// Whether any provisioning value stands in either key, in the native view and, on a
+        /// 64-bit system, the 32-bit view. A failed read is Error, never Missing.
+        /// </summary>
+        internal static ProvisioningProbeResult ProbeAnyProvisioningValue(IProvisioningRegistryReader reader)
+        {
+            if (reader == null) return ProvisioningProbeResult.Error;
+            var views = reader.Is64BitOperatingSystem
+                ? new[] { RegistryView.Registry64, RegistryView.Registry32 }
+                : new[] { RegistryView.Registry32 };
+            var result = ProvisioningProbeResult.Missing;
+            foreach (var view in views)
+            {
+                foreach (var probe in new[]
+                {
+                    reader.ProbeAnyValue(view, ConfigKeyPath, ConfigValueNames),
+                    reader.ProbeAnyValue(view, SecretsKeyPath, SecretValueNames),
+                })
+                {
+                    if (probe == ProvisioningProbeResult.Error) return ProvisioningProbeResult.Error;
+                    if (probe == ProvisioningProbeResult.Present) result = ProvisioningProbeResult.Present;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
         /// As TryReadProvisioningBundle, but a Production provisioning may still name a retired
         /// authority, through either value name, and keep secrets at the key root, so that
         /// consumer provisioning can move it to the official authority.

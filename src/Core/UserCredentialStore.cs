@@ -63,6 +63,20 @@ namespace Quarivio.Core
             }
         }
 
+        /// <summary>
+        /// What the owner-provisioning preflight reports about this vault: unconfigured, holding
+        /// accounts, left mid-write (its temporary file remains), or unreadable.
+        /// </summary>
+        internal CredentialVaultProbeState ProbeVaultState()
+        {
+            lock (_lock)
+            {
+                if (!TryLoadLocked(out var records)) return CredentialVaultProbeState.CorruptOrUntrusted;
+                if (File.Exists(_vaultPath + ".tmp")) return CredentialVaultProbeState.RecoveryRequired;
+                return records.Count == 0 ? CredentialVaultProbeState.Empty : CredentialVaultProbeState.HasAccounts;
+            }
+        }
+
         // ------------------------------------------------------------ account records
 
         public bool UserExists(string username)

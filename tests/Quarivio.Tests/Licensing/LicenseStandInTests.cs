@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using Quarivio;
 using Quarivio.Core;
 using Quarivio.Stubs.LicenseServer;
 using Xunit;
@@ -73,15 +74,17 @@ namespace Quarivio.Tests.Licensing
         [Fact]
         public async Task StartupAdmissionEndsRefusedAndTheSessionIsNotAdmitted()
         {
-            Assert.True(QuarivioSettings.TryUpdateAndCommit(s => s.LicenseKey = Key, out _));
+            QuarivioSettings.Update(s => s.LicenseKey = Key);
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             LicenseResult result = await new LicenseClient().ValidateExistingOrBootstrapAsync(
                 null, timeout.Token, null, "alice", DeviceId, null);
 
             Assert.Equal(LicenseStatus.Rejected, result.Status);
-            Assert.False(LicenseHeartbeatService.ShouldContinueAfterRevalidation(
-                result, QuarivioSettings.SnapshotCurrent(out _), "alice", DateTime.UtcNow));
+            // App's admission rule (App.ClassifyCompletedStartupOutcome forwards to AppRules, which
+            // loads without WPF) admits nothing for a refusal.
+            Assert.Equal(CompletedStartupAdmissionAction.ResetAndReenroll,
+                AppRules.ClassifyCompletedStartupOutcome(result, graceStillValid: false));
             Assert.True(string.IsNullOrEmpty(QuarivioSettings.SnapshotCurrent(out _).LicenseToken));
         }
 
