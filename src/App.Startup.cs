@@ -49,6 +49,14 @@ public partial class App
         base.OnStartup(e);
         string[] args = e.Args ?? Array.Empty<string>();
 
+        // The update host and the watchdog's child copy run without any window or lock.
+        if (UpdateService.TryRunUpdateHost(args, out int hostExitCode) ||
+            WatchdogSentinel.TryRunSentinelHost(args, out hostExitCode))
+        {
+            Shutdown(hostExitCode);
+            return;
+        }
+
         // 1. Command-line modes: each runs its operation and exits with its code.
         if (TryRunCommandLineMode(args, out int exitCode))
         {

@@ -378,6 +378,8 @@ namespace Quarivio.Core
                     try { EventLogger.Instance.Error("AllowList", "Protected allowlist initialization failed; exclusions remain disabled: " + ex.GetBaseException().Message); }
                     catch { }
                 }
+                // Manual scans skip what the user has trusted.
+                if (AllowList != null) Scanner.AllowList = AllowList;
                 // Throws if quarantine or the allowlist is missing. The exception leaves
                 // Initialize with IsInitialized still false.
                 ThreatActions = ComposeRequiredThreatActions(Quarantine, AllowList);
