@@ -478,7 +478,9 @@ namespace Quarivio.Core
                 try { if (FleetSupport != null) FleetMesh = new FleetPeerMesh(FleetIdentity, FleetDiscovery, FleetSupport); } catch { }
                 // Removes any *.old.exe left behind by a completed update rename.
                 try { UpdateService.SweepStaleOldExe(); Updates = new UpdateService(); } catch { }
-                try { TamperVault = new AntiTamperVault(); } catch { }
+                // The engine's vault is the one the install-directory guard enrolls its files in
+                // and arms, so its restoration count is the real one.
+                try { TamperVault = DirectoryGuard?.Vault ?? new AntiTamperVault(); } catch { }
                 // The final gate re-checks self trust, the real-time route and fusion wiring after
                 // all optional work. If it fails, any components already assigned stay in place,
                 // but IsInitialized is not set.

@@ -32,6 +32,8 @@ namespace Quarivio.Core.KernelProtection
         public string LastError { get { lock (_sync) { return _lastError ?? _vault.LastError; } } }
         public long RestorationsPerformed => _vault.Restorations;
         public int ProtectedFileCount => _vault.ProtectedCount;
+        /// <summary>The recovery vault this guard enrolls the installed files in.</summary>
+        internal AntiTamperVault Vault => _vault;
 
         public InstallDirectoryGuard()
             : this(ResolveInstallDirectory(), null)

@@ -10,8 +10,8 @@ namespace Quarivio.Core.Privacy
     /// <summary>
     /// Watches the supported browsers' credential stores (cookie, login and key files) and, when
     /// one changes, looks for running non-browser processes whose command line names that store or
-    /// its profile folder. A match is reported to the event log as cookie-theft evidence (MITRE
-    /// T1539). Observe-only: a command-line match is evidence, not proof that the file was opened,
+    /// its profile folder. A match is reported to the event log and to DefenseGraph as cookie-theft
+    /// evidence (MITRE T1539). Observe-only: a command-line match is evidence, not proof that the file was opened,
     /// and nothing is blocked.
     /// </summary>
     public sealed class CookieTheftGuard : IDisposable
@@ -174,6 +174,18 @@ namespace Quarivio.Core.Privacy
             string detail = image + " (pid " + pid + ") names browser credential store " + storePath +
                             " in its command line (T1539): " + shownCommand;
             try { EventLogger.Instance.Warning("CookieTheftGuard", detail); } catch { }
+            try
+            {
+                DefenseGraph.AddSignal(!string.IsNullOrEmpty(executablePath) ? executablePath : image, pid, null, null, new DefenseSignal
+                {
+                    Kind = "CookieTheft",
+                    Detector = "CookieTheftGuard",
+                    Detail = detail,
+                    Severity = Quarivio.Models.ThreatSeverity.High,
+                    MitreTechniqueId = "T1539"
+                });
+            }
+            catch { }
         }
     }
 }
