@@ -556,7 +556,7 @@ namespace Quarivio.Core
                 candidate.LicenseLastValidatedAt = finalizedAt;
                 candidate.LastServerBoundUsername = expectedUsername;
                 candidate.LicenseTokenAuthorityProvenance =
-                    "license-authority-production-v1";
+                    OfficialMigrationTokenProvenance;
                 candidate.LicenseTokenAuthorityGeneration =
                     completed.TargetGeneration;
                 ClearActivationBootstrapSettings(candidate);
@@ -600,7 +600,7 @@ namespace Quarivio.Core
                 completed.Kind == RetiredLocalAuthorityMigrationStateKind.Complete &&
                 IsCanonicalGeneration(completed.TargetGeneration) &&
                 string.Equals(settings.LicenseTokenAuthorityProvenance,
-                    "license-authority-production-v1", StringComparison.Ordinal) &&
+                    OfficialMigrationTokenProvenance, StringComparison.Ordinal) &&
                 string.Equals(settings.LicenseTokenAuthorityGeneration,
                     completed.TargetGeneration, StringComparison.Ordinal) &&
                 HasValidProtectedConsumerToken(settings.LicenseToken) &&

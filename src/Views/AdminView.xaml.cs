@@ -915,6 +915,13 @@ namespace Quarivio.Views
             if (peer == null) return;
             var support = QuarivioEngine.FleetSupport;
             if (support == null) { DiagnosticsText.Text = "Fleet support unavailable."; return; }
+            if (!TryAuthorizeFleetManagement(
+                    label + " on the selected enrolled device.",
+                    out var authError))
+            {
+                DiagnosticsText.Text = authError!;
+                return;
+            }
             DiagnosticsText.Text = label + ": sending...";
             try
             {

@@ -2360,8 +2360,8 @@ namespace Quarivio.Views {
             if (idx < 0) return;
             string error;
             // This uses an unconditional TryUpdateAndCommit with no generation check. The byte
-            // comparison is made against the combo index, which assumes the item order Daily,
-            // Weekly, Monthly maps to enum values 0 to 2.
+            // comparison is made against the combo index: the items list the enum's values in
+            // its order (Hourly, Every 6 hours, Daily, Weekly), so index and value agree.
             bool saved = QuarivioSettings.TryUpdateAndCommit(
                 settings => settings.AutoScanFrequency = (AutoScanFrequency)idx, out error) &&
                 (byte)QuarivioSettings.Current.AutoScanFrequency == (byte)idx;

@@ -290,9 +290,22 @@ namespace Quarivio.Core.Fleet
                 // Offer our own candidates back so the host can answer directly.
                 var myCandidates = IceCandidate.GatherLocal((ushort)session.LocalPort);
                 AddReflexiveCandidate(session, myCandidates);
-                // Not awaited: the admin session is already running, and the offer's failure is
-                // swallowed inside SendMediaOfferAsync.
-                SendMediaOfferAsync(hostPeer, (ushort)session.LocalPort, myCandidates);
+                // The offer travels in the active-session envelope, which exists only once AdminView
+                // has begun the admin side of this grant (manager.Begin, after this response). It is
+                // sent on the first state change that finds a session active, if that session is
+                // with this host and this media session is still open. Not awaited; the offer's
+                // failure is swallowed inside SendMediaOfferAsync.
+                ushort offerPort = (ushort)session.LocalPort;
+                EventHandler sendOffer = null;
+                sendOffer = (s, e) => {
+                    var manager = SupportSessionManager.Instance;
+                    if (!manager.IsActive) return;
+                    manager.StateChanged -= sendOffer;
+                    if (manager.IsAuthorizedSender(hostPeer.DeviceId) &&
+                        ReferenceEquals(MediaSessionManager.Instance.Get(hostPeer.DeviceId), session))
+                        _ = SendMediaOfferAsync(hostPeer, offerPort, myCandidates);
+                };
+                SupportSessionManager.Instance.StateChanged += sendOffer;
                 RemoteDiag.Info("Media", "admin media session open on UDP " + session.LocalPort +
                                          " -> host " + hostPeer.DeviceId);
             } catch (Exception ex) { RemoteDiag.Warn("Media", "admin media open failed: " + ex.Message); }
