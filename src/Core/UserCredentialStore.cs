@@ -194,12 +194,12 @@ namespace Quarivio.Core
                     error = "The local account was not found.";
                     return false;
                 }
-                if ((UserRole)existing.Role != expectedRole)
+                if (existing.Role != expectedRole)
                 {
                     error = "The local account's role changed.";
                     return false;
                 }
-                if (IsPrivileged((UserRole)existing.Role))
+                if (IsPrivileged(existing.Role))
                 {
                     error = "Manager and Owner accounts cannot be removed here.";
                     return false;
@@ -273,15 +273,15 @@ namespace Quarivio.Core
                     error = "The protected local account no longer matches the server-bound session.";
                     return false;
                 }
-                existing.Role = (byte)serverRole;
+                existing.Role = serverRole;
                 if (!TrySaveLocked(records))
                 {
                     error = "The protected credential vault could not be saved.";
                     return false;
                 }
                 if (!TryLoadLocked(out var reloaded) ||
-                    !(FindLocked(reloaded, username) is VaultRecord stored) ||
-                    (UserRole)stored.Role != serverRole)
+                    !(FindLocked(reloaded, username) is UserAccount stored) ||
+                    stored.Role != serverRole)
                 {
                     error = "The committed server role could not be confirmed.";
                     return false;
@@ -437,7 +437,7 @@ namespace Quarivio.Core
                 var record = FindLocked(records, username);
                 if (record == null || !string.Equals(record.Username, username, StringComparison.Ordinal))
                     return Elevation(ElevationVerifyResult.IdentityChanged, "The signed-in account no longer exists. Sign in again.");
-                if (requirePrivilege && (!IsPrivileged((UserRole)record.Role) || record.SharedCredential))
+                if (requirePrivilege && (!IsPrivileged(record.Role) || record.SharedCredential))
                     return Elevation(ElevationVerifyResult.NotEligible, "A non-shared Manager or Owner account is required.");
                 if (record.IsLocked)
                     return Elevation(ElevationVerifyResult.AccountLocked, "The account is locked.");
@@ -453,7 +453,7 @@ namespace Quarivio.Core
                 {
                     Result = ElevationVerifyResult.Success,
                     Username = record.Username,
-                    Role = (UserRole)record.Role,
+                    Role = record.Role,
                     BoundHwid = record.BoundHwid
                 };
             }
@@ -464,7 +464,7 @@ namespace Quarivio.Core
             return new ElevationVerification { Result = result, Detail = detail };
         }
 
-        private bool VerifySecurePassword(VaultRecord record, SecureString password)
+        private bool VerifySecurePassword(UserAccount record, SecureString password)
         {
             IntPtr buffer = IntPtr.Zero;
             char[] chars = null;
@@ -490,20 +490,20 @@ namespace Quarivio.Core
         // ------------------------------------------------------------ vault file
 
         private bool TryCreateRecord(string displayName, string password, UserRole role, bool sharedCredential,
-            out VaultRecord record)
+            out UserAccount record)
         {
             record = null;
             if (!Enum.IsDefined(typeof(UserRole), role)) return false;
             AdminCredentialBlob blob;
             try { blob = _hasher.CreateCredential(password); }
             catch (ArgumentException) { return false; }
-            record = new VaultRecord
+            record = new UserAccount
             {
                 Username = displayName,
-                Salt = Convert.ToBase64String(blob.Salt),
-                Hash = Convert.ToBase64String(blob.Hash),
+                Salt = (byte[])blob.Salt.Clone(),
+                Hash = (byte[])blob.Hash.Clone(),
                 Iterations = blob.Iterations,
-                Role = (byte)role,
+                Role = role,
                 CreatedAt = DateTime.UtcNow,
                 LastLoginAt = DateTime.MinValue,
                 BoundHwid = string.Empty,
@@ -514,7 +514,7 @@ namespace Quarivio.Core
             return true;
         }
 
-        private static VaultRecord FindLocked(List<VaultRecord> records, string username)
+        private static UserAccount FindLocked(List<UserAccount> records, string username)
         {
             if (!UsernameIdentity.TryNormalize(username, out _, out var key)) return null;
             foreach (var record in records)
@@ -528,14 +528,14 @@ namespace Quarivio.Core
             return null;
         }
 
-        private bool TryLoadLocked(out List<VaultRecord> records)
+        private bool TryLoadLocked(out List<UserAccount> records)
         {
             records = null;
             try
             {
                 if (!File.Exists(_vaultPath))
                 {
-                    records = new List<VaultRecord>();
+                    records = new List<UserAccount>();
                     return true;
                 }
                 var info = new FileInfo(_vaultPath);
@@ -552,8 +552,8 @@ namespace Quarivio.Core
                         !string.Equals(displayName, record.Username, StringComparison.Ordinal) ||
                         !keys.Add(key) ||
                         !Enum.IsDefined(typeof(UserRole), record.Role) ||
-                        !IsBase64OfLength(record.Salt, AdminAuthenticator.SaltLen) ||
-                        !IsBase64OfLength(record.Hash, AdminAuthenticator.HashLen) ||
+                        record.Salt?.Length != AdminAuthenticator.SaltLen ||
+                        record.Hash?.Length != AdminAuthenticator.HashLen ||
                         record.FailedAttempts < 0)
                     {
                         return false;
@@ -569,7 +569,7 @@ namespace Quarivio.Core
             catch (NotSupportedException) { return false; }
         }
 
-        private bool TrySaveLocked(List<VaultRecord> records)
+        private bool TrySaveLocked(List<UserAccount> records)
         {
             string temporary = _vaultPath + ".tmp";
             try
@@ -598,61 +598,44 @@ namespace Quarivio.Core
             }
         }
 
-        private static bool IsBase64OfLength(string value, int length)
-        {
-            if (string.IsNullOrEmpty(value)) return false;
-            try { return Convert.FromBase64String(value).Length == length; }
-            catch (FormatException) { return false; }
-        }
-
-        private static AdminCredentialBlob ToBlob(VaultRecord record)
+        private static AdminCredentialBlob ToBlob(UserAccount record)
         {
             return new AdminCredentialBlob
             {
-                Salt = Convert.FromBase64String(record.Salt),
-                Hash = Convert.FromBase64String(record.Hash),
+                Salt = (byte[])record.Salt.Clone(),
+                Hash = (byte[])record.Hash.Clone(),
                 Iterations = record.Iterations
             };
         }
 
-        private static UserAccount ToAccount(VaultRecord record)
+        /// <summary>
+        /// The store hands out and takes in copies with their own secret arrays, since callers
+        /// wipe theirs (ClearAccountSnapshot).
+        /// </summary>
+        private static UserAccount ToAccount(UserAccount record)
         {
             return new UserAccount
             {
                 Username = record.Username,
-                Salt = Convert.FromBase64String(record.Salt),
-                Hash = Convert.FromBase64String(record.Hash),
+                Salt = (byte[])record.Salt.Clone(),
+                Hash = (byte[])record.Hash.Clone(),
                 Iterations = record.Iterations,
-                Role = (UserRole)record.Role,
+                Role = record.Role,
                 CreatedAt = record.CreatedAt,
                 LastLoginAt = record.LastLoginAt,
                 FailedAttempts = record.FailedAttempts,
                 IsLocked = record.IsLocked,
-                BoundHwid = record.BoundHwid,
+                BoundHwid = record.BoundHwid ?? string.Empty,
                 ClaimedAt = record.ClaimedAt,
                 SharedCredential = record.SharedCredential
             };
         }
 
-        private static VaultRecord FromAccount(UserAccount account)
+        private static UserAccount FromAccount(UserAccount account)
         {
             if (account.Salt == null || account.Hash == null)
                 throw new ArgumentException("The account copy was already wiped.", nameof(account));
-            return new VaultRecord
-            {
-                Username = account.Username,
-                Salt = Convert.ToBase64String(account.Salt),
-                Hash = Convert.ToBase64String(account.Hash),
-                Iterations = account.Iterations,
-                Role = (byte)account.Role,
-                CreatedAt = account.CreatedAt,
-                LastLoginAt = account.LastLoginAt,
-                FailedAttempts = account.FailedAttempts,
-                IsLocked = account.IsLocked,
-                BoundHwid = account.BoundHwid ?? string.Empty,
-                ClaimedAt = account.ClaimedAt,
-                SharedCredential = account.SharedCredential
-            };
+            return ToAccount(account);
         }
 
         private string SafeCurrentHardwareId()
@@ -669,23 +652,7 @@ namespace Quarivio.Core
         private sealed class VaultDocument
         {
             public int Version { get; set; }
-            public List<VaultRecord> Users { get; set; }
-        }
-
-        private sealed class VaultRecord
-        {
-            public string Username { get; set; }
-            public string Salt { get; set; }
-            public string Hash { get; set; }
-            public int Iterations { get; set; }
-            public byte Role { get; set; }
-            public DateTime CreatedAt { get; set; }
-            public DateTime LastLoginAt { get; set; }
-            public long FailedAttempts { get; set; }
-            public bool IsLocked { get; set; }
-            public string BoundHwid { get; set; }
-            public DateTime ClaimedAt { get; set; }
-            public bool SharedCredential { get; set; }
+            public List<UserAccount> Users { get; set; }
         }
     }
 }
