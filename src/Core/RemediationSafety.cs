@@ -269,24 +269,13 @@ namespace Quarivio.Core
 
         internal static bool MatchesOpenFile(FileStream stream, RemediationFileIdentity expected, out string mismatch)
         {
-            if (expected == null)
-            {
-                mismatch = "no verified identity was supplied";
+            if (!TryMatchOpenFileObject(stream, expected, out RemediationFileIdentity actual, out mismatch))
                 return false;
-            }
-            if (!TryCaptureOpenFileIdentity(stream, expected.FullPath, out RemediationFileIdentity actual, out mismatch))
-                return false;
-            if (!SameObject(expected, actual))
-            {
-                mismatch = "the handle refers to a different file object";
-                return false;
-            }
             if (expected.Length != actual.Length || expected.LastWriteFileTimeUtc != actual.LastWriteFileTimeUtc)
             {
                 mismatch = "the file content version changed";
                 return false;
             }
-            mismatch = null;
             return true;
         }
 
@@ -296,12 +285,19 @@ namespace Quarivio.Core
         /// </summary>
         internal static bool MatchesOpenFileObject(FileStream stream, RemediationFileIdentity expected, out string mismatch)
         {
+            return TryMatchOpenFileObject(stream, expected, out _, out mismatch);
+        }
+
+        private static bool TryMatchOpenFileObject(FileStream stream, RemediationFileIdentity expected,
+            out RemediationFileIdentity actual, out string mismatch)
+        {
+            actual = null;
             if (expected == null)
             {
                 mismatch = "no verified identity was supplied";
                 return false;
             }
-            if (!TryCaptureOpenFileIdentity(stream, expected.FullPath, out RemediationFileIdentity actual, out mismatch))
+            if (!TryCaptureOpenFileIdentity(stream, expected.FullPath, out actual, out mismatch))
                 return false;
             if (!SameObject(expected, actual))
             {
