@@ -17,9 +17,10 @@ using Quarivio.Views;
 namespace Quarivio;
 
 /// <summary>
-/// The start sequence: command-line modes first (no UI, no single-instance lock), then one running
-/// instance, the theme, the engines composed in the background, setup or sign-in, licence admission
-/// behind the splash, the authenticated services and the main window.
+/// The start sequence: command-line modes first (no UI, no single-instance lock), the vault mode
+/// (no lock, no engine), then one running instance, the theme, the engines composed in the
+/// background, setup or sign-in, licence admission behind the splash, the authenticated services
+/// and the main window.
 /// </summary>
 public partial class App
 {
@@ -32,6 +33,8 @@ public partial class App
     internal const string UnattendedArgument = "--unattended";
     internal const string MigrateRetiredLocalAuthorityArgument = "--migrate-retired-local-authority";
     internal const string OwnerProvisioningPreflightArgument = "--owner-provisioning-preflight";
+    /// <summary>The vault alone, which stays available after a licence expires (PersonalToolsView names it).</summary>
+    internal const string VaultArgument = "--vault";
 
     private const string InstanceMutexName = @"Local\Quarivio.SingleInstance";
     private const string ActivateEventName = @"Local\Quarivio.SingleInstance.Activate";
@@ -61,6 +64,19 @@ public partial class App
         if (TryRunCommandLineMode(args, out int exitCode))
         {
             Shutdown(exitCode);
+            return;
+        }
+
+        // The vault mode: the theme and the vault-only view in a plain window, with no lock, no
+        // sign-in and no engine; the program ends when that window closes.
+        if (args.Contains(VaultArgument, StringComparer.Ordinal))
+        {
+            try { DxTheme.Apply(QuarivioSettings.Current.ThemeMode); }
+            catch { DxTheme.Apply(DxThemeMode.Dark); }
+            var vaultWindow = new Window { Title = "Quarivio vault", Width = 960, Height = 720, Content = new PersonalToolsView(vaultOnly: true) };
+            vaultWindow.SetResourceReference(Window.BackgroundProperty, "DxSurface");
+            vaultWindow.SetResourceReference(Window.ForegroundProperty, "DxText");
+            vaultWindow.Show();
             return;
         }
 
@@ -229,6 +245,9 @@ public partial class App
             if (threatActions != null)
             {
                 threatActions.PromptMinSeverity = QuarivioSettings.Current.PromptMinSeverity;
+                threatActions.DefaultPolicyHigh = QuarivioSettings.Current.AutoBlockCritical
+                    ? ThreatResponseAction.AutoQuarantineAndBlock
+                    : ThreatResponseAction.PromptUser;
                 threatActions.UserPromptHandler = threat => Dispatcher.InvokeAsync(() =>
                 {
                     var prompt = new ThreatResponseNotification(threat);
@@ -241,7 +260,12 @@ public partial class App
             var window = new global::Quarivio.MainWindow(user);
             MainWindow = window;
             if (trayLaunch)
+            {
+                // The window stays hidden, but its Loaded wiring (status, toasts, update and
+                // remote-support prompts) runs now instead of when the user first opens it.
                 new WindowInteropHelper(window).EnsureHandle();
+                window.RaiseEvent(new RoutedEventArgs(FrameworkElement.LoadedEvent));
+            }
             else
                 window.Show();
             splash.Close();
@@ -605,7 +629,7 @@ public partial class App
                 reader,
                 () => LicenseConfig.ProbeAnyProvisioningValue(reader),
                 new WindowsProvisioningRegistryMutationFactory(),
-                key,
+                key.Length == 0 ? null : key,
                 unattended,
                 Guid.NewGuid,
                 LicenseClient.TryInvalidateAuthorityBoundActivationForAuthoritySwitch,

@@ -938,8 +938,13 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     // Initialization
     // ------------------------------------------------------------------
 
+    // A tray start raises Loaded while the window stays hidden; the wiring below runs only once.
+    private bool _loadedWired;
+
     private async void Window_Loaded(object sender, RoutedEventArgs e)
     {
+        if (_loadedWired) return;
+        _loadedWired = true;
         // Restore if minimized, then place the window on the active monitor
         // before starting the atmosphere motion.
         if (WindowState == WindowState.Minimized)

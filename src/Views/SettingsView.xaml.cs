@@ -932,7 +932,8 @@ namespace Quarivio.Views {
 
                 AlertDestinationKind kind = AlertDestinationKind.Generic;
                 // A missing or unparsable Tag falls back to Generic kind and High severity.
-                Enum.TryParse((AlertNewKind.SelectedItem as ComboBoxItem)?.Tag as string ?? "Generic", out kind);
+                if (!Enum.TryParse((AlertNewKind.SelectedItem as ComboBoxItem)?.Tag as string ?? "Generic", out kind))
+                    kind = AlertDestinationKind.Generic;
                 ThreatSeverity sev = ThreatSeverity.High;
                 Enum.TryParse((AlertNewSev.SelectedItem as ComboBoxItem)?.Tag as string ?? "High", out sev);
 
@@ -1027,7 +1028,7 @@ namespace Quarivio.Views {
             }
 
             // Response
-            PromptSeverityCombo.SelectedIndex = (int)s.PromptMinSeverity;
+            PromptSeverityCombo.SelectedIndex = (int)s.PromptMinSeverity - 1;
             SilentAutoToggle.IsChecked = s.SilentAutoQuarantine;
             AutoBlockToggle.IsChecked = s.AutoBlockCritical;
             ShowToastToggle.IsChecked = s.ShowToastForNonCritical;
@@ -1984,11 +1985,11 @@ namespace Quarivio.Views {
         private void PromptSeverity_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_isLoading) return;
-            // The combo index is cast straight to ThreatSeverity. The items must stay in the same
-            // order as the enum values, so Low=index 0 through Critical=index 3.
+            // The combo lists Low=index 0 through Critical=index 3; ThreatSeverity starts at
+            // Informational=0, so the index maps to the enum value minus one.
             int idx = PromptSeverityCombo.SelectedIndex;
             if (idx < 0) return;
-            var sev = (ThreatSeverity)idx;
+            var sev = (ThreatSeverity)(idx + 1);
             long initialGeneration;
             QuarivioSettings.SnapshotCurrent(out initialGeneration);
             string error;
