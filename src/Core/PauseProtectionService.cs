@@ -75,23 +75,25 @@ namespace Quarivio.Core
         /// </summary>
         public void Resume()
         {
+            string[] paused;
             lock (_sync)
             {
                 if (!IsPaused) return;
                 _resumeTimer?.Dispose();
                 _resumeTimer = null;
-                var settings = QuarivioSettings.Current;
-                foreach (string id in _pausedRuntimeIds)
-                {
-                    if (!EngineControl.IsEnabled(settings, id))
-                        continue;
-                    EngineApplyResult result = EngineControl.ApplyOne(id, true);
-                    if (!result.Succeeded)
-                        Log(LogLevel.Error, "Resume did not start " + id + ": " + result.Message);
-                }
+                paused = _pausedRuntimeIds;
                 _pausedRuntimeIds = Array.Empty<string>();
                 IsPaused = false;
                 ResumeAtUtc = default(DateTime);
+            }
+            var settings = QuarivioSettings.Current;
+            foreach (string id in paused)
+            {
+                if (!EngineControl.IsEnabled(settings, id))
+                    continue;
+                EngineApplyResult result = EngineControl.ApplyOne(id, true);
+                if (!result.Succeeded)
+                    Log(LogLevel.Error, "Resume did not start " + id + ": " + result.Message);
             }
             Log(LogLevel.Info, "Protection resumed");
             RaiseStateChanged();

@@ -67,7 +67,7 @@ namespace Quarivio.Core
 
         public QuarantineManager()
             : this(ProtectedDecisionStateStore.CreateProduction("quarantine.state", "QVX1", MaximumPlaintextBytes, MaximumStoreBytes),
-                  Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quarivio", "Quarantine"))
+                  Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quarivio", "Quarantine"))
         {
         }
 

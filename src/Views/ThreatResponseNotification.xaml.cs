@@ -25,11 +25,13 @@ namespace Quarivio.Views
         /// </summary>
         private int _secondsRemaining = 25;
         private bool _resolved;
+        private readonly ThreatInfo _threat;
 
         public ThreatResponseNotification(ThreatInfo threat)
         {
             InitializeComponent();
             Themes.WindowBounds.Attach(this);
+            _threat = threat;
             Populate(threat);
             CountdownText.Text = _secondsRemaining.ToString();
 
@@ -116,7 +118,8 @@ namespace Quarivio.Views
         private void AlwaysAllowClick(object sender, RoutedEventArgs e)
         {
             _timer.Stop();
-            // "Always allow" resolves as Log.
+            // The threat's hash goes on the allow list with no expiry; the prompt then resolves as Log.
+            try { QuarivioEngine.AllowList?.AddHash(_threat?.Hash, $"Always allowed: {_threat?.ThreatName ?? "threat"}"); } catch { }
             Resolve(ThreatResponseAction.Log);
             Close();
         }

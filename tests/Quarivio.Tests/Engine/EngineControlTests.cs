@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Quarivio.Core;
 using Quarivio.Core.Protection;
 using Xunit;
@@ -82,6 +84,24 @@ namespace Quarivio.Tests.Engine
 
             Assert.True(EngineControl.ApplyOne("Deception", false).Succeeded);
             Assert.Equal(EngineRuntimeState.Off, DeceptionHealth().State);
+        }
+
+        [Fact]
+        public void ATimedResumeCompletesWhileAnotherThreadReadsThePausedState()
+        {
+            QuarivioSettings.Update(s => s.LicenseTier = (int)LicenseTierLevel.BusinessBasic);
+            PauseProtectionService pause = QuarivioEngine.PauseProtection;
+            using var resumed = new ManualResetEventSlim();
+            pause.StateChanged += (s, e) => { if (!pause.IsPaused) resumed.Set(); };
+            pause.PauseFor(TimeSpan.FromMilliseconds(300));
+            // A transition waits on a thread that reads the dashboard, as the clipboard guard waits on the window.
+            bool dashboardRead = false;
+            EventHandler onChanged = null;
+            onChanged = (s, e) => { ProtectionHealth.Changed -= onChanged; dashboardRead = Task.Run(DeceptionHealth).Wait(TimeSpan.FromSeconds(5)); };
+            ProtectionHealth.Changed += onChanged;
+
+            Assert.True(resumed.Wait(TimeSpan.FromSeconds(60)));
+            Assert.True(dashboardRead);
         }
     }
 }

@@ -68,6 +68,30 @@ namespace Quarivio.Tests.Scanning
             Assert.Equal(0, result.ThreatsFound);
         }
 
+        [Fact]
+        public async Task TheFileListingRunsOffTheCallersThread()
+        {
+            using var fx = new ScanningFixture();
+            string folder = fx.Folder("listed");
+            fx.Write(folder, "notes.txt", ScanningFixture.Text("plain text"));
+            int caller = Environment.CurrentManagedThreadId;
+            var progress = new FirstReportThread();
+
+            await ScanningFixture.NewScanner().ScanDirectoryAsync(folder, progress, CancellationToken.None);
+
+            Assert.NotEqual(caller, progress.ThreadId);
+        }
+
+        private sealed class FirstReportThread : IProgress<ScanProgress>
+        {
+            internal int ThreadId;
+
+            public void Report(ScanProgress value)
+            {
+                if (ThreadId == 0) ThreadId = Environment.CurrentManagedThreadId;
+            }
+        }
+
         private sealed class CancelOnFirstFile : IProgress<ScanProgress>
         {
             private readonly CancellationTokenSource _cts;
