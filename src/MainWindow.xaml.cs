@@ -1157,6 +1157,16 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         {
             var sm = SupportSessionManager.Instance;
             sm.PendingRequestArrived += OnRemoteSessionPending;
+            // A fleet notification, and the admin's chat while a session runs, show here as toasts.
+            var fleet = QuarivioEngine.FleetSupport;
+            if (fleet != null)
+            {
+                fleet.InboundNotificationReceived += (s, msg) => Dispatcher.BeginInvoke(new Action(() => ShowToast("Quarivio Notification", msg, ToastType.Info)));
+                fleet.RemoteChatReceived += (s, text) => Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (sm.IsActive) ShowToast("Remote support chat", text, ToastType.Info);
+                }));
+            }
         }
         catch { }
     }

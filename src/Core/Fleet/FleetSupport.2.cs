@@ -1155,20 +1155,45 @@ namespace Quarivio.Core.Fleet
                     detail = "acknowledged";
                     return true;
                 case SupportCommandKind.SendNotification:
+                {
+                    var notify = InboundNotificationReceived;
+                    if (notify == null) { detail = "nothing on this device can show a notification"; return false; }
                     try
                     {
-                        InboundNotificationReceived?.Invoke(this,
+                        notify(this,
                             "Your fleet administrator (" + (admin?.DeviceName ?? admin?.DeviceId ?? "unknown device") + ") sent you a notification.");
                     }
                     catch { }
                     detail = "notification shown";
                     return true;
+                }
                 case SupportCommandKind.RunQuickScan:
                 {
                     var scanner = QuarivioEngine.Scanner;
                     if (scanner == null) { detail = "scanner unavailable"; return false; }
-                    _ = Task.Run(() => scanner.QuickScanAsync(new Progress<Quarivio.Models.ScanProgress>(), CancellationToken.None));
+                    _ = Task.Run(async () =>
+                    {
+                        var result = await scanner.QuickScanAsync(new Progress<Quarivio.Models.ScanProgress>(), CancellationToken.None).ConfigureAwait(false);
+                        scanner.RecordScanSummary("Remote quick scan", result);
+                        var actions = QuarivioEngine.ThreatActions;
+                        foreach (var threat in result.Threats)
+                        {
+                            if (actions == null || threat?.DetectedFileIdentity == null) continue;
+                            try { await actions.HandleVerifiedThreatAsync(threat, threat.DetectedFileIdentity, null, CancellationToken.None).ConfigureAwait(false); }
+                            catch (Exception ex) { try { EventLogger.Instance.Error("FleetCommand", "Remote scan response failed for " + threat.FilePath + ": " + ex.GetBaseException().Message); } catch { } }
+                        }
+                    });
                     detail = "quick scan started";
+                    return true;
+                }
+                case SupportCommandKind.RefreshSignatures:
+                {
+                    int sigCount = 0;
+                    try { sigCount = QuarivioEngine.Signatures?.SignatureCount ?? 0; } catch { }
+                    detail = sigCount > 0
+                        ? $"{sigCount:n0} signatures loaded. New signatures arrive with app updates."
+                        : "Signature database is still loading.";
+                    try { QuarivioEngine.Updates?.CheckNowAsync(); } catch { }
                     return true;
                 }
                 case SupportCommandKind.RestartRealTime:

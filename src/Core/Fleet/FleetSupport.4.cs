@@ -432,6 +432,7 @@ namespace Quarivio.Core.Fleet
         private volatile bool _hostViewOnly;
         private volatile bool _hostInputBlocked;
         private volatile bool _hostBlanked;
+        private bool _hostClipSync;
 
         /// <summary>The packet's sender as discovery knows it, or null.</summary>
         private FleetPeer SenderPeerFromPacket(OpenedFleetPacket packet)
@@ -452,6 +453,13 @@ namespace Quarivio.Core.Fleet
             {
                 _activeAdminPeer = adminPeer;
                 _hostViewOnly = false;
+                // A clipboard grant syncs both ways: the host's own clipboard changes go to the admin.
+                if (!_hostClipSync && (SupportSessionManager.Instance.Permissions & RemotePermissions.Clipboard) != 0)
+                {
+                    _hostClipSync = true;
+                    ClipboardSyncService.OutgoingText += SendHostClipboard;
+                    System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(ClipboardSyncService.Start));
+                }
                 if ((SupportSessionManager.Instance.Permissions & RemotePermissions.View) == 0) return;
                 if (_pipeline != null) { _pipeline.ForceKeyframe(); return; }
                 var pipeline = new HostStreamPipeline(adminPeer.IsRemoteOnly, SendFrame, SendCursor);
@@ -469,6 +477,12 @@ namespace Quarivio.Core.Fleet
                 pipeline = _pipeline;
                 _pipeline = null;
                 _activeAdminPeer = null;
+                if (_hostClipSync)
+                {
+                    _hostClipSync = false;
+                    ClipboardSyncService.OutgoingText -= SendHostClipboard;
+                    System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(ClipboardSyncService.Stop));
+                }
             }
             if (pipeline != null)
             {
@@ -496,6 +510,13 @@ namespace Quarivio.Core.Fleet
         {
             FleetPeer peer = _activeAdminPeer;
             if (peer != null && message != null) _ = SendInnerAsync(peer, FleetMessageKind.RemoteCursorUpdate, message);
+        }
+
+        private void SendHostClipboard(object? sender, string text)
+        {
+            FleetPeer peer = _activeAdminPeer;
+            try { if (peer != null) _ = SendSessionBoundPayloadAsync(peer, FleetMessageKind.RemoteClipboardSync, ClipboardSyncService.EncodeOutgoing(text)); }
+            catch (Exception ex) { RemoteDiag.WarnThrottled("RemoteSupport", "clipsend", "clipboard send failed: " + ex.Message); }
         }
 
         /// <summary>Admin side: a tile datagram from the direct media link.</summary>
@@ -1069,7 +1090,8 @@ namespace Quarivio.Core.Fleet
 
             internal static void SetInputBlocked(bool blocked)
             {
-                try { BlockInput(blocked); } catch { }
+                // BlockInput(false) only works from the thread that blocked, so both run on the UI dispatcher.
+                try { System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() => BlockInput(blocked))); } catch { }
             }
 
             /// <summary>Turns the displays off (2) or back on (-1).</summary>
@@ -1190,6 +1212,7 @@ namespace Quarivio.Core.Fleet
 
             private static System.Windows.Window _window;
             private static System.Windows.Controls.Canvas _canvas;
+            private static System.Windows.Shapes.Ellipse _laserDot;
 
             internal static void Close()
             {
@@ -1221,6 +1244,16 @@ namespace Quarivio.Core.Fleet
                         var brush = ParseBrush(annotation.Color);
                         var points = annotation.XNorms.Zip(annotation.YNorms, (x, y) => new System.Windows.Point(Clamp01(x) * w, Clamp01(y) * h)).ToList();
                         if (points.Count == 0) return;
+                        // The laser pointer is a one-point Arrow: one dot that moves.
+                        if (annotation.Kind == AnnotationKind.Arrow && points.Count == 1)
+                        {
+                            if (_laserDot?.Parent != _canvas)
+                                _canvas.Children.Add(_laserDot = new System.Windows.Shapes.Ellipse { Width = 12, Height = 12, IsHitTestVisible = false });
+                            _laserDot.Fill = brush;
+                            System.Windows.Controls.Canvas.SetLeft(_laserDot, points[0].X - 6);
+                            System.Windows.Controls.Canvas.SetTop(_laserDot, points[0].Y - 6);
+                            return;
+                        }
                         System.Windows.Shapes.Shape shape;
                         if (annotation.Kind == AnnotationKind.Rect && points.Count >= 2)
                         {
