@@ -435,8 +435,7 @@ namespace Quarivio.Core
 
             lock (_lock)
             {
-                var rule = Rules.FirstOrDefault(r => r.Id == ruleId);
-                if (rule != null) Rules.Remove(rule);
+                foreach (var rule in Rules.Where(r => r.Id == ruleId).ToList()) Rules.Remove(rule);
             }
             return true;
         }
@@ -493,8 +492,8 @@ namespace Quarivio.Core
             if (matches.Count == 0) return false;
 
             bool allRemoved = true;
-            foreach (var rule in matches)
-                if (!RemoveRule(rule.Id)) allRemoved = false;
+            foreach (var id in matches.Select(r => r.Id).Distinct())
+                if (!RemoveRule(id)) allRemoved = false;
             lock (_lock)
             {
                 // Reports success only when no block rule for this address remains in Rules,

@@ -334,24 +334,7 @@ namespace Quarivio.Core
             {
                 // Step 1: ARP scan to find LAN devices.
                 var arpDevices = await QuarivioEngine.Arp.ScanNetworkAsync();
-                // Merge ARP info into Devices and classify in parallel.
-                var classifyTasks = new List<Task>(arpDevices.Count());
-                foreach (var dev in arpDevices)
-                {
-                    var mergeTarget = FindOrCreateDevice(dev.IpAddress);
-                    mergeTarget.MacAddress = dev.MacAddress;
-                    mergeTarget.Hostname = dev.Hostname;
-                    mergeTarget.Manufacturer = dev.Manufacturer;
-                    mergeTarget.LastSeen = DateTime.Now;
-                    // Only unclassified devices are probed, so each rescan skips devices that
-                    // already have a class. A device whose probe threw is reset to Unknown and is
-                    // tried again next scan.
-                    if (mergeTarget.DeviceClass == DeviceClass.Unknown)
-                        classifyTasks.Add(ClassifyDeviceAsync(mergeTarget));
-                }
-                // Classification errors are ignored: a device that failed stays Unknown, is not
-                // IsDesktop, and is skipped below.
-                try { await Task.WhenAll(classifyTasks).ConfigureAwait(false); } catch { }
+                await MergeScannedDevicesAsync(arpDevices).ConfigureAwait(false);
                 foreach (var dev in arpDevices)
                 {
                     var mergeTarget = FindOrCreateDevice(dev.IpAddress);
@@ -362,6 +345,29 @@ namespace Quarivio.Core
                 }
             }
             catch { }
+        }
+
+        // Merge ARP info into Devices and classify in parallel. The Network page's own scans
+        // come here too.
+        public async Task MergeScannedDevicesAsync(List<NetworkDevice> arpDevices)
+        {
+            var classifyTasks = new List<Task>(arpDevices.Count());
+            foreach (var dev in arpDevices)
+            {
+                var mergeTarget = FindOrCreateDevice(dev.IpAddress);
+                mergeTarget.MacAddress = dev.MacAddress;
+                mergeTarget.Hostname = dev.Hostname;
+                mergeTarget.Manufacturer = dev.Manufacturer;
+                mergeTarget.LastSeen = DateTime.Now;
+                // Only unclassified devices are probed, so each rescan skips devices that
+                // already have a class. A device whose probe threw is reset to Unknown and is
+                // tried again next scan.
+                if (mergeTarget.DeviceClass == DeviceClass.Unknown)
+                    classifyTasks.Add(ClassifyDeviceAsync(mergeTarget));
+            }
+            // Classification errors are ignored: a device that failed stays Unknown, is not
+            // IsDesktop, and is skipped by the peer pass.
+            try { await Task.WhenAll(classifyTasks).ConfigureAwait(false); } catch { }
         }
 
         async Task ClassifyDeviceAsync(NetworkDevice dev)

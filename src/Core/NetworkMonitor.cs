@@ -426,11 +426,11 @@ namespace Quarivio.Core
                     if (deltaReceived < 0)
                         deltaReceived = 0;
 
-                    // The value is the byte delta between two consecutive samples, not divided by
-                    // elapsed time. With the default 5000 ms period, 10,000 bytes sent between
-                    // ticks is stored as 10,000.
-                    _currentUploadSpeed = deltaSent;
-                    _currentDownloadSpeed = deltaReceived;
+                    // The value is the byte delta between two consecutive samples divided by the
+                    // sample period, in bytes per second. With the default 5000 ms period, 10,000
+                    // bytes sent between ticks is stored as 2,000.
+                    _currentUploadSpeed = deltaSent / (_samplePeriodMilliseconds / 1000.0);
+                    _currentDownloadSpeed = deltaReceived / (_samplePeriodMilliseconds / 1000.0);
 
                     _previousBytesSent = sample.BytesSent;
                     _previousBytesReceived = sample.BytesReceived;

@@ -351,6 +351,7 @@ namespace Quarivio.Core
                 // running with whatever it could load.
                 try { Firewall.LoadAppRules(); } catch { }
                 try { Firewall.LoadThreatIps(); } catch { }
+                _ = Firewall.LoadExistingRulesAsync();
 
                 Arp = new ArpScanner();
                 Lan = new LanProtection();
@@ -667,13 +668,6 @@ namespace Quarivio.Core
                 catch (Exception ex)
                 {
                     try { EventLogger.Instance.Error("FleetState", "Authenticated service start failed: " + ex.Message); }
-                    catch { }
-                }
-                // The LAN-master election asks the licence server, so it starts with the session.
-                try { LanMasterService.EnsureStarted(); }
-                catch (Exception ex)
-                {
-                    try { EventLogger.Instance.Error("LanMaster", "Authenticated service start failed: " + ex.Message); }
                     catch { }
                 }
 

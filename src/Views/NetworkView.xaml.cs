@@ -178,7 +178,7 @@ namespace Quarivio.Views
                 {
                     try
                     {
-                        await QuarivioEngine.Arp.ScanNetworkAsync();
+                        await QuarivioEngine.Lan.MergeScannedDevicesAsync(await QuarivioEngine.Arp.ScanNetworkAsync());
                         RefreshDeviceStats();
                     }
                     catch { }
@@ -386,13 +386,13 @@ namespace Quarivio.Views
 
         private async void ScanNetwork_Click(object sender, RoutedEventArgs e)
         {
-            if (QuarivioEngine.Arp == null)
+            if (QuarivioEngine.Arp == null || QuarivioEngine.Lan == null)
                 return;
 
             ScanningIndicator.Visibility = Visibility.Visible;
             try
             {
-                await QuarivioEngine.Arp.ScanNetworkAsync();
+                await QuarivioEngine.Lan.MergeScannedDevicesAsync(await QuarivioEngine.Arp.ScanNetworkAsync());
                 RefreshDeviceStats();
             }
             catch { }

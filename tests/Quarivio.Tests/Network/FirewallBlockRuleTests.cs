@@ -19,16 +19,21 @@ namespace Quarivio.Tests.Network
             try { Directory.Delete(_scratch, recursive: true); } catch { }
         }
 
-        // Stands in for netsh: "add rule" records a rule under its name, "delete rule" drops it,
-        // and the verbose "show rule" dump lists the names, as Windows Firewall would.
+        // Stands in for netsh: "add rule" records a rule (one record per direction), "delete rule"
+        // drops every record under its name and fails when there is none, and "show rule" dumps
+        // the records, as Windows Firewall would for these any-protocol rules.
         private string FakeNetsh(IReadOnlyList<string> args)
         {
             _calls.Add(args.ToArray());
-            string name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.Ordinal))?.Substring(5);
-            if (args.Contains("add")) _windowsRules.Add(name);
-            else if (args.Contains("delete")) _windowsRules.RemoveAll(r => r == name);
+            string Arg(string key) => args.FirstOrDefault(a => a.StartsWith(key, StringComparison.Ordinal))?.Substring(key.Length);
+            string name = Arg("name=");
+            if (args.Contains("add"))
+                _windowsRules.Add("Rule Name: " + name + "\nDirection: " + (Arg("dir=") == "in" ? "In" : "Out")
+                    + "\nAction: " + (Arg("action=") == "block" ? "Block" : "Allow") + "\nProtocol: Any\nRemoteIP: " + Arg("remoteip=") + "\nEnabled: Yes");
+            else if (args.Contains("delete"))
+                return _windowsRules.RemoveAll(r => r.StartsWith("Rule Name: " + name + "\n", StringComparison.Ordinal)) > 0 ? "Ok." : null;
             else if (args.Contains("show"))
-                return string.Join("\n", _windowsRules.Select(r => "Rule Name:                            " + r));
+                return string.Join("\n", _windowsRules);
             return "Ok.";
         }
 
@@ -54,6 +59,20 @@ namespace Quarivio.Tests.Network
             Assert.False(firewall.BlockIp("203.0.113.8 dir=in action=allow"));
             Assert.False(firewall.BlockIp("evil.example"));
             Assert.Equal(before, _calls.Count);
+
+            Assert.True(firewall.UnblockIp("203.0.113.7"));
+            Assert.Empty(firewall.Rules);
+            Assert.Empty(_windowsRules);
+        }
+
+        [Fact]
+        public void UnblockRemovesBothDirectionalRecordsOfTheLoadedInventory()
+        {
+            Directory.CreateDirectory(_scratch);
+            var firewall = new FirewallEngine(_scratch, netshOverride: FakeNetsh) { IsEnabled = true };
+            Assert.True(firewall.BlockIp("203.0.113.7"));
+            firewall.LoadExistingRules();
+            Assert.Equal(2, firewall.Rules.Count);
 
             Assert.True(firewall.UnblockIp("203.0.113.7"));
             Assert.Empty(firewall.Rules);
