@@ -74,7 +74,7 @@ namespace Quarivio.Core
                         RequireExactOfficialDiscoveryString(
                             json,
                             ref cursor,
-                            "https://symelix.com");
+                            LicenseConfig.CanonicalProductionLicenseAuthorityUrl);
                         break;
                     case "protocol_version":
                         if (ReadExactSeatDeletionInteger(json, ref cursor) != 4)
@@ -473,7 +473,7 @@ namespace Quarivio.Core
             string active = LicenseConfig.GetActiveLicenseServerUrl();
             if (string.IsNullOrEmpty(active) ||
                 !LicenseConfig.IsCanonicalProductionLicenseAuthorityUrl(active) ||
-                !string.Equals(active.TrimEnd('/'), "https://symelix.com", StringComparison.OrdinalIgnoreCase))
+                !string.Equals(active.TrimEnd('/'), LicenseConfig.CanonicalProductionLicenseAuthorityUrl, StringComparison.OrdinalIgnoreCase))
             {
                 return new LicenseAuthorityDiscovery
                 {
@@ -803,7 +803,7 @@ namespace Quarivio.Core
                             (byte)expectedRole);
                         ResponsePayload finalizedReceipt = ParseResponse(
                             await PostConsumerJsonAsync(
-                                "https://symelix.com",
+                                LicenseConfig.CanonicalProductionLicenseAuthorityUrl,
                                 "/license/verify",
                                 finalizedVerify,
                                 ct).ConfigureAwait(false));
@@ -1039,7 +1039,7 @@ namespace Quarivio.Core
                         (byte)expectedRole);
                     ResponsePayload bootstrapReceipt = ParseResponse(
                         await PostConsumerJsonAsync(
-                            "https://symelix.com",
+                            LicenseConfig.CanonicalProductionLicenseAuthorityUrl,
                             "/license/verify",
                             bootstrapRequest,
                             ct).ConfigureAwait(false));
@@ -1195,7 +1195,7 @@ namespace Quarivio.Core
                     (byte)expectedRole);
                 ResponsePayload receipt = ParseResponse(
                     await PostConsumerJsonAsync(
-                        "https://symelix.com",
+                        LicenseConfig.CanonicalProductionLicenseAuthorityUrl,
                         "/license/verify",
                         finalVerify,
                         ct).ConfigureAwait(false));

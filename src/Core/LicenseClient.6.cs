@@ -117,7 +117,7 @@ namespace Quarivio.Core
                     UnixSeconds = UnixNow()
                 };
                 string responseJson = await PostConsumerJsonAsync(
-                    "https://license-authority.example", "/v1/license/migration/pending/abort", payload, ct).ConfigureAwait(false);
+                    LicenseConfig.CanonicalProductionLicenseAuthorityUrl, "/v1/license/migration/pending/abort", payload, ct).ConfigureAwait(false);
                 bool hasOk = TryReadBool(responseJson, "ok", out bool ok);
                 string status = ReadString(responseJson, "status");
                 string reason = ReadString(responseJson, "reason");
@@ -332,7 +332,7 @@ namespace Quarivio.Core
                 // The nonce is read back from the body just built so that the parser can require
                 // the response to echo it. This links the reply to this request.
                 string requestNonce = ReadString(body, "nonce");
-                Uri endpoint = BuildLicenseAuthorityEndpoint("https://license-authority.example", "/v1/users/self-binding");
+                Uri endpoint = BuildLicenseAuthorityEndpoint(LicenseConfig.CanonicalProductionLicenseAuthorityUrl, "/v1/users/self-binding");
                 using (var content = new StringContent(body, Encoding.UTF8, "application/json"))
                 using (var request = new HttpRequestMessage(HttpMethod.Post, endpoint) { Content = content })
                 using (var response = await SendBoundedLicenseResponseAsync(

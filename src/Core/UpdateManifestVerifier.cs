@@ -16,6 +16,8 @@ namespace Quarivio.Core
         // RSA-3072 public material.
         internal const string ProductionModulusBase64 = "v0P+vzKzNmTbLbm/jv4BnuPSGT/aJtzQiErfeHkuLBCepo9N6EpcB+OXummgfJ/Z1cUfSv+U4QdmR7qdlF1uVZZTnLZVrQxFfVGriO3eFu0MIwrNa0U3pKTpUW1FG+RQ8f4IUa7xsxby2mvfU02ns8txPD2vATX5kTsciYI4+pDXc0sN0NbRqkoHFLbhCql409W0qQ3P9lY9v3/mUil6tV52HbNnxg7h3Kk9tKV7MT9hcxqHe0YOqQGJrFFahoPIvdRzaGvRYE1b/47P+trKKvtaa6rlZdyGC75ZGFK1ATe2j7ZKeMXFGb+/uNgVEuAP1oY99CbRzXy8rxLJwSWcSC56sJr5lGLu9qs1CfuH2FuZUB04OwR6XKaaoncmdf7Qp6vz/cW+mbssy+JRZ/LYb2Oec0BqADuiIJqE2td8zzFkuN1GwfLtzKcjQ/LTCGkpXQWvpBiYmuZDao2NSNwhjiyclfOScjL2vGvymsrU9/WdoFcr+6UpWlLBzeMu9esu";
         internal const string ProductionExponentBase64 = "AQAB"; // 65537
+        // The one host signed artifacts are published on and downloaded from.
+        internal const string ArtifactHost = "downloads.quarivio.example";
 
         const int MaximumManifestBytes = 16 * 1024;
         const int MaximumNotesUtf8Bytes = 2048;
@@ -368,13 +370,13 @@ namespace Quarivio.Core
                 manifest.ArtifactUrl, "signed update artifact");
             // The URL must equal this exact string, built from the signed version and hash, so the
             // download location is fixed by the signed content itself.
-            string immutablePath = "https://downloads.quarivio.example/quarivio/releases/"
+            string immutablePath = "https://" + ArtifactHost + "/quarivio/releases/"
                 + manifest.Version + "/" + manifest.Sha256 + "/Quarivio.exe";
             // AbsoluteUri is normalised by Uri, so comparing it ordinally to the expected string
             // also rejects alternative forms such as an explicit port, user info or a fragment,
             // along with any query.
             if(!artifact.IsDefaultPort
-                || !String.Equals(artifact.Host, "downloads.quarivio.example", StringComparison.Ordinal)
+                || !String.Equals(artifact.Host, ArtifactHost, StringComparison.Ordinal)
                 || !String.IsNullOrEmpty(artifact.Query)
                 || !String.Equals(artifact.AbsoluteUri, immutablePath, StringComparison.Ordinal))
             {

@@ -1229,7 +1229,7 @@ namespace Quarivio.Core
                 LicenseConfig.GetActiveLicenseServerUrl(),
                 "configured update authority");
             var official = UpdatePipelineGuard.RequireHttpsUri(
-                "https://symelix.com", "official update authority");
+                LicenseConfig.CanonicalProductionLicenseAuthorityUrl, "official update authority");
             // Trailing slashes are trimmed, so a configured authority with or without a final
             // slash matches the pinned one.
             if (!string.Equals(
@@ -1253,7 +1253,7 @@ namespace Quarivio.Core
             if (!string.IsNullOrEmpty(validated.Query) ||
                     !string.Equals(
                         validated.Host,
-                        "downloads.symelix.com",
+                        UpdateManifestVerifier.ArtifactHost,
                         StringComparison.Ordinal) ||
                     !validated.IsDefaultPort)
             {

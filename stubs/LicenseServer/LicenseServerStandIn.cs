@@ -188,11 +188,13 @@ namespace Quarivio.Stubs.LicenseServer
 
         /// <summary>
         /// Builds the refusal for one request. False when the request is not well formed: not a
-        /// JSON object, v not 4, op not this path, or no nonce.
+        /// JSON object, v not 4, op not this path's operation, or no nonce. The client's short
+        /// /license/... paths carry the op of their /v1/license/... operation.
         /// </summary>
         private bool TryAnswer(string path, byte[] body, out string reply)
         {
             reply = null;
+            if (path.StartsWith("/license/", StringComparison.Ordinal)) path = "/v1" + path;
             JsonElement root;
             try
             {

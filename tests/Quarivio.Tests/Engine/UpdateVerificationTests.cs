@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using Quarivio.Core;
@@ -61,6 +62,17 @@ namespace Quarivio.Tests.Engine
             // Signed by the trusted key but naming another key id.
             Assert.Throws<CryptographicException>(() => UpdateManifestVerifier.Verify(
                 B64(Encoding.UTF8.GetBytes(document)), Sign(key, document), "other-key", trusted, Now));
+        }
+
+        [Fact]
+        public void TheArtifactOfAVerifiedManifestIsRequestedFromItsSignedAddress()
+        {
+            string document = Manifest();
+            SignedUpdateManifest accepted = UpdateManifestVerifier.Verify(
+                B64(Encoding.UTF8.GetBytes(document)), Sign(Key, document), KeyId, Key.ExportParameters(false), Now);
+
+            using HttpRequestMessage request = UpdateService.BuildArtifactRequest(new Uri(accepted.ArtifactUrl));
+            Assert.Equal(accepted.ArtifactUrl, request.RequestUri!.AbsoluteUri);
         }
 
         [Theory]

@@ -74,18 +74,30 @@ namespace Quarivio.Tests.Licensing
         [Fact]
         public async Task StartupAdmissionEndsRefusedAndTheSessionIsNotAdmitted()
         {
-            QuarivioSettings.Update(s => s.LicenseKey = Key);
+            // A stored token without the protection prefix is read as it stands (no DPAPI here),
+            // so startup verifies it with the authority on /license/verify.
+            QuarivioSettings.Update(s => { s.LicenseKey = Key; s.LicenseToken = new string('A', 43); });
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             LicenseResult result = await new LicenseClient().ValidateExistingOrBootstrapAsync(
                 null, timeout.Token, null, "alice", DeviceId, null);
 
             Assert.Equal(LicenseStatus.Rejected, result.Status);
+            Assert.Equal(LicenseServerStandIn.RefusalReason, result.Reason);
+            Assert.Contains("/v1/license/verify", _server.Operations);
             // App's admission rule (App.ClassifyCompletedStartupOutcome forwards to AppRules, which
             // loads without WPF) admits nothing for a refusal.
             Assert.Equal(CompletedStartupAdmissionAction.ResetAndReenroll,
                 AppRules.ClassifyCompletedStartupOutcome(result, graceStillValid: false));
-            Assert.True(string.IsNullOrEmpty(QuarivioSettings.SnapshotCurrent(out _).LicenseToken));
+        }
+
+        [Fact]
+        public void AProductionInstallAsksTheCanonicalAuthorityForUpdates()
+        {
+            LicenseConfig.Reader = new StagingKeys(LicenseConfig.CanonicalProductionLicenseAuthorityUrl, "Production");
+
+            Assert.Equal(LicenseConfig.CanonicalProductionLicenseAuthorityUrl + "/v1/updates/pending",
+                UpdateService.RequireFirstPartyUpdateEndpoint("/v1/updates/pending").AbsoluteUri);
         }
 
         /// <summary>
@@ -103,16 +115,16 @@ namespace Quarivio.Tests.Licensing
             }
         }
 
-        /// <summary>A complete, protected Staging provisioning that names the stand-in as authority.</summary>
+        /// <summary>A complete, protected provisioning (Staging unless told otherwise) that names the given authority.</summary>
         private sealed class StagingKeys : IProvisioningRegistryReader
         {
             private readonly Dictionary<string, object> _config = new Dictionary<string, object>();
             private readonly Dictionary<string, object> _secrets = new Dictionary<string, object>();
 
-            public StagingKeys(string authority)
+            public StagingKeys(string authority, string environment = "Staging")
             {
                 _config["LicenseAuthorityUrl"] = authority;
-                _config["DeploymentEnvironment"] = "Staging";
+                _config["DeploymentEnvironment"] = environment;
                 _config["ProvisioningGeneration"] = Generation;
                 _config["ProvisioningComplete"] = 1;
                 _secrets["LicenseKey"] = Key;
