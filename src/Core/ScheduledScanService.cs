@@ -172,19 +172,8 @@ namespace Quarivio.Core
                 QuarivioSettings.Update(s => s.LastAutoScanAt = DateTime.UtcNow);
 
             var actions = QuarivioEngine.ThreatActions;
-            foreach (var threat in result.Threats)
-            {
-                if (_shutdown.IsCancellationRequested) break;
-                if (actions == null || threat?.DetectedFileIdentity == null) continue;
-                try
-                {
-                    await actions.HandleVerifiedThreatAsync(threat, threat.DetectedFileIdentity, null, _shutdown.Token).ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    Log(LogLevel.Error, "Scheduled scan response failed for " + threat.FilePath + ": " + ex.GetBaseException().Message);
-                }
-            }
+            if (actions != null)
+                await actions.HandleScanThreatsAsync(result, "ScheduledScan", "Scheduled scan", _shutdown.Token).ConfigureAwait(false);
             Log(result.ThreatsFound > 0 ? LogLevel.Warning : LogLevel.Info,
                 "Scheduled " + FormatScanType(type).ToLowerInvariant() + ": " + result.TotalFilesScanned + " scanned, " +
                 result.ThreatsFound + " threat(s), " + result.IncompleteFiles + " bounded, " + result.FailedFiles + " failed" +

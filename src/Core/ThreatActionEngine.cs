@@ -274,6 +274,22 @@ public class ThreatActionEngine
         return HandleThreatCoreAsync(threat, maxAutoResponse, expectedIdentity, ct);
     }
 
+    /// <summary>Hands each verified threat of a finished scan to <see cref="HandleVerifiedThreatAsync"/>;
+    /// a failure is logged under the caller's source and the other threats still go on.</summary>
+    internal async Task HandleScanThreatsAsync(ScanResult result, string source, string scanLabel, CancellationToken ct)
+    {
+        foreach (var threat in result.Threats)
+        {
+            if (ct.IsCancellationRequested) break;
+            if (threat?.DetectedFileIdentity == null) continue;
+            try { await HandleVerifiedThreatAsync(threat, threat.DetectedFileIdentity, null, ct).ConfigureAwait(false); }
+            catch (Exception ex)
+            {
+                try { EventLogger.Instance.Error(source, scanLabel + " response failed for " + threat.FilePath + ": " + ex.GetBaseException().Message); } catch { }
+            }
+        }
+    }
+
     private async Task<ThreatResponse> HandleThreatCoreAsync(
         ThreatInfo threat,
         ThreatResponseAction? maxAutoResponse,

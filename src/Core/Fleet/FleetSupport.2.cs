@@ -1176,12 +1176,8 @@ namespace Quarivio.Core.Fleet
                         var result = await scanner.QuickScanAsync(new Progress<Quarivio.Models.ScanProgress>(), CancellationToken.None).ConfigureAwait(false);
                         scanner.RecordScanSummary("Remote quick scan", result);
                         var actions = QuarivioEngine.ThreatActions;
-                        foreach (var threat in result.Threats)
-                        {
-                            if (actions == null || threat?.DetectedFileIdentity == null) continue;
-                            try { await actions.HandleVerifiedThreatAsync(threat, threat.DetectedFileIdentity, null, CancellationToken.None).ConfigureAwait(false); }
-                            catch (Exception ex) { try { EventLogger.Instance.Error("FleetCommand", "Remote scan response failed for " + threat.FilePath + ": " + ex.GetBaseException().Message); } catch { } }
-                        }
+                        if (actions != null)
+                            await actions.HandleScanThreatsAsync(result, "FleetCommand", "Remote scan", CancellationToken.None).ConfigureAwait(false);
                     });
                     detail = "quick scan started";
                     return true;
