@@ -472,8 +472,7 @@ namespace Quarivio.Core
 
             string active = LicenseConfig.GetActiveLicenseServerUrl();
             if (string.IsNullOrEmpty(active) ||
-                !LicenseConfig.IsCanonicalProductionLicenseAuthorityUrl(active) ||
-                !string.Equals(active.TrimEnd('/'), LicenseConfig.CanonicalProductionLicenseAuthorityUrl, StringComparison.OrdinalIgnoreCase))
+                !LicenseConfig.IsCanonicalProductionLicenseAuthorityUrl(active))
             {
                 return new LicenseAuthorityDiscovery
                 {
