@@ -398,7 +398,6 @@ namespace Quarivio.Core
                             }
                             else QuarivioEngine.Dns?.Stop();
                             QuarivioEngine.ArpWatch?.Start();
-                            Fleet.LanMasterService.EnsureStarted();
                         }
                         else
                         {
@@ -407,7 +406,6 @@ namespace Quarivio.Core
                             QuarivioEngine.Dns?.Stop();
                             QuarivioEngine.ArpWatch?.Stop();
                             QuarivioEngine.FleetDiscovery?.Stop();
-                            Fleet.LanMasterService.Instance?.Stop();
                         }
                         break;
 
@@ -764,7 +762,6 @@ namespace Quarivio.Core
                         QuarivioEngine.Dns?.Stop();
                         QuarivioEngine.ArpWatch?.Stop();
                         QuarivioEngine.FleetDiscovery?.Stop();
-                        Fleet.LanMasterService.Instance?.Stop();
                         break;
                     case "Deception":
                         // Responders are torn down before the roster, the reverse of the order

@@ -670,6 +670,13 @@ namespace Quarivio.Core
                     try { EventLogger.Instance.Error("FleetState", "Authenticated service start failed: " + ex.Message); }
                     catch { }
                 }
+                // The LAN-master election asks the licence server, so it starts with the session.
+                try { LanMasterService.EnsureStarted(); }
+                catch (Exception ex)
+                {
+                    try { EventLogger.Instance.Error("LanMaster", "Authenticated service start failed: " + ex.Message); }
+                    catch { }
+                }
 
                 // Inbound support is an explicit per-operator consent. Opening a
                 // UDP listening socket at login by default would make every
