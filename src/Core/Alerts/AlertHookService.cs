@@ -270,12 +270,14 @@ namespace Quarivio.Core.Alerts
                     if (i >= json.Length || json[i] == ']') break;
                     // Anything between objects that is not '{' is skipped one character at a time.
                     if (json[i] != '{') { i++; continue; }
-                    int start = i; int depth = 0;
+                    int start = i; int depth = 0; bool inStr = false;
                     while (i < json.Length)
                     {
-                        // Braces inside string values also change the depth, so a name or URL
-                        // containing '{' or '}' can cut an object short.
-                        if (json[i] == '{') depth++;
+                        // Braces inside string values are skipped, so a name or URL
+                        // containing '{' or '}' does not change the depth.
+                        if (inStr) { if (json[i] == '\\' && i + 1 < json.Length) i++; else if (json[i] == '"') inStr = false; }
+                        else if (json[i] == '"') inStr = true;
+                        else if (json[i] == '{') depth++;
                         else if (json[i] == '}') { depth--; if (depth == 0) { i++; break; } }
                         i++;
                     }
