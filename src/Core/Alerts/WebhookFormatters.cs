@@ -115,7 +115,14 @@ namespace Quarivio.Core.Alerts
             if (string.IsNullOrEmpty(s)) return "";
             // Backslash must be escaped first, otherwise the backslashes added for quotes and
             // newlines would be doubled. Carriage returns are dropped, not escaped.
-            return s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "");
+            var escaped = s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "");
+            var sb = new StringBuilder(escaped.Length);
+            foreach (var c in escaped)
+            {
+                if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else sb.Append(c);
+            }
+            return sb.ToString();
         }
         private static string EscapeForBlock(string s) => Escape(s);
         private static string JsonStr(string s) => "\"" + Escape(s) + "\"";

@@ -34,5 +34,17 @@ namespace Quarivio.Tests.Alerts
             Assert.Equal("", generic.RootElement.GetProperty("suggested_action").GetString());
             Assert.Equal(8, generic.RootElement.EnumerateObject().Count());
         }
+
+        [Fact]
+        public void TabIndentedDetailsStayValidJson()
+        {
+            var payload = Payload();
+            payload.Details = "at Main()\n\tat Run()";
+
+            using var generic = JsonDocument.Parse(WebhookFormatters.FormatGeneric(payload));
+            Assert.Equal("at Main()\n\tat Run()", generic.RootElement.GetProperty("details").GetString());
+            using var teams = JsonDocument.Parse(WebhookFormatters.FormatTeams(payload));
+            Assert.Equal("at Main()\n\tat Run()", teams.RootElement.GetProperty("sections")[0].GetProperty("text").GetString());
+        }
     }
 }
