@@ -607,10 +607,10 @@ namespace Quarivio.Core.Analysis
 
             double ratio = (double)highOutDegree / cfg.Blocks.Count;
 
-            // The result is true only when fewer than 5% of blocks have 3 or more successors and
-            // complexity is below a third of the block count, using integer division. Example: 30
-            // blocks need complexity under 10 and at most 1 such block.
-            return ratio < 0.05 && cfg.CyclomaticComplexity < cfg.Blocks.Count / 3;
+            // The result is true only when at least 5% of blocks have 3 or more successors and
+            // complexity is at least a third of the block count, using integer division. Example: 30
+            // blocks need complexity of 10 or more and at least 2 such blocks.
+            return ratio >= 0.05 && cfg.CyclomaticComplexity >= cfg.Blocks.Count / 3;
         }
 
         // ===================================================================
