@@ -294,7 +294,7 @@ namespace Quarivio.Core.Analysis
             if (residuals == null || residuals.Length == 0)
                 return 0.0;
 
-            // Newton step: sum(residuals) / sum(p * (1 - p)), with p = sigmoid(residual)
+            // Newton step: sum(residuals) / sum(p * (1 - p)), with p the predicted probability
             double sumResiduals = 0;
             for (int i = 0; i < residuals.Length; i++)
                 sumResiduals += residuals[i];
@@ -302,10 +302,9 @@ namespace Quarivio.Core.Analysis
             double hessian = 0;
             for (int i = 0; i < residuals.Length; i++)
             {
-                // The residuals are passed through Sigmoid here, so the hessian is computed from
-                // residuals (y - p) rather than from predicted probabilities. Example: residual 0
-                // gives p 0.5 and adds 0.25.
-                double p = Sigmoid(residuals[i]);
+                // With labels 0 or 1 and residual r = y - p, p * (1 - p) equals |r| * (1 - |r|),
+                // so the hessian is recovered from the residual. Example: residual 0.5 adds 0.25.
+                double p = residuals[i];
                 hessian += Math.Abs(p) * (1 - Math.Abs(p));
             }
 
