@@ -459,7 +459,7 @@ namespace Quarivio.Core.Analysis
                 {
                     double sum = 0;
                     for (int j = 0; j < deltas[layer + 1].Length; j++)
-                        sum += wT[i][j] * deltas[layer + 1][j];
+                        sum += wT[j][i] * deltas[layer + 1][j];
                     propagated[i] = sum;
                 }
 
