@@ -203,8 +203,8 @@ namespace Quarivio.Core.Analysis
             while (current < code.Length)
             {
                 // This is the first byte at the current offset, which may be a prefix such as F0
-                // or 66, so prefixed instructions are counted under the prefix byte and not under
-                // the opcode that follows it.
+                // or 66; once the length is known, prefixes are skipped so that prefixed
+                // instructions are counted under the opcode that follows them.
                 byte opcode = code[current];
 
                 // Decode instruction using our IA-32 simulation
@@ -218,13 +218,17 @@ namespace Quarivio.Core.Analysis
                     continue;
                 }
 
+                int op = current;
+                while (op < current + len - 1 && IsPrefix(code[op])) op++;
+                opcode = code[op];
+
                 // For two-byte opcodes, record the second opcode byte
-                if (opcode == 0x0F && current + 1 < code.Length)
+                if (opcode == 0x0F && op + 1 < code.Length && (code[op + 1] < 0x80 || code[op + 1] > 0x9F))
                 {
                     // A two-byte opcode is counted under its second byte, so 0F xx shares a
-                    // frequency slot and a category with the one-byte opcode xx; for example 0F 90
-                    // (SETcc) is counted as a NOP, and 0F 85 as "comparison".
-                    opcode = code[current + 1];
+                    // frequency slot and a category with the one-byte opcode xx; long conditional
+                    // jumps (0F 80-8F) and SETcc (0F 90-9F) stay under 0x0F instead.
+                    opcode = code[op + 1];
                 }
 
                 // Record opcode frequency
@@ -243,6 +247,8 @@ namespace Quarivio.Core.Analysis
                 string category = "other";
                 if (OpcodeCategories.ContainsKey(opcode))
                     category = OpcodeCategories[opcode];
+                else if (opcode == 0x0F && op + 1 < code.Length && code[op + 1] >= 0x80 && code[op + 1] <= 0x8F)
+                    category = "control_flow";
 
                 if (!profile.CategoryCounts.ContainsKey(category))
                     profile.CategoryCounts[category] = 0;
@@ -254,7 +260,8 @@ namespace Quarivio.Core.Analysis
                 current += len;
             }
 
-            // Counts distinct opcode keys, including second bytes of 0F opcodes and prefix bytes.
+            // Counts distinct opcode keys, including second bytes of 0F opcodes and prefix bytes
+            // that no opcode follows.
             profile.UniqueOpcodes = profile.Frequencies.Count;
 
             if (profile.TotalInstructions > 0)
@@ -461,9 +468,9 @@ namespace Quarivio.Core.Analysis
 
                 // JE/JNE pair that always takes one path (conditional anti-disassembly)
                 if (code[i] == 0x74 && i + 2 < code.Length &&
-                    code[i + 2] == 0x75 && code[i + 1] == code[i + 3])
+                    code[i + 2] == 0x75 && code[i + 3] == (byte)(code[i + 1] - 2))
                 {
-                    // JE followed by JNE with the same displacement sends both outcomes to the
+                    // JE followed by JNE whose displacement is two less sends both outcomes to the
                     // same target, so the fall-through bytes are never executed.
                     suspiciousOffsets.Add(i);
                 }
