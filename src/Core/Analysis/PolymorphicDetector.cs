@@ -25,26 +25,13 @@ namespace Quarivio.Core.Analysis
         private static readonly byte[][] XorLoopPatterns = new byte[][]
         {
             new byte[] { 0x80, 0x30 },
-            new byte[] { 0x80, 0x31 },
             new byte[] { 0x80, 0x32 },
-            new byte[] { 0x80, 0x33 },
             new byte[] { 0x80, 0x34 },
             new byte[] { 0x30, 0x01 },
             new byte[] { 0x30, 0x02 },
-            new byte[] { 0x30, 0x03 },
             new byte[] { 0x30, 0x06 },
-            new byte[] { 0x30, 0x07 },
-            new byte[] { 0x31, 0x01 },
-            new byte[] { 0x31, 0x02 },
-            new byte[] { 0x31, 0x03 },
-            new byte[] { 0x31, 0x06 },
-            new byte[] { 0x31, 0x07 },
             new byte[] { 0x32, 0x01 },
-            new byte[] { 0x32, 0x02 },
-            new byte[] { 0x32, 0x03 },
-            new byte[] { 0x33, 0x01 },
-            new byte[] { 0x33, 0x02 },
-            new byte[] { 0x33, 0x03 }
+            new byte[] { 0x32, 0x02 }
         };
 
         /// <summary>
@@ -266,8 +253,8 @@ namespace Quarivio.Core.Analysis
                                 break;
                             }
                         }
-                        // Several patterns can match at one offset, and each match is counted
-                        // separately.
+                        // No two entries are equal after masking, so one instruction is counted
+                        // once.
                         if (match) xorCount++;
                     }
                 }
