@@ -556,9 +556,12 @@ namespace Quarivio.Core.Analysis
             // tables still counts as valid with partial lists.
             pe.IsValid = true;
             ushort machine = BitConverter.ToUInt16(data, peOffset + 4);
-            // 0x8664 is the AMD64 machine type. This flag decides between the PE32+ and PE32
+            // The optional header magic (0x20B) marks PE32+, falling back to the AMD64 machine type
+            // (0x8664) when the magic is not readable. This flag decides between the PE32+ and PE32
             // layout for the optional header and import thunks.
-            pe.Is64Bit = (machine == 0x8664);
+            pe.Is64Bit = peOffset + 26 <= data.Length
+                ? BitConverter.ToUInt16(data, peOffset + 24) == 0x20B
+                : (machine == 0x8664);
 
             pe.Imports = new List<string>();
             pe.Sections = new List<string>();
