@@ -251,6 +251,9 @@ namespace Quarivio.Core.Behavioral
             // modules.Length.
             int moduleCount = bytesNeeded / IntPtr.Size;
             char[] baseNameBuffer = new char[512];
+            char[] pathBuffer = new char[1024];
+            string systemDir = Environment.GetFolderPath(Environment.SpecialFolder.System);
+            string windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
             for (int i = 0; i < moduleCount && i < modules.Length; i++)
             {
@@ -263,7 +266,16 @@ namespace Quarivio.Core.Behavioral
                     string currentName = new string(baseNameBuffer, 0, written);
                     if (string.Equals(currentName, moduleName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return hMod;
+                        // Only a copy loaded from the directory the disk image is read from is
+                        // used, so a WOW64 copy of the same name is not compared against it.
+                        int pathLen = GetModuleFileNameExW(hProcess, hMod, pathBuffer, pathBuffer.Length);
+                        if (pathLen <= 0) continue;
+                        string moduleDir = Path.GetDirectoryName(new string(pathBuffer, 0, pathLen));
+                        if (string.Equals(moduleDir, systemDir, StringComparison.OrdinalIgnoreCase) ||
+                            string.Equals(moduleDir, windowsDir, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return hMod;
+                        }
                     }
                 }
             }
