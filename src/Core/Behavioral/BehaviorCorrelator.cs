@@ -12,8 +12,8 @@ namespace Quarivio.Core.Behavioral
     public class BehaviorCorrelator
     {
         /// <summary>
-        /// Guards both the event buffer and its trimming; the rule list is not covered by this
-        /// lock.
+        /// Guards both the event buffer and its trimming; it also covers adding to and copying
+        /// the rule list.
         /// </summary>
         private readonly object _lock = new object();
         private readonly TimeSpan _defaultWindow = TimeSpan.FromSeconds(30);
@@ -336,12 +336,14 @@ namespace Quarivio.Core.Behavioral
         {
             var results = new List<CorrelationResult>();
             List<BehaviorEvent> snapshot;
+            List<CorrelationRule> rules;
 
             lock (_lock)
             {
                 // Rules are evaluated against a copy, so producers can keep adding events without
                 // blocking during evaluation.
                 snapshot = new List<BehaviorEvent>(_eventBuffer);
+                rules = new List<CorrelationRule>(_rules);
             }
 
             if (snapshot.Count == 0)
@@ -349,7 +351,7 @@ namespace Quarivio.Core.Behavioral
 
             // Each rule is judged on its own; one event may count toward several rules in the same
             // pass.
-            foreach (var rule in _rules)
+            foreach (var rule in rules)
             {
                 var result = EvaluateRule(rule, snapshot);
                 if (result != null)
@@ -562,9 +564,12 @@ namespace Quarivio.Core.Behavioral
         /// </summary>
         public void AddRule(CorrelationRule rule)
         {
-            // This is not under _lock, while CheckCorrelations reads _rules without locking.
-            // Callers must not add rules while a check is running.
-            _rules.Add(rule);
+            // Taken under _lock; CheckCorrelations copies _rules under the same lock before
+            // evaluating.
+            lock (_lock)
+            {
+                _rules.Add(rule);
+            }
         }
 
         /// <summary>
