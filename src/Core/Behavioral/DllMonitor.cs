@@ -368,6 +368,9 @@ namespace Quarivio.Core.Behavioral
                 if (!File.Exists(filePath))
                     return false;
 
+                if (!WinTrust.IsEmbeddedSignatureTrusted(filePath))
+                    return false;
+
                 // Check if the file has a valid Authenticode signature
                 using (var cert = X509Certificate.CreateFromSignedFile(filePath))
                 {
@@ -380,8 +383,8 @@ namespace Quarivio.Core.Behavioral
                         // Revocation is not checked, so the chain build does not go to the network
                         // and a revoked certificate still passes.
                         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                        // Only the certificate chain is validated here; the file's hash is not
-                        // checked against the signature.
+                        // Only the certificate chain is validated here; the file's hash was
+                        // checked against the signature by WinTrust above.
                         var chainResult = chain.Build(x509);
                         chain.Reset();
 
