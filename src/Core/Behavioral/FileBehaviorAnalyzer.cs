@@ -173,12 +173,15 @@ namespace Quarivio.Core.Behavioral
             {
                 // This list is separate from the operation list. It is trimmed only by pruning,
                 // not by the 50000 cap.
-                activity.ExtensionChanges.Add(new ExtensionChange
+                lock (activity.ExtensionChanges)
                 {
-                    OldExtension = oldExt,
-                    NewExtension = newExt,
-                    Timestamp = DateTime.UtcNow
-                });
+                    activity.ExtensionChanges.Add(new ExtensionChange
+                    {
+                        OldExtension = oldExt,
+                        NewExtension = newExt,
+                        Timestamp = DateTime.UtcNow
+                    });
+                }
             }
         }
 
@@ -333,7 +336,11 @@ namespace Quarivio.Core.Behavioral
             }
 
             // Check for extension changes (encrypted files pattern)
-            var extChanges = activity.ExtensionChanges.Where(c => c.Timestamp >= windowStart).ToList();
+            List<ExtensionChange> extChanges;
+            lock (activity.ExtensionChanges)
+            {
+                extChanges = activity.ExtensionChanges.Where(c => c.Timestamp >= windowStart).ToList();
+            }
             // Needs at least 20 extension changes within the 10-second window.
             if (extChanges.Count >= 20) // Lower threshold for extension changes
             {
@@ -544,7 +551,10 @@ namespace Quarivio.Core.Behavioral
             lock (_lock)
             {
                 _operations.RemoveAll(o => o.Timestamp < cutoff);
-                ExtensionChanges.RemoveAll(c => c.Timestamp < cutoff);
+                lock (ExtensionChanges)
+                {
+                    ExtensionChanges.RemoveAll(c => c.Timestamp < cutoff);
+                }
             }
         }
     }
