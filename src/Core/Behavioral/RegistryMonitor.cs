@@ -23,10 +23,10 @@ namespace Quarivio.Core.Behavioral
         private bool _isRunning;
         private readonly int _pollIntervalMs;
         private bool _disposed;
+        private int _pollInProgress;
         /// <summary>
-        /// Guards start/stop and edits to _monitoredPaths; PollCallback does not take it, so it can
-        /// iterate the list while AddMonitoredPath or RemoveMonitoredPath changes it, and that poll
-        /// then ends in an exception.
+        /// Guards start/stop and edits to _monitoredPaths; PollCallback takes it only to copy the
+        /// list, and then iterates that copy.
         /// </summary>
         private readonly object _lock = new object();
 
@@ -88,10 +88,10 @@ namespace Quarivio.Core.Behavioral
                 new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\InstalledSDB", valuesOnly: false),
                 new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Lsa", valuesOnly: true),
                 new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Lsa\OSConfig", valuesOnly: true),
-                new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\SecurityProviders\SecurityProviders", valuesOnly: true),
+                new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\SecurityProviders", valuesOnly: true),
                 new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows\AppInit_DLLs", valuesOnly: true),
-                new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SOFTWARE\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\AppInit_DLLs", valuesOnly: true),
-                new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\BootExecute", valuesOnly: true),
+                new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SOFTWARE\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows", valuesOnly: true),
+                new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager", valuesOnly: true),
                 new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\KnownDLLs", valuesOnly: true),
                 new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SOFTWARE\Classes\Exefile\Shell\Open\Command", valuesOnly: true),
                 new MonitoredRegistryPath(RegistryHive.LocalMachine, @"SOFTWARE\Classes\CLSID", valuesOnly: false),
@@ -171,10 +171,10 @@ namespace Quarivio.Core.Behavioral
                         try
                         {
                             var val = key.GetValue(valueName);
-                            // Non-string values become ToString text, so a multi-string or binary
-                            // value becomes its type name and content changes within it go unseen.
-                            // A null value becomes an empty string.
-                            snapshot[valueName] = val?.ToString() ?? string.Empty;
+                            // Multi-string values are joined; other non-string values become
+                            // ToString text, so a binary value becomes its type name and content
+                            // changes within it go unseen. A null value becomes an empty string.
+                            snapshot[valueName] = ValueToString(val);
                         }
                         catch { }
                     }
@@ -201,7 +201,7 @@ namespace Quarivio.Core.Behavioral
                                             // Subkey values are keyed "subkey\value", so these
                                             // names can coincide with a top-level value name only
                                             // if that name itself holds a backslash.
-                                            snapshot[$"{subKeyName}\\{valueName}"] = val?.ToString() ?? string.Empty;
+                                            snapshot[$"{subKeyName}\\{valueName}"] = ValueToString(val);
                                         }
                                         catch { }
                                     }
@@ -224,8 +224,16 @@ namespace Quarivio.Core.Behavioral
             // Reads _isRunning without the lock; a tick already queued when Stop runs may still
             // return here or run one more full poll.
             if (!_isRunning) return;
+            // A tick that arrives while the previous poll is still running is skipped.
+            if (Interlocked.CompareExchange(ref _pollInProgress, 1, 0) != 0) return;
 
-            foreach (var monitored in _monitoredPaths)
+            List<MonitoredRegistryPath> paths;
+            lock (_lock)
+            {
+                paths = _monitoredPaths.ToList();
+            }
+
+            foreach (var monitored in paths)
             {
                 try
                 {
@@ -258,6 +266,14 @@ namespace Quarivio.Core.Behavioral
                     // Ignore individual path poll errors
                 }
             }
+
+            Interlocked.Exchange(ref _pollInProgress, 0);
+        }
+
+        private static string ValueToString(object val)
+        {
+            if (val is string[] multi) return string.Join("\n", multi);
+            return val?.ToString() ?? string.Empty;
         }
 
         /// <summary>
@@ -341,7 +357,7 @@ namespace Quarivio.Core.Behavioral
                 return true;
 
             // AppInit DLLs
-            if (path.Contains("appinit_dlls"))
+            if (path.Contains("appinit_dlls") || ContainsAny(change.ValueName, new[] { "AppInit_DLLs" }))
                 return true;
 
             // Winlogon shell/userinit hijack
@@ -358,7 +374,7 @@ namespace Quarivio.Core.Behavioral
                 return true;
 
             // Boot execute
-            if (path.Contains("bootexecute"))
+            if (path.Contains("bootexecute") || ContainsAny(change.ValueName, new[] { "BootExecute" }))
                 return true;
 
             // Silent process exit monitoring
