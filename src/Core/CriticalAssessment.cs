@@ -47,7 +47,7 @@ namespace Quarivio.Core
             ("wiper",      CriticalReason.WiperFamily),
             ("hermetic",   CriticalReason.WiperFamily),
             ("killdisk",   CriticalReason.WiperFamily),
-            ("destoryer",  CriticalReason.WiperFamily),
+            ("destroyer",  CriticalReason.WiperFamily),
             ("bootkit",    CriticalReason.BootChainImpact),
             ("mbr",        CriticalReason.BootChainImpact),
             ("efi.implant",CriticalReason.BootChainImpact),
