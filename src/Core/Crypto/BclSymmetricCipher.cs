@@ -91,8 +91,9 @@ namespace Quarivio.Core.Crypto
         {
             // A null input is hashed as empty data.
             if (data == null) data = new byte[0];
-            // A null key falls back to 32 zero bytes.
-            using (var hmac = new HMACSHA256(key ?? new byte[KeyBytes]))
+            // A null key is rejected.
+            if (key == null) throw new ArgumentNullException(nameof(key));
+            using (var hmac = new HMACSHA256(key))
             {
                 return hmac.ComputeHash(data);
             }
