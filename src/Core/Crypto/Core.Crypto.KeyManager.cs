@@ -373,7 +373,11 @@ namespace Quarivio.Core.Crypto
                 string[] keyFiles = Directory.GetFiles(_keyStorePath, "*.dkey");
                 for (int i = 0; i < keyFiles.Length; i++)
                 {
-                    string fileName = Path.GetFileNameWithoutExtension(keyFiles[i]);
+                    string fileName;
+                    using (BinaryReader reader = new BinaryReader(File.OpenRead(keyFiles[i])))
+                    {
+                        fileName = reader.ReadString();
+                    }
                     if (!keyIds.Contains(fileName))
                     {
                         keyIds.Add(fileName);
