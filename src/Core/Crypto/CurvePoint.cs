@@ -68,12 +68,11 @@ namespace Quarivio.Core.Crypto
         {
             if (IsInfinity) return new byte[] { 0 };
             // ToByteArray is little-endian and two's-complement, and it may add a sign byte, so X
-            // is copied right-aligned in little-endian order and only its first 32 bytes are kept.
+            // is copied left-aligned in little-endian order and only its first 32 bytes are kept.
             var xBytes = X.ToByteArray();
             var result = new byte[33];
             result[0] = (byte)(Y.IsEven ? 0x02 : 0x03);
-            int offset = 32 - Math.Min(xBytes.Length, 32);
-            Buffer.BlockCopy(xBytes, 0, result, 1 + offset, Math.Min(xBytes.Length, 32));
+            Buffer.BlockCopy(xBytes, 0, result, 1, Math.Min(xBytes.Length, 32));
             return result;
         }
 
