@@ -534,8 +534,8 @@ namespace Quarivio.Core.Crypto
                     do
                     {
                         rng.GetBytes(nonceBytes);
-                        nonceBytes[31] &= 0x7F;
                         k = new BigInteger(nonceBytes);
+                        if (k < BigInteger.Zero) k += BigInteger.Pow(2, 256);
                     } 
                     while (k <= BigInteger.One || k >= _params.N - BigInteger.One);
                 }
@@ -578,7 +578,7 @@ namespace Quarivio.Core.Crypto
             if (signature.Length != 64) return false;
 
             // Validate public key
-            if (!IsOnCurve(publicKey)) return false;
+            if (publicKey.IsInfinity || !IsOnCurve(publicKey)) return false;
 
             // Parse r and s from signature (64 bytes total)
             byte[] rBytes = new byte[33];
@@ -716,7 +716,7 @@ namespace Quarivio.Core.Crypto
             }
 
             // Adjust parity based on recovery ID
-            if ((recoveryId & 1) == 1)
+            if (y.IsEven == ((recoveryId & 1) == 1))
                 y = _params.P - y;
 
             CurvePoint R = new CurvePoint(rPrime, y);
