@@ -279,6 +279,13 @@ namespace Quarivio.Core.Crypto
                     
                     // Hash block
                     var hash = QuickHash(block);
+                    var systemBytes = new byte[HASH_SIZE];
+                    _systemRng.GetBytes(systemBytes);
+                    for (int i = 0; i < HASH_SIZE; i++)
+                    {
+                        hash[i] ^= systemBytes[i];
+                    }
+                    Array.Clear(systemBytes, 0, systemBytes.Length);
                     
                     // Copy to result
                     int toCopy = Math.Min(HASH_SIZE, count - offset);
