@@ -342,9 +342,9 @@ namespace Quarivio.Core.Crypto
             bool commitmentValid = ConstantTimeEquals(_commitment, expectedCommitment);
 
             // Extract proof values
-            BigInteger s = new BigInteger(response.ProofS);
+            BigInteger s = new BigInteger(CombineBytes(response.ProofS, new byte[1]));
             if (s < BigInteger.Zero) s += _curve.Parameters.N;
-            BigInteger e = new BigInteger(response.ProofE);
+            BigInteger e = new BigInteger(CombineBytes(response.ProofE, new byte[1]));
             if (e < BigInteger.Zero) e += _curve.Parameters.N;
 
             // Deserialize the prover's commitment point R'
