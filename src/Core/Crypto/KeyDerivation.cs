@@ -336,18 +336,10 @@ namespace Quarivio.Core.Crypto
             iv[24] = 0x1F; iv[25] = 0x83; iv[26] = 0xD9; iv[27] = 0xAB;
             iv[28] = 0x5B; iv[29] = 0xE0; iv[30] = 0xCD; iv[31] = 0x19;
 
-            byte[] padded = PadMessage(data);
-            byte[] state = new byte[HASH_SIZE];
-            Array.Copy(iv, state, HASH_SIZE);
-
-            for (int i = 0; i < padded.Length; i += BLOCK_SIZE)
+            using (SHA256 sha = SHA256.Create())
             {
-                byte[] block = new byte[BLOCK_SIZE];
-                Buffer.BlockCopy(padded, i, block, 0, BLOCK_SIZE);
-                state = CompressFunction(state, block);
+                return sha.ComputeHash(data ?? new byte[0]);
             }
-
-            return state;
         }
 
         private byte[] CompressFunction(byte[] chainingValue, byte[] messageBlock)
