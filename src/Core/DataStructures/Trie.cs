@@ -181,7 +181,9 @@ namespace Quarivio.Core.DataStructures
 
             lock (_lock)
             {
-                return DeleteRecursive(_root, key, 0);
+                int countBefore = _count;
+                DeleteRecursive(_root, key, 0);
+                return _count < countBefore;
             }
         }
 
