@@ -189,7 +189,7 @@ namespace Quarivio.Core
                     node.Signals.RemoveRange(0, node.Signals.Count - MaxSignalsPerNode + 1);
                 }
                 node.Signals.Add(signal);
-                node.LastSeen = now;
+                if (now > node.LastSeen) node.LastSeen = now;
                 System.Threading.Interlocked.Increment(ref _signalsThisSession);
                 double incW = Weight(signal);
                 // Only positive evidence feeds the sequential e-value. Exculpations and
@@ -269,9 +269,9 @@ namespace Quarivio.Core
                 try { gateEnabled = QuarivioSettings.Current.AnytimeValidEscalationEnabled; } catch { }
                 if (gateEnabled)
                 {
-                    // Negative pre-taint log-odds mean exculpation already outweighs positives. In
+                    // Non-negative pre-taint log-odds mean direct evidence alone reaches escalation. In
                     // that case the certificate is not required.
-                    bool exculpationEarned = node.PreTaintLogOdds < 0.0;
+                    bool exculpationEarned = node.PreTaintLogOdds >= 0.0;
                     bool certificateFires = eValue >= AnytimeValidCertificate.Threshold(0.001);
                     alwaysValidOk = exculpationEarned || certificateFires;
                 }
