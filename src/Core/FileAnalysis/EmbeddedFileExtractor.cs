@@ -359,7 +359,9 @@ namespace Quarivio.Core.FileAnalysis
             if (sectionHeaderOffset < 0 || entrySize <= 0 || entryCount <= 0)
                 return IncompleteFallback(remaining, "invalid ELF section table");
             // Takes the end of the section header table as the file size.
-            return BoundedDeclared(checked(sectionHeaderOffset + (long)entrySize * entryCount), remaining, "ELF section table exceeds available input");
+            long tableSize = (long)entrySize * entryCount;
+            long declaredEnd = sectionHeaderOffset > long.MaxValue - tableSize ? long.MaxValue : sectionHeaderOffset + tableSize;
+            return BoundedDeclared(declaredEnd, remaining, "ELF section table exceeds available input");
         }
 
         private static SizeEstimate FindTerminated(byte[] data, int offset, int remaining, byte[] marker, int markerContribution, string missingReason)
