@@ -52,16 +52,18 @@ namespace Quarivio.Core.FileAnalysis
 
             var result = Identify(buffer);
 
-            // If magic bytes didn't match, fall back to extension
-            if (result.Category == "Unknown")
+            // If magic bytes didn't match, fall back to extension. Text results that are not
+            // dangerous also defer to an extension naming a script type, and OLE results to .msi.
+            if (result.Category == "Unknown" || (!result.IsDangerous && (result.MagicBytes == null || result.Extension == ".doc")))
             {
                 // The lookup map is already case-insensitive, so lowering the case here does not
                 // change which entry is found.
                 string ext = Path.GetExtension(filePath).ToLowerInvariant();
                 var byExt = IdentifyByExtension(ext);
                 // The extension result replaces the byte-based result entirely. When the extension
-                // is not in the map, the Unknown result is kept.
-                if (byExt != null) return byExt;
+                // is not in the map, or names no such type for a recognised result, the
+                // byte-based result is kept.
+                if (byExt != null && (result.Category == "Unknown" || (result.MagicBytes == null ? byExt.Category == "Script" : byExt.Extension == ".msi"))) return byExt;
             }
 
             // Fill in the extension when none was determined
@@ -112,7 +114,7 @@ namespace Quarivio.Core.FileAnalysis
                 // universal entry with the same four bytes, .msi never beats .doc, and WAV and AVI
                 // never beat WebP, which shares their four bytes and is listed earlier. Longer
                 // signatures still override shorter ones: the 8-byte WMA beats the 4-byte WMV, the
-                // 8-byte .mov beats the 3-byte .mp4, and the 8-byte .ar beats the 7-byte .deb.
+                // 8-byte .mov beats the 4-byte .mp4, and the 8-byte .ar beats the 7-byte .deb.
                 if (match && sig.MagicBytes.Length > bestMatchLength)
                 {
                     bestMatch = sig;
@@ -308,9 +310,11 @@ namespace Quarivio.Core.FileAnalysis
                 return new FileTypeInfo { Extension = ".json", MimeType = "application/json", Description = "JSON Document", Category = "Document", IsDangerous = false };
 
             // Script detection
+            if (content.StartsWith("#!/bin/") || content.StartsWith("#!/usr/"))
+                return new FileTypeInfo { Extension = ".sh", MimeType = "application/x-sh", Description = "Shell Script", Category = "Script", IsDangerous = true };
             if (content.Contains("@echo off") || content.Contains("rem ") || content.StartsWith("::"))
                 return new FileTypeInfo { Extension = ".bat", MimeType = "application/x-msdos-program", Description = "Batch Script", Category = "Script", IsDangerous = true };
-            // Any content starting with "#!/" is classified here.
+            // Other content starting with "#!/" is classified here.
             if (content.StartsWith("#!/") || content.Contains("param(") || (content.Contains("function ") && content.Contains("$")))
                 return new FileTypeInfo { Extension = ".ps1", MimeType = "application/x-powershell", Description = "PowerShell Script", Category = "Script", IsDangerous = true };
             if (content.Contains("dim ") || content.Contains("sub ") || content.Contains("wscript."))
@@ -319,11 +323,9 @@ namespace Quarivio.Core.FileAnalysis
             // " and "var " is therefore reported as VBScript.
             if (content.Contains("var ") || content.Contains("function(") || content.Contains("console.log"))
                 return new FileTypeInfo { Extension = ".js", MimeType = "application/javascript", Description = "JavaScript", Category = "Script", IsDangerous = true };
-            if (content.StartsWith("#!/bin/") || content.StartsWith("#!/usr/"))
-                return new FileTypeInfo { Extension = ".sh", MimeType = "application/x-sh", Description = "Shell Script", Category = "Script", IsDangerous = true };
 
-            // The fallback category is "Other", not "Unknown". Plain text therefore never triggers
-            // the extension fallback in Identify(string).
+            // The fallback category is "Other", not "Unknown". Plain text therefore triggers the
+            // extension fallback in Identify(string) only for extensions naming a script type.
             return new FileTypeInfo { Extension = ".txt", MimeType = "text/plain", Description = "Plain Text File", Category = "Other", IsDangerous = false };
         }
 
@@ -459,7 +461,7 @@ namespace Quarivio.Core.FileAnalysis
             sigs.Add(new FileTypeInfo { Extension = ".midi", MimeType = "audio/midi", Description = "MIDI Audio", Category = "Audio", MagicBytes = new byte[] { 0x4D, 0x54, 0x68, 0x64 }, IsDangerous = false });
 
             // ==================== VIDEO ====================
-            sigs.Add(new FileTypeInfo { Extension = ".mp4", MimeType = "video/mp4", Description = "MP4 Video", Category = "Video", MagicBytes = new byte[] { 0x00, 0x00, 0x00 }, IsDangerous = false });
+            sigs.Add(new FileTypeInfo { Extension = ".mp4", MimeType = "video/mp4", Description = "MP4 Video", Category = "Video", MagicBytes = new byte[] { 0x66, 0x74, 0x79, 0x70 }, MagicOffset = 4, IsDangerous = false });
             sigs.Add(new FileTypeInfo { Extension = ".avi", MimeType = "video/x-msvideo", Description = "AVI Video", Category = "Video", MagicBytes = new byte[] { 0x52, 0x49, 0x46, 0x46 }, IsDangerous = false });
             sigs.Add(new FileTypeInfo { Extension = ".mkv", MimeType = "video/x-matroska", Description = "Matroska Video", Category = "Video", MagicBytes = new byte[] { 0x1A, 0x45, 0xDF, 0xA3 }, IsDangerous = false });
             sigs.Add(new FileTypeInfo { Extension = ".flv", MimeType = "video/x-flv", Description = "Flash Video", Category = "Video", MagicBytes = new byte[] { 0x46, 0x4C, 0x56, 0x01 }, IsDangerous = false });
@@ -475,7 +477,7 @@ namespace Quarivio.Core.FileAnalysis
             // ==================== SHORTCUTS ====================
             sigs.Add(new FileTypeInfo { Extension = ".lnk", MimeType = "application/x-ms-shortcut", Description = "Windows Shortcut", Category = "Executable", MagicBytes = new byte[] { 0x4C, 0x00, 0x00, 0x00 }, IsDangerous = true });
             // This has the same eight bytes as the .doc entry listed earlier and no longer
-            // signature, so OLE files are always reported as .doc.
+            // signature, so Identify(byte[]) always reports OLE files as .doc.
             sigs.Add(new FileTypeInfo { Extension = ".msi", MimeType = "application/x-msi", Description = "Windows Installer", Category = "Executable", MagicBytes = new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }, IsDangerous = true });
 
             // ==================== FONT ====================
