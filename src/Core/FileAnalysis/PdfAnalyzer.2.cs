@@ -318,6 +318,10 @@ namespace Quarivio.Core.FileAnalysis {
                 // dictionaries and arrays are flattened into the text of the preceding key.
                 var end = index + 1 < names.Count ? names[index + 1].Index : dictionary.Length;
                 var value = dictionary.Substring(start, Math.Max(0, end - start)).Trim();
+                // A name directly following a key is that key's value, not a key of its own.
+                if (value.Length == 0 && index + 1 < names.Count) {
+                    value = names[++index].Groups[1].Value;
+                }
                 // Name values keep only their first token, without the slash; e.g. "/Type /Page
                 // /Parent" gives Type = "Page".
                 if (value.StartsWith("/", StringComparison.Ordinal)) {
@@ -542,6 +546,15 @@ namespace Quarivio.Core.FileAnalysis {
                 return DecodeOutcome.Incomplete(new byte[0], "Flate zlib header is invalid");
             }
             var expectedAdler32 = ReadUInt32BigEndian(encoded, encoded.Length - 4);
+            // The trailer may be followed by the end-of-line that precedes endstream.
+            int trailerEnd = encoded.Length;
+            if (trailerEnd > 6 && encoded[trailerEnd - 1] == (byte)'\n') {
+                trailerEnd--;
+            }
+            if (trailerEnd > 6 && encoded[trailerEnd - 1] == (byte)'\r') {
+                trailerEnd--;
+            }
+            var expectedBeforeEol = ReadUInt32BigEndian(encoded, trailerEnd - 4);
             var output = new byte[cap];
             int count = 0;
             try {
@@ -574,7 +587,8 @@ namespace Quarivio.Core.FileAnalysis {
             var decoded = CopyPrefix(output, count);
             // The checksum covers the whole decoded output, so a stream cut short by an exception
             // or truncation also fails here and stays marked incomplete.
-            if (ComputeAdler32(decoded) != expectedAdler32) {
+            var actualAdler32 = ComputeAdler32(decoded);
+            if (actualAdler32 != expectedAdler32 && actualAdler32 != expectedBeforeEol) {
                 return DecodeOutcome.Incomplete(decoded, "Flate zlib trailer checksum failed");
             }
             return DecodeOutcome.CompleteData(decoded);
