@@ -422,7 +422,7 @@ namespace Quarivio.Core.FileAnalysis
                 // skips the assignment target itself, so "$a = 'x'" keeps its left side while
                 // later uses of $a become "x".
                 var usageRegex = new Regex(@"(?<![=$])\$" + Regex.Escape(kvp.Key) + @"(?!\s*=)", RegexOptions.IgnoreCase);
-                result = usageRegex.Replace(result, "\"" + kvp.Value + "\"");
+                result = usageRegex.Replace(result, m => "\"" + kvp.Value + "\"");
             }
 
             return result;
