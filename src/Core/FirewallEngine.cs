@@ -1829,9 +1829,8 @@ namespace Quarivio.Core
                 }
                 writer.Flush();
                 // The same lower bound as the parser. Serializing an empty dictionary yields
-                // exactly 5 bytes and throws, so the last threat IP can never be removed through
-                // this format.
-                if (memory.Length <= 5 || memory.Length > MaximumThreatIpPlaintextBytes)
+                // exactly the 5-byte header.
+                if (memory.Length < 5 || memory.Length > MaximumThreatIpPlaintextBytes)
                 {
                     throw new System.IO.InvalidDataException("Threat-IP payload exceeds its size budget.");
                 }
@@ -1841,9 +1840,9 @@ namespace Quarivio.Core
 
         private static Dictionary<string, string> ParseThreatIpPayload(byte[] payload)
         {
-            // The smallest valid payload is 6 bytes: a 1-byte version, a 4-byte count and at least
-            // one byte more. An empty store is written as Absent, never as a 5-byte header.
-            if (payload == null || payload.Length <= 5 || payload.Length > MaximumThreatIpPlaintextBytes)
+            // The smallest valid payload is 5 bytes: a 1-byte version and a 4-byte count. An empty
+            // store is written as that header alone.
+            if (payload == null || payload.Length < 5 || payload.Length > MaximumThreatIpPlaintextBytes)
             {
                 throw new System.IO.InvalidDataException("Threat-IP payload length is invalid.");
             }
@@ -2286,9 +2285,9 @@ namespace Quarivio.Core
                     writer.Write((byte)(rule.IsEnabled ? 1 : 0));
                 }
                 writer.Flush();
-                // Same 6-byte minimum as the parser: an empty rule list throws here, so the last
-                // app rule cannot be removed through this format.
-                if (memory.Length <= 5 || memory.Length > MaximumAppRulePlaintextBytes)
+                // Same 5-byte minimum as the parser: an empty rule list is written as the header
+                // alone.
+                if (memory.Length < 5 || memory.Length > MaximumAppRulePlaintextBytes)
                 {
                     throw new System.IO.InvalidDataException("App-rule payload exceeds its size budget.");
                 }
@@ -2298,7 +2297,7 @@ namespace Quarivio.Core
 
         private static List<AppRule> ParseAppRulePayload(byte[] payload)
         {
-            if (payload == null || payload.Length <= 5 || payload.Length > MaximumAppRulePlaintextBytes)
+            if (payload == null || payload.Length < 5 || payload.Length > MaximumAppRulePlaintextBytes)
             {
                 throw new System.IO.InvalidDataException("App-rule payload length is invalid.");
             }
