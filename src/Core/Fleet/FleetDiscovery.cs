@@ -564,6 +564,12 @@ namespace Quarivio.Core.Fleet
                         };
                         UpsertPeer(unknown);
                     }
+                    else if (existing.Status == FleetPeerStatus.NotProtected)
+                    {
+                        var refreshed = ClonePeer(existing);
+                        refreshed.LastSeen = DateTime.UtcNow;
+                        UpsertPeer(refreshed);
+                    }
                 }
 
                 if (token.IsCancellationRequested)
@@ -632,6 +638,10 @@ namespace Quarivio.Core.Fleet
                 catch (ObjectDisposedException)
                 {
                     return;
+                }
+                catch (SocketException sex) when (sex.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    continue;
                 }
                 catch (SocketException)
                 {
@@ -927,6 +937,11 @@ namespace Quarivio.Core.Fleet
                     if (!UpsertPeer(peer, true, true))
                     {
                         return;
+                    }
+                    // The ARP placeholder for this address is replaced by the authenticated peer.
+                    if (source?.Address != null)
+                    {
+                        _peers.TryRemove("ip:" + source.Address.ToString(), out _);
                     }
 
                     try
