@@ -347,10 +347,12 @@ namespace Quarivio.Core.Fleet
         {
             try
             {
-                // WPF reports the primary screen size in device-independent units, which is the
-                // size the bitmap and CopyFromScreen use here.
-                int w = (int)SystemParameters.PrimaryScreenWidth;
-                int h = (int)SystemParameters.PrimaryScreenHeight;
+                // WPF reports the primary screen size in device-independent units; it is converted
+                // to physical pixels with the desktop DPI for the bitmap and CopyFromScreen.
+                float dpiX, dpiY;
+                using (var dg = Graphics.FromHwnd(IntPtr.Zero)) { dpiX = dg.DpiX; dpiY = dg.DpiY; }
+                int w = (int)Math.Round(SystemParameters.PrimaryScreenWidth * dpiX / 96.0);
+                int h = (int)Math.Round(SystemParameters.PrimaryScreenHeight * dpiY / 96.0);
                 if (w <= 0 || h <= 0) return null;
                 using (var bmp = new Bitmap(w, h))
                 {
