@@ -812,7 +812,8 @@ namespace Quarivio.Core.Fleet
                     }
                     // The server's next_seq may move the floor further even when every message was
                     // skipped, but never back.
-                    if (result.next_seq > nextFloor) nextFloor = result.next_seq;
+                    if (result.next_seq > nextFloor
+                        && result.messages.Count < MaxInboxMessages) nextFloor = result.next_seq;
                     // Committed only after the whole batch is built; an exception before this
                     // leaves the cursor unchanged, so the batch is fetched again.
                     _inboxCursor.Commit(grant, nextFloor);
