@@ -38,6 +38,9 @@ namespace Quarivio.Core.Forensics
         /// <returns>An EvidencePackage containing all collected evidence and metadata.</returns>
         public EvidencePackage Collect(string caseName, string outputPath)
         {
+            _collectedFiles.Clear();
+            _fileHashes.Clear();
+            _manifestBuilder.Clear();
             var package = new EvidencePackage
             {
                 CaseName = caseName,
