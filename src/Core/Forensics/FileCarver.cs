@@ -744,6 +744,10 @@ namespace Quarivio.Core.Forensics
             {
                 return false;
             }
+            catch (InvalidDataException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
