@@ -245,8 +245,6 @@ namespace Quarivio.Core.Forensics
                 new[] { "HKCU", @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce" },
                 new[] { "HKCU", @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunServices" },
                 new[] { "HKCU", @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunServicesOnce" },
-                new[] { "HKCU", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows\Load" },
-                new[] { "HKCU", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows\Run" },
             };
 
             foreach (string[] pathInfo in autorunPaths)
@@ -254,6 +252,34 @@ namespace Quarivio.Core.Forensics
                 // Each entry pairs a hive label with a path; the label must be "HKLM" or "HKCU" or
                 // EnumerateKeyValues does nothing.
                 EnumerateKeyValues(pathInfo[0], pathInfo[1], "Autorun persistence mechanism");
+            }
+
+            // Load and Run under the Windows key are values, not subkeys.
+            string windowsPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Windows";
+            try
+            {
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(windowsPath);
+                if (key != null)
+                {
+                    foreach (string valueName in new[] { "Load", "Run" })
+                    {
+                        object value = key.GetValue(valueName);
+                        if (value == null) continue;
+
+                        _artifacts.Add(new RegistryArtifact
+                        {
+                            HivePath = "HKCU",
+                            KeyPath = windowsPath,
+                            ValueName = valueName,
+                            ValueData = FormatRegistryValue(value),
+                            ValueType = key.GetValueKind(valueName).ToString(),
+                            Significance = "Autorun persistence mechanism"
+                        });
+                    }
+                }
+            }
+            catch (Exception)
+            {
             }
         }
 
