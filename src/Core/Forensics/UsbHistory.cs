@@ -6,6 +6,7 @@ using System.Text;
 using System.Linq;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
+using System.Globalization;
 
 namespace Quarivio.Core.Forensics
 {
@@ -552,7 +553,7 @@ namespace Quarivio.Core.Forensics
                             if (line.StartsWith(">>>"))
                             {
                                 // Extract Device Instance ID (starts with USBSTOR\)
-                                Match deviceIdMatch = Regex.Match(line, @"USBSTOR\\[^\\]+\\([^\s\\]+)", RegexOptions.IgnoreCase);
+                                Match deviceIdMatch = Regex.Match(line, @"USBSTOR\\[^\\]+\\([^\s\\&\]]+)", RegexOptions.IgnoreCase);
                                 if (deviceIdMatch.Success)
                                 {
                                     // Only the instance part after the last '\' is kept, so these
@@ -562,7 +563,7 @@ namespace Quarivio.Core.Forensics
                                 else
                                 {
                                     // Also check for USB class devices
-                                    deviceIdMatch = Regex.Match(line, @"USB\\VID_[0-9A-Fa-f]+&PID_[0-9A-Fa-f]+\\([^\s\\]+)", RegexOptions.IgnoreCase);
+                                    deviceIdMatch = Regex.Match(line, @"USB\\VID_[0-9A-Fa-f]+&PID_[0-9A-Fa-f]+\\([^\s\\\]]+)", RegexOptions.IgnoreCase);
                                     if (deviceIdMatch.Success)
                                     {
                                         currentDeviceInstanceId = deviceIdMatch.Groups[1].Value;
@@ -577,9 +578,9 @@ namespace Quarivio.Core.Forensics
                                 if (timeMatch.Success)
                                 {
                                     // Replacing '/' with '-' gives "2024-01-15 14:30:25" for
-                                    // TryParse. The result is local time with Kind Unspecified,
-                                    // yet it is compared against UTC registry times.
-                                    if (DateTime.TryParse(timeMatch.Groups[1].Value.Replace('/', '-'), out DateTime timestamp))
+                                    // TryParse. The local log time is converted to UTC so it
+                                    // can be compared against UTC registry times.
+                                    if (DateTime.TryParse(timeMatch.Groups[1].Value.Replace('/', '-'), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out DateTime timestamp))
                                     {
                                         // Only update if this timestamp is more recent
                                         if (!setupTimestamps.ContainsKey(currentDeviceInstanceId) ||
@@ -597,7 +598,7 @@ namespace Quarivio.Core.Forensics
                                 Match timeMatch = Regex.Match(line, @"(\d{4}/\d{2}/\d{2}\s+\d{2}:\d{2}:\d{2})");
                                 if (timeMatch.Success)
                                 {
-                                    if (DateTime.TryParse(timeMatch.Groups[1].Value.Replace('/', '-'), out DateTime installTime))
+                                    if (DateTime.TryParse(timeMatch.Groups[1].Value.Replace('/', '-'), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out DateTime installTime))
                                     {
                                         // The "_first" suffix lets first-install times share one
                                         // dictionary with latest times without clashing, as long
