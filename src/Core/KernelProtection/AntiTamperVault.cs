@@ -488,8 +488,9 @@ namespace Quarivio.Core.KernelProtection
         {
             if (!_running) return;
             // The old name is checked because a rename away from the protected path leaves it
-            // missing.
+            // missing, and the new name because a rename onto it replaces the protected file.
             System.Threading.Tasks.Task.Run(() => VerifyAndRestore(e.OldFullPath));
+            System.Threading.Tasks.Task.Run(() => VerifyAndRestore(e.FullPath));
         }
 
         private void EmitTamper(ProtectedFileEntry entry, string reason, bool restored)
