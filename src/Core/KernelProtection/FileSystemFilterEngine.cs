@@ -234,7 +234,7 @@ namespace Quarivio.Core.KernelProtection
         /// </summary>
         private void HandleEvent(FileSystemEvent evt)
         {
-            var matchedRule = MatchRule(evt);
+            var matchedRule = string.IsNullOrEmpty(evt.MatchedRuleId) ? MatchRule(evt) : null;
             if (matchedRule != null)
             {
                 evt.MatchedRuleId = matchedRule.Id;
