@@ -245,7 +245,7 @@ namespace Quarivio.Core
                 handshakeSlotHeld = false;
 
                 // A reconnect from the same IP overwrites the earlier entry without closing it.
-                // The earlier monitor's finally then removes the entry by IP.
+                // The earlier monitor's finally then closes only its own session and client.
                 _connectedPeers[ip] = client;
                 _peerSessions[ip] = session;
                 var _peerDev = FindOrCreateDevice(ip);
@@ -314,17 +314,23 @@ namespace Quarivio.Core
             catch { }
             finally
             {
-                FleetSecureSession s;
-                // Removal is by IP only, so this can also drop a newer session that replaced this
-                // one for the same address.
-                if (_peerSessions.TryRemove(ip, out s)) { try { s.Dispose(); } catch { } }
-                _connectedPeers.TryRemove(ip, out _);
+                // Removal matches both IP and this monitor's own session and client, so a newer
+                // session that replaced this one for the same address stays registered.
+                ((ICollection<KeyValuePair<string, FleetSecureSession>>)_peerSessions).Remove(
+                    new KeyValuePair<string, FleetSecureSession>(ip, session));
+                try { session.Dispose(); } catch { }
+                ((ICollection<KeyValuePair<string, TcpClient>>)_connectedPeers).Remove(
+                    new KeyValuePair<string, TcpClient>(ip, client));
                 try { client.Close(); } catch { }
                 // Status is set to Disconnected, not Unprotected: HasQuarivio stays true because
-                // the peer did prove the key earlier.
-                var prev = FindOrCreateDevice(ip);
-                prev.Status = DeviceProtectionStatus.Disconnected;
-                DeviceDisconnected?.Invoke(this, prev);
+                // the peer did prove the key earlier. A newer session for the address keeps the
+                // device status as it is.
+                if (!_peerSessions.ContainsKey(ip))
+                {
+                    var prev = FindOrCreateDevice(ip);
+                    prev.Status = DeviceProtectionStatus.Disconnected;
+                    DeviceDisconnected?.Invoke(this, prev);
+                }
             }
         }
 
