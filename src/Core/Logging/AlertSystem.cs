@@ -143,11 +143,11 @@ namespace Quarivio.Core.Logging
                 if (Application.Current != null)
                     Application.Current.Dispatcher.Invoke(() => { _activeAlerts.Add(alert); });
                 else
-                    _activeAlerts.Add(alert);
+                    lock (_alertLock) _activeAlerts.Add(alert);
             }
             catch (Exception)
             {
-                _activeAlerts.Add(alert);
+                lock (_alertLock) _activeAlerts.Add(alert);
             }
 
             Interlocked.Increment(ref _totalCreated);
@@ -181,11 +181,11 @@ namespace Quarivio.Core.Logging
                 if (Application.Current != null)
                     Application.Current.Dispatcher.Invoke(() => { _activeAlerts.Remove(found); });
                 else
-                    _activeAlerts.Remove(found);
+                    lock (_alertLock) _activeAlerts.Remove(found);
             }
             catch (Exception)
             {
-                _activeAlerts.Remove(found);
+                lock (_alertLock) _activeAlerts.Remove(found);
             }
 
             AlertAcknowledged?.Invoke(this, found);
@@ -213,11 +213,11 @@ namespace Quarivio.Core.Logging
                 if (Application.Current != null)
                     Application.Current.Dispatcher.Invoke(() => { _activeAlerts.Clear(); });
                 else
-                    _activeAlerts.Clear();
+                    lock (_alertLock) _activeAlerts.Clear();
             }
             catch (Exception)
             {
-                _activeAlerts.Clear();
+                lock (_alertLock) _activeAlerts.Clear();
             }
         }
 
@@ -408,11 +408,11 @@ namespace Quarivio.Core.Logging
                     if (Application.Current != null)
                         Application.Current.Dispatcher.Invoke(() => { _activeAlerts.Remove(alert); });
                     else
-                        _activeAlerts.Remove(alert);
+                        lock (_alertLock) _activeAlerts.Remove(alert);
                 }
                 catch (Exception)
                 {
-                    _activeAlerts.Remove(alert);
+                    lock (_alertLock) _activeAlerts.Remove(alert);
                 }
 
                 AlertExpired?.Invoke(this, alert);
