@@ -380,7 +380,7 @@ public sealed class EventDatabase : IDisposable
     {
         try
         {
-            lock (_writeLock)
+            lock (_indexLock)
             {
                 if (_dataStream == null) return null;
 
@@ -519,7 +519,30 @@ public sealed class EventDatabase : IDisposable
     public int Count(EventFilter? filter)
     {
         if (filter == null) return Count();
-        return Query(filter).Count;
+
+        Flush();
+
+        var start = filter.StartDate ?? DateTime.MinValue;
+        var end = filter.EndDate ?? DateTime.MaxValue;
+        var maxResults = filter.MaxResults ?? int.MaxValue;
+
+        lock (_indexLock)
+        {
+            var startIdx = BinarySearchLowerBound(start.Ticks);
+            var endIdx = BinarySearchUpperBound(end.Ticks);
+
+            var count = 0;
+            for (int i = startIdx; i <= endIdx && i < _indexCache.Count && count < maxResults; i++)
+            {
+                var rec = ReadRecordAt(_indexCache[i].Offset);
+                if (rec != null && filter.Matches(rec))
+                {
+                    count++;
+                }
+            }
+
+            return count;
+        }
     }
 
     /// <summary>
