@@ -17,6 +17,8 @@ namespace Quarivio.Core.NetworkSecurity
             private double _ewma;
             private double _ewmaVariance;
             private double _lastValue;
+            private double _prevEwma;
+            private double _prevVariance;
             private long _sampleCount;
             private bool _initialized;
 
@@ -24,6 +26,8 @@ namespace Quarivio.Core.NetworkSecurity
             public double LastValue { get { return _lastValue; } }
             public long SampleCount { get { return _sampleCount; } }
             public double StandardDeviation { get { return Math.Sqrt(Math.Max(0, _ewmaVariance)); } }
+            public double PreviousEwma { get { return _prevEwma; } }
+            public double PreviousStandardDeviation { get { return Math.Sqrt(Math.Max(0, _prevVariance)); } }
 
             public EwmaTracker(double alpha) { _alpha = alpha; _initialized = false; }
 
@@ -42,6 +46,8 @@ namespace Quarivio.Core.NetworkSecurity
                     return;
                 }
 
+                _prevEwma = _ewma;
+                _prevVariance = _ewmaVariance;
                 double diff = value - _ewma;
                 _ewma += _alpha * diff;
                 // Incremental EWMA variance form. The variance is updated with the difference from
@@ -361,8 +367,8 @@ namespace Quarivio.Core.NetworkSecurity
                 return anomalies;
 
             double current = tracker.LastValue;
-            double mean = tracker.Ewma;
-            double stdDev = tracker.StandardDeviation;
+            double mean = tracker.PreviousEwma;
+            double stdDev = tracker.PreviousStandardDeviation;
 
             if (stdDev < 0.001)
                 return anomalies;
