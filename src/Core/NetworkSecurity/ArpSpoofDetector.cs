@@ -216,10 +216,10 @@ namespace Quarivio.Core.NetworkSecurity
             // Track ARP request (op=1) to correlate with replies
             if (operation == 1)
             {
-                // Requests are keyed by the requester's own IP and are never removed. Once an IP
-                // has sent a request, every later reply from that IP counts as solicited, or as
-                // late if it arrives more than 30s after that IP's last request.
-                _arpRequestTracker[senderIp] = DateTime.UtcNow;
+                // Requests are keyed by the requested target IP and are never removed. Once an IP
+                // has been asked for, every later reply from that IP counts as solicited, or as
+                // late if it arrives more than 30s after the last request for that IP.
+                _arpRequestTracker[targetIp] = DateTime.UtcNow;
 
                 // Requests also teach bindings, so a request with a changed sender MAC raises a
                 // MacChange or StaticBindingViolation alert just as a reply does.
