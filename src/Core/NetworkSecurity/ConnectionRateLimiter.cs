@@ -88,14 +88,14 @@ namespace Quarivio.Core.NetworkSecurity
             _totalChecks++;
 
             // Blacklist always denies
-            if (_blacklist.Contains(sourceIp))
+            if (IsBlacklisted(sourceIp))
             {
                 _totalDenied++;
                 return false;
             }
 
             // Whitelist always allows
-            if (_whitelist.Contains(sourceIp))
+            if (IsWhitelisted(sourceIp))
             {
                 _totalAllowed++;
                 return true;
@@ -133,13 +133,13 @@ namespace Quarivio.Core.NetworkSecurity
 
             _totalChecks++;
 
-            if (_blacklist.Contains(sourceIp))
+            if (IsBlacklisted(sourceIp))
             {
                 _totalDenied++;
                 return false;
             }
 
-            if (_whitelist.Contains(sourceIp))
+            if (IsWhitelisted(sourceIp))
             {
                 _totalAllowed++;
                 return true;
@@ -232,8 +232,8 @@ namespace Quarivio.Core.NetworkSecurity
         public void AddToWhitelist(string ip)
         {
             if (string.IsNullOrEmpty(ip)) return;
-            // The lists are HashSets guarded by _lock when written; IsWhitelisted, IsBlacklisted
-            // and CheckConnection read them without the lock.
+            // The lists are HashSets guarded by _lock; IsWhitelisted, IsBlacklisted
+            // and CheckConnection read them under the lock.
             lock (_lock) { _whitelist.Add(ip); }
         }
 
@@ -259,10 +259,10 @@ namespace Quarivio.Core.NetworkSecurity
         }
 
         /// <summary>Check if an IP is whitelisted.</summary>
-        public bool IsWhitelisted(string ip) => _whitelist.Contains(ip);
+        public bool IsWhitelisted(string ip) { lock (_lock) { return _whitelist.Contains(ip); } }
 
         /// <summary>Check if an IP is blacklisted.</summary>
-        public bool IsBlacklisted(string ip) => _blacklist.Contains(ip);
+        public bool IsBlacklisted(string ip) { lock (_lock) { return _blacklist.Contains(ip); } }
 
         // ==================== Statistics & Query ====================
 
@@ -427,6 +427,7 @@ namespace Quarivio.Core.NetworkSecurity
         private int _totalConsumed;
         private int _totalAllowed;
         private int _totalDenied;
+        private readonly object _sync = new object();
 
         public double AvailableTokens
         {
@@ -462,26 +463,29 @@ namespace Quarivio.Core.NetworkSecurity
         /// </summary>
         public void Refill()
         {
-            var now = DateTime.UtcNow;
-            var elapsed = (now - _lastRefill).TotalSeconds;
+            lock (_sync)
+            {
+                var now = DateTime.UtcNow;
+                var elapsed = (now - _lastRefill).TotalSeconds;
 
-            // A clock that moved backwards gives a negative elapsed time; returning early keeps
-            // tokens from draining and leaves _lastRefill unchanged, so refill resumes once the
-            // clock passes it again.
-            if (elapsed <= 0)
-                return;
+                // A clock that moved backwards gives a negative elapsed time; returning early keeps
+                // tokens from draining and leaves _lastRefill unchanged, so refill resumes once the
+                // clock passes it again.
+                if (elapsed <= 0)
+                    return;
 
-            _tokens += elapsed * _refillRate;
+                _tokens += elapsed * _refillRate;
 
-            // Tokens cap at capacity, so an idle source can burst at most capacity connections.
-            // With the defaults, 100 tokens refill at about 1.667 per second, so an empty bucket
-            // is full again after 60 seconds.
-            if (_tokens > _capacity)
-                _tokens = _capacity;
+                // Tokens cap at capacity, so an idle source can burst at most capacity connections.
+                // With the defaults, 100 tokens refill at about 1.667 per second, so an empty bucket
+                // is full again after 60 seconds.
+                if (_tokens > _capacity)
+                    _tokens = _capacity;
 
-            // _lastRefill only advances when time has passed, so each elapsed interval is credited
-            // exactly once however often Refill runs.
-            _lastRefill = now;
+                // _lastRefill only advances when time has passed, so each elapsed interval is credited
+                // exactly once however often Refill runs.
+                _lastRefill = now;
+            }
         }
 
         /// <summary>
@@ -490,25 +494,28 @@ namespace Quarivio.Core.NetworkSecurity
         /// </summary>
         public bool TryConsume(int count)
         {
-            Refill();
-            // A denied attempt also refreshes LastAccessTime, so a source that keeps getting
-            // denied stays tracked and is not dropped as stale.
-            LastAccessTime = DateTime.UtcNow;
-
-            // The cost is only deducted when the whole amount is present; a denied request takes
-            // nothing, so a cost above capacity is always denied.
-            if (_tokens >= count)
+            lock (_sync)
             {
-                _tokens -= count;
-                // TotalConsumed counts tokens, not connections, so it differs from TotalAllowed
-                // when costs above 1 are used.
-                _totalConsumed += count;
-                _totalAllowed++;
-                return true;
-            }
+                Refill();
+                // A denied attempt also refreshes LastAccessTime, so a source that keeps getting
+                // denied stays tracked and is not dropped as stale.
+                LastAccessTime = DateTime.UtcNow;
 
-            _totalDenied++;
-            return false;
+                // The cost is only deducted when the whole amount is present; a denied request takes
+                // nothing, so a cost above capacity is always denied.
+                if (_tokens >= count)
+                {
+                    _tokens -= count;
+                    // TotalConsumed counts tokens, not connections, so it differs from TotalAllowed
+                    // when costs above 1 are used.
+                    _totalConsumed += count;
+                    _totalAllowed++;
+                    return true;
+                }
+
+                _totalDenied++;
+                return false;
+            }
         }
     }
 
