@@ -166,6 +166,34 @@ namespace Quarivio.Core.NetworkSecurity
                 AddToReassemblyBuffer(packet);
             }
 
+            // Inspect TCP header flag signatures
+            if (packet.Protocol == "TCP")
+            {
+                foreach (var sig in _signatures)
+                {
+                    if (!sig.IsEnabled || !sig.TcpFlagsMatch.HasValue) continue;
+                    if (packet.TcpFlags == sig.TcpFlagsMatch.Value)
+                    {
+                        alerts.Add(new IntrusionAlert
+                        {
+                            RuleId = sig.Id,
+                            RuleName = sig.Name,
+                            Description = sig.Description,
+                            Timestamp = DateTime.UtcNow,
+                            SourceIp = packet.SourceIp,
+                            DestIp = packet.DestIp,
+                            SourcePort = packet.SourcePort,
+                            DestPort = packet.DestPort,
+                            Protocol = packet.Protocol,
+                            Severity = sig.Severity,
+                            MatchedData = packet.Payload,
+                            Category = sig.Category
+                        });
+                        _totalAlertsGenerated++;
+                    }
+                }
+            }
+
             // Inspect against DPI signatures
             if (packet.Payload != null && packet.Payload.Length > 0)
             {
@@ -574,7 +602,7 @@ namespace Quarivio.Core.NetworkSecurity
             _signatures.Add(new DpiSignature("DPI-015", "Port Scan - SYN Probe",
                 "Detects SYN-based port scanning",
                 "TCP", IdsRuleSeverity.Low, "Reconnaissance")
-            { ContentBytes = new byte[] { 0x02 }, Offset = 13, Depth = 14 });
+            { TcpFlagsMatch = 0x02 });
 
             _signatures.Add(new DpiSignature("DPI-016", "Brute Force SSH",
                 "Detects SSH brute force patterns",
@@ -793,6 +821,7 @@ namespace Quarivio.Core.NetworkSecurity
             public int Offset { get; set; }
             public bool IsEnabled { get; set; }
             public bool RequiresReassembly { get; set; }
+            public byte? TcpFlagsMatch { get; set; }
 
             public DpiSignature(string id, string name, string description, string protocol,
                 IdsRuleSeverity severity, string category)
