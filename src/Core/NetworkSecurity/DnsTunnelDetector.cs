@@ -116,13 +116,13 @@ namespace Quarivio.Core.NetworkSecurity
         public void AddToWhitelist(string domain)
         {
             if (!string.IsNullOrEmpty(domain))
-                _whitelist.Add(domain.ToLowerInvariant());
+                lock (_whitelist) _whitelist.Add(domain.ToLowerInvariant());
         }
 
         public void RemoveFromWhitelist(string domain)
         {
             if (!string.IsNullOrEmpty(domain))
-                _whitelist.Remove(domain.ToLowerInvariant());
+                lock (_whitelist) _whitelist.Remove(domain.ToLowerInvariant());
         }
 
         public bool IsWhitelisted(string queryName)
@@ -130,7 +130,7 @@ namespace Quarivio.Core.NetworkSecurity
             if (string.IsNullOrEmpty(queryName)) return false;
             string q = queryName.ToLowerInvariant().TrimEnd('.');
 
-            foreach (var whitelisted in _whitelist)
+            lock (_whitelist) foreach (var whitelisted in _whitelist)
             {
                 if (q.Equals(whitelisted, StringComparison.OrdinalIgnoreCase))
                     return true;
@@ -181,7 +181,8 @@ namespace Quarivio.Core.NetworkSecurity
             int length = normalized.Length;
             // This runs after RecordQuery, so the current query is always included and the count
             // is at least 1.
-            int frequency = stats.GetQueriesPerMinute();
+            int frequency;
+            lock (_lock) frequency = stats.GetQueriesPerMinute();
             double typeScore = CalculateRecordTypeScore(recordType, stats);
             // Reply size only moves the score once RecordResponseSize has run for this base
             // domain; before that the average is 0, so this factor adds nothing. At or above 512
