@@ -73,13 +73,15 @@ namespace Quarivio.Core.NetworkSecurity
             uint ipNum = IpToUint(ip);
             if (ipNum == 0) return null;
 
-            var range = BinarySearchRange(ipNum);
-            if (range == null) return null;
-
-            // Only _countryStats is guarded by _lock. The range list and the blocked and
-            // suspicious sets are read here without it.
+            GeoIpRange range;
+            bool isBlocked;
+            // The range list, the blocked set and _countryStats are read here under _lock.
             lock (_lock)
             {
+                range = BinarySearchRange(ipNum);
+                if (range == null) return null;
+                isBlocked = _blockedCountries.Contains(range.CountryCode);
+
                 if (!_countryStats.ContainsKey(range.CountryCode))
                 {
                     _countryStats[range.CountryCode] = new CountryStats
@@ -105,7 +107,7 @@ namespace Quarivio.Core.NetworkSecurity
                 EndIpNum = range.EndNum,
                 Latitude = range.Latitude,
                 Longitude = range.Longitude,
-                IsBlocked = _blockedCountries.Contains(range.CountryCode)
+                IsBlocked = isBlocked
             };
         }
 
@@ -120,7 +122,10 @@ namespace Quarivio.Core.NetworkSecurity
             if (entry == null) return false;
             // Re-checks the set instead of using entry.IsBlocked. Both reads happen in the same
             // call, so they agree unless another thread changes the set in between.
-            return _blockedCountries.Contains(entry.CountryCode);
+            lock (_lock)
+            {
+                return _blockedCountries.Contains(entry.CountryCode);
+            }
         }
 
         /// <summary>
@@ -144,7 +149,10 @@ namespace Quarivio.Core.NetworkSecurity
                 // The set is already case-insensitive, so upper-casing only normalizes what
                 // GetBlockedCountries returns. Adding a code that is already present has no
                 // effect.
-                _blockedCountries.Add(countryCode.ToUpperInvariant());
+                lock (_lock)
+                {
+                    _blockedCountries.Add(countryCode.ToUpperInvariant());
+                }
             }
         }
 
@@ -156,7 +164,10 @@ namespace Quarivio.Core.NetworkSecurity
             if (!string.IsNullOrEmpty(countryCode))
             {
                 // Removing a code that is not in the set has no effect and raises no error.
-                _blockedCountries.Remove(countryCode.ToUpperInvariant());
+                lock (_lock)
+                {
+                    _blockedCountries.Remove(countryCode.ToUpperInvariant());
+                }
             }
         }
 
@@ -189,7 +200,10 @@ namespace Quarivio.Core.NetworkSecurity
         {
             // Returns a copy, so callers can change the list without affecting the set. Order is
             // not defined.
-            return _blockedCountries.ToList();
+            lock (_lock)
+            {
+                return _blockedCountries.ToList();
+            }
         }
 
         /// <summary>
@@ -311,11 +325,14 @@ namespace Quarivio.Core.NetworkSecurity
                 Longitude = longitude
             };
 
-            _ranges.Add(range);
-            // Re-sorts the whole list on every call, so adding n ranges one at a time costs O(n²
-            // log n). No lock is taken here, and nothing checks for overlap with existing ranges
-            // or that startIp <= endIp.
-            _ranges.Sort((a, b) => a.StartNum.CompareTo(b.StartNum));
+            lock (_lock)
+            {
+                _ranges.Add(range);
+                // Re-sorts the whole list on every call, so adding n ranges one at a time costs O(n²
+                // log n). The list is changed under _lock, and nothing checks for overlap with
+                // existing ranges or that startIp <= endIp.
+                _ranges.Sort((a, b) => a.StartNum.CompareTo(b.StartNum));
+            }
         }
 
         /// <summary>
