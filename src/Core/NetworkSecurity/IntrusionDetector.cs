@@ -57,7 +57,7 @@ namespace Quarivio.Core.NetworkSecurity
             string payloadLower = string.Empty;
             if (pkt.Payload != null && pkt.Payload.Length > 0)
             {
-                payloadText = Encoding.ASCII.GetString(pkt.Payload);
+                payloadText = Encoding.GetEncoding("ISO-8859-1").GetString(pkt.Payload);
                 payloadLower = payloadText.ToLowerInvariant();
             }
 
@@ -109,7 +109,7 @@ namespace Quarivio.Core.NetworkSecurity
                     {
                         var options = RegexOptions.Compiled;
                         if (rule.Nocase) options |= RegexOptions.IgnoreCase;
-                        var regex = new Regex(rule.RegexMatch, options);
+                        var regex = new Regex(rule.RegexMatch, options, TimeSpan.FromMilliseconds(100));
                         if (regex.IsMatch(payloadText))
                             matched = true;
                     }
@@ -258,7 +258,14 @@ namespace Quarivio.Core.NetworkSecurity
                         rule.ContentMatch = val;
                         break;
                     case "pcre":
-                        rule.RegexMatch = val.Trim('/');
+                        int lastSlash = val.LastIndexOf('/');
+                        if (val.StartsWith("/") && lastSlash > 0)
+                        {
+                            string flags = new string(val.Substring(lastSlash + 1).Where(c => "imsx".IndexOf(c) >= 0).Distinct().ToArray());
+                            rule.RegexMatch = (flags.Length > 0 ? "(?" + flags + ")" : string.Empty) + val.Substring(1, lastSlash - 1);
+                        }
+                        else
+                            rule.RegexMatch = val.Trim('/');
                         break;
                     case "nocase":
                         rule.Nocase = true;
