@@ -117,16 +117,17 @@ namespace Quarivio.Core.NetworkSecurity
             {
                 var record = kvp.Value;
 
-                // Pruning happens under the lock, but DetectScansForSource then enumerates
-                // record.Attempts outside it.
+                // Pruning and DetectScansForSource both run under the lock, since the latter
+                // enumerates record.Attempts.
+                List<PortScanEvent> scanEventsForSource;
                 lock (_lock)
                 {
                     // Drop attempts that fell out of the window before analysis
                     record.PruneOldEntries(now, _windowDuration);
-                }
 
-                // Detect different scan patterns
-                var scanEventsForSource = DetectScansForSource(record, now);
+                    // Detect different scan patterns
+                    scanEventsForSource = DetectScansForSource(record, now);
+                }
 
                 events.AddRange(scanEventsForSource);
             }
@@ -151,13 +152,14 @@ namespace Quarivio.Core.NetworkSecurity
 
             var now = DateTime.UtcNow;
 
+            List<PortScanEvent> events;
             lock (_lock)
             {
                 // Drop attempts that fell out of the window before analysis
                 record.PruneOldEntries(now, _windowDuration);
+                events = DetectScansForSource(record, now);
             }
 
-            var events = DetectScansForSource(record, now);
             _totalScansDetected += events.Count;
             return events;
         }
