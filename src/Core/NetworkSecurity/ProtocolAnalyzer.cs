@@ -179,7 +179,7 @@ namespace Quarivio.Core.NetworkSecurity
             }
 
             // Parse headers
-            var headers = new Dictionary<string, string>();
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 1; i < lines.Length; i++)
             {
                 // The first empty line ends the headers, and anything after it is treated as body.
@@ -709,7 +709,7 @@ namespace Quarivio.Core.NetworkSecurity
             {
                 alerts.Add("SSLv3 detected - vulnerable to POODLE");
             }
-            else if (version == 0x0301)
+            else if (version == 0x0301 && !(contentType == 0x16 && payload.Length > 5 && payload[5] == 0x01))
             {
                 alerts.Add("TLS 1.0 detected - deprecated");
             }
@@ -739,6 +739,8 @@ namespace Quarivio.Core.NetworkSecurity
                         // Client version
                         ushort clientVersion = (ushort)((payload[csOffset] << 8) | payload[csOffset + 1]);
                         result["client_version"] = $"0x{clientVersion:X4}";
+                        if (clientVersion == 0x0301)
+                            alerts.Add("TLS 1.0 detected - deprecated");
                         csOffset += 2;
 
                         // Random (32 bytes)
