@@ -509,7 +509,7 @@ namespace Quarivio.Core.Optimization
                                 var dllPath = clsidSubKey.GetValue("")?.ToString();
                                 if (string.IsNullOrEmpty(dllPath)) continue;
 
-                                dllPath = Environment.ExpandEnvironmentVariables(dllPath);
+                                dllPath = Environment.ExpandEnvironmentVariables(dllPath.Trim('"'));
 
                                 // Only drive-letter paths are tested, after variable expansion.
                                 if (dllPath.Contains(":\\") && !File.Exists(dllPath))
@@ -947,8 +947,22 @@ namespace Quarivio.Core.Optimization
 
             // Handle space-separated paths
             var spaceIndex = command.IndexOf(' ');
-            // An unquoted command is cut at its first space, so "x.exe /s" gives "x.exe". Text
-            // without a space is returned whole.
+            // An unquoted command is cut at the first space whose prefix names an existing file,
+            // so a path containing spaces is kept whole. Failing that, the whole text is returned
+            // if it names a file, else the text up to the first space, so "x.exe /s" gives
+            // "x.exe". Text without a space is returned whole.
+            for (var end = spaceIndex; end > 0; end = command.IndexOf(' ', end + 1))
+            {
+                var candidate = Environment.ExpandEnvironmentVariables(command.Substring(0, end));
+                if (File.Exists(candidate) || File.Exists(candidate + ".exe"))
+                {
+                    return command.Substring(0, end);
+                }
+            }
+            if (spaceIndex > 0 && File.Exists(Environment.ExpandEnvironmentVariables(command)))
+            {
+                return command;
+            }
             if (spaceIndex > 0)
             {
                 return command.Substring(0, spaceIndex);
