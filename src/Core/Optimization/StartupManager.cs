@@ -155,8 +155,8 @@ namespace Quarivio.Core.Optimization
                         };
 
                         // Shortcuts are resolved to their target so that enrichment inspects the
-                        // real program. Location still holds the folder, and disable/delete
-                        // rebuild the file path from Location plus the file name of Path.
+                        // real program. Location still holds the folder, and disable, enable and
+                        // delete rebuild a resolved shortcut's file name from Name.
                         if (System.IO.Path.GetExtension(file).Equals(".lnk", StringComparison.OrdinalIgnoreCase))
                         {
                             var targetPath = ResolveShortcutTarget(file);
@@ -204,7 +204,7 @@ namespace Quarivio.Core.Optimization
                 // their quotes.
                 var taskNameIdx = Array.IndexOf(headers, "\"TaskName\"");
                 var statusIdx = Array.IndexOf(headers, "\"Status\"");
-                var triggerIdx = Array.IndexOf(headers, "\"Trigger\"");
+                var triggerIdx = Array.IndexOf(headers, "\"Schedule Type\"");
                 var taskToRunIdx = Array.IndexOf(headers, "\"Task To Run\"");
 
                 for (int i = 1; i < lines.Length; i++)
@@ -222,7 +222,7 @@ namespace Quarivio.Core.Optimization
 
                         // Only tasks whose trigger text mentions logon or startup count. The check
                         // works on the English schtasks output only.
-                        if (!trigger.ToLower().Contains("at logon") && !trigger.ToLower().Contains("at startup")) continue;
+                        if (!trigger.ToLower().Contains("at logon") && !trigger.ToLower().Contains("at system start up")) continue;
 
                         var entry = new StartupEntry
                         {
@@ -480,7 +480,7 @@ namespace Quarivio.Core.Optimization
                     // IsSystemComponent must be set before the boot impact estimate, which halves
                     // the score for system components.
                     entry.IsSystemComponent = IsSystemComponent(entry);
-                    entry.IsSuspicious = CheckSuspicious(entry);
+                    entry.IsSuspicious = CheckSuspicious(entry) || entry.IsSuspicious;
                     entry.BootImpactScore = EstimateBootImpact(entry);
                 }
                 else
@@ -674,10 +674,7 @@ namespace Quarivio.Core.Optimization
                 }
                 else if (entry.Type == StartupType.StartupFolder)
                 {
-                    // The folder file is rebuilt from the name of Path. For a resolved shortcut
-                    // that gives the target's name, not the .lnk name, so the file isn't found and
-                    // false is returned.
-                    var startupFile = System.IO.Path.Combine(entry.Location, System.IO.Path.GetFileName(entry.Path));
+                    var startupFile = System.IO.Path.Combine(entry.Location, GetStartupFileName(entry));
                     if (File.Exists(startupFile))
                     {
                         File.Delete(startupFile);
@@ -788,7 +785,7 @@ namespace Quarivio.Core.Optimization
         {
             try
             {
-                var sourcePath = System.IO.Path.Combine(entry.Location, System.IO.Path.GetFileName(entry.Path));
+                var sourcePath = System.IO.Path.Combine(entry.Location, GetStartupFileName(entry));
                 if (!File.Exists(sourcePath)) return false;
 
                 var disabledPath = System.IO.Path.Combine(entry.Location, "Disabled");
@@ -796,7 +793,7 @@ namespace Quarivio.Core.Optimization
                 // Windows doesn't launch items inside subfolders of a startup folder.
                 Directory.CreateDirectory(disabledPath);
 
-                var destPath = System.IO.Path.Combine(disabledPath, System.IO.Path.GetFileName(entry.Path));
+                var destPath = System.IO.Path.Combine(disabledPath, GetStartupFileName(entry));
                 // File.Move throws if the destination already exists. The catch then returns false
                 // and the item stays enabled.
                 File.Move(sourcePath, destPath);
@@ -816,10 +813,10 @@ namespace Quarivio.Core.Optimization
             {
                 // Uses OriginalLocation because it always holds the startup folder, matching where
                 // disable put the Disabled subfolder.
-                var disabledPath = System.IO.Path.Combine(System.IO.Path.Combine(entry.OriginalLocation, "Disabled"), System.IO.Path.GetFileName(entry.Path));
+                var disabledPath = System.IO.Path.Combine(System.IO.Path.Combine(entry.OriginalLocation, "Disabled"), GetStartupFileName(entry));
                 if (!File.Exists(disabledPath)) return false;
 
-                var destPath = System.IO.Path.Combine(entry.OriginalLocation, System.IO.Path.GetFileName(entry.Path));
+                var destPath = System.IO.Path.Combine(entry.OriginalLocation, GetStartupFileName(entry));
                 File.Move(disabledPath, destPath);
 
                 entry.IsEnabled = true;
@@ -829,6 +826,17 @@ namespace Quarivio.Core.Optimization
             {
                 return false;
             }
+        }
+
+        private string GetStartupFileName(StartupEntry entry)
+        {
+            // A resolved shortcut's Path points at its target outside the startup folder, so the
+            // shortcut file name is rebuilt from Name.
+            if (!string.Equals(System.IO.Path.GetDirectoryName(entry.Path), entry.OriginalLocation, StringComparison.OrdinalIgnoreCase))
+            {
+                return entry.Name + ".lnk";
+            }
+            return System.IO.Path.GetFileName(entry.Path);
         }
 
         private bool DisableScheduledTask(StartupEntry entry)
