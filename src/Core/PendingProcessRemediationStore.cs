@@ -106,11 +106,14 @@ namespace Quarivio.Core
                 // A caller-supplied Id is kept, but it must be a 32-digit "N" format GUID or
                 // ValidateRecord rejects the whole write.
                 requested.Id = string.IsNullOrWhiteSpace(requested.Id) ? Guid.NewGuid().ToString("N") : requested.Id;
+                if (_records.Any(record => record.Id == requested.Id)) { failure = "Pending process item id is already in use"; return false; }
                 requested.State = SuspendedProcessRecordState.Suspended;
                 requested.FirstSeenUtc = requested.FirstSeenUtc == default(DateTime) ? DateTime.UtcNow : requested.FirstSeenUtc.ToUniversalTime();
                 // Changes go into a cloned candidate list and are swapped into _records only after
                 // the write succeeds, so a failed write leaves memory matching disk.
-                var candidate = _records.Select(Clone).ToList(); candidate.Add(Clone(requested)); TrimTerminalRecords(candidate);
+                var candidate = _records.Select(Clone).ToList(); candidate.Add(Clone(requested));
+                try { TrimTerminalRecords(candidate); }
+                catch (InvalidOperationException ex) { failure = ex.Message; return false; }
                 if (!TryPersist(candidate, out failure)) return false;
                 // The committed result is a clone, so later changes by the caller do not reach the
                 // stored record.
