@@ -1078,7 +1078,7 @@ namespace Quarivio.Core.Privacy
             string withoutProtocol = protocolEnd >= 0 ? url.Substring(protocolEnd + 3) : url;
 
             // Remove path
-            int pathStart = withoutProtocol.IndexOf('/');
+            int pathStart = withoutProtocol.IndexOfAny(new[] { '/', '?', '#' });
             string domain = pathStart >= 0 ? withoutProtocol.Substring(0, pathStart) : withoutProtocol;
 
             // Remove port

@@ -410,7 +410,7 @@ namespace Quarivio.Core.Privacy
             result.Domain = domain;
 
             // Check whitelist first
-            if (_whitelist.Contains(domain))
+            if (ListContains(_whitelist, domain))
             {
                 result.Category = UrlCategory.Safe;
                 result.ThreatScore = 0.0;
@@ -419,7 +419,7 @@ namespace Quarivio.Core.Privacy
             }
 
             // Check blacklist
-            if (_blacklist.Contains(domain))
+            if (ListContains(_blacklist, domain))
             {
                 // Blacklisted domains are reported as Malware with the maximum score and skip the
                 // category rules and heuristics entirely.
@@ -437,11 +437,13 @@ namespace Quarivio.Core.Privacy
             }
             else
             {
-                // Check parent domain
+                // Check parent domains
                 var parentDomain = GetParentDomain(domain);
                 // A single-label host such as "localhost" has no parent, so the empty string
                 // guards against a lookup on "".
-                if (!string.IsNullOrEmpty(parentDomain) && _domainCategories.TryGetValue(parentDomain, out category))
+                while (!string.IsNullOrEmpty(parentDomain) && !_domainCategories.TryGetValue(parentDomain, out category))
+                    parentDomain = GetParentDomain(parentDomain);
+                if (!string.IsNullOrEmpty(parentDomain))
                 {
                     result.Category = category;
                 }
@@ -675,6 +677,17 @@ namespace Quarivio.Core.Privacy
         }
 
         /// <summary>
+        /// Checks list membership under the lock.
+        /// </summary>
+        private bool ListContains(HashSet<string> set, string domain)
+        {
+            lock (_lock)
+            {
+                return set.Contains(domain);
+            }
+        }
+
+        /// <summary>
         /// Counts occurrences of a substring in text.
         /// </summary>
         private int CountOccurrences(string text, string pattern)
@@ -810,7 +823,7 @@ namespace Quarivio.Core.Privacy
                 url_working = url_working.Substring(protocolIdx + 3);
 
             // Remove path
-            int pathIdx = url_working.IndexOf('/');
+            int pathIdx = url_working.IndexOfAny(new[] { '/', '?', '#' });
             if (pathIdx >= 0)
                 url_working = url_working.Substring(0, pathIdx);
 
