@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 
 namespace Quarivio.Core.Remote
 {
@@ -47,7 +48,12 @@ namespace Quarivio.Core.Remote
 
         public void NoteNackSent()
         {
-            lock (_lock) _lastNackMs = Environment.TickCount;
+            lock (_lock) _lastNackMs = NowMs();
+        }
+
+        private static long NowMs()
+        {
+            return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
         }
 
         /// <summary>NACK only when (a) ≤2 fragments missing, (b) RTT×2 fits the
@@ -61,7 +67,7 @@ namespace Quarivio.Core.Remote
                 // The recovery window is floored at 200 ms, so for example an RTT of 100 ms or
                 // more never NACKs.
                 if (_rttMs * 2 >= Math.Max(200, recoveryWindowMs)) return false;
-                return Environment.TickCount - _lastNackMs >= 30;
+                return NowMs() - _lastNackMs >= 30;
             }
         }
 
@@ -79,7 +85,7 @@ namespace Quarivio.Core.Remote
                 bytesPerSec = _targetBytesPerSec;
                 rttMs = _rttMs < 0 ? 0 : (int)Math.Round(_rttMs);
                 lossPct = _lossPct;
-                long now = Environment.TickCount;
+                long now = NowMs();
                 // Rate changes at most once per second, however often it is called; the out values
                 // are still filled in on early returns.
                 if (now - _lastTickMs < 1000) return false;
