@@ -90,7 +90,7 @@ namespace Quarivio.Core.Remote
                             Keyframe = (h.Flags & 1) != 0,
                             Buffer = new byte[h.TotalLen],
                             Have = new bool[h.FragCount],
-                            FirstSeenMs = Environment.TickCount,
+                            FirstSeenMs = Environment.TickCount64,
                             ArrivalSeq = _arrivalCounter++
                         };
                         _partials[h.MessageId] = p;
@@ -162,12 +162,10 @@ namespace Quarivio.Core.Remote
         {
             lock (_lock)
             {
-                long now = Environment.TickCount;
+                long now = Environment.TickCount64;
                 List<uint> stale = null;
                 foreach (KeyValuePair<uint, Partial> kv in _partials)
                 {
-                    // TickCount is a wrapping int widened to long, so this difference is only
-                    // meaningful across spans that don't cross the wrap.
                     if (now - kv.Value.FirstSeenMs > PartialTimeoutMs)
                     {
                         if (stale == null) stale = new List<uint>();
@@ -213,7 +211,7 @@ namespace Quarivio.Core.Remote
 
         private void NoteOutcomeLocked(bool delivered)
         {
-            long now = Environment.TickCount;
+            long now = Environment.TickCount64;
             // The published loss value is the ratio from the previous 2 s window, e.g. 3 dropped
             // out of 100 gives 0.03, a fraction not a percent.
             if (now - _lossWindowStartMs >= 2000)
