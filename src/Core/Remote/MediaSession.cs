@@ -91,6 +91,7 @@ namespace Quarivio.Core.Remote
             if (_disposed) return;
             _socket.Start();
             _punchStartedMs = Environment.TickCount;
+            _lastPingSentMs = unchecked(_punchStartedMs - PingIntervalMs);
             // The timer always runs at the 200 ms probe period; ping cadence once pinned is set by
             // PingIntervalMs checks within ticks.
             _tickTimer = new System.Threading.Timer(OnTick, null, 50, PunchProbeIntervalMs);

@@ -55,7 +55,7 @@ namespace Quarivio.Core.Remote.Dxgi
         }
 
         /// <summary>True while the environmental-failure cooldown is in effect.</summary>
-        public static bool IsCoolingDown => Environment.TickCount < Interlocked.Read(ref _cooldownUntilMs);
+        public static bool IsCoolingDown => Environment.TickCount64 < Interlocked.Read(ref _cooldownUntilMs);
 
         /// <summary>Environmental failure (access denied right now, duplication limit,
         /// transient session issue): GDI for a bounded window, then retry DXGI.</summary>
@@ -64,9 +64,7 @@ namespace Quarivio.Core.Remote.Dxgi
             // Unsupported or duplication-limit errors are unlikely to clear quickly and get a 30 s
             // cooldown; all others get 5 s.
             int cooldownMs = why != null && (why.Contains("unsupported") || why.Contains("not-available")) ? 30000 : 5000;
-            // TickCount is a 32-bit millisecond counter, so the stored deadline follows its value
-            // range.
-            Interlocked.Exchange(ref _cooldownUntilMs, Environment.TickCount + cooldownMs);
+            Interlocked.Exchange(ref _cooldownUntilMs, Environment.TickCount64 + cooldownMs);
             RemoteDiag.WarnThrottled("Capture", "dxgi-init", "DXGI unavailable (" + (why ?? "?") + "); GDI fallback, retry in " + (cooldownMs / 1000) + "s", 5);
         }
 
