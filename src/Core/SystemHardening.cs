@@ -387,7 +387,7 @@ namespace Quarivio.Core
                 foreach (ManagementObject _ in searcher.Get())
                 {
                     // The first TPM row found is enough. The row's contents are not examined.
-                    return true; // TPM present, likely Secure Boot capable
+                    return false; // TPM present, but that does not show Secure Boot is active
                 }
 
                 return false;
