@@ -207,9 +207,12 @@ namespace Quarivio.Core.ThreatIntel
                     if (cluster.Count < 2) continue; // Skip single-indicator clusters
 
                     string actor = DetermineClusterActor(cluster);
+                    string day = DateTime.UtcNow.ToString("yyyyMMdd");
+                    while (_campaigns.Any(c => c.Name.Equals($"AutoCluster_{day}_{clusterNum}", StringComparison.OrdinalIgnoreCase)))
+                        clusterNum++;
                     var campaign = new CampaignInfo
                     {
-                        Name = $"AutoCluster_{DateTime.UtcNow:yyyyMMdd}_{clusterNum}",
+                        Name = $"AutoCluster_{day}_{clusterNum}",
                         Description = $"Auto-clustered campaign with {cluster.Count} indicators",
                         ThreatActor = actor,
                         Indicators = new List<IocEntry>(cluster),
