@@ -770,19 +770,19 @@ namespace Quarivio.Core.ThreatIntel
 
         private void AddEdge(string sourceId, string targetId, double weight, string reason)
         {
-            // Self-loops are never stored. Identical node ids are compared with ordinal equality
-            // here, even though the node dictionary ignores case.
-            if (sourceId == targetId) return;
+            // Self-loops are never stored. Node ids are compared ignoring case here, matching
+            // the node dictionary.
+            if (string.Equals(sourceId, targetId, StringComparison.OrdinalIgnoreCase)) return;
 
             // Avoid duplicate edges
             if (_edges.Any(e => 
-                (e.SourceId == sourceId && e.TargetId == targetId) ||
-                (e.SourceId == targetId && e.TargetId == sourceId)))
+                (string.Equals(e.SourceId, sourceId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, targetId, StringComparison.OrdinalIgnoreCase)) ||
+                (string.Equals(e.SourceId, targetId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, sourceId, StringComparison.OrdinalIgnoreCase))))
             {
                 // Update weight if higher
                 var existing = _edges.First(e => 
-                    (e.SourceId == sourceId && e.TargetId == targetId) ||
-                    (e.SourceId == targetId && e.TargetId == sourceId));
+                    (string.Equals(e.SourceId, sourceId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, targetId, StringComparison.OrdinalIgnoreCase)) ||
+                    (string.Equals(e.SourceId, targetId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, sourceId, StringComparison.OrdinalIgnoreCase)));
                 
                 if (weight > existing.Weight)
                 {
@@ -815,7 +815,7 @@ namespace Quarivio.Core.ThreatIntel
             int currentHop, int maxHops, Dictionary<int, List<IocEntry>> hopResults)
         {
             // The bound relies on hopResults having keys 1..maxHops. A node reached at hop maxHops
-            // is recorded, and its neighbors return immediately.
+            // is recorded, and its neighbors are not visited from it.
             if (currentHop > maxHops) return;
             if (!_nodes.TryGetValue(nodeId, out var node)) return;
 
@@ -826,7 +826,7 @@ namespace Quarivio.Core.ThreatIntel
 
             foreach (var neighbor in node.Neighbors)
             {
-                if (!visited.Contains(neighbor))
+                if (currentHop < maxHops && !visited.Contains(neighbor))
                 {
                     visited.Add(neighbor);
                     DfsTraverse(neighbor, visited, currentHop + 1, maxHops, hopResults);
