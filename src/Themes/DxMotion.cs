@@ -229,7 +229,7 @@ namespace Quarivio.Themes
 
         private static readonly DependencyProperty CountValueProperty =
             DependencyProperty.RegisterAttached("CountValue", typeof(double), typeof(DxMotion),
-                new PropertyMetadata(0.0, OnCountValueChanged));
+                new PropertyMetadata(double.NaN, OnCountValueChanged));
 
         public static void SetCountTo(DependencyObject o, double v) => o.SetValue(CountToProperty, v);
         public static double GetCountTo(DependencyObject o) => (double)o.GetValue(CountToProperty);
