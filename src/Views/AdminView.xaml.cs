@@ -820,6 +820,14 @@ namespace Quarivio.Views
                     : "End the current remote session before starting another.";
                 return;
             }
+            if (!TryAuthorizeFleetManagement(
+                    "Start a remote support session with the selected enrolled device.",
+                    out _,
+                    out var authError))
+            {
+                DiagnosticsText.Text = authError!;
+                return;
+            }
             var button = sender as Button;
             byte[]? sessionToken = null;
             FleetSupport.SessionRequestResult? result = null;
