@@ -331,6 +331,7 @@ namespace Quarivio.Views.Controls
             _dragging.X = p.X - _dragOffset.X;
             _dragging.Y = p.Y - _dragOffset.Y;
             _dragging.Vx = 0; _dragging.Vy = 0;
+            ApplyLayout(_dragging);
         }
 
         protected override void OnMouseUp(MouseButtonEventArgs e)
