@@ -144,6 +144,7 @@ namespace Quarivio.Views
         {
             if (e.Key != Key.Return) return;
             e.Handled = true;
+            if (!VerifyButton.IsEnabled) return;
             // Enter goes through the same handler as the Verify button, so it follows the same
             // disable, clear and re-enable rules.
             Verify_Click(sender, e);

@@ -177,6 +177,7 @@ namespace Quarivio.Views
         {
             if (e.Key != Key.Return) return;
             e.Handled = true;
+            if (!VerifyButton.IsEnabled) return;
             Verify_Click(sender, e);
         }
 
