@@ -575,10 +575,20 @@ namespace Quarivio.Views
                 {
                     if (!device.HasQuarivio)
                         notEnrolled++;
-                    else if (await lan.TryProtectDeviceAsync(device))
-                        connected++;
                     else
-                        failed++;
+                    {
+                        try
+                        {
+                            if (await lan.TryProtectDeviceAsync(device))
+                                connected++;
+                            else
+                                failed++;
+                        }
+                        catch
+                        {
+                            failed++;
+                        }
+                    }
                 }
 
                 RefreshDeviceStats();
