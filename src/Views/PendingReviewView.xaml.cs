@@ -332,6 +332,27 @@ namespace Quarivio.Views
             }
             catch (Exception ex)
             {
+                // An entry still recorded here was added but its review item was not resolved, so it
+                // is removed to keep every allow rule backed by a resolved review item.
+                if (!string.IsNullOrWhiteSpace(createdEntryId))
+                {
+                    bool rolledBack = false;
+                    try
+                    {
+                        rolledBack = FindItem(id) == null || QuarivioEngine.AllowList.RemoveEntry(createdEntryId);
+                    }
+                    catch
+                    {
+                        rolledBack = false;
+                    }
+                    createdEntryId = null;
+                    if (!rolledBack)
+                    {
+                        ex = new InvalidOperationException(ex.Message +
+                            " The new allow-list entry could not be rolled back. Review the allow-list before retrying.");
+                    }
+                }
+
                 MessageBox.Show(
                     "No review decision was confirmed. " + ex.Message,
                     "Allow failed",
