@@ -284,7 +284,8 @@ namespace Quarivio.Views
                 // immediately — otherwise the sharer hands over remote input for the
                 // whole session lifetime. Belt-and-suspenders: the session timeout
                 // would catch this too.
-                NotifyHostSessionEnd();
+                if (SupportSessionManager.Instance.IsActive)
+                    NotifyHostSessionEnd();
 
                 ChatService.MessageAdded -= OnChatAdded;
                 SupportSessionManager.Instance.StateChanged -= OnSessionStateChanged;
@@ -747,6 +748,8 @@ namespace Quarivio.Views
                             }
                             bmp.Freeze();
                             _cursorImage.Source = bmp;
+                            _cursorImage.Visibility = Visibility.Visible;
+                            _cursorGlyph.Visibility = Visibility.Collapsed;
                             // The drawn size goes in Tag so later moves can rescale it. Both sides
                             // are at least 1.
                             _cursorImage.Tag = new Size(Math.Max(1, u.DrawW), Math.Max(1, u.DrawH));
@@ -760,8 +763,7 @@ namespace Quarivio.Views
                     {
                         // Standard shape: approximate with the closest vector glyph. Never let a
                         // stale PNG overlay a newer standard shape.
-                        if (!_cursorUsesPng || _cursorImage.Source == null)
-                            ApplyStandardCursorGlyph(u.ShapeId);
+                        ApplyStandardCursorGlyph(u.ShapeId);
                     }
                     // 255 means no glyph has been applied yet, so the first update without a
                     // usable shape falls back to the default arrow.
