@@ -321,7 +321,7 @@ namespace Quarivio.Views
                 // this paint queues a fresh dispatch instead of being lost.
                 Interlocked.Exchange(ref _progressDispatchQueued, 0);
                 var latest = _latestProgress;
-                if (latest is null)
+                if (latest is null || !_isScanning)
                     return;
 
                 PercentText.Text = $"{(int)latest.PercentComplete}%";
