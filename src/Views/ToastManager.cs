@@ -22,12 +22,14 @@ namespace Quarivio.Views
         {
             if (_toastContainer == null) return;
 
-            // Each Close is expected to raise Closed, whose handler removes the oldest toast from
-            // _activeToasts, so the count drops and the loop ends; at most MaxVisibleToasts - 1
+            // The oldest toast is taken out of _activeToasts before Close, so the count drops and
+            // the loop ends even though Closed fires later; at most MaxVisibleToasts - 1
             // remain before the new one is added.
             while (_activeToasts.Count >= MaxVisibleToasts)
             {
-                _activeToasts[0].Close();
+                var oldest = _activeToasts[0];
+                _activeToasts.RemoveAt(0);
+                oldest.Close();
             }
 
             var toast = new ToastNotification();
@@ -45,12 +47,12 @@ namespace Quarivio.Views
 
         private void RemoveToast(ToastNotification toast)
         {
-            // Guards against a second Closed event for the same toast, so it is not removed or
-            // restacked twice.
+            // The toast leaves the container once its Closed event fires; the list check guards
+            // against a second Closed event for the same toast, so it is not restacked twice.
+            _toastContainer.Children.Remove(toast);
             if (_activeToasts.Contains(toast))
             {
                 _activeToasts.Remove(toast);
-                _toastContainer.Children.Remove(toast);
                 RepositionToasts();
             }
         }
