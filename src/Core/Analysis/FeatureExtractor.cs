@@ -116,11 +116,11 @@ namespace Quarivio.Core.Analysis
             // 256 / 16 gives 16 byte values per bin. Bin 0 is bytes 0x00–0x0F and bin 15 is
             // 0xF0–0xFF. The 16 bins sum to 1 for any non-empty input and are all 0 for empty
             // input.
-            var compassedHist = CompressHistogram(histogram, 16);
+            var compressedHist = CompressHistogram(histogram, 16);
             for (int i = 0; i < 16; i++)
             {
                 featureNames.Add($"byteHist_{i}");
-                features.Add(compassedHist[i]);
+                features.Add(compressedHist[i]);
             }
 
             // ---- Import-based features ----
@@ -223,7 +223,7 @@ namespace Quarivio.Core.Analysis
             // ---- Byte distribution features ----
             var printableRatio = ComputePrintableRatio(fileData);
             // Only runs of at least 4 printable ASCII bytes count as strings.
-            var avgStringLening = ComputeAverageStringLength(fileData);
+            var avgStringLength = ComputeAverageStringLength(fileData);
             // Every occurrence of "http" is counted, including the one inside "https" and
             // overlapping hits. The scan is case-sensitive.
             var urlCount = CountPatternOccurrences(fileData, Encoding.ASCII.GetBytes("http"));
@@ -234,7 +234,7 @@ namespace Quarivio.Core.Analysis
             var hasRegistryPaths = CountRegistryPaths(fileData) > 0 ? 1 : 0;
 
             featureNames.Add("printableRatio"); features.Add(printableRatio);
-            featureNames.Add("avgStringLength"); features.Add(avgStringLening);
+            featureNames.Add("avgStringLength"); features.Add(avgStringLength);
             featureNames.Add("urlCount"); features.Add(urlCount);
             featureNames.Add("ipCount"); features.Add(ipCount);
             featureNames.Add("hasRegistryPaths"); features.Add(hasRegistryPaths);
