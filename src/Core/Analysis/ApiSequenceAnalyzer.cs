@@ -276,7 +276,7 @@ namespace Quarivio.Core.Analysis
         /// </summary>
         private void MatchPatterns(ApiCallSequence seq)
         {
-            double maxMatch = 0.0;
+            double matchSum = 0.0;
             int matchCount = 0;
 
             foreach (var pattern in MaliciousPatterns)
@@ -285,9 +285,8 @@ namespace Quarivio.Core.Analysis
                 if (match > 0.5)
                 {
                     seq.SuspiciousPatterns.Add(pattern.Item1);
-                    // Despite its name, maxMatch accumulates a sum; it is divided by matchCount
-                    // below to give the mean.
-                    maxMatch += match;
+                    // matchSum is divided by matchCount below to give the mean.
+                    matchSum += match;
                     matchCount++;
                 }
             }
@@ -304,7 +303,7 @@ namespace Quarivio.Core.Analysis
 
             seq.SuspicionScore = 0.0;
             if (matchCount > 0)
-                seq.SuspicionScore += Math.Min(0.5, (maxMatch / matchCount) * 0.5);
+                seq.SuspicionScore += Math.Min(0.5, (matchSum / matchCount) * 0.5);
             // Reaches the 0.3 cap once half the calls are suspicious, e.g. 5 of 10 gives 0.5 * 0.6
             // = 0.3.
             seq.SuspicionScore += Math.Min(0.3, suspiciousRatio * 0.6);
