@@ -2276,7 +2276,7 @@ namespace Quarivio.Core
                     {
                         throw new System.IO.InvalidDataException("App rule is invalid or duplicated.");
                     }
-                    WriteBoundedUtf8(writer, rule.Id, 256);
+                    WriteBoundedUtf8(writer, rule.Id, MaximumAppRuleIdBytes);
                     WriteBoundedUtf8(writer, rule.ProcessName, MaximumProcessBytes);
                     writer.Write((byte)rule.Action);
                     writer.Write((byte)rule.Scope);
@@ -2317,7 +2317,7 @@ namespace Quarivio.Core
                 }
                 for (int i = 0; i < count; i++)
                 {
-                    var id = ReadBoundedUtf8(reader, 256);
+                    var id = ReadBoundedUtf8(reader, MaximumAppRuleIdBytes);
                     var process = ReadBoundedUtf8(reader, MaximumProcessBytes);
                     byte action = ReadByteExact(reader);
                     byte scope = ReadByteExact(reader);
