@@ -5,8 +5,8 @@ namespace Quarivio.Core
 {
     public static class ThreatResponseTiming
     {
-        public static readonly TimeSpan DefaultPromptDecisionTimeout = TimeSpan.FromSeconds(25);
-        public static readonly TimeSpan DefaultUsbOuterDeadline = TimeSpan.FromSeconds(40);
+        public static readonly TimeSpan DefaultPromptDecisionTimeout = TimeSpan.FromSeconds(DefaultPromptDecisionSeconds);
+        public static readonly TimeSpan DefaultUsbOuterDeadline = TimeSpan.FromSeconds(DefaultUsbOuterDeadlineSeconds);
         /// <summary>
         /// If the prompt times out with no answer, the threat is quarantined and blocked.
         /// </summary>
