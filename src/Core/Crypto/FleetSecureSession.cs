@@ -89,7 +89,7 @@ namespace Quarivio.Core.Crypto
 
             // A clean EOF yields null, and any length other than 128 is rejected before the HMAC
             // check.
-            if (peerMsg == null || peerMsg.Length != PubBlock + 32) throw new CryptographicException("malformed key-exchange message");
+            if (peerMsg == null || peerMsg.Length != KexMsgSize) throw new CryptographicException("malformed key-exchange message");
             var peerBlock = new byte[PubBlock]; Buffer.BlockCopy(peerMsg, 0, peerBlock, 0, PubBlock);
             var peerHmac  = new byte[32];       Buffer.BlockCopy(peerMsg, PubBlock, peerHmac, 0, 32);
             // The peer's HMAC is checked under the opposite role, so a peer's own message
