@@ -189,7 +189,7 @@ namespace Quarivio.Core.Remote.Dxgi
         {
             switch (hr)
             {
-                case unchecked((int)0x80070005): return "access denied (secure desktop)";
+                case DxgiInterop.E_ACCESSDENIED: return "access denied (secure desktop)";
                 case DxgiInterop.DXGI_ERROR_UNSUPPORTED: return "unsupported";
                 case DxgiInterop.DXGI_ERROR_NOT_CURRENTLY_AVAILABLE: return "not-available (duplication limit)";
                 case DxgiInterop.DXGI_ERROR_SESSION_DISCONNECTED: return "session disconnected";
