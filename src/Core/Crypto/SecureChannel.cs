@@ -27,7 +27,7 @@ namespace Quarivio.Core.Crypto
         /// Ciphertext starts at offset 36 in an outgoing packet, after the 4-byte length and the
         /// 32-byte nonce.
         /// </summary>
-        private const int HEADER_SIZE = 4 + 32; // length prefix + nonce = 36
+        private const int HEADER_SIZE = LENGTH_PREFIX_SIZE + NONCE_SIZE; // length prefix + nonce = 36
 
         private System.IO.Stream _innerStream;
         private ChannelState _channelState;
@@ -165,9 +165,9 @@ namespace Quarivio.Core.Crypto
                 // ciphertext it is 112, and the packet is 116 bytes.
                 byte[] lengthBytes = BitConverter.GetBytes(packetLength);
 
-                byte[] packet = new byte[4 + packetLength];
-                Buffer.BlockCopy(lengthBytes, 0, packet, 0, 4);
-                Buffer.BlockCopy(nonce, 0, packet, 4, NONCE_SIZE);
+                byte[] packet = new byte[LENGTH_PREFIX_SIZE + packetLength];
+                Buffer.BlockCopy(lengthBytes, 0, packet, 0, LENGTH_PREFIX_SIZE);
+                Buffer.BlockCopy(nonce, 0, packet, LENGTH_PREFIX_SIZE, NONCE_SIZE);
                 Buffer.BlockCopy(ciphertext, 0, packet, HEADER_SIZE, ciphertext.Length);
                 Buffer.BlockCopy(tag, 0, packet, HEADER_SIZE + ciphertext.Length, TAG_SIZE);
 
@@ -205,8 +205,8 @@ namespace Quarivio.Core.Crypto
             try
             {
                 // Read length prefix
-                byte[] lengthBuffer = new byte[4];
-                await ReadExactAsync(lengthBuffer, 4, cancellationToken);
+                byte[] lengthBuffer = new byte[LENGTH_PREFIX_SIZE];
+                await ReadExactAsync(lengthBuffer, LENGTH_PREFIX_SIZE, cancellationToken);
                 int totalLength = BitConverter.ToInt32(lengthBuffer, 0);
 
                 // A frame must be larger than nonce + tag (64 bytes) and no larger than 16 MiB +
@@ -267,7 +267,7 @@ namespace Quarivio.Core.Crypto
 
                 // Counts the full frame including the 4-byte prefix, which matches what BytesSent
                 // counts on the other side.
-                Interlocked.Add(ref _bytesReceived, 4 + totalLength);
+                Interlocked.Add(ref _bytesReceived, LENGTH_PREFIX_SIZE + totalLength);
                 return plaintext;
             }
             finally
