@@ -668,8 +668,7 @@ namespace Quarivio.Core.KernelProtection
             try
             {
                 Marshal.StructureToPtr(value, ptr, false);
-                bool result = SetProcessMitigationPolicy(policy, ptr, (UIntPtr)size);
-                return result;
+                return SetProcessMitigationPolicy(policy, ptr, (UIntPtr)size);
             }
             finally
             {

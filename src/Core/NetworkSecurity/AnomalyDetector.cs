@@ -576,8 +576,7 @@ namespace Quarivio.Core.NetworkSecurity
 
             if (stdDev < 0.001) return 0;
 
-            double g = Math.Abs(testValue - mean) / stdDev;
-            return g;
+            return Math.Abs(testValue - mean) / stdDev;
         }
 
         /// <summary>
