@@ -62,7 +62,7 @@ namespace Quarivio.Views
         private double _lastFps;
         private double _lastKbps;
 
-        // 4B — host-side input masking.
+        // Host-side input masking.
         private volatile bool _viewOnly;
         private volatile bool _inputSuppressed; // set only while OnViewOnly flips _viewOnly
         private bool _fullscreen;
@@ -74,7 +74,7 @@ namespace Quarivio.Views
         // Quality preset currently requested (mirrors the combo).
         private RemoteQualityPreset _currentPreset = RemoteQualityPreset.Auto;
 
-        // 4B — Multi Monitor: how many monitors the host reports.
+        // Multi Monitor: how many monitors the host reports.
         private int _monitorCount = 1;
         private int _currentMonitorIndex;
         private bool _rebuildingMonitorPicker;
@@ -92,7 +92,7 @@ namespace Quarivio.Views
         /// </summary>
         private static readonly int[] ResumeDelaysMs = { 2000, 4000, 8000, 16000, 30000, 30000 };
 
-        // 4C — viewer-side frame buffer: incremental tile frames patch this surface.
+        // Viewer-side frame buffer: incremental tile frames patch this surface.
         private WriteableTileSurface _surface;
         /// <summary>
         /// -1 means no frame has been accepted yet, so the first frame sets the baseline.
@@ -102,15 +102,15 @@ namespace Quarivio.Views
         private int _pendingRenders;
         private const int MaxPendingRenders = 3;
 
-        // 4E — host restart detection: frameSeq drops by more than this without a keyframe.
+        // Host restart detection: frameSeq drops by more than this without a keyframe.
         private const int SeqRestartGap = 1024;
 
-        // 4F — zoom mode + record.
+        // Zoom mode + record.
         private string _zoomMode = "Fit"; // Fit | Actual | Stretch
         private DispatcherTimer _recordTimer;
         private bool _recording;
 
-        // 4F — clipboard sync / blank / lock. When on, local clipboard changes are pushed to
+        // Clipboard sync / blank / lock. When on, local clipboard changes are pushed to
         // the host and host clipboard changes apply locally (ClipboardSyncService). _clipSync
         // tracks whether we enabled it so stop can be idempotent.
         private bool _clipSync;
@@ -118,7 +118,7 @@ namespace Quarivio.Views
         private bool _inputLocked;  // remote input locked via SessionState
         private bool _blanked;      // screen blanked via SessionState
 
-        // 4G — annotate / laser pointer mode.
+        // Annotate / laser pointer mode.
         private bool _annotateMode;
         private bool _laserMode;
         private readonly List<double> _strokeX = new List<double>();
@@ -167,7 +167,7 @@ namespace Quarivio.Views
 
         private double GetSessionSidebarWidth()
         {
-            // Responsive: in a narrow window, cap so the screen surface isn't starved (feedback #2).
+            // Responsive: in a narrow window, cap so the screen surface isn't starved.
             return (ActualWidth > 0 && ActualWidth < 1050) ? 300 : 380;
         }
 
@@ -186,12 +186,12 @@ namespace Quarivio.Views
                 fleet.RemoteTilesArrived += OnTilesArrived;
                 fleet.RemoteChatReceived += OnChatNetwork;
                 fleet.RemoteMonitorListReceived += OnMonitorList;
-                fleet.RemotePongReceived += OnPongReceived;   // 4C #3: ping/pong latency
+                fleet.RemotePongReceived += OnPongReceived;   // Ping/pong latency
                 fleet.RemoteSessionResumeAckReceived += OnResumeAck; // resilient reconnect
                 fleet.RemoteFileAckReceived += OnFileAck;
-                fleet.RemoteMediaRttChanged += OnMediaRtt;          // 4C: UDP media RTT wins over TCP pongs
-                fleet.RemoteTransportModeChanged += OnTransportMode; // 4D #2: Relayed status
-                fleet.RemoteCursorArrived += OnCursorArrived;       // 4F #2: remote shape-aware cursor
+                fleet.RemoteMediaRttChanged += OnMediaRtt;          // UDP media RTT wins over TCP pongs
+                fleet.RemoteTransportModeChanged += OnTransportMode; // Relayed status
+                fleet.RemoteCursorArrived += OnCursorArrived;       // Remote shape-aware cursor
             }
 
             // The session token is the resume credential for SendSessionResumeAsync.
@@ -225,7 +225,7 @@ namespace Quarivio.Views
             if (HasGrantedPermission(RemotePermissions.View))
                 PushSessionConfigToClient();
 
-            // 4B — Multi Monitor: ask the host how many monitors it has.
+            // Multi Monitor: ask the host how many monitors it has.
             if (HasGrantedPermission(RemotePermissions.View | RemotePermissions.MonitorPick))
                 RequestMonitorList();
 
@@ -575,7 +575,7 @@ namespace Quarivio.Views
             if (_recording && ev.Raw != null && HasGrantedPermission(RemotePermissions.View | RemotePermissions.Record))
                 SessionRecorder.RecordTileFrame(ev.Raw);
 
-            // 4E: detect host restart — seq went backwards by more than the wrap gap without a keyframe.
+            // Detect host restart — seq went backwards by more than the wrap gap without a keyframe.
             if (_highestSeq >= 0 && f.FrameSeq < _highestSeq - SeqRestartGap)
             {
                 // The restart rule: sequence numbers fall by more than SeqRestartGap. With
@@ -599,7 +599,7 @@ namespace Quarivio.Views
                 Interlocked.Add(ref _bytesThisSecond, bytes);
             }
 
-            // Bootstrap rule (bug: no screen + no input after reconnect): a keyframe whose seq is
+            // Bootstrap rule (no screen and no input after a reconnect): a keyframe whose seq is
             // lower than ours is normally dropped, but if we have NOTHING on screen (no image yet)
             // we must accept it — otherwise a host restart or a missed early frame leaves the viewer
             // blank forever with input already flowing to a screen it can't see. Once an image is
@@ -614,7 +614,7 @@ namespace Quarivio.Views
             // does not lower it.
             if (f.FrameSeq > _highestSeq) _highestSeq = f.FrameSeq;
 
-            // 4F: drop non-keyframe frames if UI is flooded (apply is still in flight).
+            // Drop non-keyframe frames if UI is flooded (apply is still in flight).
             if (!f.IsKeyframe && Volatile.Read(ref _pendingRenders) > MaxPendingRenders) return;
 
             // The counter goes up before the dispatch and down in the finally block, so a failed
@@ -685,7 +685,7 @@ namespace Quarivio.Views
             }));
         }
 
-        // 4F: 1s tick — snapshot, reset counters, update FPS/KBps display.
+        // 1s tick — snapshot, reset counters, update FPS/KBps display.
         private void OnStatsTick(object sender, EventArgs e)
         {
             try
@@ -718,7 +718,7 @@ namespace Quarivio.Views
             catch { }
         }
 
-        // --- Cursor overlay (4F #2) ---
+        // --- Cursor overlay ---
         private void OnCursorArrived(object sender, FleetSupport.RemoteCursorReceived ev)
         {
             var u = ev?.Update;
@@ -870,7 +870,7 @@ namespace Quarivio.Views
             catch { }
         }
 
-        // 4C: colored dot reflects perceived quality using current fps + latency.
+        // Colored dot reflects perceived quality using current fps + latency.
         private void UpdateQualityDot()
         {
             try
@@ -958,7 +958,7 @@ namespace Quarivio.Views
                 var fleet = QuarivioEngine.FleetSupport;
                 if (fleet == null) return;
 
-                // Rendezvous re-discovery (feedback #1): the friend may have restarted and
+                // Rendezvous re-discovery: the friend may have restarted and
                 // bound a new host:port, which would make the file-persisted peer address stale
                 // and send the resume redial into the void. Actively look the friend up first —
                 // only IsRemoteOnly peers have a rendezvous entry.
@@ -1395,7 +1395,7 @@ namespace Quarivio.Views
             catch { }
         }
 
-        // 4B — Multi Monitor: rebuild the picker from the host's monitor list.
+        // Multi Monitor: rebuild the picker from the host's monitor list.
         private void OnMonitorList(object sender, FleetSupport.MonitorListEventArgs e)
         {
             Dispatcher.BeginInvoke(new Action(() =>
@@ -1446,7 +1446,7 @@ namespace Quarivio.Views
             return new RemoteInputEvent { Kind = kind, VirtualKey = (ushort)vk, ScanCode = scan, Extended = ext };
         }
 
-        // 4B #3: Fullscreen F11 hotkey.
+        // Fullscreen F11 hotkey.
         private void OnWindowKeyDown(object sender, KeyEventArgs e)
         {
             // Let sidebar textboxes (chat / clipboard) receive their own key events.
@@ -1481,7 +1481,7 @@ namespace Quarivio.Views
             e.Handled = true;
         }
 
-        // 4B #1: send chat button handler.
+        // Send chat button handler.
         private async void OnSendChat(object sender, RoutedEventArgs e)
         {
             await SendChat();
@@ -1799,7 +1799,7 @@ namespace Quarivio.Views
             catch (Exception ex) { RemoteDiag.Warn("RemoteViewer", "lock workstation: " + ex.Message); }
         }
 
-        // 4E #1: High-Quality Screenshot — grab the current viewer frame and save to
+        // High-Quality Screenshot — grab the current viewer frame and save to
         // Pictures\Quarivio\.
         private void OnHqScreenshot(object sender, RoutedEventArgs e)
         {
@@ -1821,7 +1821,7 @@ namespace Quarivio.Views
             catch (Exception ex) { RemoteDiag.WarnThrottled("RemoteViewer", "shot", "screenshot failed: " + ex.Message); }
         }
 
-        // 4F: Zoom to Actual — 1:1 pixel view; scrollbars when image is larger than the viewer.
+        // Zoom to Actual — 1:1 pixel view; scrollbars when image is larger than the viewer.
         private void OnZoomModeChanged(object sender, SelectionChangedEventArgs e)
         {
             var item = ZoomModePicker.SelectedItem as ComboBoxItem;
@@ -1883,7 +1883,7 @@ namespace Quarivio.Views
             }
         }
 
-        // 4F: start/stop recording.
+        // Start/stop recording.
         private void OnToggleRecord(object sender, RoutedEventArgs e)
         {
             if (!HasGrantedPermission(RemotePermissions.View | RemotePermissions.Record))
@@ -1950,7 +1950,7 @@ namespace Quarivio.Views
             catch { }
         }
 
-        // 4F: clipboard sync toggle (bidirectional, plain text).
+        // Clipboard sync toggle (bidirectional, plain text).
         private void OnToggleClipboardSync(object sender, RoutedEventArgs e)
         {
             if (!HasGrantedPermission(RemotePermissions.Clipboard))
@@ -2013,7 +2013,7 @@ namespace Quarivio.Views
             try { ClipSyncBtn.Content = "Clipboard sync: off"; } catch { }
         }
 
-        // 4F: input lock toggle.
+        // Input lock toggle.
         private async void OnToggleInputLock(object sender, RoutedEventArgs e)
         {
             if (!HasGrantedPermission(RemotePermissions.Control))
@@ -2030,7 +2030,7 @@ namespace Quarivio.Views
             catch { }
         }
 
-        // 4F: blank remote screen toggle.
+        // Blank remote screen toggle.
         private async void OnToggleBlank(object sender, RoutedEventArgs e)
         {
             if (!HasGrantedPermission(RemotePermissions.Control))
@@ -2045,7 +2045,7 @@ namespace Quarivio.Views
             catch { }
         }
 
-        // 4G: annotate / laser pointer toggles.
+        // Annotate / laser pointer toggles.
         private void OnToggleAnnotate(object sender, RoutedEventArgs e)
         {
             if (!HasGrantedPermission(RemotePermissions.View | RemotePermissions.Annotate)) return;
@@ -2139,7 +2139,7 @@ namespace Quarivio.Views
             catch { }
         }
 
-        // 4G: quick-action keyboard combos. Extended keys set RemoteInputEvent.Extended (bit0).
+        // Quick-action keyboard combos. Extended keys set RemoteInputEvent.Extended (bit0).
         // Arrow/nav keys + Insert/Delete are extended in virtual-key form.
         private static readonly HashSet<int> _extendedVks = new HashSet<int>
         {
