@@ -326,16 +326,6 @@ namespace Quarivio.Core.Crypto
 
         private byte[] HashBytes(byte[] data)
         {
-            byte[] iv = new byte[HASH_SIZE];
-            iv[0] = 0x6A; iv[1] = 0x09; iv[2] = 0xE6; iv[3] = 0x67;
-            iv[4] = 0xBB; iv[5] = 0x67; iv[6] = 0xAE; iv[7] = 0x85;
-            iv[8] = 0x3C; iv[9] = 0x6E; iv[10] = 0xF3; iv[11] = 0x72;
-            iv[12] = 0xA5; iv[13] = 0x4F; iv[14] = 0xF5; iv[15] = 0x3A;
-            iv[16] = 0x51; iv[17] = 0x0E; iv[18] = 0x52; iv[19] = 0x7F;
-            iv[20] = 0x9B; iv[21] = 0x05; iv[22] = 0x68; iv[23] = 0x8C;
-            iv[24] = 0x1F; iv[25] = 0x83; iv[26] = 0xD9; iv[27] = 0xAB;
-            iv[28] = 0x5B; iv[29] = 0xE0; iv[30] = 0xCD; iv[31] = 0x19;
-
             using (SHA256 sha = SHA256.Create())
             {
                 return sha.ComputeHash(data ?? new byte[0]);
