@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 
 namespace Quarivio.Core.Remote
 {
@@ -48,12 +47,7 @@ namespace Quarivio.Core.Remote
 
         public void NoteNackSent()
         {
-            lock (_lock) _lastNackMs = NowMs();
-        }
-
-        private static long NowMs()
-        {
-            return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+            lock (_lock) _lastNackMs = Environment.TickCount64;
         }
 
         /// <summary>NACK only when (a) ≤2 fragments missing, (b) RTT×2 fits the
@@ -67,7 +61,7 @@ namespace Quarivio.Core.Remote
                 // The recovery window is floored at 200 ms, so for example an RTT of 100 ms or
                 // more never NACKs.
                 if (_rttMs * 2 >= Math.Max(200, recoveryWindowMs)) return false;
-                return NowMs() - _lastNackMs >= 30;
+                return Environment.TickCount64 - _lastNackMs >= 30;
             }
         }
 
@@ -85,7 +79,7 @@ namespace Quarivio.Core.Remote
                 bytesPerSec = _targetBytesPerSec;
                 rttMs = _rttMs < 0 ? 0 : (int)Math.Round(_rttMs);
                 lossPct = _lossPct;
-                long now = NowMs();
+                long now = Environment.TickCount64;
                 // Rate changes at most once per second, however often it is called; the out values
                 // are still filled in on early returns.
                 if (now - _lastTickMs < 1000) return false;
