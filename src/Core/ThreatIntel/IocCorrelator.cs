@@ -775,15 +775,12 @@ namespace Quarivio.Core.ThreatIntel
             if (string.Equals(sourceId, targetId, StringComparison.OrdinalIgnoreCase)) return;
 
             // Avoid duplicate edges
-            if (_edges.Any(e => 
+            var existing = _edges.FirstOrDefault(e => 
                 (string.Equals(e.SourceId, sourceId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, targetId, StringComparison.OrdinalIgnoreCase)) ||
-                (string.Equals(e.SourceId, targetId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, sourceId, StringComparison.OrdinalIgnoreCase))))
+                (string.Equals(e.SourceId, targetId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, sourceId, StringComparison.OrdinalIgnoreCase)));
+            if (existing != null)
             {
                 // Update weight if higher
-                var existing = _edges.First(e => 
-                    (string.Equals(e.SourceId, sourceId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, targetId, StringComparison.OrdinalIgnoreCase)) ||
-                    (string.Equals(e.SourceId, targetId, StringComparison.OrdinalIgnoreCase) && string.Equals(e.TargetId, sourceId, StringComparison.OrdinalIgnoreCase)));
-                
                 if (weight > existing.Weight)
                 {
                     existing.Weight = weight;
