@@ -129,9 +129,8 @@ namespace Quarivio.Core.Crypto
             byte[] dh3 = ComputeSharedSecret(myEphemeralPriv, theirEphemeralPub);
 
             // Order the identity/ephemeral secrets by identity public key so both peers agree
-            if (CompareBytes(
-                    _curve.SerializePoint(_curve.ScalarMult(myIdentityPriv, _curve.Parameters.G)),
-                    _curve.SerializePoint(theirIdentityPub)) > 0)
+            if (_curve.SerializePoint(_curve.ScalarMult(myIdentityPriv, _curve.Parameters.G)).AsSpan()
+                    .SequenceCompareTo(_curve.SerializePoint(theirIdentityPub)) > 0)
             {
                 byte[] tmp = dh1;
                 dh1 = dh2;
@@ -365,22 +364,6 @@ namespace Quarivio.Core.Crypto
             // Return our new ephemeral public key to send to the peer
             var myEphemeralPub = _curve.ScalarMult(myNewPrivate, _curve.Parameters.G);
             return _curve.SerializePoint(myEphemeralPub);
-        }
-
-        private static int CompareBytes(byte[] a, byte[] b)
-        {
-            if (a.Length != b.Length)
-            {
-                return a.Length.CompareTo(b.Length);
-            }
-            for (int i = 0; i < a.Length; i++)
-            {
-                if (a[i] != b[i])
-                {
-                    return a[i].CompareTo(b[i]);
-                }
-            }
-            return 0;
         }
 
         private byte[] CombineBytes(params byte[][] arrays)
