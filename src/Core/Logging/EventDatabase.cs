@@ -477,12 +477,15 @@ public sealed class EventDatabase : IDisposable
     public List<LogEntry> Query(EventFilter? filter)
     {
         if (filter == null) return GetByDateRange(DateTime.MinValue, DateTime.MaxValue);
+        return Query(filter, filter.MaxResults ?? 10000);
+    }
 
+    private List<LogEntry> Query(EventFilter filter, int maxResults)
+    {
         Flush();
 
         var start = filter.StartDate ?? DateTime.MinValue;
         var end = filter.EndDate ?? DateTime.MaxValue;
-        var maxResults = filter.MaxResults ?? 10000;
 
         lock (_indexLock)
         {
@@ -519,30 +522,8 @@ public sealed class EventDatabase : IDisposable
     public int Count(EventFilter? filter)
     {
         if (filter == null) return Count();
-
-        Flush();
-
-        var start = filter.StartDate ?? DateTime.MinValue;
-        var end = filter.EndDate ?? DateTime.MaxValue;
-        var maxResults = filter.MaxResults ?? int.MaxValue;
-
-        lock (_indexLock)
-        {
-            var startIdx = BinarySearchLowerBound(start.Ticks);
-            var endIdx = BinarySearchUpperBound(end.Ticks);
-
-            var count = 0;
-            for (int i = startIdx; i <= endIdx && i < _indexCache.Count && count < maxResults; i++)
-            {
-                var rec = ReadRecordAt(_indexCache[i].Offset);
-                if (rec != null && filter.Matches(rec))
-                {
-                    count++;
-                }
-            }
-
-            return count;
-        }
+        // Unlike Query, no default cap applies when MaxResults is not set.
+        return Query(filter, filter.MaxResults ?? int.MaxValue).Count;
     }
 
     /// <summary>
