@@ -269,9 +269,9 @@ namespace Quarivio.Core
                 try { gateEnabled = QuarivioSettings.Current.AnytimeValidEscalationEnabled; } catch { }
                 if (gateEnabled)
                 {
-                    // Non-negative pre-taint log-odds mean direct evidence alone reaches escalation. In
+                    // Negative pre-taint log-odds mean exculpation already outweighs positives. In
                     // that case the certificate is not required.
-                    bool exculpationEarned = node.PreTaintLogOdds >= 0.0;
+                    bool exculpationEarned = node.PreTaintLogOdds < 0.0;
                     bool certificateFires = eValue >= AnytimeValidCertificate.Threshold(0.001);
                     alwaysValidOk = exculpationEarned || certificateFires;
                 }

@@ -39,5 +39,29 @@ namespace Quarivio.Tests.Engine
             var node = Assert.Single(DefenseGraph.Snapshot(), n => n.Key == "hash:" + hash);
             Assert.Equal(now, node.LastSeen);
         }
+
+        [Fact]
+        public void WithTheGateOnOneLowSignalDoesNotEscalateAnExoneratedSubjectAgain()
+        {
+            QuarivioSettings.Update(s => s.AnytimeValidEscalationEnabled = true);
+            try
+            {
+                string hash = Guid.NewGuid().ToString("N");
+                foreach (var detector in new[] { "A", "B", "C" })
+                    DefenseGraph.AddSignal("sample.exe", 0, hash, null,
+                        new DefenseSignal { Kind = "Test.Critical", Detector = detector, Severity = ThreatSeverity.Critical });
+                Assert.True(Assert.Single(DefenseGraph.Snapshot(), n => n.Key == "hash:" + hash).Escalated);
+
+                DefenseGraph.OnSubjectExonerated(null, hash);
+                DefenseGraph.AddSignal("sample.exe", 0, hash, null,
+                    new DefenseSignal { Kind = "Test.Low", Detector = "Low", Severity = ThreatSeverity.Low });
+
+                Assert.False(Assert.Single(DefenseGraph.Snapshot(), n => n.Key == "hash:" + hash).Escalated);
+            }
+            finally
+            {
+                QuarivioSettings.Update(s => s.AnytimeValidEscalationEnabled = false);
+            }
+        }
     }
 }
