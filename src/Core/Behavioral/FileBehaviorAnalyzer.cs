@@ -98,6 +98,23 @@ namespace Quarivio.Core.Behavioral
                 if (_isRunning) return;
                 _isRunning = true;
 
+                // Each given folder is watched with its subfolders; a folder that cannot be
+                // watched is skipped.
+                foreach (var path in watchPaths)
+                {
+                    try
+                    {
+                        var watcher = new FileSystemWatcher(path) { IncludeSubdirectories = true };
+                        watcher.Created += OnFileCreated;
+                        watcher.Changed += OnFileChanged;
+                        watcher.Renamed += OnFileRenamed;
+                        watcher.Deleted += OnFileDeleted;
+                        watcher.EnableRaisingEvents = true;
+                        _watchers.Add(watcher);
+                    }
+                    catch { }
+                }
+
                 // The first analysis runs one full interval after starting and then repeats at
                 // that interval.
                 _analysisTimer = new Timer(AnalysisCallback, null, _analysisIntervalMs, _analysisIntervalMs);

@@ -580,14 +580,13 @@ namespace Quarivio.Core.KernelProtection
         {
             try
             {
-                // Check if system is booted in UEFI mode
-                var efiPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                    "Boot", "EFI");
+                // Check if system is booted in UEFI mode (PEFirmwareType is 1 for BIOS, 2 for UEFI)
+                using var fwKey = Registry.LocalMachine.OpenSubKey(
+                    @"SYSTEM\CurrentControlSet\Control");
                 
                 // Any one indicator returning true ends the check, and each later indicator is
                 // only a fallback. Exceptions from any step make the result false.
-                if (Directory.Exists(efiPath))
+                if (fwKey?.GetValue("PEFirmwareType") is int firmware && firmware == 2)
                     return true;
 
                 // Check via environment variable firmware (available on modern Windows)
