@@ -121,6 +121,8 @@ namespace Quarivio.Core.Crypto
 
             lock (_lock)
             {
+                // RetrieveKey rebuilds the tagged fields from sequence 0 and CreatedAt, so both match the encryption
+                _encryptor.ResetSequenceCounter();
                 EncryptedMessage encryptedKey = _encryptor.Encrypt(key, _masterKey);
 
                 KeyRecord record = new KeyRecord
@@ -131,7 +133,7 @@ namespace Quarivio.Core.Crypto
                     KeyTag = encryptedKey.Tag,
                     Purpose = purpose,
                     Algorithm = "quarivio-256-ctr",
-                    CreatedAt = DateTime.UtcNow,
+                    CreatedAt = DateTimeOffset.FromUnixTimeMilliseconds(encryptedKey.Timestamp).UtcDateTime,
                     ExpiresAt = DateTime.UtcNow.AddDays(365),
                     RotationCount = 0,
                     IsActive = true
