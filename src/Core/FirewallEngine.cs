@@ -1141,16 +1141,17 @@ namespace Quarivio.Core
         private async Task<int?> CountAppliedRulesAsync(string ruleId)
         {
             if (!IsValidRuleId(ruleId)) return null;
-            // Read the full verbose rule dump once and count whole occurrences
-            // of the managed rule name.
+            // Read the verbose records of the managed rule name alone and count whole occurrences
+            // of that name.
             var output = await ExecuteNetshAsync(new[]
             {
-                "advfirewall", "firewall", "show", "rule", "name=all", "verbose"
+                "advfirewall", "firewall", "show", "rule", "name=" + ManagedRuleNamePrefix + ruleId, "verbose"
             });
             if (output is null) return null;
-            // The count matches whole occurrences of the managed rule name in the verbose dump. A
-            // rule created for both directions appears as two records, so a healthy bidirectional
-            // rule reads back as 2 and a one-way rule as 1.
+            // The count matches whole occurrences of the managed rule name in its verbose records.
+            // A rule created for both directions appears as two records, so a healthy
+            // bidirectional rule reads back as 2, a one-way rule as 1, and netsh's reply that no
+            // rule matches as 0.
             return CountOrdinalIgnoreCase(output, ManagedRuleNamePrefix + ruleId);
         }
 
@@ -1212,6 +1213,14 @@ namespace Quarivio.Core
                         argumentSnapshot,
                         TimeSpan.FromSeconds(5),
                         262_144)).ConfigureAwait(false);
+
+                // netsh exits non-zero when a "show rule" finds no rule of that name; its reply is
+                // then returned, so the readback counts no record instead of failing.
+                if (!result.Succeeded && !result.OutputTruncated && argumentSnapshot.Contains("show")
+                    && !string.IsNullOrWhiteSpace(result.StandardOutput))
+                {
+                    return result.StandardOutput;
+                }
 
                 // Truncated output counts as failure, so a readback cut at 262,144 bytes is never
                 // counted against partial text.

@@ -535,12 +535,12 @@ namespace Quarivio.Core.NetworkSecurity
             _signatures.Add(new DpiSignature("DPI-002", "Cobalt Strike Beacon",
                 "Detects Cobalt Strike HTTP beacon",
                 "TCP", IdsRuleSeverity.Critical, "C2")
-            { ContentBytes = new byte[] { 0x00, 0x00, 0xBE, 0xEF } });
+            { ContentBytes = new byte[] { 0x00, 0x00, 0xBE, 0xEF }, RequiresReassembly = true });
 
             _signatures.Add(new DpiSignature("DPI-003", "Meterpreter Reverse Shell",
                 "Detects Meterpreter reverse TCP shell",
                 "TCP", IdsRuleSeverity.Critical, "C2")
-            { ContentBytes = new byte[] { 0x6D, 0x65, 0x74, 0x73, 0x76, 0x63 } });
+            { ContentBytes = new byte[] { 0x6D, 0x65, 0x74, 0x73, 0x76, 0x63 }, RequiresReassembly = true });
 
             _signatures.Add(new DpiSignature("DPI-004", "Empire PowerShell Agent",
                 "Detects PowerShell Empire agent communication",
@@ -550,12 +550,12 @@ namespace Quarivio.Core.NetworkSecurity
             _signatures.Add(new DpiSignature("DPI-005", "NOP Sled Indicator",
                 "Detects NOP sled in network traffic",
                 "any", IdsRuleSeverity.High, "Exploit")
-            { ContentBytes = new byte[] { 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90 } });
+            { ContentBytes = new byte[] { 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90, 0x90 }, RequiresReassembly = true });
 
             _signatures.Add(new DpiSignature("DPI-006", "Shellcode Egg Hunter",
                 "Detects egg hunter shellcode pattern",
                 "TCP", IdsRuleSeverity.High, "Exploit")
-            { ContentBytes = new byte[] { 0x66, 0x81, 0xCA, 0xFF, 0x0F, 0x42, 0x52, 0x6A, 0x02 } });
+            { ContentBytes = new byte[] { 0x66, 0x81, 0xCA, 0xFF, 0x0F, 0x42, 0x52, 0x6A, 0x02 }, RequiresReassembly = true });
 
             _signatures.Add(new DpiSignature("DPI-007", "EternalBlue Exploit",
                 "Detects EternalBlue SMB exploit",
@@ -617,7 +617,7 @@ namespace Quarivio.Core.NetworkSecurity
             _signatures.Add(new DpiSignature("DPI-018", "Brute Force RDP",
                 "Detects RDP brute force attempts",
                 "TCP", IdsRuleSeverity.High, "BruteForce")
-            { ContentBytes = new byte[] { 0x03, 0x00, 0x00, 0x13, 0x0E, 0xE0 } });
+            { ContentBytes = new byte[] { 0x03, 0x00, 0x00, 0x13, 0x0E, 0xE0 }, RequiresReassembly = true });
 
             _signatures.Add(new DpiSignature("DPI-019", "SMB Null Session",
                 "Detects SMB null session access",

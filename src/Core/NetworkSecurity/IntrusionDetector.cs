@@ -117,7 +117,11 @@ namespace Quarivio.Core.NetworkSecurity
                 }
                 else if (rule.ByteMatch != null && rule.ByteMatch.Length > 0 && pkt.Payload != null)
                 {
-                    matched = ByteSequenceMatch(pkt.Payload, rule.ByteMatch, rule.Offset, rule.Depth);
+                    // A one-byte ByteMatch on a TCP rule (the port-scan rules) is the TCP flags
+                    // byte, which must equal it; longer ones are searched for in the payload.
+                    matched = rule.ByteMatch.Length == 1 && rule.Protocol == "TCP"
+                        ? pkt.TcpFlags == rule.ByteMatch[0]
+                        : ByteSequenceMatch(pkt.Payload, rule.ByteMatch, rule.Offset, rule.Depth);
                 }
 
                 if (matched)

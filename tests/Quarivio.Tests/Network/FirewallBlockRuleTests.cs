@@ -21,7 +21,8 @@ namespace Quarivio.Tests.Network
 
         // Stands in for netsh: "add rule" records a rule (one record per direction), "delete rule"
         // drops every record under its name and fails when there is none, and "show rule" dumps
-        // the records, as Windows Firewall would for these any-protocol rules.
+        // the records of its name (all for name=all), as Windows Firewall would for these
+        // any-protocol rules. A reply past the bounded runner's 262,144 bytes fails, as it does there.
         private string FakeNetsh(IReadOnlyList<string> args)
         {
             _calls.Add(args.ToArray());
@@ -33,7 +34,11 @@ namespace Quarivio.Tests.Network
             else if (args.Contains("delete"))
                 return _windowsRules.RemoveAll(r => r.StartsWith("Rule Name: " + name + "\n", StringComparison.Ordinal)) > 0 ? "Ok." : null;
             else if (args.Contains("show"))
-                return string.Join("\n", _windowsRules);
+            {
+                var records = _windowsRules.Where(r => name == "all" || r.StartsWith("Rule Name: " + name + "\n", StringComparison.Ordinal)).ToList();
+                string reply = records.Count == 0 ? "No rules match the specified criteria." : string.Join("\n", records);
+                return reply.Length > 262_144 ? null : reply;
+            }
             return "Ok.";
         }
 
@@ -63,6 +68,21 @@ namespace Quarivio.Tests.Network
             Assert.True(firewall.UnblockIp("203.0.113.7"));
             Assert.Empty(firewall.Rules);
             Assert.Empty(_windowsRules);
+        }
+
+        [Fact]
+        public void BlockAndUnblockAreVerifiedAmongALargePolicyOfOtherRules()
+        {
+            Directory.CreateDirectory(_scratch);
+            for (int i = 0; i < 2000; i++)
+                _windowsRules.Add("Rule Name: Core Networking - Rule " + i + "\nDescription: " + new string('x', 120) + "\nDirection: In\nAction: Allow\nEnabled: Yes");
+            var firewall = new FirewallEngine(_scratch, netshOverride: FakeNetsh) { IsEnabled = true };
+
+            Assert.True(firewall.BlockIp("203.0.113.7"));
+            Assert.Single(firewall.Rules);
+            Assert.True(firewall.UnblockIp("203.0.113.7"));
+            Assert.Empty(firewall.Rules);
+            Assert.Equal(2000, _windowsRules.Count);
         }
 
         [Fact]
