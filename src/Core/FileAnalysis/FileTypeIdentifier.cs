@@ -36,11 +36,14 @@ namespace Quarivio.Core.FileAnalysis
                 return new FileTypeInfo { Extension = Path.GetExtension(filePath), Description = "File not found", Category = "Unknown" };
 
             byte[] buffer;
+            FileTypeInfo iso = _signatures.First(s => s.Extension == ".iso");
+            byte[] isoBytes = new byte[iso.MagicBytes.Length];
             // FileShare.ReadWrite allows the file to be read even while another process has it
             // open for writing.
             using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                // At most the first 4096 bytes are examined. An empty file gives a zero-length
+                // The first 4096 bytes are examined, plus the ISO 9660 signature bytes at 0x8001 in
+                // a file long enough to hold them. An empty file gives a zero-length
                 // buffer, which Identify(byte[]) reports as "Empty data" (Unknown), and the
                 // extension fallback then applies.
                 int readLen = (int)Math.Min(4096, fs.Length);
@@ -48,9 +51,13 @@ namespace Quarivio.Core.FileAnalysis
                 // A single Read call may return fewer bytes than requested. Any unread tail of the
                 // buffer stays zero, which affects both signature and text checks.
                 fs.Read(buffer, 0, readLen);
+                if (fs.Length >= iso.MagicOffset + isoBytes.Length) { fs.Position = iso.MagicOffset; fs.Read(isoBytes, 0, isoBytes.Length); }
             }
 
             var result = Identify(buffer);
+            // An ISO image's leading system area matches no signature of its own, so the ISO
+            // signature decides only when the first 4096 bytes leave the type unknown.
+            if (result.Category == "Unknown" && isoBytes.SequenceEqual(iso.MagicBytes)) result = Clone(iso);
 
             // If magic bytes didn't match, fall back to extension. Text results that are not
             // dangerous also defer to an extension naming a script type, and OLE results to .msi.
@@ -95,8 +102,9 @@ namespace Quarivio.Core.FileAnalysis
                 int offset = sig.MagicOffset;
                 // A signature that would run past the end of the data is skipped, not partly
                 // compared. Through the path overload the data is at most 4096 bytes, so a
-                // signature counts only when MagicOffset plus its length is 4096 or less. For
-                // example, tar needs at least 257 + 5 = 262 bytes.
+                // signature counts only when MagicOffset plus its length is 4096 or less; that
+                // overload checks the ISO signature itself. For example, tar needs at least
+                // 257 + 5 = 262 bytes.
                 if (offset + sig.MagicBytes.Length > data.Length) continue;
 
                 bool match = true;

@@ -280,7 +280,8 @@ namespace Quarivio.Core.FileAnalysis
                 return Combine(ExtractDetailed(oleData));
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException
-                || ex is SecurityException || ex is NotSupportedException || ex is ArgumentException)
+                || ex is SecurityException || ex is NotSupportedException || ex is ArgumentException
+                || ex is InvalidDataException)
             {
                 return CreateIncompleteMacro("OLE input could not be read exactly: " + ex.GetType().Name, 0, 0);
             }
@@ -381,6 +382,7 @@ namespace Quarivio.Core.FileAnalysis
                     entry.EntryType == 2 && string.Equals(entry.Name, "dir", StringComparison.OrdinalIgnoreCase));
 
                 var moduleNames = new List<string>();
+                var moduleOffsets = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 if (dirEntry != null)
                 {
                     byte[] dirStream = ReadStream(
@@ -395,8 +397,8 @@ namespace Quarivio.Core.FileAnalysis
                         MaxStreamBytes,
                         context,
                         "VBA dir stream");
-                    DecodeOutcome decodedDir = DecompressVba(dirStream, context, "VBA dir stream");
-                    moduleNames = ParseDirStream(decodedDir.Data, context);
+                    DecodeOutcome decodedDir = DecompressVba(dirStream, 0, context, "VBA dir stream");
+                    moduleNames = ParseDirStream(decodedDir.Data, context, moduleOffsets);
                 }
 
                 // Fallback names are used both when no dir stream exists and when it yielded no
@@ -416,6 +418,7 @@ namespace Quarivio.Core.FileAnalysis
                     miniSectorSize,
                     vbaChildren,
                     moduleNames,
+                    moduleOffsets,
                     outcome);
             }
             catch (Exception ex) when (ex is ArgumentException || ex is ArithmeticException
@@ -438,6 +441,7 @@ namespace Quarivio.Core.FileAnalysis
             int miniSectorSize,
             List<DirectoryEntry> vbaChildren,
             List<string> moduleNames,
+            Dictionary<string, int> moduleOffsets,
             ExtractionOutcome outcome)
         {
             // Names repeated in different case map to the same stream lookup, so each is analyzed
@@ -479,7 +483,11 @@ namespace Quarivio.Core.FileAnalysis
                     MaxStreamBytes,
                     outcome.Context,
                     "VBA module " + LimitReasonText(moduleName));
-                string vbaCode = ExtractVbaCode(moduleData, outcome.Context, moduleName);
+                // The dir stream's MODULEOFFSET says where the compressed source starts, after the
+                // module's performance cache; a module without one is searched from the start.
+                int sourceOffset;
+                moduleOffsets.TryGetValue(moduleName, out sourceOffset);
+                string vbaCode = ExtractVbaCode(moduleData, sourceOffset, outcome.Context, moduleName);
                 if (string.IsNullOrWhiteSpace(vbaCode))
                 {
                     continue;
@@ -1428,7 +1436,7 @@ namespace Quarivio.Core.FileAnalysis
         /// <summary>
         /// Decompress VBA compressed data (MS-OVBA algorithm)
         /// </summary>
-        private static DecodeOutcome DecompressVba(byte[] compressedData, ExtractionContext context, string purpose)
+        private static DecodeOutcome DecompressVba(byte[] compressedData, int sourceOffset, ExtractionContext context, string purpose)
         {
             if (compressedData == null || compressedData.Length == 0)
             {
@@ -1436,12 +1444,18 @@ namespace Quarivio.Core.FileAnalysis
                 return DecodeOutcome.Empty;
             }
 
-            // Decoding starts at the first 0x01 signature byte within the first MaxDirRecords
-            // bytes; any skipped prefix is recorded as an incomplete reason but decoding still
-            // proceeds.
+            if (sourceOffset < 0 || sourceOffset >= compressedData.Length)
+            {
+                context.Incomplete(purpose + " has a source offset outside its stream");
+                return DecodeOutcome.Empty;
+            }
+
+            // Decoding starts at the first 0x01 signature byte within MaxDirRecords bytes of the
+            // source offset; any skipped prefix is recorded as an incomplete reason but decoding
+            // still proceeds.
             int startOffset = -1;
-            int searchLimit = Math.Min(compressedData.Length, MaxDirRecords);
-            for (int i = 0; i < searchLimit; i++)
+            int searchLimit = Math.Min(compressedData.Length, sourceOffset + MaxDirRecords);
+            for (int i = sourceOffset; i < searchLimit; i++)
             {
                 if (compressedData[i] == 0x01)
                 {
@@ -1456,7 +1470,7 @@ namespace Quarivio.Core.FileAnalysis
                 return DecodeOutcome.Empty;
             }
 
-            if (startOffset > 0)
+            if (startOffset > sourceOffset)
             {
                 context.Incomplete(purpose + " required bounded prefix recovery before VBA decompression");
             }
@@ -1663,7 +1677,7 @@ namespace Quarivio.Core.FileAnalysis
 
         #region VBA Module Parsing
 
-        private static List<string> ParseDirStream(byte[] dirData, ExtractionContext context)
+        private static List<string> ParseDirStream(byte[] dirData, ExtractionContext context, Dictionary<string, int> moduleOffsets)
         {
             var moduleNames = new List<string>();
             if (dirData == null || dirData.Length == 0)
@@ -1674,6 +1688,7 @@ namespace Quarivio.Core.FileAnalysis
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int pos = 0;
             int recordsRead = 0;
+            string currentModule = null;
 
             while (pos < dirData.Length)
             {
@@ -1693,6 +1708,12 @@ namespace Quarivio.Core.FileAnalysis
                 ushort recordType = BitConverter.ToUInt16(dirData, pos);
                 int recordSize = BitConverter.ToInt32(dirData, pos + 2);
                 pos += 6;
+                // PROJECTVERSION (0x0009) declares 4 bytes but carries 6: a 4-byte major and a
+                // 2-byte minor version.
+                if (recordType == 0x0009)
+                {
+                    recordSize = 6;
+                }
 
                 // Checks the size against what remains after the 6-byte header (2-byte type,
                 // 4-byte size), so pos + recordSize can never pass the end.
@@ -1702,10 +1723,11 @@ namespace Quarivio.Core.FileAnalysis
                     break;
                 }
 
-                // Record type 0x0019 carries a module name; every other record is skipped by its
-                // size.
+                // Record type 0x0019 carries a module name and 0x0031 the offset of that module's
+                // source; every other record is skipped by its size.
                 if (recordType == 0x0019)
                 {
+                    currentModule = null;
                     // Module names longer than 255 bytes or empty ones are skipped, while the rest
                     // of the dir stream is still walked.
                     if (recordSize <= 0 || recordSize > 255)
@@ -1718,6 +1740,7 @@ namespace Quarivio.Core.FileAnalysis
                     string moduleName = Encoding.ASCII.GetString(dirData, pos, recordSize).TrimEnd('\0');
                     if (!string.IsNullOrWhiteSpace(moduleName) && seen.Add(moduleName))
                     {
+                        currentModule = moduleName;
                         if (moduleNames.Count >= MaxModules)
                         {
                             context.Incomplete("OLE VBA module-count budget was exhausted");
@@ -1727,6 +1750,10 @@ namespace Quarivio.Core.FileAnalysis
                         moduleNames.Add(moduleName);
                     }
                 }
+                else if (recordType == 0x0031 && recordSize == 4 && currentModule != null)
+                {
+                    moduleOffsets[currentModule] = BitConverter.ToInt32(dirData, pos);
+                }
 
                 pos += recordSize;
             }
@@ -1734,7 +1761,7 @@ namespace Quarivio.Core.FileAnalysis
             return moduleNames;
         }
 
-        private static string ExtractVbaCode(byte[] moduleData, ExtractionContext context, string moduleName)
+        private static string ExtractVbaCode(byte[] moduleData, int sourceOffset, ExtractionContext context, string moduleName)
         {
             if (moduleData == null || moduleData.Length == 0)
             {
@@ -1742,7 +1769,7 @@ namespace Quarivio.Core.FileAnalysis
                 return string.Empty;
             }
 
-            DecodeOutcome decoded = DecompressVba(moduleData, context, "VBA module " + LimitReasonText(moduleName));
+            DecodeOutcome decoded = DecompressVba(moduleData, sourceOffset, context, "VBA module " + LimitReasonText(moduleName));
             if (decoded.Data.Length == 0)
             {
                 return string.Empty;
