@@ -238,6 +238,9 @@ namespace Quarivio.Core.Crypto
             if (_step != HandshakeStep.HelloSent)
                 throw new InvalidOperationException("Invalid handshake state for processing challenge");
 
+            if (!_peerIdentityPreset)
+                throw new InvalidOperationException("Responder identity not set");
+
             if (challengeMsg.Step != 2)
                 throw new CryptographicException("Expected step 2 message");
 
@@ -304,8 +307,8 @@ namespace Quarivio.Core.Crypto
             // Update transcript with our response
             UpdateTranscript(response);
 
-            // Compute shared secret
-            _sharedSecret = _keyExchange.ComputeSharedSecret(_ephemeralPrivateKey, _peerEphemeralPublicKey);
+            // Compute shared secret, bound to the responder identity so that only its holder derives it
+            _sharedSecret = _keyExchange.TripleDH(_identityPrivateKey, _ephemeralPrivateKey, _peerIdentityPublicKey, _peerEphemeralPublicKey);
 
             // Clear sensitive data after use
             Array.Clear(rBytes, 0, rBytes.Length);
@@ -377,8 +380,8 @@ namespace Quarivio.Core.Crypto
                 return false;
             }
 
-            // Compute shared secret (now that we're verifying)
-            _sharedSecret = _keyExchange.ComputeSharedSecret(_ephemeralPrivateKey, _peerEphemeralPublicKey);
+            // Compute shared secret (now that we're verifying), bound to both identities as the initiator's is
+            _sharedSecret = _keyExchange.TripleDH(_identityPrivateKey, _ephemeralPrivateKey, _peerIdentityPublicKey, _peerEphemeralPublicKey);
 
             _step = HandshakeStep.ResponseReceived;
             return true;
@@ -665,7 +668,8 @@ namespace Quarivio.Core.Crypto
         }
 
         /// <summary>
-        /// Sets the peer's identity public key for verification.
+        /// Sets the peer's identity public key for verification. The initiator must set the
+        /// responder's key before processing the challenge.
         /// </summary>
         public void SetPeerIdentity(CurvePoint peerPublicKey)
         {

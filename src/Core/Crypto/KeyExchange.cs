@@ -162,6 +162,7 @@ namespace Quarivio.Core.Crypto
             BigInteger myEphemeralPriv,
             CurvePoint theirIdentityPub,
             CurvePoint theirEphemeralPub,
+            CurvePoint theirSignedPreKeyPub,
             bool isInitiator)
         {
             byte[] dh1, dh2, dh3, dh4;
@@ -171,8 +172,7 @@ namespace Quarivio.Core.Crypto
                 dh1 = ComputeSharedSecret(myIdentityPriv, theirEphemeralPub);
                 dh2 = ComputeSharedSecret(myEphemeralPriv, theirIdentityPub);
                 dh3 = ComputeSharedSecret(myEphemeralPriv, theirEphemeralPub);
-                var signedPreKeyPoint = _curve.ScalarMult(mySignedPreKeyPriv, _curve.Parameters.G);
-                dh4 = ComputeSharedSecret(myEphemeralPriv, signedPreKeyPoint);
+                dh4 = ComputeSharedSecret(myEphemeralPriv, theirSignedPreKeyPub);
             }
             else
             {
@@ -214,7 +214,8 @@ namespace Quarivio.Core.Crypto
         public ChannelState EstablishChannel(
             byte[] sharedSecret,
             byte[] initiatorIdentity,
-            byte[] responderIdentity)
+            byte[] responderIdentity,
+            bool isInitiator)
         {
             byte[] context = CombineBytes(
                 Encoding.UTF8.GetBytes("quarivio-channel-v1"),
@@ -230,7 +231,7 @@ namespace Quarivio.Core.Crypto
             );
             byte[] chainKey = _kdf.Expand(_kdf.Extract(new byte[0], sharedSecret), chainKeyInfo, 32);
 
-            // Derive separate, non-overlapping nonce bases for send and receive
+            // Derive separate, non-overlapping nonce bases for the initiator's and the responder's sends
             byte[] nonceMaterial = _kdf.Expand(
                 _kdf.Extract(new byte[0], sharedSecret),
                 Encoding.UTF8.GetBytes("quarivio-nonce-base"),
@@ -243,10 +244,10 @@ namespace Quarivio.Core.Crypto
 
             ChannelState state = new ChannelState
             {
-                SendKey = keys.Item1,
-                ReceiveKey = keys.Item2,
-                SendNonce = sendNonce,
-                ReceiveNonce = receiveNonce,
+                SendKey = isInitiator ? keys.Item1 : keys.Item2,
+                ReceiveKey = isInitiator ? keys.Item2 : keys.Item1,
+                SendNonce = isInitiator ? sendNonce : receiveNonce,
+                ReceiveNonce = isInitiator ? receiveNonce : sendNonce,
                 SendCounter = 0,
                 ReceiveCounter = 0,
                 IsEstablished = true,
@@ -261,7 +262,7 @@ namespace Quarivio.Core.Crypto
             return state;
         }
 
-        public void RatchetChannelKeys(ChannelState channel)
+        public void RatchetChannelKeys(ChannelState channel, bool isInitiator)
         {
             if (channel == null || !channel.IsEstablished)
             {
@@ -277,14 +278,14 @@ namespace Quarivio.Core.Crypto
 
             byte[] newSendKey = _hasher.HMAC(newChainKey,
                 CombineBytes(
-                    Encoding.UTF8.GetBytes("quarivio-ratchet-send"),
+                    Encoding.UTF8.GetBytes(isInitiator ? "quarivio-ratchet-send" : "quarivio-ratchet-recv"),
                     BitConverter.GetBytes(channel.SendCounter)
                 )
             );
 
             byte[] newReceiveKey = _hasher.HMAC(newChainKey,
                 CombineBytes(
-                    Encoding.UTF8.GetBytes("quarivio-ratchet-recv"),
+                    Encoding.UTF8.GetBytes(isInitiator ? "quarivio-ratchet-recv" : "quarivio-ratchet-send"),
                     BitConverter.GetBytes(channel.ReceiveCounter)
                 )
             );
@@ -319,7 +320,8 @@ namespace Quarivio.Core.Crypto
         public byte[] PerformDHRatchetStep(
             ChannelState channel,
             BigInteger myNewPrivate,
-            CurvePoint theirNewPublic)
+            CurvePoint theirNewPublic,
+            bool isInitiator)
         {
             byte[] dhOutput = ComputeSharedSecret(myNewPrivate, theirNewPublic);
 
@@ -334,9 +336,9 @@ namespace Quarivio.Core.Crypto
             );
 
             byte[] newSendKey = _kdf.Expand(rootKey,
-                Encoding.UTF8.GetBytes("quarivio-dh-send"), 32);
+                Encoding.UTF8.GetBytes(isInitiator ? "quarivio-dh-send" : "quarivio-dh-recv"), 32);
             byte[] newReceiveKey = _kdf.Expand(rootKey,
-                Encoding.UTF8.GetBytes("quarivio-dh-recv"), 32);
+                Encoding.UTF8.GetBytes(isInitiator ? "quarivio-dh-recv" : "quarivio-dh-send"), 32);
 
             if (channel.SendKey != null)
             {
