@@ -30,40 +30,6 @@ namespace Quarivio.Core.KernelProtection
         private static extern uint GetFirmwareEnvironmentVariableW(
             string lpName, string lpGuid, byte[] pBuffer, uint nSize);
 
-        private const int SE_PRIVILEGE_ENABLED = 0x00000002;
-        private const int TOKEN_ADJUST_PRIVILEGES = 0x00000020;
-        private const int TOKEN_QUERY = 0x00000008;
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr ProcessHandle, int DesiredAccess, out IntPtr TokenHandle);
-
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool LookupPrivilegeValue(string host, string name, out LUID luid);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool AdjustTokenPrivileges(IntPtr TokenHandle, bool DisableAllPrivileges, ref TOKEN_PRIVILEGES NewState, int BufferLength, IntPtr PreviousState, IntPtr ReturnLength);
-
-        [DllImport("kernel32.dll")]
-        private static extern IntPtr GetCurrentProcess();
-
-        [DllImport("kernel32.dll")]
-        private static extern bool CloseHandle(IntPtr h);
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct TOKEN_PRIVILEGES
-        {
-            public int PrivilegeCount;
-            public LUID Luid;
-            public int Attributes;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct LUID
-        {
-            public uint LowPart;
-            public int HighPart;
-        }
-
         public static HardwareAttestationReport CheckNow()
         {
             var report = new HardwareAttestationReport { CheckedAt = DateTime.UtcNow };
@@ -80,7 +46,7 @@ namespace Quarivio.Core.KernelProtection
             {
                 // Reading firmware variables needs SeSystemEnvironmentPrivilege enabled, which an
                 // administrator token holds but leaves disabled.
-                EnableSystemEnvironmentPrivilege();
+                ProcessShield.EnablePrivilege("SeSystemEnvironmentPrivilege");
                 byte[] buf = new byte[8];
                 // A non-zero return is the variable's size; its first byte is 1 when Secure Boot
                 // is on.
@@ -100,26 +66,6 @@ namespace Quarivio.Core.KernelProtection
                 r.SecureBootDetail = "Unavailable (win32 err " + err + ")";
             }
             catch (Exception ex) { r.SecureBootDetail = "Probe failed: " + ex.Message; }
-        }
-
-        private static void EnableSystemEnvironmentPrivilege()
-        {
-            IntPtr token;
-            if (!OpenProcessToken(GetCurrentProcess(), TOKEN_QUERY | TOKEN_ADJUST_PRIVILEGES, out token))
-                return;
-            try
-            {
-                LUID luid;
-                if (!LookupPrivilegeValue(null, "SeSystemEnvironmentPrivilege", out luid))
-                    return;
-                TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Luid = luid, Attributes = SE_PRIVILEGE_ENABLED };
-                // A failure leaves the privilege disabled and the probe reports error 1314.
-                AdjustTokenPrivileges(token, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
-            }
-            finally
-            {
-                CloseHandle(token);
-            }
         }
 
         private static void ProbeTpm(HardwareAttestationReport r)

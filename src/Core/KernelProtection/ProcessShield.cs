@@ -149,7 +149,7 @@ namespace Quarivio.Core.KernelProtection
                 }
 
                 // Failure to enable the privilege is ignored; nothing below depends on it.
-                try { EnableSeDebugPrivilege(); } catch { }
+                try { EnablePrivilege("SeDebugPrivilege"); } catch { }
 
                 ProtectionRoundResult initialRound = RunProtectionRound(false);
                 PublishRoundLocked(initialRound);
@@ -1233,7 +1233,7 @@ namespace Quarivio.Core.KernelProtection
             catch { }
         }
 
-        private static void EnableSeDebugPrivilege()
+        internal static void EnablePrivilege(string privilegeName)
         {
             IntPtr tokenHandle;
             // The token handle is closed in the finally only after it was opened; the early return
@@ -1244,7 +1244,7 @@ namespace Quarivio.Core.KernelProtection
             try
             {
                 LUID luid;
-                if (!LookupPrivilegeValue(null, "SeDebugPrivilege", out luid))
+                if (!LookupPrivilegeValue(null, privilegeName, out luid))
                     return;
 
                 TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES
@@ -1254,8 +1254,8 @@ namespace Quarivio.Core.KernelProtection
                     Attributes = SE_PRIVILEGE_ENABLED
                 };
 
-                // The return value is not checked; the privilege may remain disabled without any
-                // effect on this class.
+                // The return value is not checked; the privilege may remain disabled, and a call
+                // that needs it then fails on its own (this class does not depend on it).
                 AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
             }
             finally
